@@ -1,0 +1,13 @@
+using Valbera.Core.Plugins.Blueprints.Languages.Mo;
+using Valbera.Core.Plugins.Manifests.Resolvers.Files;
+using Valbera.Utils;
+
+namespace Valbera.Core.Plugins.Manifests.AcceptFilters;
+
+/// <summary>
+/// Resolves included names for a file type within a given category.
+/// </summary>
+public interface IThroughResolver
+{
+    string[] Resolve(string fileTypeId, string category);
+}

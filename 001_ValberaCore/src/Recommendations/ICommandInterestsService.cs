@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Valbera.Core.Recommendations;
+
+/// <summary>
+/// Looks up command interests for a query.
+/// </summary>
+public interface ICommandInterestsService
+{
+    Task<CommandInterests> GetCommandInterests(CommandInterestsQuery query);
+}

@@ -1,0 +1,7 @@
+namespace Valbera.License.Client
+{
+    public sealed class ApiCliLoginResponse : ApiResponse
+    {
+        public string ConfirmCode { get; set; }
+    }
+}

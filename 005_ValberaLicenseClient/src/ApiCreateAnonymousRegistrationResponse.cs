@@ -1,0 +1,9 @@
+using System;
+
+namespace Valbera.License.Client
+{
+    public class ApiCreateAnonymousRegistrationResponse : ApiResponse
+    {
+        public Guid LicenseKey { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using Valbera.Integration.Utils;
+
+namespace Valbera.License.Client
+{
+    public class ApiRegisterEmailRequest : ISignedRequest
+    {
+        public Guid ActivationId { get; set; }
+        public string Email { get; set; }
+        public Guid RequestId { get; set; }
+        public string Hash { get; set; }
+
+        public void UpdateHash(string secret)
+        {
+            this.Hash = CryptUtils.HashForInput(new object[] { this.ActivationId, this.RequestId }, secret);
+        }
+
+        internal bool IsValid(string secret)
+        {
+            return CryptUtils.ValidateInput(new object[] { this.ActivationId, this.RequestId }, secret, this.Hash);
+        }
+    }
+}

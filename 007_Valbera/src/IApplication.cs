@@ -1,0 +1,13 @@
+using Valbera.Controls;
+using Valbera.ViewModels.Main.Outputs;
+
+namespace Valbera
+{
+    /// <summary>
+    /// Application-level control surface; exposes only a request to shut the program down.
+    /// </summary>
+    public interface IApplication
+    {
+        void Shutdown();
+    }
+}

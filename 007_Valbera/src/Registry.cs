@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using Avalonia;
+using Valbera.Activations;
+using Valbera.ClipboardGui;
+using Valbera.Core;
+using Valbera.Core.Activations;
+using Valbera.Core.Agents;
+using Valbera.Core.Banner;
+using Valbera.Core.Plugins;
+using Valbera.Core.Recommendations;
+using Valbera.Core.Settings;
+using Valbera.Core.Storage;
+using Valbera.Core.Telemetry;
+using Valbera.Core.RecipesWithPluginApi;
+using Valbera.Core.Ratings;
+using Valbera.Core.Storage;
+using Valbera.Core.Telemetry;
+using Valbera.Core.Utils;
+using Valbera.Integration;
+using Valbera.License.Client;
+using Valbera.Localization;
+using Valbera.Platform;
+using Valbera.Platform.Windows;
+using Valbera.Services;
+using Valbera.Services.Platform;
+using Valbera.Theme.Controls.MessageBox;
+using Valbera.Utils;
+using ReactiveUI;
+using ReactiveUI.Avalonia;
+using Serilog;
+using Splat;
+using Splat.Serilog;
+using SkiaSharp;
+using IMessageBoxService = Valbera.Theme.Controls.MessageBox.IMessageBoxService;
+
+namespace Valbera;
+
+/// <summary>
+/// Static holder for services created before the dependency resolver is filled; StartEarly must run
+/// before anything reads these fields.
+/// </summary>
+public static class Registry
+{
+    private static IPlatformService _platformService = null!;
+    private static SettingsService _settingsService = null!;
+
+    /// <summary>
+    /// Creates services that should be available very early during the
+    /// lifetime of Valbera.
+    /// </summary>
+    public static void StartEarly()
+    {
+        _platformService = PlatformServiceFactory.Create();
+        _settingsService = new SettingsService(
+            () => new StorageService(),
+            _platformService,
+            StorageWriter.Default);
+        // Loads settings now, so later startup code can read them without waiting on storage.
+        _settingsService.Preload();
+    }
+
+    private static void SetupLogging(IMutableDependencyResolver services, ProgramArgs args)
+    {
+        // File logging is opt-in: with no log file argument, no logger is registered at all.
+        if (string.IsNullOrEmpty(args.LogFile))
+            return;
+        var log = new LoggerConfiguration()
+            .MinimumLevel.Verbose()
+            .WriteTo.File(
+                args.LogFile,
+                outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
+                fileSizeLimitBytes: 1024 * 1024 * 1024,
+                shared: true,
+                retainedFileCountLimit: 31)
+            .CreateLogger();
+        // Routes Splat's own logging through Serilog; the next line also exposes the raw logger
+        // for direct resolution.
+        services.UseSerilogFullLogger(log);
+        services.RegisterConstant<ILogger>(log);
+    }
+    
+    private static void PluginExceptionHandler(string message, Exception exception)
+    {
+        // The null-conditional call skips logging when no ILogger was registered, which is the
+        // case without a log file argument.
+        Locator.Current.GetService<ILogger>()?.Error(exception, message);
+        // Assumes a message box service is already registered when a plugin error arrives.
+        var msgBox = Locator.Current.GetService<IMessageBoxService>()!;
+        if(exception != null)
+            msgBox.ShowException(exception, message);
+        else msgBox.ShowError(message);
+    }
+}

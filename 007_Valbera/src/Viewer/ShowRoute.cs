@@ -1,0 +1,6 @@
+namespace Valbera.Viewer;
+
+/// <summary>
+/// A Show skill id and whether its output can be played.
+/// </summary>
+public sealed record ShowRoute(string? SkillId, bool IsPlayable);
