@@ -27,6 +27,18 @@ public sealed class PlanServices
 	public RunEnvironment Environment { get; init; } = RunEnvironment.Current;
 
 	/// <summary>
+	///  The plan services of a command: its activation and licence service, the platform's browser, and
+	///  the licence key in VALBERA_LICENSE_KEY registered before the plan is read.
+	/// </summary>
+	public static PlanServices From(CoreServices core) => new()
+	{
+		Activations = core.ActivationService,
+		Account = core.LicenseService,
+		OpenBrowser = core.PlatformService.OpenWebpage,
+		BeforeStart = () => LicenseKeyFromEnvironment.EnsureAsync(core.ActivationService, core.LicenseService, core.Logger)
+	};
+
+	/// <summary>
 	///  Opens a link in the browser where there is one to open; null where there is none, and the
 	///  command then only prints the link.
 	/// </summary>
