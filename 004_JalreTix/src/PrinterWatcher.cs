@@ -239,7 +239,7 @@ namespace JalreTix
             var path = UniquePath(folder, FileName(job.Name, DateTime.Now));
 
             // The file is closed before its length is read or the recipe is queued.
-            await using (var file = File.Create(path))
+            using (var file = File.Create(path))
             {
                 await body.CopyToAsync(file, ct);
             }
@@ -369,7 +369,7 @@ namespace JalreTix
                     .Keyword("printer-state-reasons", "none")
                     .Boolean("printer-is-accepting-jobs", true)
                     .Integer("queued-job-count", 0)
-                    .Integer("printer-up-time", (int)(Environment.TickCount64 / 1000 % int.MaxValue) + 1)
+                    .Integer("printer-up-time", (int)((uint)Environment.TickCount / 1000 % int.MaxValue) + 1)
 
                     .Keyword("ipp-versions-supported", "1.1", "2.0")
                     .Keyword("ipp-features-supported", "ipp-everywhere")
