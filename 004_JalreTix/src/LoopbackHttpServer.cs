@@ -67,11 +67,15 @@ namespace JalreTix
                         var method = parts[0];
                         var path = parts.Length > 1 ? new Uri(new Uri("http://127.0.0.1/"), parts[1]).AbsolutePath : "/";
 
+                        var waitsToSend = headers.TryGetValue("Expect", out var expect) && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase);
                         if (!_isKnownPath(path))
                         {
-                            // The body is left unread, so the connection cannot go on.
-                            await WriteAsync(stream, 404, "Not Found", "text/plain", Encoding.UTF8.GetBytes("No printer here"), close: true);
-                            return;
+                            // A client waiting for "100 Continue" has not sent its body; any other
+                            // body is read and dropped, so that the answer is not lost in a reset.
+                            if (!waitsToSend) ReadBody(stream, headers);
+                            await WriteAsync(stream, 404, "Not Found", "text/plain", Encoding.UTF8.GetBytes("No printer here"), close: waitsToSend);
+                            if (waitsToSend) return;
+                            continue;
                         }
                         if (method != "POST")
                         {
@@ -79,7 +83,7 @@ namespace JalreTix
                             continue;
                         }
 
-                        if (headers.TryGetValue("Expect", out var expect) && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
+                        if (waitsToSend)
                         {
                             var go = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
                             await stream.WriteAsync(go, 0, go.Length);
