@@ -4,8 +4,8 @@ namespace JalreTix
 {
     /// <summary>
     /// Stand-in for the Windows global hotkeys (a host call, not rebuilt here): each hotkey text,
-    /// e.g. "Ctrl+Alt+C", is read into its keys and kept with its action; Press runs the action
-    /// where Windows would on the key press. No keys are caught from other programs.
+    /// e.g. "Ctrl+Alt+C", is read into its keys and kept with its action. No keys are caught from
+    /// other programs, so no action runs by itself.
     /// </summary>
     public static class HotkeyManager
     {
@@ -16,18 +16,6 @@ namespace JalreTix
         {
             var keys = (Keys)new KeysConverter().ConvertFromInvariantString(hotkey);
             lock (_hotkeys) _hotkeys[keys] = action;
-        }
-
-        /// <summary>Runs the action registered for these keys; false when there is none.</summary>
-        public static bool Press(Keys keys)
-        {
-            Action action;
-            lock (_hotkeys)
-            {
-                if (!_hotkeys.TryGetValue(keys, out action)) return false;
-            }
-            action();
-            return true;
         }
     }
 }
