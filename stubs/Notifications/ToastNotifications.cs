@@ -1,7 +1,7 @@
 // Stand-in for Windows toast notifications (Microsoft.Toolkit.Uwp.Notifications does not restore for
 // net48, and there is no Windows notification centre here): only the members JalreTix calls. A toast is
-// written as one line on standard output; a button's arguments are kept so that activating it runs the
-// OnActivated handlers.
+// written as one line on standard output, each button with the arguments it would hand back; with no
+// notification centre, no button is ever clicked, so OnActivated is never raised.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,19 +21,13 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public static ToastNotificationHistoryCompat History { get; } = new ToastNotificationHistoryCompat();
 
-        /// <summary>What the notification centre does when the user clicks a toast's button.</summary>
-        public static void Activate(string argument)
-        {
-            OnActivated?.Invoke(new ToastNotificationActivatedEventArgsCompat { Argument = argument });
-        }
-
         internal static void Show(List<string> texts, List<ToastButton> buttons)
         {
             History.Shown.Add(texts);
             var line = "[toast] " + string.Join(" | ", texts);
             if (buttons.Count > 0)
             {
-                line += " [" + string.Join("] [", buttons.Select(b => b.Content)) + "]";
+                line += " [" + string.Join("] [", buttons.Select(b => b.Content + ": " + b.Arguments)) + "]";
             }
             Console.WriteLine(line);
         }
