@@ -36,7 +36,6 @@ namespace JalreTix
                 RequestId = ToInt(header, 4),
             };
 
-            string name = null;
             while (true)
             {
                 var tag = stream.ReadByte();
@@ -50,7 +49,7 @@ namespace JalreTix
 
                 // An empty name is one more value of the attribute before; only the first is kept.
                 if (nameBytes.Length == 0) continue;
-                name = Encoding.UTF8.GetString(nameBytes);
+                var name = Encoding.UTF8.GetString(nameBytes);
                 if (!request._attributes.ContainsKey(name)) request._attributes[name] = ((IppTags)tag, value);
             }
         }
