@@ -13,5 +13,6 @@ public class SelectButtons : ListBox
     public SelectButtons()
     {
         ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
+        Classes.Add("SelectButtons");
     }
 }
