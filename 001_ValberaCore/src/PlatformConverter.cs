@@ -14,7 +14,7 @@ public static class PlatformConverter
 		var result = Platform.Any;
 		foreach (var platformStr in fromString.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
 		{
-			Platform? platform = Valbera.Utils.EnumUtils.Parse<Platform>(platformStr);
+			Platform? platform = Valbera.Integration.Utils.EnumUtils.Parse<Platform>(platformStr);
 
 			if (platform.HasValue)
 			{

@@ -7,7 +7,7 @@ namespace Valbera.Integration.Exceptions
     public class AbortedException : AbstractSkillRunNotOurFaultException
     {
         public AbortedException()
-            : base(null)
+            : base((System.Exception)null)
         {
         }
     }

@@ -15,6 +15,11 @@ namespace Valbera.Integration.Exceptions
             this.File = file;
         }
 
+        protected AbstractSkillRunNotOurFaultException(string message, Exception innerException = null)
+            : base(message, innerException)
+        {
+        }
+
         public FileInfo File { get; set; }
 
         /// <summary>

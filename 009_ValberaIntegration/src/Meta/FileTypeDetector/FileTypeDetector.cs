@@ -33,24 +33,52 @@ namespace Valbera.Integration.Meta.FileTypeDetector
         }
 
         /// <summary>
-        /// Returns null when no candidate qualifies, including when no type shares the extension.
+        /// How a file's type was decided (or why it was not).
         /// </summary>
-        public static async Task<FileType> GetBestMatch(FileInfo file, List<FileType> fileTypes)
+        public enum FileMatchType
+        {
+            /// <summary>Detection could not read the file, so no type was decided.</summary>
+            None,
+            /// <summary>The type was given, not detected.</summary>
+            Undetermined,
+            /// <summary>The extension decided.</summary>
+            Extension,
+            /// <summary>A content signature matched in full.</summary>
+            MetaScore,
+            /// <summary>No signature of the extension's types matched, so its fallback type.</summary>
+            Fallback,
+            /// <summary>A folder or other file system entry rather than a file.</summary>
+            FileSystem,
+            /// <summary>Content read from standard input.</summary>
+            StandardInput,
+            /// <summary>The input could not be taken in.</summary>
+            Error
+        }
+
+        /// <summary>
+        /// Returns a null type when no candidate qualifies. With useExtension false, or when no
+        /// type has the file's extension, only full signature matches count.
+        /// </summary>
+        public static async Task<(FileType, FileMatchType)> GetBestMatch(FileInfo file, List<FileType> fileTypes, bool useExtension = true)
         {
             var fileName = file.FullName;
-            if (Path.HasExtension(fileName))
+            var extensionMatches = new List<FileType>();
+            if (useExtension && Path.HasExtension(fileName))
             {
                 var ext = FileUtils.GetExtension(fileName);
                 // The extension comparison is exact, so case differences between stored and read
                 // extensions count as a mismatch.
-                var extensionMatches = fileTypes.Where(ft => ft.Extension.Equals(ext)).ToList();
+                extensionMatches = fileTypes.Where(ft => ft.Extension.Equals(ext)).ToList();
+            }
 
+            if (extensionMatches.Any())
+            {
                 // if we find exactly one file type by its extension, we return it (no need to go through all file types)
                 if (extensionMatches.Count() == 1)
                 {
                     // A single extension hit is returned without reading the file, even if its
                     // bytes disagree.
-                    return extensionMatches.First();
+                    return (extensionMatches.First(), FileMatchType.Extension);
                 }
 
                 var res = await MatchFileTypes(file, extensionMatches);
@@ -58,37 +86,30 @@ namespace Valbera.Integration.Meta.FileTypeDetector
                 // A fallback type always scores 0 at 0 percent, so it only serves as the default
                 // when no signature fully matches.
                 var fallback = res.FirstOrDefault(c => c.Match.IsFallback);
-                if (fallback == null)
+                if (fallback != null && res.All(y => y.Match.DefinitionMatchPercentage != Decimal.One * 100))
                 {
-                    // no fallback, meaning we have no reference point on whether there is a match at all
-                    return res
-                        .OrderByDescending(m => m.Match.Score)
-                        .Select(y => y.FileType)
-                        .FirstOrDefault();
+                    return (fallback.FileType, FileMatchType.Fallback);
                 }
-                else if (res.All(y => y.Match.DefinitionMatchPercentage != Decimal.One * 100))
-                {
-                    return fallback.FileType;
-                }
-                else
-                {
-                    // At least one type matched fully. The highest raw score wins, so a longer
-                    // matched signature beats a shorter one.
-                    return res
-                        .OrderByDescending(m => m.Match.Score)
-                        .Select(y => y.FileType)
-                        .FirstOrDefault();
-                }
+
+                // Without a fallback there is no reference point on whether there is a match at
+                // all, so the highest raw score wins; a longer matched signature beats a shorter
+                // one. Only a full match counts as decided by content.
+                var best = res
+                    .OrderByDescending(m => m.Match.Score)
+                    .FirstOrDefault();
+                return (best?.FileType, best == null ? FileMatchType.None
+                    : best.Match.DefinitionMatchPercentage == Decimal.One * 100 ? FileMatchType.MetaScore : FileMatchType.Extension);
             }
             else
             {
-                // Without an extension there is nothing to vouch for a type, so only full
+                // Without a known extension there is nothing to vouch for a type, so only full
                 // signature matches count.
-                return (await MatchFileTypes(file, fileTypes))
+                var type = (await MatchFileTypes(file, fileTypes))
                     .Where(res => res.Match.DefinitionMatchPercentage == Decimal.One * 100)
                     .OrderByDescending(res => res.Match.Score)
                     .Select(y => y.FileType)
                     .FirstOrDefault();
+                return (type, type == null ? FileMatchType.None : FileMatchType.MetaScore);
             }
         }
 
@@ -237,7 +258,7 @@ namespace Valbera.Integration.Meta.FileTypeDetector
 
             int max = definition.MagicByteIdentifiers.Sum(x => x.MagicBytes.Length);
 
-            return new MatchResult((decimal)score / max * 100, score);
+            return new MatchResult((decimal)score / max * 100, score) { DefinitionName = definition.Name };
         }
 
         public class FileTypeMatch
@@ -267,6 +288,9 @@ namespace Valbera.Integration.Meta.FileTypeDetector
             public int Score { get; }
 
             public bool IsFallback { get; }
+
+            /// <summary>The name of the definition that gave this result, if any.</summary>
+            public string DefinitionName { get; init; }
         }
     }
 }

@@ -1,0 +1,1 @@
+namespace Valbera.Integration.Cloud;
