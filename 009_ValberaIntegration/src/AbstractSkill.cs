@@ -23,7 +23,7 @@ public abstract class AbstractSkill
         return Task.CompletedTask;
     }
 
-    public virtual Task PrepareResources(CancellationToken ct, IProgress<int> progress)
+    public virtual Task PrepareResources(CancellationToken ct, IProgress<int> progress = null)
     {
         return Task.CompletedTask;
     }

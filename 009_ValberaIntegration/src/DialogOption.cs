@@ -15,4 +15,9 @@ public enum DialogOption
     /// </summary>
     No,
     Cancel,
+    Modify,
+    Abort,
+    Replace,
+    None,
+    Continue,
 }

@@ -10,13 +10,13 @@ public class FileInput
 {
     private string? _contentPath;
 
-    public FileInput(string path, string fileTypeId, string? relativeDirectory = null, string? tag = null,
+    public FileInput(string path, string fileTypeId, string? folder = null, string? tag = null,
         FileTypeDetector.FileMatchType fileMatchType = FileTypeDetector.FileMatchType.Undetermined)
     {
         _contentPath = path;
         OriginalPath = path;
         FileTypeId = fileTypeId;
-        RelativeDirectory = relativeDirectory;
+        Folder = folder;
         Tag = tag;
         FileMatchType = fileMatchType;
     }
@@ -40,7 +40,7 @@ public class FileInput
     /// <summary>
     /// The folder below the picked folder the file was found in, if it was found in one.
     /// </summary>
-    public string? RelativeDirectory { get; set; }
+    public string? Folder { get; set; }
 
     public string? Tag { get; set; }
 
@@ -73,6 +73,40 @@ public class FileInput
         "docx" => "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
         _ => "application/octet-stream"
     };
+
+    /// <summary>
+    /// The path holding the content, or null while the content is only in memory.
+    /// </summary>
+    public string? ContentPath => _contentPath;
+
+    public bool HasContentPath() => _contentPath != null;
+
+    public double GetFileSizeInMb()
+    {
+        var bytes = _contentPath != null ? new FileInfo(_contentPath).Length : Content?.Length ?? 0;
+        return bytes / (1024d * 1024d);
+    }
+
+    /// <summary>
+    /// Opens the file for reading once, so that a file the user may not read fails here as a
+    /// NoPermissionException. A missing file is left to the caller to report.
+    /// </summary>
+    public Task EnsureAccess()
+    {
+        if (_contentPath != null && File.Exists(_contentPath))
+        {
+            try
+            {
+                using var stream = new FileStream(_contentPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                throw new Exceptions.NoPermissionException(e, new FileInfo(_contentPath));
+            }
+        }
+
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// A path holding the content; in-memory content is written to a temporary file once.

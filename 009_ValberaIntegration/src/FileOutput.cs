@@ -23,6 +23,37 @@ public class FileOutput
 
     public string Extension { get; set; }
 
+    private string? _fileTypeId;
+
+    /// <summary>
+    /// The output's file type; unless set, the type named by its extension.
+    /// </summary>
+    public string FileTypeId
+    {
+        get => _fileTypeId ?? Extension;
+        set => _fileTypeId = value;
+    }
+
+    /// <summary>
+    /// The file name to save under, in place of the path template's.
+    /// </summary>
+    public string? FileName { get; set; }
+
+    public string? Title { get; set; }
+
+    public string? Tag { get; set; }
+
+    /// <summary>
+    /// The output's path inside the archive it was extracted from, if any.
+    /// </summary>
+    public string? ArchivePath { get; set; }
+
+    /// <summary>
+    /// The content path is someone else's file (e.g. an input passed through): it is copied to the
+    /// output, not moved.
+    /// </summary>
+    public bool Copy { get; set; }
+
     /// <summary>
     /// The inputs this output was made from.
     /// </summary>

@@ -50,5 +50,26 @@ public enum JobStates
     /// <summary>
     /// This conversion needs consumption units but the user doesn't have enough to complete it
     /// </summary>
-    NotEnoughCredits
+    NotEnoughCredits,
+    // Further states the callers use.
+    Running,
+    Succeeded,
+    NoOutputProduced,
+    InsufficientCredits,
+    Unassigned,
+    Sent,
+    Normal,
+    Error,
+    Completed,
+    Cancelled,
+    WorkflowFailed,
+    Unknown,
+    Success,
+    Queued,
+    Pending,
+    Paused,
+    None,
+    FailoverFailed,
+    DoneWith,
+    ConversionNotRequired
 }

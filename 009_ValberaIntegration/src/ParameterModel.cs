@@ -1,3 +1,5 @@
+using System.Globalization;
+using Newtonsoft.Json.Linq;
 using Valbera.Integration.Utils;
 
 namespace Valbera.Integration;
@@ -18,17 +20,55 @@ public class ParameterModel : DynamicDictionary
     }
 
     /// <summary>
-    /// Copies the given values in; with onlyIfMissing, values already set are kept.
+    /// The value of key as T: a stored value of another type is converted (an enum from its name
+    /// or number, a number from text, ...). A missing or null value gives defaultValue.
     /// </summary>
-    public void Apply(Dictionary<string, object> values, bool onlyIfMissing)
+    public T Value<T>(string key, T defaultValue = default)
+    {
+        if (!Dictionary.TryGetValue(key, out var value) || value == null)
+        {
+            return defaultValue;
+        }
+
+        if (value is T t)
+        {
+            return t;
+        }
+
+        if (value is JToken token)
+        {
+            return token.ToObject<T>();
+        }
+
+        var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+        if (type.IsEnum)
+        {
+            return (T)(value is string name ? Enum.Parse(type, name, true) : Enum.ToObject(type, value));
+        }
+
+        return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// Copies the given values in; without overwrite, values already set are kept. Returns this
+    /// model, so calls can be chained.
+    /// </summary>
+    public ParameterModel Apply(Dictionary<string, object> values, bool overwrite)
     {
         foreach (var (key, value) in values)
         {
-            if (!onlyIfMissing || !Dictionary.ContainsKey(key))
+            if (overwrite || !Dictionary.ContainsKey(key))
             {
                 Dictionary[key] = value;
             }
         }
+
+        return this;
+    }
+
+    public ParameterModel Apply(ParameterModel values, bool overwrite)
+    {
+        return Apply(values.Dictionary, overwrite);
     }
 
     /// <summary>

@@ -7,7 +7,11 @@ public class SkillRequest
 {
     public List<FileInput> Input { get; set; } = new();
 
-    public ParameterModel Model { get; set; }
+    /// <summary>
+    /// The parameter values, a ParameterModel; dynamic so that a skill can read a parameter as a
+    /// member (request.Model.Extension), which throws when the parameter is not set.
+    /// </summary>
+    public dynamic Model { get; set; }
 
     public string ClientVersion { get; set; }
 
@@ -30,7 +34,7 @@ public class SkillRequest
     {
         var clone = (SkillRequest)MemberwiseClone();
         clone.Input = Input?.ToList();
-        clone.Model = Model?.Clone();
+        clone.Model = ((ParameterModel)Model)?.Clone();
         return clone;
     }
 }

@@ -14,13 +14,28 @@ public enum OutputFileNameConflictStrategies
     [Description("Skip")]
     Skip,
     [Description("Replace")]
-    Replace
+    Replace,
+    // Further names the callers use.
+    Default,
+    Overwrite,
+    ValidDated,
+    ReplaceFilesWithSameName,
+    Rename,
+    DoNotReplace,
+    AddSequence
 }
 
 public enum SkillType
 {
     Converter,
-    Exporter
+    Exporter,
+    // Further kinds the callers use.
+    Unknown,
+    Convert,
+    Library,
+    Script,
+    Constrained,
+    Unconstrained
 }
 
 /// <summary>
@@ -34,4 +49,16 @@ public enum OutputDisplayTypes
     OutputFiles = 0,
 
     OutputLabel = 1,
+
+    /// <summary>
+    /// Nothing of its own to display: the same as the default, OutputFiles.
+    /// </summary>
+    None = OutputFiles,
+
+    Label = OutputLabel,
+
+    /// <summary>
+    /// The label is shown as a message.
+    /// </summary>
+    Message = 2,
 }

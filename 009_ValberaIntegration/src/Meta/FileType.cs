@@ -50,6 +50,19 @@ namespace Valbera.Integration.Meta
         /// </summary>
         public bool IsZip => Tags != null && Tags.Contains("zip");
 
+        /// <summary>
+        /// Whether the type carries the tag, e.g. "raster-image".
+        /// </summary>
+        public bool Is(string tag) => Tags != null && Tags.Contains(tag);
+
+        /// <summary>
+        /// The other ids of the same format: types of the same name, e.g. "jpeg" for "jpg".
+        /// </summary>
+        public string[] SynonymFileTypeIds => FileTypes.List.Value.Values
+            .Where(e => e.Id != Id && e.Name == Name)
+            .Select(e => e.Id)
+            .ToArray();
+
         public override string ToString() => Id;
     }
 }

@@ -25,6 +25,14 @@ namespace Valbera.Integration.Meta
             return fileType == null ? "?" : fileType.Extension;
         }
         /// <summary>
+        /// The display name of a file type, or null for an unknown id.
+        /// </summary>
+        public static string GetName(string fileTypeId)
+        {
+            return Get(fileTypeId)?.Name;
+        }
+
+        /// <summary>
         /// Returns null for an unknown id, so callers must null-check. Like GetExtension, a null id
         /// throws instead of returning null.
         /// </summary>
