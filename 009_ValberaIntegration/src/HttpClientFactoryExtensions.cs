@@ -12,7 +12,7 @@ public static class HttpClientFactoryExtensions
     /// Each call builds a new service provider, so callers should keep the returned factory rather
     /// than calling this repeatedly.
     /// </summary>
-    public static IHttpClientFactory GetHttpClientFactory(this IServiceCollection? services = null)
+    public static IHttpClientFactory GetHttpClientFactory(this IServiceCollection? services)
     {
         var provider = (services ?? new ServiceCollection())
             .AddHttpClientFactory()
