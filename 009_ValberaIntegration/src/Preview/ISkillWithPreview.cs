@@ -1,6 +1,6 @@
 namespace Valbera.Integration.Preview
 {
-    using System.Drawing;
+    using System.Threading;
     using System.Threading.Tasks;
 
     /// <summary>
@@ -20,5 +20,25 @@ namespace Valbera.Integration.Preview
         Task Preview(ParameterModel model);
 
         Task PreviewSync(ParameterModel model);
+
+        /// <summary>
+        /// A lazy preview is rendered only on request, from the recipe's result.
+        /// </summary>
+        bool IsLazyPreview { get; }
+
+        /// <summary>
+        /// The input the preview is rendered from.
+        /// </summary>
+        FileInput PreviewFile { get; set; }
+
+        Task PreviewFileChangedAsync(CancellationToken ct);
+
+        Task PreviewSizeChangedAsync(CancellationToken ct);
+
+        /// <summary>
+        /// Renders the preview data for the model; previousSource is the earlier step's preview
+        /// data when this step works on it, and mutate asks for the data changed by this step.
+        /// </summary>
+        Task<object> GetPreviewSourceAsync(ParameterModel model, object previousSource, bool mutate, CancellationToken ct);
     }
 }
