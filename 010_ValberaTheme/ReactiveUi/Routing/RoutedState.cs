@@ -13,13 +13,16 @@ public class RoutedState : ReactiveObject
 {
     public RoutedState()
     {
-        NavigateBack = ReactiveCommand.Create(() => { NavigationSource.RemoveAt(NavigationSource.Count - 1); },
-            NavigationChanged.Select(_ => NavigationSource.Count > 1).StartWith(false).DistinctUntilChanged());
-        Navigate = ReactiveCommand.Create<IRoutingViewModel, IRoutingViewModel>(viewModel =>
+        NavigateBack = new RoutedCommand<RxVoid, RxVoid>(_ =>
+        {
+            if (NavigationSource.Count > 0) NavigationSource.RemoveAt(NavigationSource.Count - 1);
+            return RxVoid.Default;
+        }, Observable.Defer(() => NavigationChanged.Select(_ => NavigationSource.Count > 1).StartWith(NavigationSource.Count > 1)).DistinctUntilChanged());
+        Navigate = new RoutedCommand<IRoutingViewModel, IRoutingViewModel>(viewModel =>
         {
             NavigationSource.Add(viewModel);
             return viewModel;
-        });
+        }, Observable.Return(true));
     }
 
     /// <summary>
