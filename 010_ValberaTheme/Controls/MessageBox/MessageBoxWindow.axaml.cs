@@ -13,7 +13,7 @@ public partial class MessageBoxWindow : Window
     public MessageBoxWindow()
     {
         AvaloniaXamlLoader.Load(this);
-        AddHandler(Button.ClickEvent, OnButtonClick);
+        AddHandler(Avalonia.Controls.Button.ClickEvent, OnButtonClick);
     }
 
     /// <summary>
@@ -42,10 +42,10 @@ public partial class MessageBoxWindow : Window
     {
         switch ((e.Source as Control)?.DataContext)
         {
-            case MessageBoxFooterButton footer when e.Source is HyperlinkButton:
+            case MessageBoxFooterButton footer when e.Source is Avalonia.Controls.HyperlinkButton:
                 footer.Invoke();
                 break;
-            case MessageBoxButton button when e.Source is Button:
+            case MessageBoxButton button when e.Source is Avalonia.Controls.Button:
                 if (button != MessageBoxButton.Cancel && DataContext is MessageBoxViewModel { Validation: { } validation } && !validation())
                     return;
                 Result = button;
