@@ -11,7 +11,12 @@ public enum BlueprintExceptionType
     NoAlternativesForPlatform,
     ServerError,
     InvalidBlueprint,
-    InvalidCommand
+    InvalidCommand,
+    UnknownSkill,
+    ServiceUnavailable,
+    PluginNotInstalled,
+    NotSupported,
+    UnsupportedCommand
 }
 
 /// <summary>

@@ -26,4 +26,32 @@ internal sealed class PluginFolderSelector
             FileUtils.IsDirectoryWritable(path, createIfMissing: true);
         });
     }
+
+    /// <summary>
+    /// The preferred folder when it can be prepared (created and written to), else the fallback;
+    /// an explicit preferred folder has no fallback. Chosen once.
+    /// </summary>
+    internal string Select()
+    {
+        lock (_gate)
+        {
+            if (_selected != null)
+                return _selected;
+
+            if (_preferred != null)
+            {
+                try
+                {
+                    _prepare(_preferred);
+                    return _selected = _preferred;
+                }
+                catch (Exception) when (!_explicit)
+                {
+                }
+            }
+
+            _prepare(_fallback);
+            return _selected = _fallback;
+        }
+    }
 }

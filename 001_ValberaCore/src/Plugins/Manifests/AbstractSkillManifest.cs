@@ -37,7 +37,7 @@ namespace Valbera.Core.Plugins.Manifests
         /// <summary>
         /// Creates the skill object.
         /// </summary>
-        public abstract Task<AbstractSkill> GetSkill(CancellationToken ct, IProgress<int> progress);
+        public abstract Task<AbstractSkill> GetSkill(CancellationToken ct, IProgress<int> progress = null);
 
         /// <summary>
         /// Creates default manifest

@@ -1,4 +1,3 @@
-using Valbera.Core.Plugins.Blueprints.Languages.Mo;
 using Valbera.Utils;
 
 namespace Valbera.Core.Plugins.Manifests;

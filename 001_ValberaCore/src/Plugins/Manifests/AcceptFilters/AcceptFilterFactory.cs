@@ -60,7 +60,7 @@ public static class AcceptFilterFactory
     /// <summary>
     /// Builds all of the accepted file types.
     /// </summary>
-    public static HashSet<string> GetAcceptedFileTypes(IEnumerable<XElement> xFilters, string manifestId, IThroughResolver throughResolver)
+    public static HashSet<string> GetAcceptedFileTypes(IEnumerable<XElement> xFilters, string manifestId = null, IThroughResolver throughResolver = null)
     {
         var filters = xFilters.Select(e => Build(e, manifestId, throughResolver)).ToList();
         // Only keys of FileTypes.List are tested, so an accepted type not in that list never

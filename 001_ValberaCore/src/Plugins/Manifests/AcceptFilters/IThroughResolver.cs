@@ -1,5 +1,3 @@
-using Valbera.Core.Plugins.Blueprints.Languages.Mo;
-using Valbera.Core.Plugins.Manifests.Resolvers.Files;
 using Valbera.Utils;
 
 namespace Valbera.Core.Plugins.Manifests.AcceptFilters;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
-using Valbera.Core.Plugins.Manifests.Parameters.Validations;
 using Valbera.Integration;
 
 namespace Valbera.Core.Plugins.Manifests.Parameters;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Valbera.Core.Plugins.Manifests.Expressions;
 using Valbera.Integration;
 using Valbera.Utils;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Valbera.Core.Plugins.Manifests.Expressions;
 using Valbera.Integration;
 
 namespace Valbera.Core.Plugins.Manifests.Parameters.ImageResize

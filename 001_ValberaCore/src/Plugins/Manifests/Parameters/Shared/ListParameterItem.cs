@@ -1,4 +1,3 @@
-using Valbera.Core.Plugins.Manifests.Expressions;
 using Valbera.Integration;
 
 namespace Valbera.Core.Plugins.Manifests.Parameters.Shared

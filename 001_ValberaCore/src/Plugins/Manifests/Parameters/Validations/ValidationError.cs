@@ -1,0 +1,13 @@
+namespace Valbera.Core.Plugins.Manifests.Parameters;
+
+/// <summary>
+///     One problem a parameter found with its value.
+/// </summary>
+public class ValidationError
+{
+    public string ErrorText { get; set; }
+
+    public IParameter Parameter { get; set; }
+
+    public override string ToString() => ErrorText;
+}
