@@ -51,6 +51,11 @@ namespace Valbera.Core.PathTemplates
         /// Used to ask whether a template holds a given fragment type; here it matches only the
         /// exact type, not subclasses.
         /// </summary>
+        protected T Attribute<T>(string id, ParameterModel? model)
+        {
+            return Attribute(id, model, default(T));
+        }
+
         public virtual bool Contains(Type type)
         {
             return GetType() == type;

@@ -23,7 +23,7 @@ public class ImageTag : AbstractTag
                 {
                     "taken",
                     async (file, context) =>
-                        (await file.Tag.Taken(await context.Pattern.Real(7))!)?.ToString("yyyy-MM-dd HH:mm:ss")
+                        (await file.Tag.Taken()!)?.ToString("yyyy-MM-dd HH:mm:ss")
                 },
             };
     }

@@ -72,7 +72,7 @@ public class ThroughAcceptFilter(IAcceptFilter[] filters, string fileTypeId, str
 }
 
 /// <summary>
-/// Accepts the file types a sets expression evaluates to, for example "#image - [gif]".
+/// Accepts the file types a sets expression evaluates to, for example "image \ {gif}".
 /// </summary>
 public class SetAcceptFilter : IAcceptFilter
 {

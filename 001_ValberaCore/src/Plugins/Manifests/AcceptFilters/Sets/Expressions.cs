@@ -20,8 +20,7 @@ public abstract class AbstractExpression
 }
 
 /// <summary>
-/// One name: "#tag" stands for the file types with that tag, "*" for every file type, anything
-/// else for the file type of that id.
+/// One name: a file type id stands for that file type, a tag for the file types that carry it.
 /// </summary>
 public class SymbolExpression(string symbol) : AbstractExpression
 {
@@ -31,18 +30,16 @@ public class SymbolExpression(string symbol) : AbstractExpression
 
     public override HashSet<string> Evaluate(string manifestId, IThroughResolver throughResolver)
     {
-        if (Symbol == "*")
-            return FileTypes.List.Value.Keys.ToHashSet();
+        var symbol = Symbol.ToLower();
+        if (!FileTypes.List.Value.ContainsKey(symbol) && FileTypes.Tags.Value.TryGetValue(symbol, out var tagged))
+            return tagged.ToHashSet();
 
-        if (Symbol.StartsWith('#'))
-            return FileTypes.Tags.Value.TryGetValue(Symbol[1..].ToLower(), out var tagged) ? tagged.ToHashSet() : [];
-
-        return [Symbol.ToLower()];
+        return [symbol];
     }
 }
 
 /// <summary>
-/// A bracketed list of symbols: "[png, #image]".
+/// A list of symbols in braces: "{png, image}".
 /// </summary>
 public class SetExpression(SymbolExpression[] symbols) : AbstractExpression
 {
@@ -50,9 +47,9 @@ public class SetExpression(SymbolExpression[] symbols) : AbstractExpression
 
     public override void GetDisplayName(TextWriter writer)
     {
-        writer.Write("[");
+        writer.Write("{");
         writer.Write(string.Join(", ", Symbols.Select(e => e.Symbol)));
-        writer.Write("]");
+        writer.Write("}");
     }
 
     public override HashSet<string> Evaluate(string manifestId, IThroughResolver throughResolver)
@@ -85,7 +82,7 @@ public class IntersectionExpression(AbstractExpression left, AbstractExpression 
 
 public class DifferenceExpression(AbstractExpression left, AbstractExpression right) : BinaryExpression(left, right)
 {
-    public override void GetDisplayName(TextWriter writer) => WriteBinary(writer, " - ");
+    public override void GetDisplayName(TextWriter writer) => WriteBinary(writer, " \\ ");
 
     public override HashSet<string> Evaluate(string manifestId, IThroughResolver throughResolver)
         => Left.Evaluate(manifestId, throughResolver).Except(Right.Evaluate(manifestId, throughResolver)).ToHashSet();
