@@ -38,7 +38,7 @@ public abstract class AbstractPluginManager
         return Task.CompletedTask;
     }
 
-    public abstract Task<Blueprint> GetBlueprintAsync(Recipe recipe, string[] fileTypeIds, string activationId, string language = "en",
+    public abstract Task<Blueprint> GetBlueprintAsync(Recipe recipe, string[] fileTypeIds, Guid? activationId, string language = "en",
         bool forceCloud = false, bool isCli = false, CancellationToken cancellationToken = default);
 
     /// <summary>

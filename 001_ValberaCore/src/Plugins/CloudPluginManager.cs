@@ -36,14 +36,14 @@ public class CloudPluginManager : AbstractPluginManager
         return Uri.EscapeDataString(string.Join(";", fileTypes ?? []));
     }
 
-    public override async Task<Blueprint> GetBlueprintAsync(Recipe recipe, string[] fileTypeIds, string activationId, string language = "en",
+    public override async Task<Blueprint> GetBlueprintAsync(Recipe recipe, string[] fileTypeIds, Guid? activationId, string language = "en",
         bool forceCloud = false, bool isCli = false, CancellationToken cancellationToken = default)
     {
         fileTypeIds ??= [];
         string List(Func<RecipeStep, string> value) => Uri.EscapeDataString(string.Join("|", recipe.RecipeSequence.Select(e => value(e) ?? "")));
 
         var url = $"{_metaUrl}/blueprints/v1/get?commands={List(e => e.Command)}&subcommands={List(e => e.Subcommand)}&skillIds={List(e => e.SkillId)}" +
-                  $"&fileTypes={FileTypesQuery(fileTypeIds)}&language={Uri.EscapeDataString(language ?? "en")}&activationId={Uri.EscapeDataString(activationId ?? "")}" +
+                  $"&fileTypes={FileTypesQuery(fileTypeIds)}&language={Uri.EscapeDataString(language ?? "en")}&activationId={activationId}" +
                   $"&platform={CoreUtils.GetPlatform()}&clientVersion={CoreUtils.GetApplicationVersion()}&forceCloud={forceCloud.ToString().ToLower()}&client={(isCli ? "cli" : "gui")}";
 
         HttpResponseMessage response;

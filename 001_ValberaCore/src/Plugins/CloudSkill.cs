@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Valbera.Integration;
 using Valbera.API;
 using Valbera.Core.Plugins;
@@ -209,7 +210,7 @@ public class CloudSkill : AbstractAssemblySkill
         }
 
         return new CorruptedFileException(
-            innerException: cloudException,
+            ex: cloudException,
             file: inputPath is null ? null : new FileInfo(inputPath),
             string.IsNullOrWhiteSpace(status.Message)
                 ? "The conversion service could not read this file. It might be damaged or in a format it does not support."

@@ -38,7 +38,7 @@ public class LocalPluginManager : AbstractPluginManager
         return Task.CompletedTask;
     }
 
-    public override Task<Blueprint> GetBlueprintAsync(Recipe recipe, string[] fileTypeIds, string activationId, string language = "en",
+    public override Task<Blueprint> GetBlueprintAsync(Recipe recipe, string[] fileTypeIds, Guid? activationId, string language = "en",
         bool forceCloud = false, bool isCli = false, CancellationToken cancellationToken = default)
     {
         fileTypeIds ??= [];

@@ -1,5 +1,3 @@
-using Valbera.Utils;
-
 namespace Valbera.Core;
 
 /// <summary>
@@ -11,7 +9,16 @@ public static class PlatformHelper
     /// <summary>
     /// This machine's platform; Any when it is none the flags name.
     /// </summary>
-    public static Platform Current { get; } = EnumUtils.Parse<Platform>(CoreUtils.GetPlatform()) ?? Platform.Any;
+    public static Platform Current { get; } = CoreUtils.GetPlatform() switch
+    {
+        "win-x86" => Platform.WinX86,
+        "win-x64" => Platform.WinX64,
+        "osx-x64" => Platform.OsxX64,
+        "osx-arm64" => Platform.OsxArm64,
+        "linux-x64" => Platform.LinuxX64,
+        "linux-arm64" => Platform.LinuxArm64,
+        _ => Platform.Any
+    };
 
     /// <summary>
     /// Any runs everywhere; otherwise the skill's flags must hold the machine's platform.

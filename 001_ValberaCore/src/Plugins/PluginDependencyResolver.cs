@@ -279,7 +279,7 @@ public class PluginDependencyResolver : IPluginDependencyResolver
         }
         catch (Exception ex) when (FileAccessErrors.Find(ex) != null)
         {
-            throw FileAccessErrors.ToException(ex, $"install {dependency.Name}, a tool this skill needs", rootPath: null)!;
+            throw FileAccessErrors.ToException(ex, $"install {dependency.Name}, a tool this skill needs", path: null)!;
         }
 
         // Keyed by the version rather than only the architecture: two plugins asking for different versions of a
@@ -303,7 +303,7 @@ public class PluginDependencyResolver : IPluginDependencyResolver
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             crossProcess = await CrossProcessLock.AcquireAsync(path + ".lock",
-                otherProcessTimeout: OtherProcessTimeout, ct: ct);
+                timeout: OtherProcessTimeout, ct: ct);
         }
         catch (Exception ex)
         {
@@ -315,7 +315,7 @@ public class PluginDependencyResolver : IPluginDependencyResolver
             }
 
             // A folder this user can't write to is reported as such; anything else goes on as it was.
-            var error = FileAccessErrors.ToException(ex, $"install {dependency.Name}, a tool this skill needs", rootPath: path);
+            var error = FileAccessErrors.ToException(ex, $"install {dependency.Name}, a tool this skill needs", path: path);
 
             if (error != null)
             {
@@ -387,7 +387,7 @@ public class PluginDependencyResolver : IPluginDependencyResolver
         }
         catch (Exception ex) when (FileAccessErrors.Find(ex) is { } affected)
         {
-            throw FileAccessErrors.ToException(ex, $"install {dependency.Name}, a tool this skill needs", rootPath: versionPath)!;
+            throw FileAccessErrors.ToException(ex, $"install {dependency.Name}, a tool this skill needs", path: versionPath)!;
         }
         catch (Exception ex) when (DiskFull.IsDiskFull(ex))
         {
@@ -584,7 +584,7 @@ public class PluginDependencyResolver : IPluginDependencyResolver
                 {
                     using var zipStream = new FileStream(zipPath, FileMode.Open);
                     using var zipArchive = new System.IO.Compression.ZipArchive(zipStream);
-                    ZipUtils.ExtractToDirectory(zipArchive, destinationPath, zipProgress, overwrite: true, disposeArchive: true);
+                    ZipUtils.ExtractToDirectory(zipArchive, destinationPath, zipProgress, overwrite: true);
                 }, ct);
             });
     }

@@ -107,7 +107,7 @@ public static class ManifestUtils
                 var id = xResource.AttributeValueOrDefault("Id", (string?)null, (string? x) => x);
                 // A reference matches by Id, or by Identifier when it has no Id. A reference with
                 // neither attribute throws.
-                foreach (var xMatchedResource in xManifest.Descendants("Resource").Where(e => (e.AttributeValueOrDefault("Id", (string?)null, (string? x) => x) ?? e.AttributeValueOrThrow("Identifier")).Equals(id)).ToList())
+                foreach (var xMatchedResource in xManifest.Descendants("Resource").Where(e => (e.AttributeValueOrDefault("Id", (string?)null, (string? x) => x) ?? e.AttributeValueOrThrow<string>("Identifier")).Equals(id)).ToList())
                 {
                     xMatchedResource.ReplaceWith(xResource.Elements());
                 }
@@ -155,7 +155,7 @@ public static class ManifestUtils
             // returns for its FileTypeId and Category. Category defaults to Convert.
             foreach (var xThrough in xManifest.Descendants("Through").ToList())
             {
-                var fileTypeId = xThrough.AttributeValueOrThrow("FileTypeId");
+                var fileTypeId = xThrough.AttributeValueOrThrow<string>("FileTypeId");
                 var fileTypeCategory = xThrough.AttributeValueOrDefault("Category", "Convert", e => e);
                 var accepts = acceptsResolver.Resolve(fileTypeId, fileTypeCategory);
                 var xFileType = XElement.Parse("<FileType>" + string.Join(";", accepts.ToArray()) + "</FileType>");
@@ -239,7 +239,7 @@ public static class ManifestUtils
 
     private static IEnumerable<XElement> ProcessSequenceMacro(XElement xMacro)
     {
-        var id = xMacro.AttributeValueOrThrow("Id");
+        var id = xMacro.AttributeValueOrThrow<string>("Id");
         var xCardinality = xMacro.AttributeValueOrDefault("Cardinality", "1:1", e => e);
         var xCategory = xMacro.AttributeValueOrDefault("Category", "Convert", e => e);
         var xWeight = ParseWeight(xMacro.AttributeValueOrDefault("Weight", "0", e => e));

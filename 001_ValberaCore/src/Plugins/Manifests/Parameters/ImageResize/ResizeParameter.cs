@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Valbera.Integration;
+using Valbera.Utils;
 
 namespace Valbera.Core.Plugins.Manifests.Parameters.ImageResize
 {
