@@ -111,7 +111,7 @@ public class PluginTests : IDisposable
     {
         var input = Path.Combine(_folder, "holiday photo.png");
         File.WriteAllText(input, "x");
-        var template = new PathTemplateParser().Parse("""<Case type="upper"><Replace old=" " new="-"><Filename/></Replace></Case>_<Substring start="0" length="3"><Literal>abcdef</Literal></Substring>_<Order format="00"/>.<Extension>""");
+        var template = new PathTemplateParser().Parse("""<Case type="upper"><Replace old=" " new="-"><Filename></Replace></Case>_<Substring start="0" length="3"><Literal>abcdef</Literal></Substring>_<Order format="00">.<Extension>""");
 
         var name = await template.Render(new RenderContext { InputFile = input, Order = 1, Extension = "jpg", ParameterModel = new ParameterModel() });
 

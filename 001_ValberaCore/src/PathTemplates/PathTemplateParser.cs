@@ -132,7 +132,7 @@ namespace Valbera.Core.PathTemplates
             var fragments = Fragments.Value;
             
             // An unknown element name renders as an empty string instead of failing the parse.
-            if (!fragments.ContainsKey(name))
+            if (!fragments.ContainsKey(name) && name != "literal")
             {
                 return new LiteralTag("");
             }
