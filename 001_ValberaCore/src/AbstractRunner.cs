@@ -357,7 +357,7 @@ public abstract partial class AbstractRunner
 
     private async Task<Exception> _MapToUserFriendlyException(Exception ex, SkillRequest request)
     {
-        // Checks run from most to least specific: disk full, protected or missing file, missing
+        // Checks run from most to least specific: disk full, a file access failure, missing
         // user inputs, blocked component, then the general mapper.
         if (DiskFull.IsDiskFull(ex))
         {
@@ -365,7 +365,7 @@ public abstract partial class AbstractRunner
         }
 
         FileAccessFailure fileAccess = FileAccessErrors.Find(ex);
-        if (fileAccess?.Kind is FileAccessErrorKind.Protected or FileAccessErrorKind.Missing)
+        if (fileAccess is not null)
         {
             return FileAccessErrors.ToException(ex, "access the file for this skill", request.Input?.FirstOrDefault()?.OriginalPath);
         }

@@ -57,7 +57,7 @@ public class RecipeExecutorFactory
 	public RecipeExecutor CreateBackgroundExecutor()
 	{
 		// The same credit service is passed both to the executor and to the runner it builds.
-		var creditService = new InternalCreditService();
+		var creditService = new InternalCreditService(_licenseService);
 		return CreateRecipeExecutor(
 			solution => CreateDefaultRunner(solution, creditService),
 			creditService,

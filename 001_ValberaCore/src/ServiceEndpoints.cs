@@ -15,6 +15,7 @@ public static class ServiceEndpoints
     public const string ProductionCdnUrl = "https://cdn.products.example";
     public const string ProductionSearchUrl = "https://search.products.example";
     public const string ProductionReleaseUrl = "https://release.products.example";
+    public const string ProductionApiUrl = "https://api.products.example";
 
     /// <summary>
     /// A plugin's archive travels through the CDN. The manifest names the hosts it may be
@@ -37,7 +38,8 @@ public static class ServiceEndpoints
         || !string.Equals(NugetUrl, ProductionNugetUrl, StringComparison.OrdinalIgnoreCase)
         || !string.Equals(CdnUrl, ProductionCdnUrl, StringComparison.OrdinalIgnoreCase)
         || !string.Equals(SearchUrl, ProductionSearchUrl, StringComparison.OrdinalIgnoreCase)
-        || !string.Equals(ReleaseUrl, ProductionReleaseUrl, StringComparison.OrdinalIgnoreCase);
+        || !string.Equals(ReleaseUrl, ProductionReleaseUrl, StringComparison.OrdinalIgnoreCase)
+        || !string.Equals(ApiUrl, ProductionApiUrl, StringComparison.OrdinalIgnoreCase);
 
     public static string MetaUrl { get; set; } = Resources.MetaUrl;
     public static string LicenseUrl { get; set; } = Resources.LicenseUrl;
@@ -49,6 +51,8 @@ public static class ServiceEndpoints
     public static string CdnUrl { get; set; } = "https://cdn.products.example";
     public static string SearchUrl { get; set; } = "https://search.products.example";
     public static string ReleaseUrl { get; set; } = "https://release.products.example";
+    /// <summary>The conversion service that runs cloud skills.</summary>
+    public static string ApiUrl { get; set; } = ProductionApiUrl;
 
     // The hosts a plugin archive may name — the current host, and the two it was served from.
     private static readonly string[] CdnHosts = [

@@ -56,9 +56,9 @@ namespace Valbera.Core
             return Task.FromResult(ConsumptionMeasurement.Unknown());
         }
         public (
-            IFileInputCollection collection,
-            AbstractSkillManifest manifest,
-            Cardinality cardinality
+            IFileInputCollection,
+            AbstractSkillManifest,
+            Cardinality
         )[] CreateJobs(
             Func<string, AbstractSkillManifest> getManifest,
             Func<AbstractSkillManifest, Cardinality> getCardinality

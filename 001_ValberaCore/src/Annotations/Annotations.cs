@@ -182,3 +182,15 @@ public sealed class UsedImplicitlyAttribute : Attribute {
   public ImplicitUseKindFlags UseKindFlags { get; private set; }
   public ImplicitUseTargetFlags TargetFlags { get; private set; }
 }
+
+/// <summary>
+/// Indicates that the return value of the method invocation must be used.
+/// </summary>
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class MustUseReturnValueAttribute : Attribute {
+  public MustUseReturnValueAttribute() { }
+  public MustUseReturnValueAttribute([NotNullAttribute] string justification) {
+    Justification = justification;
+  }
+  [CanBeNullAttribute] public string Justification { get; private set; }
+}

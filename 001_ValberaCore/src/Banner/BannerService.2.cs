@@ -5,8 +5,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Xml.XPath;
 using Valbera.Core.Plugins;
-using Valbera.Core.Plugins.Blueprints.Languages.Mo;
-using Valbera.Core.StringIndexer;
 using Valbera.Core.Telemetry;
 using Valbera.Integration;
 using Valbera.Utils;
@@ -17,12 +15,17 @@ using Polly.Retry;
 namespace Valbera.Core.Banner;
 
 /// <summary>
-/// The names are uppercase, so their string form depends on this exact spelling.
+/// The area's name is what the banner service receives and what the shown-banner list stores, so
+/// its string form depends on this exact spelling.
 /// </summary>
 public enum BannerArea
 {
     CLIENT_START,
-    CLIENT_RESULT
+    CLIENT_RESULT,
+    Home,
+    Jobs,
+    FirstRunAgents,
+    PeriodicAgents
 }
 
 public interface IBannerService

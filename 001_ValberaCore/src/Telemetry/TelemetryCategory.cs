@@ -8,5 +8,12 @@ public enum TelemetryCategory
     Usage,
     Funnel,
     ApplicationLifecycle,
-    Trace
+    Trace,
+    Activation,
+    App,
+    Commercial,
+    General,
+    Information,
+    Skill,
+    User
 }
