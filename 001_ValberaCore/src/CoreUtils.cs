@@ -90,6 +90,11 @@ public static class CoreUtils
         return folderSegments;
     }
 
+    /// <summary>
+    /// The folder the application keeps its own files in (aliases, recipes, trigger folders...).
+    /// </summary>
+    public static DirectoryInfo GetAppDataDirectory() => IntegrationUtils.GetAppDataDirectory();
+
     public static string GetUserAppDataPath()
     {
         var path = Path.Combine(IntegrationUtils.GetApplicationDataPath(), "Valbera");

@@ -1,12 +1,10 @@
 using Valbera.Core;
 using Valbera.Core.Activations;
-using Valbera.Core.Extensions;
 using Valbera.Core.Meta;
 using Valbera.Core.PathTemplates;
 using Valbera.Core.Plugins;
 using Valbera.Core.Plugins.Manifests;
 using Valbera.Core.Recipes;
-using Valbera.Core.Runs;
 using Valbera.Core.Settings;
 using Valbera.Core.Telemetry;
 using Valbera.Core.Utils;
@@ -99,7 +97,7 @@ public class RecipeExecutor : IRecipeExecutor
 		}
 		catch (Exception ex)
 		{
-			_run.CompleteWith(ex, cancelled: cts?.IsCancellationRequested ?? false, fullId: _manifest?.FullId);
+			_run.CompleteWith(ex, cts?.IsCancellationRequested ?? false, _manifest?.FullId);
 			throw;
 		}
 	}
@@ -107,7 +105,7 @@ public class RecipeExecutor : IRecipeExecutor
 	private async Task InitRunAsync(CancellationTokenSource? cts)
 	{
 		// Activation comes first because CurrentId and the product licence are read later on.
-		await _activationService.EnsureActivationAsync(askIfNotActivated: true);
+		await _activationService.EnsureActivationAsync(true);
 
 		// Inputs are checked before the recipe because ValidateRecipe resolves the output folder
 		// from the first input's path.
@@ -175,24 +173,22 @@ public class RecipeExecutor : IRecipeExecutor
 		}
 		catch (Exception ex)
 		{
-			_run.CompleteWith(ex, cancelled: ct.IsCancellationRequested, fullId: _manifest?.FullId);
+			_run.CompleteWith(ex, ct.IsCancellationRequested, _manifest?.FullId);
 			throw;
 		}
 		_run.CompleteWithJobs(
 			Runner.JobResults.Select(j => (j.State, (Exception?)j.Exception)),
-			cancelled: ct.IsCancellationRequested,
-			fullId: _manifest?.FullId);
+			ct.IsCancellationRequested,
+			_manifest?.FullId);
 	}
 
 	private void StartTracking()
 	{
 		_run.Start(
-			recipeName: _recipe.Name,
-			fileTypeIdsJoined: _fileInputsJoined,
-			fileCount: _fileInputs.Length,
-			isPreview: _isPreview,
-			modelName: null,
-			templateVersion: null);
+			_recipe.Name,
+			_fileInputsJoined,
+			_fileInputs.Length,
+			_isPreview);
 	}
 
 	private void StopTracking()

@@ -1,6 +1,5 @@
 using Valbera.Core;
 using Valbera.Core.Activations;
-using Valbera.Core.FontResolver;
 using Valbera.Core.Properties;
 using Valbera.Integration.Meta.FileTypeDetector;
 using Valbera.Core.PathTemplates;
@@ -11,7 +10,6 @@ using Valbera.Core.Telemetry;
 using Valbera.Core.Utils;
 using Valbera.Integration;
 using Valbera.License.Client;
-using Valbera.Core.Plugins.Commands;
 using Valbera.Core.Meta;
 
 namespace Valbera.Core;

@@ -37,7 +37,7 @@ public class Solution
                     fileTypeId => FindManifest(searchOrder, blueprint, fileTypeId), 
                     manifest => AbstractSkillManifest.GetCardinality(manifest, recipe)
                 )
-            select new SolutionJob(e.Job, e.Skill, e.Rule)
+            select new SolutionJob(e.fileInputs, e.manifest, e.cardinality)
         ).ToArray();
     }
 

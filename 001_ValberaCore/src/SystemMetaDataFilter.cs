@@ -5,7 +5,7 @@ namespace Valbera.Core {
     public static class SystemMetaDataFilter {
         // Exclude system metadata files in directories
         // Receives the full path of the item and checks both directories and files
-        public static bool IsNotSystemMetadata(string path) {
+        public static bool IsNotSystemMetadata(this string path) {
             string[] systemMetadataDirs = { ".git", ".svn", ".hg" };
 
             // Check if the path contains any of the system metadata directories

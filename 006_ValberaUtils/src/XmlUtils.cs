@@ -179,7 +179,7 @@ public static class XmlUtils
         return (T)Convert.ChangeType(stringVal, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
     }
 
-    public static T AttributeValueOrDefault<T>(this XElement xElement, string attributeName, T defaultValue, Func<string, string> templateTransform = null, bool checkElement = false)
+    public static T AttributeValueOrDefault<T>(this XElement xElement, string attributeName, T defaultValue = default, Func<string, string> templateTransform = null, bool checkElement = false)
     {
         templateTransform ??= s => s;
 

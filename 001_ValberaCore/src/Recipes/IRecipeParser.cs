@@ -22,5 +22,8 @@ public enum RecipeParserServiceExceptionType
     /// <summary>
     /// Question is a kind of its own, separate from the error kinds.
     /// </summary>
-    Question
+    Question,
+    Undefined,
+    UnrecognizedCommand,
+    MalformedCommand
 }

@@ -95,7 +95,7 @@ namespace Valbera.Core.Telemetry
             Complete(summary.Outcome, summary.Error, summary, skillId);
         }
 
-        public void Complete(string outcome, string error = null, JobSummary summary = null, string skillId = null)
+        public void Complete(string outcome, string errorKind = null, JobSummary summary = null, string skillId = null)
         {
             // The exchange lets only the first completion per Start emit run_completed; later
             // calls, and calls before any Start, do nothing.
@@ -110,7 +110,7 @@ namespace Valbera.Core.Telemetry
                 ["file_types"] = _fileTypes,
                 ["is_preview"] = _isPreview ? "true" : "false"
             };
-            if (!string.IsNullOrEmpty(error))  properties["error"]    = error;
+            if (!string.IsNullOrEmpty(errorKind))  properties["error"]    = errorKind;
             if (!string.IsNullOrEmpty(skillId)) properties["skill_id"] = skillId;
 
             var metrics = new Dictionary<string, double>

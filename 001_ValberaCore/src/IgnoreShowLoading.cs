@@ -3,7 +3,7 @@ using System.Reactive.Disposables;
 using System.Threading;
 using Valbera.Integration;
 
-namespace Valbera.Utils
+namespace Valbera.Core
 {
     public class IgnoreShowLoading : IShowLoading
     {
