@@ -973,7 +973,7 @@ public abstract partial class AbstractRunner
         try
         {
             (int costInCredits, int? costInFreeTrial) = await this._creditService.ReportSkillJobNodeAsync(
-                this._activationId, sessionId, nodeId, state, extensionsJoined, failedMessage, failedFile, duration);
+                this._activationId, sessionId, nodeId, state, extensionsJoined, failedMessage, failedFile, duration, CancellationToken.None);
             skillCost = new SkillCost(costInCredits, costInFreeTrial);
         }
         catch (Exception)

@@ -55,7 +55,7 @@ public class UpdateService(Settings.ISettingsService settingsService, IHttpClien
             // A response carrying HTML is a captive portal or proxy answering for us,
             // so it is treated as a network fault rather than as "no update".
             if (NetworkErrors.IsHtmlPage(response.Content.Headers.ContentType?.MediaType, body)) {
-                throw new NetworkException(inner: null, host: NetworkErrors.HostOf(UriLatestXmlOnServer),
+                throw new NetworkException(innerException: null, host: NetworkErrors.HostOf(UriLatestXmlOnServer),
                     message: "A proxy or sign-in page answered instead of Valbera's servers. Sign in to your " +
                              "network or check your proxy settings, then try again.");
             }

@@ -170,7 +170,7 @@ internal static class SkillFailureMapper
 	/// The file an exception is about. Where the exception names an absolute path in quotes, that is
 	/// the file; where it does not, the first input file is blamed.
 	/// </summary>
-	internal static FileInfo FileOf(Exception e, IReadOnlyList<string> inputs)
+	internal static FileInfo FileOf(Exception e, IReadOnlyList<string> inputs = null)
 	{
 		try
 		{
@@ -183,7 +183,7 @@ internal static class SkillFailureMapper
 				return new FileInfo(path.Groups[1].Value);
 			}
 
-			string input = inputs.FirstOrDefault(p => !string.IsNullOrEmpty(p));
+			string input = inputs?.FirstOrDefault(p => !string.IsNullOrEmpty(p));
 
 			return input != null ? new FileInfo(input) : null;
 		}
