@@ -173,8 +173,7 @@ public abstract partial class AbstractRunner
 
             throw new SkillException(
                 $"{NoOutputException.StepName(manifestNode)} reported an output file that is not there: " +
-                $"'{Path.GetFileName(file.ContentPath)}'.",
-                null, file.ContentPath, null);
+                $"'{Path.GetFileName(file.ContentPath)}'.");
         }
     }
 

@@ -71,7 +71,17 @@ public enum ChangeAction
     RemoveEntry,
     DeleteFile,
     None,
-    Skip
+    Skip,
+    Create,
+    Add,
+    Update,
+    Remove,
+    Delete,
+    UpToDate,
+    Unchanged,
+    Absent,
+    Foreign,
+    Unreadable
 }
 
 /// <summary>

@@ -51,7 +51,7 @@ public class LocalSearchEngine : AbstractSearchEngine
 							.ThenByDescending(e => e.commandMatch.Options is not null
 							                       && e.commandMatch.Options.ContainsKey("Extension")
 							                       && fileTypes.ContainsKey(e.commandMatch.Options["Extension"].ToString())
-								? fileTypes[e.commandMatch.Options["Extension"].ToString()].Popularity
+								? fileTypes[e.commandMatch.Options["Extension"].ToString()].Weight
 								: 0)
 							.Select(e => new SearchResult(){DisplayString = e.commandMatch.Match, HighlightString = e.matchString })
 							.Take(15);

@@ -69,7 +69,7 @@ internal static class SkillFailureMapper
 
 			if (e is IOException io && io.IsFileIsUsedByOtherProcess())
 			{
-				return new LockedFileException(FileOf(e, inputs ??= await SafeInputs(inputPaths)), e);
+				return new LockedFileException(FileOf(e, inputs ??= await SafeInputs(inputPaths)));
 			}
 
 			// A locked file is tested first because a sharing violation is also an IOException and
