@@ -115,7 +115,7 @@ public class RecipeExecutor : IRecipeExecutor
 		Blueprint = await _pluginManager.GetBlueprintAsync(
 			_recipe,
 			_fileTypeIds,
-			_activationService.CurrentId?.ToString(),
+			_activationService.CurrentId,
 			"en",
 			_forceCloud);
 
@@ -133,7 +133,7 @@ public class RecipeExecutor : IRecipeExecutor
 			Blueprint = await _pluginManager.GetBlueprintAsync(
 				_recipe,
 				_fileTypeIds,
-				_activationService.CurrentId?.ToString(),
+				_activationService.CurrentId,
 				"en",
 				_forceCloud);
 

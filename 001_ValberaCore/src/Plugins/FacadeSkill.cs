@@ -1,7 +1,6 @@
 using Valbera.Integration;
 using Valbera.Integration.Exceptions;
 using Valbera.Core.Plugins.Manifests;
-using Valbera.Core.Plugins.Meta;
 using Valbera.Integration.Meta;
 
 namespace Valbera.Core.Plugins;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Valbera.Core.Plugins.Manifests;
-using Valbera.Integration.Skills;
 using Valbera.Integration.Utils;
 
 namespace Valbera.Core.Utils

@@ -10,7 +10,7 @@ namespace Valbera.Integration.Exceptions;
 /// #8710). Deliberately Valbera-neutral: any job cmdlet/plugin that runs a
 /// foreign tool can use it.
 /// </summary>
-internal static class ErrorLines
+public static class ErrorLines
 {
     /// <summary>
     /// Upper bound on the returned line, counting the trailing ellipsis: longer lines keep 199
