@@ -214,7 +214,7 @@ public class LicenseService(string secret, string serviceUrl, IHttpClientFactory
         return response.NodeId;
     }
 
-    public async Task<(int totalCredits, int? creditCurrencyId)> ReportSkillJobNodeAsync(
+    public async Task<(int Cost, int? Balance)> ReportSkillJobNodeAsync(
         Guid activationId,
         Guid sessionId,
         int nodeId,

@@ -103,9 +103,9 @@ public sealed class CliTrialCreditService : ICreditService
     }
 
     /// <summary>
-    /// Reports pass through unchanged, including the units value the inner service returns.
+    /// Reports pass through unchanged, including the cost and balance the inner service returns.
     /// </summary>
-    public Task<(int nodeId, int? units)> ReportSkillJobNodeAsync(Guid activationId, Guid sessionId, int nodeId,
+    public Task<(int Cost, int? Balance)> ReportSkillJobNodeAsync(Guid activationId, Guid sessionId, int nodeId,
         int state, string toFileTypes, string? failedMessage, string? failedFile, long? duration, CancellationToken ct)
     {
         return _inner.ReportSkillJobNodeAsync(activationId, sessionId, nodeId,
