@@ -1,0 +1,13 @@
+// Stand-in server for Valbera's outside services; it is not the real service. It listens on loopback only
+// (http://127.0.0.1:5080 unless --urls says otherwise). Each service adds its routes in its own file.
+using StandInServer;
+
+var builder = WebApplication.CreateBuilder(args);
+if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+    builder.WebHost.UseUrls("http://127.0.0.1:5080");
+
+var app = builder.Build();
+
+app.MapLicenseRoutes();
+
+app.Run();
