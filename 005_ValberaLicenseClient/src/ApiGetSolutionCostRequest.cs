@@ -30,10 +30,10 @@ namespace Valbera.License.Client
         public class Job
         {
             public string FromFileTypeIds { get; set; }
-            /// <summary>Min and max.</summary>
-            public int[] FileCountRange { get; set; }
-            /// <summary>Min and max.</summary>
-            public double[] FileSizeInMbRange { get; set; }
+            /// <summary>Min and max; null where unknown.</summary>
+            public int?[] FileCountRange { get; set; }
+            /// <summary>Min and max; null where unknown.</summary>
+            public double?[] FileSizeInMbRange { get; set; }
             public long? Units { get; set; }
         }
 
