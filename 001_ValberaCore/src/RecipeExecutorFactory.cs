@@ -1,6 +1,5 @@
 using Valbera.Core;
 using Valbera.Core.Activations;
-using Valbera.Core.FontResolver;
 using Valbera.Core.Properties;
 using Valbera.Integration.Meta.FileTypeDetector;
 using Valbera.Core.PathTemplates;
@@ -11,7 +10,6 @@ using Valbera.Core.Telemetry;
 using Valbera.Core.Utils;
 using Valbera.Integration;
 using Valbera.License.Client;
-using Valbera.Core.Plugins.Commands;
 using Valbera.Core.Meta;
 
 namespace Valbera.Core;
@@ -57,7 +55,7 @@ public class RecipeExecutorFactory
 	public RecipeExecutor CreateBackgroundExecutor()
 	{
 		// The same credit service is passed both to the executor and to the runner it builds.
-		var creditService = new InternalCreditService();
+		var creditService = new InternalCreditService(_licenseService);
 		return CreateRecipeExecutor(
 			solution => CreateDefaultRunner(solution, creditService),
 			creditService,
