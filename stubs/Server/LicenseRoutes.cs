@@ -7,7 +7,7 @@ public static class LicenseRoutes
 {
     private const string ErrorCodeHeader = "X-Valbera-Error";
 
-    public static void MapLicenseRoutes(this WebApplication app)
+    public static void MapLicenseRoutes(this IEndpointRouteBuilder app)
     {
         // The stand-in knows no activation, so every call about one finds none.
         Refuse(app, "api/v2/verify", "NOT_FOUND");
@@ -29,7 +29,7 @@ public static class LicenseRoutes
         app.MapGet("api/v1/products/credits", () => Results.Json(new { products = Array.Empty<object>() }));
     }
 
-    private static void Refuse(WebApplication app, string path, string errorCode)
+    private static void Refuse(IEndpointRouteBuilder app, string path, string errorCode)
     {
         app.MapPost(path, (HttpContext context) =>
         {

@@ -8,6 +8,7 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
 
 var app = builder.Build();
 
-app.MapLicenseRoutes();
+// Each service sits under the path its Resources URL names (LicenseUrl = http://127.0.0.1:5080/license/).
+app.MapGroup("license").MapLicenseRoutes();
 
 app.Run();
