@@ -19,8 +19,7 @@ public class Range<T> where T : struct
 	public static Range<T> Exact(T value) => new(value, value);
 
 	/// <summary>
-	/// The bounds as [min, max], the form the solution cost request carries; an unknown bound is
-	/// sent as 0.
+	/// The bounds as [min, max], the form the solution cost request carries.
 	/// </summary>
-	public T[] ToArray() => [Min ?? default, Max ?? default];
+	public T?[] ToArray() => [Min, Max];
 }
