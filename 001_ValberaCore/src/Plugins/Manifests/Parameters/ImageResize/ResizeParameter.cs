@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Valbera.Core.Plugins.Manifests.Expressions;
 using Valbera.Integration;
+using Valbera.Utils;
 
 namespace Valbera.Core.Plugins.Manifests.Parameters.ImageResize
 {
