@@ -31,9 +31,9 @@ namespace Valbera.License.Client
         {
             public string FromFileTypeIds { get; set; }
             /// <summary>Min and max; null where unknown.</summary>
-            public int[] FileCountRange { get; set; }
+            public int?[] FileCountRange { get; set; }
             /// <summary>Min and max; null where unknown.</summary>
-            public double[] FileSizeInMbRange { get; set; }
+            public double?[] FileSizeInMbRange { get; set; }
             public long? Units { get; set; }
         }
 

@@ -52,24 +52,25 @@ public enum JobStates
     /// </summary>
     NotEnoughCredits,
     // Further states the callers use.
-    Running,
-    Succeeded,
     NoOutputProduced,
     InsufficientCredits,
     Unassigned,
     Sent,
     Normal,
-    Error,
-    Completed,
-    Cancelled,
-    WorkflowFailed,
     Unknown,
-    Success,
     Queued,
     Pending,
     Paused,
     None,
     FailoverFailed,
     DoneWith,
-    ConversionNotRequired
+    ConversionNotRequired,
+    // Other names under which callers read the states the runner sets.
+    Running = InProgress,
+    Succeeded = Done,
+    Success = Done,
+    Completed = Done,
+    Cancelled = Aborted,
+    Error = Failed,
+    WorkflowFailed = Failed
 }
