@@ -104,7 +104,7 @@ public abstract class AbstractPluginManager
         if (step.SkillId != null && blueprint.GetManifest(step.SkillId) is { } named)
         {
             blueprint.AddAlternative(new BlueprintAlternative(named.FullId,
-                named.GetPresentationMatch(null) ?? CommandMatch.FromStep(step)));
+                named.GetPresentationMatch(null) ?? CommandMatch.FromStep(step), BlueprintAlternative.PlatformOf(named)));
             return;
         }
 
@@ -116,7 +116,7 @@ public abstract class AbstractPluginManager
                      .Where(e => fileTypeIds.All(e.manifest.AcceptsFileType))
                      .OrderByDescending(e => e.match.Weight))
         {
-            blueprint.AddAlternative(new BlueprintAlternative(manifest.FullId, match));
+            blueprint.AddAlternative(new BlueprintAlternative(manifest.FullId, match, BlueprintAlternative.PlatformOf(manifest)));
         }
     }
 

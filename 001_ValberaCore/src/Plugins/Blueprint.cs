@@ -112,15 +112,24 @@ public class Blueprint : IBlueprint
 /// </summary>
 public class BlueprintAlternative
 {
-    public BlueprintAlternative(string fullId, CommandMatch commandMatch)
+    public BlueprintAlternative(string fullId, CommandMatch commandMatch, Platform platform = Platform.None)
     {
         FullId = fullId;
         CommandMatch = commandMatch;
+        Platform = platform;
     }
 
     public string FullId { get; }
 
     public CommandMatch CommandMatch { get; }
+
+    /// <summary>
+    /// The platforms the skill runs on; None when it runs on every one.
+    /// </summary>
+    public Platform Platform { get; }
+
+    internal static Platform PlatformOf(AbstractSkillManifest manifest)
+        => manifest.GetPlatform() is var platform && platform == Platform.Any ? Platform.None : platform;
 
     public override string ToString() => FullId;
 }
