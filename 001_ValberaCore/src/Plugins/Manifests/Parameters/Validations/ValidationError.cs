@@ -9,5 +9,7 @@ public class ValidationError
 
     public IParameter Parameter { get; set; }
 
+    public int StepIndex { get; set; }
+
     public override string ToString() => ErrorText;
 }
