@@ -11,7 +11,6 @@ using Valbera.Core.Recipes;
 using Valbera.Core.Telemetry;
 using Valbera.CLI.Progress;
 using Valbera.Core.Agents;
-using Valbera.Core.Jobs.Credits;
 using Valbera.Core.Meta;
 using Valbera.Core.PathTemplates;
 using Valbera.Core.Plugins.Manifests;
@@ -541,8 +540,8 @@ namespace Valbera.CLI
 
             // from here on: preparing is done, so every way out of this run is told
             var runTracker = new RunTracker(_telemetryService, null);
-            runTracker.Start(command: recipe.Name, blueprintPlugins: string.Join(";", fileTypeIds),
-                inputCount: fileInputs.Length, onTrial: false, extra: new Dictionary<string, string>
+            runTracker.Start(skill: recipe.Name, fileTypes: string.Join(";", fileTypeIds),
+                fileCount: fileInputs.Length, isPreview: false, extraProperties: new Dictionary<string, string>
                 {
                     ["command"] = packageOptions?.Match,
                     ["surface"] = "cli",
@@ -767,7 +766,7 @@ namespace Valbera.CLI
             }
             catch (OperationCanceledException) when (_token.IsCancellationRequested)
             {
-                runTracker.CompleteWith(new OperationCanceledException(), fatal: true);
+                runTracker.CompleteWith(new OperationCanceledException(), cancellationRequested: true);
 
                 throw;
             }
@@ -1203,10 +1202,11 @@ namespace Valbera.CLI
             var inputPaths = _arguments.InputPaths;
             var inaccessibleDirectories = new List<string>();
             var inputs = await FileInputFactory.CreateFileInputs(
-                inputPaths, 
+                inputPaths,
+                isAdded: _ => false,
                 workingDirectory: _arguments.WorkingDirectory,
-                recursive: _arguments.InputRecursive,
-                inaccessibleDirectoriesCollector: inaccessibleDirectories);
+                recursiveSearch: _arguments.InputRecursive,
+                inaccessibleDirectories: inaccessibleDirectories);
             var access = FileInputFactory.InaccessibleDirectoriesMessage(inaccessibleDirectories, "the terminal app you run Valbera from");
             if (access is not null)
             {

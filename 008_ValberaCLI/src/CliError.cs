@@ -10,7 +10,7 @@ public sealed record CliError
     public CliErrorCode Code { get; init; }
 
     /// <summary>What went wrong.</summary>
-    public string Message { get; init; }
+    public string Message { get; set; }
     public string ForUser { get; init; } = null;
 
     /// <summary>One line on what the user can do.</summary>

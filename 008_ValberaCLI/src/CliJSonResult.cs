@@ -29,10 +29,10 @@ public static class CliJobResultSerializer
         XElement xml = new("Jobs", results.Select(e => new XElement("Job",
             new XAttribute("Order", e.Order),
             new XAttribute("State", e.State.ToString()),
-            e.Exception is not null ? new XAttribute("ExceptionMessage", SkillFailureMessage.For(e.Exception).ToXmlSafe()) : null,
-            new XElement("InputFiles", e.InputFiles.Select(f => new XElement("File", f.ToXmlSafe()))),
-            new XElement("OutputFiles", e.OutputFiles.Select(f => new XElement("File", f.ToXmlSafe()))),
-            new XElement("OutputLabel", e.OutputLabel.ToXmlSafe()),
+            e.Exception is not null ? new XAttribute("ExceptionMessage", XmlUtils.ToXmlSafe(SkillFailureMessage.For(e.Exception))) : null,
+            new XElement("InputFiles", e.InputFiles.Select(f => new XElement("File", XmlUtils.ToXmlSafe(f)))),
+            new XElement("OutputFiles", e.OutputFiles.Select(f => new XElement("File", XmlUtils.ToXmlSafe(f)))),
+            new XElement("OutputLabel", XmlUtils.ToXmlSafe(e.OutputLabel)),
             new XElement("OutputDisplayType", e.OutputDisplayType))));
         // Written on one line with no indentation, so the whole document is a single line of
         // output.

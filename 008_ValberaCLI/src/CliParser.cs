@@ -52,7 +52,7 @@ namespace Valbera.CLI
 			return CommandLineParser.SplitCommandLine(sb.ToString()).Select((string t) => t.Replace('\uE000', '"')).ToArray();
 		}
 
-		public static IReadOnlyList<ICliCommand> Commands { get; } = new ICliCommand[12]
+		public static IReadOnlyList<ICliCommand> Commands { get; } = new ICliCommand[]
 		{
 			new DetectCommand(),
 			new SkillsCommand(),
@@ -64,8 +64,10 @@ namespace Valbera.CLI
 			new AccountCommand(),
 			new UpgradeCommand(),
 			new LoginCommand(),
-			new AgentCommand(),
-			new Valbera.CLI.Mcp.McpCommand()
+			// 'agent' and 'mcp' are left out of the build until Core's agent integration is written
+			// (see the csproj's Compile Remove list).
+			// new AgentCommand(),
+			// new Valbera.CLI.Mcp.McpCommand()
 		};
 
 		public static RootCommand Build(CliHost host, out ConvertCommand convert)

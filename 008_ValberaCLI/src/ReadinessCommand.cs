@@ -6,6 +6,7 @@ using Valbera.Core.Activations;
 using Valbera.Core.Settings;
 using Valbera.Core.Storage;
 using Valbera.Core.Storage.Models;
+using Valbera.Integration;
 using Valbera.License.Client;
 using Microsoft.Extensions.DependencyInjection;
 

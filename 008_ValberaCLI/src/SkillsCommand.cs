@@ -112,7 +112,7 @@ public sealed class SkillsCommand : ICliCommand
 		if (host.SkillCatalogOverride is not null) return host.SkillCatalogOverride;
 		DebugEndpoints.Apply();
 		var services = new ServiceCollection();
-		var http = HttpClientFactoryExtensions.GetHttpClientFactory(services);
+		var http = Valbera.Integration.HttpClientFactoryExtensions.GetHttpClientFactory(services);
 		var metaUrl = ServiceEndpoints.MetaUrl;
 		var plugins = new CloudPluginManager(static (_, _) => {}, http, metaUrl);
 		return new SkillCatalog(() => http.CreateDefault(), metaUrl, (recipe, types, language, ct) => plugins.GetBlueprintAsync(recipe, types, null, language, false, true, ct), SkillCatalog.DefaultCacheDirectory(), null);

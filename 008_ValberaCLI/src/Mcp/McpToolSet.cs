@@ -15,7 +15,8 @@ public sealed class McpToolSet(ICliRunner cli)
 
     private readonly ICliRunner _cli = cli;
 
-    private readonly List<McpTool> _tools =
+    // Built on first use: the tools' actions call this instance's methods, which a field initializer cannot.
+    private List<McpTool> _tools => field ??=
     [
         new()
         {

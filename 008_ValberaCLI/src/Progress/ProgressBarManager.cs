@@ -33,11 +33,11 @@ namespace Valbera.CLI.Progress
         int _finishedLine = 0;
         int _finishedProgressBar = 0;
 
-        public ProgressBarManager(bool clearOnDispose = false, bool hidden = false, int debouncer = 0)
+        public ProgressBarManager(bool clearOnDispose = false, bool hidden = false, int minMillisecondsPerBar = 0)
         {
             _clearOnDispose = clearOnDispose;
             _hidden = hidden;
-            _debouncer = debouncer;
+            _debouncer = minMillisecondsPerBar;
 
             // A progress bar is only for temporary display in a console window.
             // If the console output is redirected to a file, draw nothing.
@@ -189,9 +189,9 @@ namespace Valbera.CLI.Progress
             catch (Exception) { }
         }
 
-        public ProgressBar Spawn(string message)
+        public ProgressBar Spawn(string label)
         {
-            return Spawn(new string[] { message });
+            return Spawn(new string[] { label });
         }
 
         /// <summary>
