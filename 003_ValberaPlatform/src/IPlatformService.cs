@@ -74,7 +74,7 @@ namespace Valbera.Platform
         void SetupAgent();
         void KillAgent();
         void SetForegroundWindow(IntPtr hwnd);
-        Task RunUpdate(string packagePath, string args);
+        Task RunUpdate(string packagePath, string args = null);
         public bool IsAgentRunning()
         {
             // Matches by process name only, so any process with that name counts, including one
