@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using Avalonia;
 using Valbera.Activations;
+using Valbera.CLI;
 using Valbera.ClipboardGui;
 using Valbera.Core;
 using Valbera.Core.Activations;

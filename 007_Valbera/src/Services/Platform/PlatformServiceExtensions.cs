@@ -321,18 +321,18 @@ namespace Valbera.Services.Platform
         }
 
         /// <summary>
-        /// Opens the native folder picker of the Windows platform service, owned by the main
-        /// window; other platform services get null.
+        /// Opens the native folder picker of the Windows platform service on Windows, owned by the
+        /// main window; elsewhere Avalonia's folder picker.
         /// </summary>
         public static Task<string> ShowOpenFolderDialogAsync(this IPlatformService platformService, string directory)
         {
-            if (platformService is WindowsPlatformService winService)
+            if (platformService is WindowsPlatformService winService && OperatingSystem.IsWindows())
             {
                 var window = AvaloniaUtils.GetWindow();
                 return winService.ShowOpenFolderDialogAsync(GetWindowHandle(winService, window), directory);
             }
 
-            return Task.FromResult<string>(null);
+            return OpenFolderPickerAsync(directory);
         }
 
         /// <summary>

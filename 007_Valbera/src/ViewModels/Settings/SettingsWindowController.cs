@@ -144,7 +144,7 @@ public class SettingsWindowController
         _viewModel.HasHotkeys = _platformService.HasFeature(Feature.Hotkeys);
         _viewModel.HasTriggerFolders = _platformService.HasFeature(Feature.TriggerFolders);
         _viewModel.HasVirtualPrinters = _platformService.HasFeature(Feature.VirtualPrinters);
-        _viewModel.HasCommandLineAliases = _platformService.HasFeature(Feature.CommandLineAliases);
+        _viewModel.HasCommandLineAliases = _platformService.HasFeature(Feature.CliAlias);
 
         _viewModel.IsUpdateManaged = _updateService.IsManaged;
         // When updates are managed externally, auto-update is shown as off whatever the stored

@@ -99,7 +99,7 @@ public class AutomationController
     {
         var flyout = new MenuFlyout();
         var items = new List<MenuItemViewModel>();
-        if (_platformService.HasFeature(Feature.ContextMenu))
+        if (_platformService.HasFeature(Feature.Shortcuts))
         {
             items.Add(new("Desktop Shortcut", OnCreateShortcut));
         }
@@ -109,17 +109,17 @@ public class AutomationController
             items.Add(new("Hotkey", OnCreateHotkey));
         }
 
-        if (_platformService.HasFeature(Feature.Filesystem))
+        if (_platformService.HasFeature(Feature.TriggerFolders))
         {
             items.Add(new("Trigger Folder", OnCreateTriggerFolder));
         }
 
-        if (_platformService.HasFeature(Feature.VirtualPrinter))
+        if (_platformService.HasFeature(Feature.VirtualPrinters))
         {
             items.Add(new("Virtual Printer", OnCreateVirtualPrinter));
         }
 
-        if (_platformService.HasFeature(Feature.ProgramPath))
+        if (_platformService.HasFeature(Feature.CliAlias))
         {
             items.Add(new("Command Line Alias", OnCommandLineAlias));
         }
