@@ -173,8 +173,7 @@ public abstract partial class AbstractRunner
 
             throw new SkillException(
                 $"{NoOutputException.StepName(manifestNode)} reported an output file that is not there: " +
-                $"'{Path.GetFileName(file.ContentPath)}'.",
-                null, file.ContentPath, null);
+                $"'{Path.GetFileName(file.ContentPath)}'.");
         }
     }
 
@@ -357,7 +356,7 @@ public abstract partial class AbstractRunner
 
     private async Task<Exception> _MapToUserFriendlyException(Exception ex, SkillRequest request)
     {
-        // Checks run from most to least specific: disk full, protected or missing file, missing
+        // Checks run from most to least specific: disk full, a file access failure, missing
         // user inputs, blocked component, then the general mapper.
         if (DiskFull.IsDiskFull(ex))
         {
@@ -365,7 +364,7 @@ public abstract partial class AbstractRunner
         }
 
         FileAccessFailure fileAccess = FileAccessErrors.Find(ex);
-        if (fileAccess?.Kind is FileAccessErrorKind.Protected or FileAccessErrorKind.Missing)
+        if (fileAccess is not null)
         {
             return FileAccessErrors.ToException(ex, "access the file for this skill", request.Input?.FirstOrDefault()?.OriginalPath);
         }
@@ -973,7 +972,7 @@ public abstract partial class AbstractRunner
         try
         {
             (int costInCredits, int? costInFreeTrial) = await this._creditService.ReportSkillJobNodeAsync(
-                this._activationId, sessionId, nodeId, state, extensionsJoined, failedMessage, failedFile, duration);
+                this._activationId, sessionId, nodeId, state, extensionsJoined, failedMessage, failedFile, duration, CancellationToken.None);
             skillCost = new SkillCost(costInCredits, costInFreeTrial);
         }
         catch (Exception)
