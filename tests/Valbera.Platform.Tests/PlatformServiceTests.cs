@@ -6,8 +6,8 @@ namespace Valbera.Platform.Tests;
 
 public class PlatformServiceTests
 {
-	// What PlatformServiceFactory.Create gives the CLI and the desktop app.
-	private static IPlatformService Create() => new WindowsPlatformService();
+	// The service the CLI and the desktop app get.
+	private static IPlatformService Create() => Valbera.CLI.PlatformServiceFactory.Create();
 
 	private const Feature All = Feature.Hotkeys | Feature.Shortcuts | Feature.TriggerFolders | Feature.CliAlias | Feature.VirtualPrinters;
 
