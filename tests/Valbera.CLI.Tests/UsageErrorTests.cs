@@ -27,15 +27,16 @@ public class UsageErrorTests
     [Fact]
     public async Task UnknownOptionWithJsonIsOneErrorDocumentAndExit2()
     {
-        var (exitCode, stdout, stderr) = await RunAsync("version", "--bogus", "--json");
+        // -x is no option of lordaza, and not a skill parameter (--Name value) either.
+        var (exitCode, stdout, stderr) = await RunAsync("-i", "photo.png", "-c", "convert to jpg", "-x", "--json");
 
         Assert.Equal(2, exitCode);
         using var document = JsonDocument.Parse(stdout);
         Assert.Equal("error", document.RootElement.GetProperty("status").GetString());
         var error = document.RootElement.GetProperty("error");
         Assert.Equal("UsageError", error.GetProperty("code").GetString());
-        Assert.Contains("--bogus", error.GetProperty("message").GetString());
-        Assert.Equal("lordaza version --help", error.GetProperty("next").GetString());
+        Assert.StartsWith("Unrecognized command or argument '-x'", error.GetProperty("message").GetString());
+        Assert.Equal("lordaza --help", error.GetProperty("next").GetString());
         Assert.Equal("", stderr);
     }
 
