@@ -383,9 +383,28 @@ namespace Valbera.CLI
             // it.
             var gateError = allowsCli ? null : await GateErrorAsync(withBuyLink: false);
 
+            return await RunRecipeAsync(recipe, gateError);
+        }
+
+        // what the checks after the plan gate hand on to the batch gate and the run
+        internal sealed record PreparedRun(Solution Solution, FileInput[] FileInputs, RunTracker RunTracker,
+            AbstractSkillManifest SkillManifest, string SkillId, string Verb);
+
+        // past the plan gate: the inputs, the skill, its parameters and the output folder, then the
+        // batch gate and the run
+        internal async Task<int> RunRecipeAsync(Recipe recipe, CliError gateError)
+        {
+            var (exitCode, prepared) = await PrepareRunAsync(recipe, gateError);
+            return prepared is null ? exitCode : await RunPreparedAsync(prepared);
+        }
+
+        // the inputs, the skill, its parameters and the output folder, up to the solution: an exit
+        // code and no solution where a check ends the run (or a dry run reports it)
+        internal async Task<(int ExitCode, PreparedRun Run)> PrepareRunAsync(Recipe recipe, CliError gateError)
+        {
             if (!recipe.RecipeSequence.Any())
             {
-                return Fail(CliError.Usage("Empty recipe."));
+                return (Fail(CliError.Usage("Empty recipe.")), null);
             }
 
 #pragma warning disable PH2007
@@ -397,12 +416,12 @@ namespace Valbera.CLI
             // can mean that nothing matched or that nothing was readable.
             if (!fileInputs.Any())
             {
-                return Fail(new CliError
+                return (Fail(new CliError
                 {
                     Code = CliErrorCode.UsageError,
                     Message = "No input file(s) specified.",
                     Hint = "No file matched the -i paths: check them, and quote patterns (-i \"*.png\")."
-                });
+                }), null);
             }
 
             if (_arguments.LogLevel == LogLevel.Verbose)
@@ -433,7 +452,7 @@ namespace Valbera.CLI
                 // otherwise.
                 var noSkill = CliController.NoSkillError(string.IsNullOrWhiteSpace(ex.Message) ? ex.MessageForUser() : ex.Message, fileInputs, filePaths);
                 AlertHelpers.ShowHint(noSkill, _arguments);
-                return Result.Fail(noSkill);
+                return (Result.Fail(noSkill), null);
             }
 
             // skills of the Show category only display files and are not run from here
@@ -443,7 +462,7 @@ namespace Valbera.CLI
             {
                 var noAlternatives = BlueprintException.NoAlternatives(recipe, fileTypeIds, blueprint);
                 noAlternatives.ReportOrTrack(_telemetryService);
-                return Fail(CliController.NoSkillError(noAlternatives.MessageForUser(), fileInputs, filePaths));
+                return (Fail(CliController.NoSkillError(noAlternatives.MessageForUser(), fileInputs, filePaths)), null);
             }
 
             var schema = ParameterSchemaMapper.Map(blueprint.GetManifest(alternative.FullId));
@@ -457,7 +476,7 @@ namespace Valbera.CLI
                     _telemetryService.TrackEvent("blocked", TelemetryCategory.Activation,
                         new Dictionary<string, string> { ["reason"] = "parameter_invalid", ["kind"] = "validation" });
 
-                    return Fail(badParameter);
+                    return (Fail(badParameter), null);
                 }
             }
 
@@ -471,7 +490,7 @@ namespace Valbera.CLI
                 alternative = blueprint.GetPlatformAlternatives().FirstOrDefault();
                 if (alternative is null)
                 {
-                    return Fail(CliController.NoSkillError(BlueprintException.NoAlternatives(recipe, fileTypeIds, blueprint).MessageForUser(), fileInputs, filePaths));
+                    return (Fail(CliController.NoSkillError(BlueprintException.NoAlternatives(recipe, fileTypeIds, blueprint).MessageForUser(), fileInputs, filePaths)), null);
                 }
             }
 
@@ -483,7 +502,7 @@ namespace Valbera.CLI
                 _telemetryService.TrackEvent("blocked", TelemetryCategory.Activation,
                     new Dictionary<string, string> { ["reason"] = "export_refused", ["kind"] = "validation" });
 
-                return Fail(export);
+                return (Fail(export), null);
             }
 
             // on MCP the output path template may not leave the output folder
@@ -495,7 +514,7 @@ namespace Valbera.CLI
                     _telemetryService.TrackEvent("blocked", TelemetryCategory.Activation,
                         new Dictionary<string, string> { ["reason"] = "output_template_outside", ["kind"] = "validation" });
 
-                    return Fail(escape);
+                    return (Fail(escape), null);
                 }
             }
 
@@ -509,10 +528,9 @@ namespace Valbera.CLI
             // never creates a solution.
             if (_arguments.DryRun)
             {
-                return DryRun(recipe, blueprint, alternative, fileInputs, filePaths, gateError);
+                return (DryRun(recipe, blueprint, alternative, fileInputs, filePaths, gateError), null);
             }
 
-            CliRunner runner;
             try
             {
                 // prepares every step's skill and defaults, and validates the parameters
@@ -525,17 +543,17 @@ namespace Valbera.CLI
                         ["kind"] = "validation"
                     });
 
-                    return Fail(new CliError
+                    return (Fail(new CliError
                     {
                         Code = CliErrorCode.ParameterInvalid,
                         Message = string.Join(Environment.NewLine, validationErrors.Select(e => e.ErrorText)),
                         Hint = "Check the -p values; --dry-run shows the parameters the skill would get."
-                    });
+                    }), null);
                 }
             }
             catch (FatalException)
             {
-                return Result.Fail(new CliError { Code = CliErrorCode.JobFailed, Message = "The skill could not be prepared." });
+                return (Result.Fail(new CliError { Code = CliErrorCode.JobFailed, Message = "The skill could not be prepared." }), null);
             }
 
             // from here on: preparing is done, so every way out of this run is told
@@ -558,7 +576,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "cant_find_file");
 
-                return Fail(CliError.Usage($"Can't find '{firstInputPath}'. File might have been moved or renamed?"));
+                return (Fail(CliError.Usage($"Can't find '{firstInputPath}'. File might have been moved or renamed?")), null);
             }
 
             // This check is made against the blueprint from the first resolution or from the
@@ -574,7 +592,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "files_not_matched_by_blueprint");
                 var errorMessage = "Can't find a matching '" + alternative.CommandMatch?.Match + "' skill for '" + await unMatchedFileInputs.First().GetContentPathAsync() + "'" + (unMatchedFileInputs.Count > 1 ? $" and {unMatchedFileInputs.Count - 1} other file{((unMatchedFileInputs.Count > 2) ? "s" : "")}." : "");
-                return Fail(CliController.NoSkillError(errorMessage, unMatchedFileInputs.ToArray()));
+                return (Fail(CliController.NoSkillError(errorMessage, unMatchedFileInputs.ToArray())), null);
             }
 
             if (recipe.OutputDirectory.IsNullOrEmpty())
@@ -584,7 +602,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "missing_output_directory");
 
-                return Fail(CliError.Usage("You have to specify an output directory."));
+                return (Fail(CliError.Usage("You have to specify an output directory.")), null);
             }
 
             var outputDirectory = recipe.OutputDirectory;
@@ -598,7 +616,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "invalid_output_directory");
 
-                return Fail(CliError.Usage(OutputParser.MissingOutputDirectoryMessage(outputDir)));
+                return (Fail(CliError.Usage(OutputParser.MissingOutputDirectoryMessage(outputDir))), null);
             }
 
             if (AbstractRunner.IsOnOpticalDrive(outputDir))
@@ -608,7 +626,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "optical_output_directory");
 
-                return Fail(CliError.Usage($"Valbera can't save to a CD or DVD drive ('{outputDir}'). Choose another output folder."));
+                return (Fail(CliError.Usage($"Valbera can't save to a CD or DVD drive ('{outputDir}'). Choose another output folder.")), null);
             }
 
             // check the real chain error (full disk, read-only file system), not just permissions
@@ -620,7 +638,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "no_access_to_output_directory");
 
-                return Fail(CliError.Usage(whyNotWritable));
+                return (Fail(CliError.Usage(whyNotWritable)), null);
             }
 
             if (!recipe.OutputPathTemplate.IsNullOrEmpty() && !new PathTemplateParser().Validate(recipe.OutputPathTemplate))
@@ -633,7 +651,7 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "invalid_path_template");
 
-                return Fail(CliError.Usage($"'{recipe.OutputPathTemplate}' is not a valid path template."));
+                return (Fail(CliError.Usage($"'{recipe.OutputPathTemplate}' is not a valid path template.")), null);
             }
 
             // on the free allowance the run's credits are counted against the
@@ -654,8 +672,17 @@ namespace Valbera.CLI
 
                 runTracker.Complete(outcome: "blocked", errorKind: "skill_requires_two_or_more_files");
 
-                return Fail(CliError.Usage("This skill requires 2 or more files."));
+                return (Fail(CliError.Usage("This skill requires 2 or more files.")), null);
             }
+
+            return (0, new PreparedRun(solution, fileInputs, runTracker, skillManifest, skillId, verb));
+        }
+
+        // the batch gate, then the solution's jobs: validated, costed, and run
+        private async Task<int> RunPreparedAsync(PreparedRun prepared)
+        {
+            var (solution, fileInputs, runTracker, skillManifest, skillId, verb) = prepared;
+            var cardinality = solution.Jobs.First().Cardinality;
 
             // A one-to-one skill with several inputs is a batch, and a batch needs a product that
             // allows batch processing. The ! relies on the product check at the start of the run.
@@ -689,7 +716,7 @@ namespace Valbera.CLI
                 return Fail(CloudDisallowedError());
             }
 
-            runner = new CliRunner(_activationService.Current.ActivationId, CoreUtils.GetClientName(), GetRunModel(solution), solution, _arguments, _logger, _licenseService, _fontResolver);
+            var runner = new CliRunner(_activationService.Current.ActivationId, CoreUtils.GetClientName(), GetRunModel(solution), solution, _arguments, _logger, _licenseService, _fontResolver);
 
             try
             {
@@ -1179,7 +1206,7 @@ namespace Valbera.CLI
             _ => value.ToString(),
         };
 
-        private RunModel GetRunModel(Solution solution)
+        internal RunModel GetRunModel(Solution solution)
         {
             var job = solution.Jobs.Last();
             // The template comes from the recipe first, then from the last job's manifest, then
