@@ -51,9 +51,17 @@ public class CliRunner : AbstractRunner
     /// </summary>
     public Task Run(ProgressBarManager progressBarManager, int jobCount, CancellationToken ct = default)
     {
+        UseProgressBars(progressBarManager, jobCount);
+        return Run(ct);
+    }
+
+    /// <summary>
+    /// The manager that spawns a bar for each job as it starts, for the jobs' orders 0 to jobCount minus 1.
+    /// </summary>
+    internal void UseProgressBars(ProgressBarManager progressBarManager, int jobCount)
+    {
         _progressBarManager = progressBarManager;
         _jobsProgressBars = new ProgressBarManager.ProgressBar[jobCount];
-        return Run(ct);
     }
 
     /// <summary>
