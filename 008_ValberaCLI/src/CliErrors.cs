@@ -86,9 +86,9 @@ public static class CliErrors
                 return PlanRequired("This skill requires a paid plan.");
             case SubscriptionRequiredException:
                 return PlanRequired("This skill requires a subscription.");
-            // Only unknown-skill and unavailable blueprint failures are mapped; other blueprint
+            // Only unknown-skill (or unknown command) and unavailable blueprint failures are mapped; other blueprint
             // types fall to the default case and usually come back as null.
-            case BlueprintException { Type: BlueprintExceptionType.UnknownSkill } unknown:
+            case BlueprintException { Type: BlueprintExceptionType.UnknownSkill or BlueprintExceptionType.InvalidCommand } unknown:
                 return new CliError
                 {
                     Code = CliErrorCode.NoSkill,
