@@ -64,7 +64,7 @@ public static class CliErrors
                 };
             // The guarded ApiException cases must come before the bare ApiException case, which
             // would otherwise catch every type and report it as a service error.
-            case ApiException api when api.Type == ApiExceptionType.LicenseDeviceCapExceeded:
+            case ApiException api when api.Type == ApiExceptionType.CliAllowanceUsed:
                 // A blank response body is passed as null so the allowance message falls back to
                 // its own text.
                 return CliPlan.AllowanceUsed(string.IsNullOrWhiteSpace(api.ResponseBody) ? null : api.ResponseBody, api.UpgradeUrl, null, null);

@@ -61,9 +61,9 @@ public static class ExitCode
 		if (OwnCodes.Contains(first))
 			return code;
 
-		// The installer's subcommands report 1 whatever their code, including 0.
+		// The installer's subcommands report any failure as 1.
 		if (MasterSubcommands.Contains(first))
-			return 1;
+			return code == ExitCode.Ok ? code : ExitCode.Failed;
 
 		// A help or version request exits 1 only when the line opens with a switch, so "convert
 		// --help" falls through to the rule below.
