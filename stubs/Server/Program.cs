@@ -10,5 +10,9 @@ var app = builder.Build();
 
 // Each service sits under the path its Resources URL names (LicenseUrl = http://127.0.0.1:5080/license/).
 app.MapGroup("license").MapLicenseRoutes();
+// ServiceEndpoints.NugetUrl = http://127.0.0.1:5080/nuget, CdnUrl = http://127.0.0.1:5080/cdn, ApiUrl = http://127.0.0.1:5080/api.
+app.MapGroup("nuget").MapPluginFeedRoutes();
+app.MapGroup("cdn").MapCdnRoutes();
+app.MapGroup("api").MapConversionRoutes();
 
 app.Run();
