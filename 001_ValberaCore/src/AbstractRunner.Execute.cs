@@ -42,11 +42,7 @@ public abstract partial class AbstractRunner
         jobModel.SolutionId = job.SkillRequest.SolutionId;
         jobModel.State = JobStates.InProgress;
 
-        (AbstractSkillManifest Manifest, Dictionary<string, object> Defaults)[] steps =
-            job.Manifest is SequenceSkillManifest sequence
-                ? sequence.SequenceManifests.Value
-                : [(job.Manifest, null)];
-
+        var steps = _Steps(job);
         List<NodeReport> nodes = new();
         SkillRequest request = job.SkillRequest;
         SkillResult result = null;
@@ -56,27 +52,9 @@ public abstract partial class AbstractRunner
         {
             for (int i = 0; i < steps.Length; i++)
             {
-                cts.Token.ThrowIfCancellationRequested();
+                (request, AbstractSkill skill) = await _PrepareStep(job, i, request, result);
                 AbstractSkillManifest manifest = steps[i].Manifest;
-
-                if (i > 0)
-                {
-                    // A step that gave nothing leaves the next one nothing to work on.
-                    if (result.Output == null || result.Output.Count == 0)
-                    {
-                        throw new NoOutputException(NotCompletedMessage, manifest.FullId);
-                    }
-
-                    request = await _ConvertToRequest(request, result, steps[i - 1].Manifest);
-                }
-
-                ParameterModel model = _StepParameterModel(i, steps.Length, manifest, steps[i].Defaults);
-                request.Model = model;
-                request.SkillId = manifest.FullId;
-                jobModel.Step = steps.Length > 1 ? manifest.Title ?? manifest.FullId : null;
-
-                AbstractSkill skill = await manifest.GetSkill(cts.Token, null);
-                await skill.PrepareDefaults(model, request.Input);
+                ParameterModel model = request.Model;
 
                 int nodeId = await _CreateSkillJobNode(request.SessionId, request.Order, i, $"{request.Order}/{i}",
                     manifest.FullId, manifest.PluginId, skill, request.SolutionId, manifest.PluginVersion,
@@ -85,58 +63,12 @@ public abstract partial class AbstractRunner
                 nodes.Add(new NodeReport(nodeId, null, null));
 
                 stopwatch.Restart();
-                result = await skill.Run(request, new RunArguments
-                {
-                    CancellationTokenSource = cts,
-                    Progress = steps.Length > 1
-                        ? new Progress<int>(p => job.Progress.Report((i * 100 + p) / steps.Length))
-                        : job.Progress
-                });
+                result = await _RunStep(job, i, request, skill);
                 stopwatch.Stop();
-
-                if (result == null || result.Aborted || cts.IsCancellationRequested)
-                {
-                    throw new OperationCanceledException(cts.Token);
-                }
-
-                result.Model ??= model;
-                _CheckOutputFilesExist(manifest, result);
-                _AdjustDerivedFrom(request, result, manifest.GetCardinality(model));
                 nodes[i] = nodes[i] with { Reported = JobStates.Completed, Output = result.Output };
             }
 
-            jobModel.OutputDisplayType = result.OutputDisplayType;
-            jobModel.OutputLabel = result.OutputLabel;
-
-            if (result.Output == null || result.Output.Count == 0)
-            {
-                // A skill that only reports (a label or message) has nothing to save.
-                if (!string.IsNullOrEmpty(result.OutputLabel))
-                {
-                    await _ReportNodes(request.SessionId, nodes, JobStates.Done, stopwatch);
-                    jobModel.State = JobStates.Done;
-                    return;
-                }
-
-                throw new NoOutputException(NoOutputException.StepName(steps[^1].Manifest) + " produced no output.",
-                    steps[^1].Manifest.FullId);
-            }
-
-            await _ProcessSkillOutput(jobModel, result, request);
-
-            if (jobModel.State == JobStates.Completed)
-            {
-                await _ReportNodes(request.SessionId, nodes, JobStates.Done, stopwatch, jobModel);
-                jobModel.State = JobStates.Done;
-            }
-            else if (jobModel.State == JobStates.Aborted)
-            {
-                await _ReportNodes(request.SessionId, nodes, JobStates.Aborted, stopwatch);
-            }
-            else
-            {
-                await _ReportNodes(request.SessionId, nodes, JobStates.Completed, stopwatch, failedMessage: jobModel.FailedMessage);
-            }
+            await _SaveJob(job, request, result, nodes, stopwatch);
         }
         catch (Exception ex) when (ex is OperationCanceledException || cts.IsCancellationRequested)
         {
@@ -145,26 +77,151 @@ public abstract partial class AbstractRunner
         }
         catch (Exception ex)
         {
-            Exception mapped = MapNetworkFailure(ex, cts.Token) ?? await _MapToUserFriendlyException(ex, request);
-            jobModel.Exception = mapped;
-            jobModel.FailedMessage = SkillFailureMessage.For(mapped);
-            jobModel.FailedFile = request.Input?.FirstOrDefault()?.OriginalPath;
+            await _FailJob(job, ex, request, nodes, stopwatch);
+        }
+    }
 
-            if (ShouldReportSkillFailure(ex, mapped))
+    /// <summary>
+    /// The skills a job runs in turn with their step defaults: the steps of a sequence, or the
+    /// job's one skill.
+    /// </summary>
+    internal static (AbstractSkillManifest Manifest, Dictionary<string, object> Defaults)[] _Steps(Job job)
+    {
+        return job.Manifest is SequenceSkillManifest sequence
+            ? sequence.SequenceManifests.Value
+            : [(job.Manifest, null)];
+    }
+
+    /// <summary>
+    /// The request of step <paramref name="index"/> (the job's own for the first, the previous
+    /// step's outputs after it) with the step's parameters, and the step's skill, loaded and given
+    /// its defaults.
+    /// </summary>
+    internal async Task<(SkillRequest Request, AbstractSkill Skill)> _PrepareStep(Job job, int index, SkillRequest request, SkillResult previous)
+    {
+        var steps = _Steps(job);
+        CancellationTokenSource cts = job.CancellationTokenSource;
+        cts.Token.ThrowIfCancellationRequested();
+        AbstractSkillManifest manifest = steps[index].Manifest;
+
+        if (index > 0)
+        {
+            // A step that gave nothing leaves the next one nothing to work on.
+            if (previous.Output == null || previous.Output.Count == 0)
             {
-                ReportException(mapped, request.SessionId).FireAndForget();
+                throw new NoOutputException(NotCompletedMessage, manifest.FullId);
             }
 
-            await _ReportNodes(request.SessionId, nodes, JobStates.Completed, stopwatch,
-                failedMessage: jobModel.FailedMessage, failedFile: jobModel.FailedFile);
-
-            jobModel.State = mapped switch
-            {
-                Valbera.Core.Exceptions.NotEnoughCreditsException => JobStates.InsufficientCredits,
-                AbstractSkillRunNotOurFaultException or NoOutputException => JobStates.NoOutputProduced,
-                _ => JobStates.Error
-            };
+            request = await _ConvertToRequest(request, previous, steps[index - 1].Manifest);
         }
+
+        ParameterModel model = _StepParameterModel(index, steps.Length, manifest, steps[index].Defaults);
+        request.Model = model;
+        request.SkillId = manifest.FullId;
+        job.ViewModel.Step = steps.Length > 1 ? manifest.Title ?? manifest.FullId : null;
+
+        AbstractSkill skill = await manifest.GetSkill(cts.Token, null);
+        await skill.PrepareDefaults(model, request.Input);
+        return (request, skill);
+    }
+
+    /// <summary>
+    /// Runs step <paramref name="index"/>'s skill on its request; an aborted run is a cancel, and
+    /// the outputs it reports must be there.
+    /// </summary>
+    internal async Task<SkillResult> _RunStep(Job job, int index, SkillRequest request, AbstractSkill skill)
+    {
+        var steps = _Steps(job);
+        CancellationTokenSource cts = job.CancellationTokenSource;
+        AbstractSkillManifest manifest = steps[index].Manifest;
+        ParameterModel model = request.Model;
+
+        SkillResult result = await skill.Run(request, new RunArguments
+        {
+            CancellationTokenSource = cts,
+            Progress = steps.Length > 1
+                ? new Progress<int>(p => job.Progress.Report((index * 100 + p) / steps.Length))
+                : job.Progress
+        });
+
+        if (result == null || result.Aborted || cts.IsCancellationRequested)
+        {
+            throw new OperationCanceledException(cts.Token);
+        }
+
+        result.Model ??= model;
+        _CheckOutputFilesExist(manifest, result);
+        _AdjustDerivedFrom(request, result, manifest.GetCardinality(model));
+        return result;
+    }
+
+    /// <summary>
+    /// Saves the last step's outputs and ends the job Done (or Aborted, or failed as the save
+    /// left it); a result with only a label is Done with nothing to save.
+    /// </summary>
+    internal async Task _SaveJob(Job job, SkillRequest request, SkillResult result, List<NodeReport> nodes, Stopwatch stopwatch)
+    {
+        JobViewModel jobModel = job.ViewModel;
+        jobModel.OutputDisplayType = result.OutputDisplayType;
+        jobModel.OutputLabel = result.OutputLabel;
+
+        if (result.Output == null || result.Output.Count == 0)
+        {
+            // A skill that only reports (a label or message) has nothing to save.
+            if (!string.IsNullOrEmpty(result.OutputLabel))
+            {
+                await _ReportNodes(request.SessionId, nodes, JobStates.Done, stopwatch);
+                jobModel.State = JobStates.Done;
+                return;
+            }
+
+            var last = _Steps(job)[^1].Manifest;
+            throw new NoOutputException(NoOutputException.StepName(last) + " produced no output.", last.FullId);
+        }
+
+        await _ProcessSkillOutput(jobModel, result, request);
+
+        if (jobModel.State == JobStates.Completed)
+        {
+            await _ReportNodes(request.SessionId, nodes, JobStates.Done, stopwatch, jobModel);
+            jobModel.State = JobStates.Done;
+        }
+        else if (jobModel.State == JobStates.Aborted)
+        {
+            await _ReportNodes(request.SessionId, nodes, JobStates.Aborted, stopwatch);
+        }
+        else
+        {
+            await _ReportNodes(request.SessionId, nodes, JobStates.Completed, stopwatch, failedMessage: jobModel.FailedMessage);
+        }
+    }
+
+    /// <summary>
+    /// Ends the job failed with the error as the user is shown it: out of credits, no output
+    /// produced (not our fault), or Error.
+    /// </summary>
+    internal async Task _FailJob(Job job, Exception ex, SkillRequest request, List<NodeReport> nodes, Stopwatch stopwatch)
+    {
+        JobViewModel jobModel = job.ViewModel;
+        Exception mapped = MapNetworkFailure(ex, job.CancellationTokenSource.Token) ?? await _MapToUserFriendlyException(ex, request);
+        jobModel.Exception = mapped;
+        jobModel.FailedMessage = SkillFailureMessage.For(mapped);
+        jobModel.FailedFile = request.Input?.FirstOrDefault()?.OriginalPath;
+
+        if (ShouldReportSkillFailure(ex, mapped))
+        {
+            ReportException(mapped, request.SessionId).FireAndForget();
+        }
+
+        await _ReportNodes(request.SessionId, nodes, JobStates.Completed, stopwatch,
+            failedMessage: jobModel.FailedMessage, failedFile: jobModel.FailedFile);
+
+        jobModel.State = mapped switch
+        {
+            Valbera.Core.Exceptions.NotEnoughCreditsException => JobStates.InsufficientCredits,
+            AbstractSkillRunNotOurFaultException or NoOutputException => JobStates.NoOutputProduced,
+            _ => JobStates.Error
+        };
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace Valbera.Core;
 
 public abstract partial class AbstractRunner
 {
-    private class Job
+    internal class Job
     {
         public JobViewModel ViewModel { get; set; }
         public SkillRequest SkillRequest { get; set; }
@@ -400,7 +400,7 @@ public abstract partial class AbstractRunner
         });
     }
 
-    private async Task<Job> _CreateJob(SolutionJob solutionJob, int jobOrder, Guid sessionId)
+    internal async Task<Job> _CreateJob(SolutionJob solutionJob, int jobOrder, Guid sessionId)
     {
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
@@ -851,8 +851,14 @@ public abstract partial class AbstractRunner
                 return (filePath, DialogOption.Continue);
             }
 
-            // Any other strategy asks the user.
-            return (filePath, await AskShouldReplaceIfFileExists(fileInfo));
+            // Any other strategy asks the user: Yes or Replace replaces, No skips this output,
+            // anything else (a cancelled dialog) aborts.
+            return (filePath, await AskShouldReplaceIfFileExists(fileInfo) switch
+            {
+                DialogOption.Yes or DialogOption.Replace or DialogOption.Modify => DialogOption.Modify,
+                DialogOption.No or DialogOption.Continue => DialogOption.Continue,
+                _ => DialogOption.Abort
+            });
         }
         else
         {

@@ -15,14 +15,15 @@ public enum OutputFileNameConflictStrategies
     Skip,
     [Description("Replace")]
     Replace,
-    // Further names the callers use.
+    // Further names the callers use: the CLI's "none chosen" and the desktop app's own (the runner asks).
     Default,
-    Overwrite,
     ValidDated,
-    ReplaceFilesWithSameName,
-    Rename,
-    DoNotReplace,
-    AddSequence
+    // Other names under which callers (the runner, recipes, the CLI) use the strategies above.
+    Rename = AppendNumber,
+    AddSequence = AppendNumber,
+    ReplaceFilesWithSameName = Replace,
+    Overwrite = Replace,
+    DoNotReplace = Skip
 }
 
 public enum SkillType
