@@ -34,7 +34,7 @@ public class UpperCaseSkill : AbstractAssemblySkill
             }
             catch (DecoderFallbackException e)
             {
-                throw new SkillException($"'{Path.GetFileName(input.OriginalPath ?? path)}' is not UTF-8 text.", e) { FilePath = path };
+                throw new SkillException($"'{Path.GetFileName(input.OriginalPath ?? path)}' is not UTF-8 text.") { FilePath = path, Details = e.Message };
             }
 
             if (text.Contains('\0'))
