@@ -231,7 +231,7 @@ public sealed class SkillCatalog
                 Local = !cloud,
                 Cloud = cloud,
                 // A cloud skill runs on no local platform.
-                Platforms = cloud ? [] : PlatformsOf(representative.Platform),
+                Platforms = cloud ? [] : PlatformsOf(manifest?.GetPlatform() ?? Platform.Any),
             },
             // The remaining alternatives, once each, in the order they came.
             Alternatives = visible
@@ -244,8 +244,8 @@ public sealed class SkillCatalog
         };
     }
 
-    /// <summary><see cref="Platform"/> flags, as the CLI's own names. <b>None</b> stands for every platform.</summary>
-    public static string[] PlatformsOf(Platform platform) => platform == Platform.None
+    /// <summary><see cref="Platform"/> flags, as the CLI's own names. <b>Any</b> stands for every platform.</summary>
+    public static string[] PlatformsOf(Platform platform) => platform == Platform.Any
         ? [.. CliPlatforms]
         : [.. CliPlatforms.Where(p => platform.HasFlag(PlatformConverter.Convert(p)))];
 
