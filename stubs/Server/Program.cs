@@ -10,5 +10,8 @@ var app = builder.Build();
 
 // Each service sits under the path its Resources URL names (LicenseUrl = http://127.0.0.1:5080/license/).
 app.MapGroup("license").MapLicenseRoutes();
+var manifests = builder.Configuration["manifests"] ?? MetaRoutes.DefaultManifestFolder;
+app.MapGroup("meta").MapMetaRoutes(manifests);
+app.MapGroup("search").MapSearchRoutes(manifests);
 
 app.Run();
