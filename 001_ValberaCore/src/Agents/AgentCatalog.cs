@@ -75,3 +75,77 @@ public sealed record AgentDefinition
     /// <summary>True if any detect path resolves on the named OS - the catalog's "is this agent present?" check.</summary>
     public bool ExistsOn(AgentOs os) => DetectPaths.Any(p => p.For(os) != null);
 }
+
+/// <summary>
+/// The AI agents Valbera knows how to add itself to: where each keeps its skills and MCP servers.
+/// Paths start with <c>~/</c> or <c>%APPDATA%/</c> (see <see cref="AgentEnvironment.Resolve"/>).
+/// </summary>
+public static class AgentCatalog
+{
+    public static IReadOnlyList<AgentDefinition> All { get; } =
+    [
+        new()
+        {
+            Id = "claude-code", DisplayName = "Claude Code",
+            DetectPaths = [AgentPath.All("~/.claude"), AgentPath.All("~/.claude.json")],
+            SkillFile = AgentPath.All("~/.claude/skills/valbera/SKILL.md"),
+            McpFiles = [AgentPath.All("~/.claude.json")], McpStyle = McpEntryStyle.McpServersStdio,
+            DefaultKind = AgentIntegrationKind.Skill, ProcessNames = ["claude"]
+        },
+        new()
+        {
+            Id = "codex", DisplayName = "OpenAI Codex",
+            DetectPaths = [AgentPath.All("~/.codex")],
+            SkillFile = AgentPath.All("~/.codex/skills/valbera/SKILL.md"),
+            McpFiles = [AgentPath.All("~/.codex/config.toml")], McpStyle = McpEntryStyle.CodexToml,
+            DefaultKind = AgentIntegrationKind.Skill, ProcessNames = ["codex"]
+        },
+        new()
+        {
+            Id = "claude-desktop", DisplayName = "Claude Desktop",
+            DetectPaths = [new AgentPath("%APPDATA%/Claude", "%APPDATA%/Claude", null)],
+            McpFiles = [new AgentPath("%APPDATA%/Claude/claude_desktop_config.json", "%APPDATA%/Claude/claude_desktop_config.json", null)],
+            McpStyle = McpEntryStyle.McpServers, DefaultKind = AgentIntegrationKind.Mcp,
+            RestartNeeded = true, ProcessNames = ["Claude"]
+        },
+        new()
+        {
+            Id = "cursor", DisplayName = "Cursor",
+            DetectPaths = [AgentPath.All("~/.cursor")],
+            McpFiles = [AgentPath.All("~/.cursor/mcp.json")], McpStyle = McpEntryStyle.McpServers,
+            DefaultKind = AgentIntegrationKind.Mcp, RestartNeeded = true, ProcessNames = ["Cursor", "cursor"]
+        },
+        new()
+        {
+            Id = "gemini-cli", DisplayName = "Gemini CLI",
+            DetectPaths = [AgentPath.All("~/.gemini")],
+            McpFiles = [AgentPath.All("~/.gemini/settings.json")], McpStyle = McpEntryStyle.McpServers,
+            DefaultKind = AgentIntegrationKind.Mcp, ProcessNames = ["gemini"]
+        },
+        new()
+        {
+            Id = "copilot", DisplayName = "GitHub Copilot CLI",
+            DetectPaths = [AgentPath.All("~/.copilot")],
+            McpFiles = [AgentPath.All("~/.copilot/mcp-config.json")], McpStyle = McpEntryStyle.CopilotLocal,
+            DefaultKind = AgentIntegrationKind.Mcp, ProcessNames = ["copilot"]
+        },
+        new()
+        {
+            Id = "vscode", DisplayName = "VS Code",
+            DetectPaths = [new AgentPath("%APPDATA%/Code/User", "%APPDATA%/Code/User", "%APPDATA%/Code/User")],
+            McpFiles = [new AgentPath("%APPDATA%/Code/User/mcp.json", "%APPDATA%/Code/User/mcp.json", "%APPDATA%/Code/User/mcp.json")],
+            McpStyle = McpEntryStyle.VsCodeServers, DefaultKind = AgentIntegrationKind.Mcp, ProcessNames = ["Code", "code"]
+        },
+        new()
+        {
+            Id = "opencode", DisplayName = "opencode",
+            DetectPaths = [AgentPath.All("~/.config/opencode")],
+            McpFiles = [AgentPath.All("~/.config/opencode/opencode.json")], McpStyle = McpEntryStyle.Opencode,
+            DefaultKind = AgentIntegrationKind.Mcp, ProcessNames = ["opencode"]
+        },
+    ];
+
+    /// <summary>The agent with this id (any case), or null.</summary>
+    public static AgentDefinition Find(string id) =>
+        All.FirstOrDefault(a => string.Equals(a.Id, id, StringComparison.OrdinalIgnoreCase));
+}

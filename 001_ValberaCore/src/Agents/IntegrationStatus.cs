@@ -102,11 +102,12 @@ public sealed class PlannedChange
     public string? Note { get; init; }
 
     /// <summary>
-    /// Unchanged and Absent are the two actions that leave the file alone; every other action
-    /// writes.
+    /// Only adding, updating, removing and deleting write; the other actions show a line and leave
+    /// the file alone.
     /// </summary>
     [JsonIgnore]
-    public bool WillWrite => Action != ChangeAction.Unchanged && Action != ChangeAction.Absent;
+    public bool WillWrite => Action is ChangeAction.Create or ChangeAction.Add or ChangeAction.Update
+        or ChangeAction.Remove or ChangeAction.Delete;
 
     [JsonIgnore]
     internal string? NewText { get; init; }
