@@ -50,7 +50,8 @@ public static class ServiceEndpoints
     public static string NugetUrl { get; set; } = "https://nuget.products.example/nuget";
     public static string CdnUrl { get; set; } = "https://cdn.products.example";
     public static string SearchUrl { get; set; } = "https://search.products.example";
-    public static string ReleaseUrl { get; set; } = "https://release.products.example";
+    /// <summary>VALBERA_RELEASE_URL points the release feed elsewhere (the stand-in on this machine).</summary>
+    public static string ReleaseUrl { get; set; } = Environment.GetEnvironmentVariable("VALBERA_RELEASE_URL") ?? "https://release.products.example";
     /// <summary>The conversion service that runs cloud skills.</summary>
     public static string ApiUrl { get; set; } = ProductionApiUrl;
 

@@ -10,5 +10,6 @@ var app = builder.Build();
 
 // Each service sits under the path its Resources URL names (LicenseUrl = http://127.0.0.1:5080/license/).
 app.MapGroup("license").MapLicenseRoutes();
+app.MapGroup("release").MapReleaseRoutes();
 
 app.Run();
