@@ -1,7 +1,6 @@
 using System.CommandLine;
 using Valbera.Core;
 using Valbera.Core.Agents;
-using Valbera.Core.SelfUpdate;
 using Valbera.License.Client;
 
 namespace Valbera.CLI;
