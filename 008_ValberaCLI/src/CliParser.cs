@@ -52,7 +52,7 @@ namespace Valbera.CLI
 			return CommandLineParser.SplitCommandLine(sb.ToString()).Select((string t) => t.Replace('\uE000', '"')).ToArray();
 		}
 
-		public static IReadOnlyList<ICliCommand> Commands { get; } = new ICliCommand[12]
+		public static IReadOnlyList<ICliCommand> Commands { get; } = new ICliCommand[]
 		{
 			new DetectCommand(),
 			new SkillsCommand(),
