@@ -82,7 +82,23 @@ public sealed class UpdateCommand : ICliCommand
 			using (var manager = new ProgressBarManager(false, context.Json || !CliConsole.IsInteractive, 0))
 			{
 				var bar = manager.Spawn("Downloading...");
-				var installerPath = await core.UpdateService.DownloadUpdate(latest, bar.AsProgress<int>());
+				string installerPath;
+				try
+				{
+					installerPath = await core.UpdateService.DownloadUpdate(latest, bar.AsProgress<int>());
+				}
+				catch (InvalidDataException e)
+				{
+					// A download that is not an installer, or not signed by Valbera, is refused and
+					// nothing is run.
+					throw new CliErrorException(new()
+					{
+						Code = CliErrorCode.JobFailed,
+						Message = e.Message,
+						Hint = "Download it from https://vendor.example/download.",
+						Url = "https://vendor.example/download"
+					});
+				}
 				await core.PlatformService.RunUpdate(installerPath, null);
 			}
 
