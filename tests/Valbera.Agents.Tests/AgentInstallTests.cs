@@ -1,3 +1,5 @@
+using System.Text.Json;
+using Valbera.CLI;
 using Valbera.Core.Agents;
 
 namespace Valbera.Agents.Tests;
@@ -14,10 +16,12 @@ public class AgentInstallTests : IDisposable
         try { Directory.Delete(_home, true); } catch (IOException) { }
     }
 
-    private AgentInstaller Installer() => new(
-        new AgentEnvironment { Os = AgentOs.Linux, Home = _home, AppData = Path.Combine(_home, ".config"), ManifestFile = Path.Combine(_home, "valbera", "agents.json") },
-        new McpServerCommand("/opt/valbera/lordaza", ["mcp"]),
-        AgentReadme.SkillMarkdown());
+    private AgentEnvironment Environment => new()
+    {
+        Os = AgentOs.Linux, Home = _home, AppData = Path.Combine(_home, ".config"), ManifestFile = Path.Combine(_home, "valbera", "agents.json")
+    };
+
+    private AgentInstaller Installer() => new(Environment, new McpServerCommand("/opt/valbera/lordaza", ["mcp"]), AgentReadme.SkillMarkdown());
 
     private string Write(string relative, string text)
     {
@@ -34,19 +38,31 @@ public class AgentInstallTests : IDisposable
         => installer.PlanInstall([new AgentSelection(agent, [kind])]);
 
     [Fact]
-    public void Install_then_uninstall_leaves_a_json_config_as_it_was()
+    public async Task Agent_install_then_uninstall_leaves_a_json_config_as_it_was()
     {
         const string original = "{\n  // mine\n  \"theme\": \"dark\",\n  \"mcpServers\": {\n    \"other\": { \"command\": \"other\" }\n  }\n}\n";
         var file = Write(".cursor/mcp.json", original);
-        var installer = Installer();
+        AgentCommand.EnvironmentOverride = Environment;
+        AgentCommand.McpCommandOverride = new McpServerCommand("/opt/valbera/lordaza", ["mcp"]);
+        try
+        {
+            var (exit, stdout, _) = await Lordaza.RunAsync("agent", "install", "--agent", "cursor", "--yes", "--json");
+            Assert.Equal(0, exit);
+            using (var document = JsonDocument.Parse(stdout))
+                Assert.True(document.RootElement.GetProperty("saved").GetBoolean());
+            Assert.Contains("\"valbera\"", File.ReadAllText(file));
+            Assert.Contains("\"other\"", File.ReadAllText(file));
 
-        Run(installer, Add(installer, "cursor", AgentIntegrationKind.Mcp));
-        Assert.Equal(IntegrationState.Installed, installer.Inspect().Single(s => s.Agent.Id == "cursor").Mcp!.State);
-        Assert.Contains("\"other\"", File.ReadAllText(file));
-
-        Run(installer, installer.PlanUninstall(["cursor"]));
-        Assert.Equal(original, File.ReadAllText(file));
-        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(file)!, "*.bak*"));
+            (exit, _, _) = await Lordaza.RunAsync("agent", "uninstall", "--agent", "cursor", "--yes", "--json");
+            Assert.Equal(0, exit);
+            Assert.Equal(original, File.ReadAllText(file));
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(file)!, "*.bak*"));
+        }
+        finally
+        {
+            AgentCommand.EnvironmentOverride = null;
+            AgentCommand.McpCommandOverride = null;
+        }
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using System.Text.Json;
 using StandInServer;
 using Valbera.Core;
 using Valbera.Core.Settings;
@@ -54,28 +55,33 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task A_release_whose_signature_fails_is_refused_and_nothing_is_left()
+    public async Task Update_refuses_a_newer_release_whose_signature_fails_and_leaves_nothing()
     {
-        // The shipped key: the stand-in's signature does not verify with it.
-        var (server, updates) = await StartAsync("98.0.0.2");
-        await using var _ = server;
+        // The CLI trusts only the shipped key: the stand-in's signature does not verify with it.
+        var (server, _) = await StartAsync("98.0.0.2");
+        await using var _s = server;
 
-        var latest = await updates.GetLatestVersion();
-        var e = await Assert.ThrowsAsync<InvalidDataException>(() => updates.DownloadUpdate(latest, new Progress<int>()));
+        var (exit, stdout, _) = await Lordaza.RunAsync("update", "--json");
 
-        Assert.Contains("not signed", e.Message);
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), latest.Url.Split('/').Last())));
+        Assert.Equal(1, exit);
+        using var document = JsonDocument.Parse(stdout);
+        Assert.Equal("error", document.RootElement.GetProperty("status").GetString());
+        Assert.Contains("not signed", document.RootElement.GetProperty("error").GetProperty("message").GetString());
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "Valbera-98.0.0.2-*"));
     }
 
     [Fact]
-    public async Task The_same_version_offers_no_update()
+    public async Task Update_with_no_newer_release_says_so()
     {
-        var (server, updates) = await StartAsync(CoreUtils.GetApplicationVersion().ToString());
-        await using var _ = server;
+        var (server, _) = await StartAsync(CoreUtils.GetApplicationVersion().ToString());
+        await using var _s = server;
 
-        var (shouldUpdate, latest) = await updates.ShouldUpdate();
+        var (exit, stdout, _) = await Lordaza.RunAsync("update", "--json");
 
-        Assert.False(shouldUpdate);
-        Assert.Equal(EnmMajorPartUpdated.LessOrEqual, latest.GetMajorPartUpdated());
+        Assert.Equal(0, exit);
+        using var document = JsonDocument.Parse(stdout);
+        Assert.False(document.RootElement.GetProperty("installed").GetBoolean());
+        Assert.False(document.RootElement.TryGetProperty("updateAvailable", out _));
+        Assert.Equal("The latest version of Valbera is already installed on this machine.", document.RootElement.GetProperty("message").GetString());
     }
 }
