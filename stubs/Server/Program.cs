@@ -13,5 +13,6 @@ app.MapGroup("license").MapLicenseRoutes();
 var manifests = builder.Configuration["manifests"] ?? MetaRoutes.DefaultManifestFolder;
 app.MapGroup("meta").MapMetaRoutes(manifests);
 app.MapGroup("search").MapSearchRoutes(manifests);
+app.MapGroup("release").MapReleaseRoutes();
 
 app.Run();
