@@ -64,10 +64,8 @@ namespace Valbera.CLI
 			new AccountCommand(),
 			new UpgradeCommand(),
 			new LoginCommand(),
-			// 'agent' and 'mcp' are left out of the build until Core's agent integration is written
-			// (see the csproj's Compile Remove list).
-			// new AgentCommand(),
-			// new Valbera.CLI.Mcp.McpCommand()
+			new AgentCommand(),
+			new Valbera.CLI.Mcp.McpCommand()
 		};
 
 		public static RootCommand Build(CliHost host, out ConvertCommand convert)

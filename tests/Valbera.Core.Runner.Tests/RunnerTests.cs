@@ -11,8 +11,8 @@ using Valbera.Integration;
 namespace Valbera.Core.Runner.Tests;
 
 /// <summary>
-/// Jobs of the stand-in plugin (stubs/Plugin), downloaded from the plugin feed stand-in on a free loopback port and
-/// loaded by NugetPackagePluginLoader. Every run starts behind the licence checks: the cost check of Prepare and the
+/// Jobs of the stand-in plugin (stubs/Plugin), offered by the meta stand-in, downloaded from the plugin feed stand-in
+/// (both on a free loopback port) and loaded by NugetPackagePluginLoader. Every run starts behind the licence checks: the cost check of Prepare and the
 /// node each step is metered as are not called; the test runs the steps, the save and the failure as the job loop does.
 /// </summary>
 public class RunnerTests : IAsyncLifetime
@@ -29,6 +29,7 @@ public class RunnerTests : IAsyncLifetime
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         _server = builder.Build();
+        _server.MapGroup("meta").MapMetaRoutes(MetaRoutes.DefaultManifestFolder);
         _server.MapGroup("nuget").MapPluginFeedRoutes();
         await _server.StartAsync();
 
@@ -56,7 +57,7 @@ public class RunnerTests : IAsyncLifetime
     {
         var recipe = new Recipe { Sequence = commands.Select(e => (IRecipeStep)new RecipeStep { Command = e }).ToList() };
         var errors = new List<Exception>();
-        var manager = new LocalPluginManager((_, e) => errors.Add(e), null, Path.Combine(AppContext.BaseDirectory, "Valbera.Plugin.Text.xml"));
+        var manager = new CloudPluginManager((_, e) => errors.Add(e), ValberaServiceProvider.Current.HttpClientFactory, _server.Urls.First() + "/meta");
         var blueprint = await manager.GetBlueprintAsync(recipe, ["txt"], null);
         Assert.Empty(errors);
 
