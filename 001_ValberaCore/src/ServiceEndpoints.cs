@@ -46,14 +46,15 @@ public static class ServiceEndpoints
     /// <summary>
     /// These defaults repeat the production constants; changing one without the other makes
     /// IsOverridden report true on a default host.
+    /// VALBERA_NUGET_URL, VALBERA_CDN_URL, VALBERA_SEARCH_URL, VALBERA_RELEASE_URL and VALBERA_API_URL point
+    /// them elsewhere (the stand-ins on this machine).
     /// </summary>
-    public static string NugetUrl { get; set; } = "https://nuget.products.example/nuget";
-    public static string CdnUrl { get; set; } = "https://cdn.products.example";
-    public static string SearchUrl { get; set; } = "https://search.products.example";
-    /// <summary>VALBERA_RELEASE_URL points the release feed elsewhere (the stand-in on this machine).</summary>
+    public static string NugetUrl { get; set; } = Environment.GetEnvironmentVariable("VALBERA_NUGET_URL") ?? "https://nuget.products.example/nuget";
+    public static string CdnUrl { get; set; } = Environment.GetEnvironmentVariable("VALBERA_CDN_URL") ?? "https://cdn.products.example";
+    public static string SearchUrl { get; set; } = Environment.GetEnvironmentVariable("VALBERA_SEARCH_URL") ?? "https://search.products.example";
     public static string ReleaseUrl { get; set; } = Environment.GetEnvironmentVariable("VALBERA_RELEASE_URL") ?? "https://release.products.example";
     /// <summary>The conversion service that runs cloud skills.</summary>
-    public static string ApiUrl { get; set; } = ProductionApiUrl;
+    public static string ApiUrl { get; set; } = Environment.GetEnvironmentVariable("VALBERA_API_URL") ?? ProductionApiUrl;
 
     // The hosts a plugin archive may name — the current host, and the two it was served from.
     private static readonly string[] CdnHosts = [
