@@ -69,4 +69,14 @@ public class McpServerTests
         Assert.Equal(-32602, (int)answers[2]["error"]!["code"]!);
         Assert.NotNull(answers[2]["error"]!["data"]!["hint"]);
     }
+
+    [Fact]
+    public async Task ToolsRunTheCliOnTheMcpSurface()
+    {
+        var run = await new CliProcessRunner().RunAsync(["version", "--json"], new McpCallContext { ClientName = "claude-code" }, null, CancellationToken.None);
+
+        Assert.Equal(0, run.ExitCode);
+        var document = JsonNode.Parse(run.Stdout)!;
+        Assert.Equal("mcp", (string?)document["surface"]);
+    }
 }
