@@ -61,6 +61,67 @@ public static class Registry
         _settingsService.Preload();
     }
 
+    /// <summary>
+    /// Registers the services the view models resolve through the locator; runs after
+    /// <see cref="StartEarly"/>.
+    /// </summary>
+    public static void Start(ProgramArgs args)
+    {
+        var services = Locator.CurrentMutable;
+        SetupLogging(services, args);
+
+        var httpClientFactory = new Microsoft.Extensions.DependencyInjection.ServiceCollection().GetHttpClientFactory();
+        var licenseService = new LicenseService(Core.Properties.Resources.LicenseSecret, args.LicenseUrl ?? ServiceEndpoints.LicenseUrl, httpClientFactory)
+        {
+            Identity = new ClientIdentity("gui", "app", null, null)
+        };
+        var activationService = new ActivationService(_settingsService, licenseService, _platformService);
+        var telemetryService = new PostHogTelemetryService(_settingsService, activationService);
+        var fontResolver = _platformService.GetFontResolver();
+        var metaUrl = args.MetaUrl ?? ServiceEndpoints.MetaUrl;
+        AbstractPluginManager pluginManager = args.LoadPlugin != null || args.BlueprintPath != null
+            ? new LocalPluginManager(PluginExceptionHandler, args.LoadPlugin, args.BlueprintPath)
+            : new CloudPluginManager(PluginExceptionHandler, httpClientFactory, metaUrl);
+        var cloudConcentService = new DenyingCloudConcentService();
+        var showLoading = new IgnoreShowLoading();
+        var recipeExecutorFactory = new RecipeExecutorFactory(activationService, pluginManager, showLoading, telemetryService,
+            licenseService, fontResolver, _settingsService, cloudConcentService, args.ForceCloud);
+        var pluginDependencies = new PluginDependencyResolver(httpClientFactory) { Telemetry = telemetryService };
+        ValberaServiceProvider.Current.Register(fontResolver, httpClientFactory, new RecipeExecutorHelper(recipeExecutorFactory), pluginDependencies);
+
+        services.RegisterConstant(args);
+        services.RegisterConstant(new SessionData());
+        services.RegisterConstant(_platformService);
+        services.RegisterConstant<ISettingsService>(_settingsService);
+        services.RegisterConstant(httpClientFactory);
+        services.RegisterConstant(httpClientFactory.CreateClient());
+        services.RegisterConstant<ILicenseService>(licenseService);
+        services.RegisterConstant<ICreditService>(licenseService);
+        services.RegisterConstant<IActivationService>(activationService);
+        services.RegisterConstant<ITelemetryService>(telemetryService);
+        services.RegisterConstant<IUpdateService>(new UpdateService(_settingsService, httpClientFactory));
+        services.RegisterConstant(pluginManager);
+        services.RegisterConstant<IPluginDependencyResolver>(pluginDependencies);
+        services.RegisterConstant(fontResolver);
+        services.RegisterConstant(_platformService.GetHotkeyVerifier());
+        services.RegisterConstant<ICloudConcentService>(cloudConcentService);
+        services.RegisterConstant(recipeExecutorFactory);
+        services.RegisterConstant<IMessageBoxService>(new MessageBoxService());
+        services.RegisterConstant<ILocalizerService>(new LocalizerService());
+        services.RegisterConstant<IRecipeParserService>(new RecipeParserService(metaUrl, httpClientFactory));
+        services.RegisterConstant<ISkillRatingsService>(new SkillRatingsService(metaUrl, httpClientFactory));
+        services.RegisterConstant<ICommandRecommendationsService>(new CommandRecommendationsService(metaUrl, httpClientFactory));
+        services.RegisterConstant<ICommandInterestsService>(new CommandInterestsService(metaUrl, httpClientFactory));
+        services.RegisterConstant<IBannerService>(new BannerService(metaUrl, httpClientFactory));
+
+        var recipeManager = new RecipeManager();
+        services.RegisterConstant(recipeManager);
+        services.RegisterConstant(new HotkeyManager());
+        services.RegisterConstant(new ShortcutManager(_platformService.GetShortcutService()));
+        services.RegisterConstant(new TriggerFolderManager(_platformService.GetTriggerFolderService(), recipeManager, _platformService));
+        services.RegisterConstant(new VirtualPrinterManager(_platformService.GetVirtualPrinterService()));
+    }
+
     private static void SetupLogging(IMutableDependencyResolver services, ProgramArgs args)
     {
         // File logging is opt-in: with no log file argument, no logger is registered at all.

@@ -30,20 +30,22 @@ public class InternetObservable : IObservable<bool>
         _httpClientFactory = httpClientFactory;
     }
 
+    /// <summary>
+    /// Hosts are tried in order and the first success ends the check, so one reachable host is
+    /// enough. The start points it elsewhere (a server on this machine) when a setting says so.
+    /// </summary>
+    public static string[] Urls { get; set; } =
+    {
+        "https://www.google.com",
+        "https://www.facebook.com",
+        "https://www.microsoft.com"
+    };
+
     private async Task<bool> HasInternetConnectionAsync()
     {
-        // Hosts are tried in order and the first success ends the check, so one reachable host is
-        // enough.
-        var urls = new[]
-        {
-            "https://www.google.com",
-            "https://www.facebook.com",
-            "https://www.microsoft.com"
-        };
-
         var client = _httpClientFactory.CreateDefault();
 
-        foreach (var url in urls)
+        foreach (var url in Urls)
         {
             try
             {
