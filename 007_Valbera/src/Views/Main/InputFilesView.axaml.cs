@@ -17,7 +17,7 @@ using Valbera.Views.Shared;
 
 namespace Valbera.Views.Main;
 
-public class InputFilesView : ReactiveUserControl<InputFilesViewModel>
+public partial class InputFilesView : ReactiveUserControl<InputFilesViewModel>
 {
     public InputFilesView()
     {
@@ -26,17 +26,5 @@ public class InputFilesView : ReactiveUserControl<InputFilesViewModel>
         // The empty block still registers activation, which ReactiveUI requires before it
         // activates an activatable view model.
         this.WhenActivated(disposables => { });
-    }
-
-    /// <summary>
-    /// Passing false skips loading the markup, leaving the control empty.
-    /// </summary>
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -8,14 +8,8 @@ using Valbera.ViewModels.Main.Matches;
 
 namespace Valbera.Views.Main
 {
-    public class MatchesView : ReactiveUserControl<MatchesViewModel>
+    public partial class MatchesView : ReactiveUserControl<MatchesViewModel>
     {
-        /// <summary>
-        /// Set from the name scope after XAML loads; stays null if no ListBox named "Categories"
-        /// exists or the control has no name scope yet.
-        /// </summary>
-        internal ListBox Categories;
-
         public MatchesView()
         {
             InitializeComponent();
@@ -25,15 +19,6 @@ namespace Valbera.Views.Main
             this.WhenActivated(disposables =>
             {
             });
-        }
-
-        [MemberNotNull(nameof(Categories))]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
-            Categories = this.FindNameScope()?.Find<ListBox>("Categories");
         }
     }
 }

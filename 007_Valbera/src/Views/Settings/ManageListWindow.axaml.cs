@@ -9,7 +9,7 @@ using ReactiveUI.Avalonia;
 
 namespace Valbera.Views.Settings
 {
-    public class ManageListWindow : ReactiveChildWindow<ManageListWindowViewModel>
+    public partial class ManageListWindow : ReactiveChildWindow<ManageListWindowViewModel>
     {
         public ManageListWindow()
         {
@@ -18,16 +18,6 @@ namespace Valbera.Views.Settings
             this.WhenActivated(disposables =>
             {
             });
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Valbera.Views.Shared;
 
 using System.Windows.Input;
 
-public class NavigationBar : ContentControl
+public partial class NavigationBar : ContentControl
 {
     public static readonly DirectProperty<NavigationBar, ICommand?> BackCommandProperty =
         AvaloniaProperty.RegisterDirect<NavigationBar, ICommand?>(nameof(BackCommand),
@@ -31,15 +31,5 @@ public class NavigationBar : ContentControl
     public NavigationBar()
     {
         InitializeComponent();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

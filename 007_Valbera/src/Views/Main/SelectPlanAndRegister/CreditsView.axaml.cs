@@ -10,7 +10,7 @@ using ViewModels.Main.SelectPlanAndRegister;
 /// Code-behind for the credit package picker; the view model type argument must match
 /// x:TypeArguments in the XAML.
 /// </summary>
-public class CreditsView : ReactiveUserControl<Valbera.ViewModels.Main.SelectPlanAndRegister.CreditsViewModel>
+public partial class CreditsView : ReactiveUserControl<Valbera.ViewModels.Main.SelectPlanAndRegister.CreditsViewModel>
 {
     public CreditsView()
     {
@@ -20,16 +20,5 @@ public class CreditsView : ReactiveUserControl<Valbera.ViewModels.Main.SelectPla
     private void InitializeComponent()
 {
     AvaloniaXamlLoader.Load(this);
-}
-/// <summary>
-/// Public overload mirrors the generated loader signature; passing false skips loading the XAML
-/// entirely.
-/// </summary>
-public void InitializeComponent(bool loadXaml = true)
-{
-if (loadXaml)
-{
-AvaloniaXamlLoader.Load(this);
-}
 }
 }

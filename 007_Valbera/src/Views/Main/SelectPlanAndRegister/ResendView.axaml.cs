@@ -7,21 +7,10 @@ namespace Valbera.Views.Main.SelectPlanAndRegister;
 /// <summary>
 /// View for requesting the activation code again; its XAML binds to ResendViewModel.
 /// </summary>
-public class ResendView : ReactiveUserControl<ResendViewModel>
+public partial class ResendView : ReactiveUserControl<ResendViewModel>
 {
     public ResendView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Passing false skips loading the XAML, leaving the control without its markup.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

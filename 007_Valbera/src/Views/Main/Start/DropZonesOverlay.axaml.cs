@@ -10,7 +10,7 @@ namespace Valbera.Views.Main.Start;
 /// An overlay UserControl that provides global drop zones.
 /// It binds specific drop zones to six recommended actions from the data context.
 /// </summary>
-public class DropZonesOverlay : UserControl
+public partial class DropZonesOverlay : UserControl
 {
     /// <summary>
     /// Backing field for the command to execute when a file is dropped.
@@ -41,15 +41,5 @@ public class DropZonesOverlay : UserControl
     public DropZonesOverlay()
     {
         InitializeComponent();
-    }
-
-    [ExcludeFromCodeCoverage]
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -10,23 +10,10 @@ namespace Valbera.Views.Parameters.Struct;
 /// <summary>
 /// Markup bindings aren't compiled, so renamed view-model members fail only at runtime.
 /// </summary>
-public class StructParameterView : ReactiveUserControl<StructParameterViewModel>
+public partial class StructParameterView : ReactiveUserControl<StructParameterViewModel>
 {
     public StructParameterView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// With false, the markup isn't loaded and the control stays empty.
-    /// </summary>
-    public void InitializeComponent(
-        bool loadXaml = true
-    )
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }
