@@ -29,10 +29,6 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
     /// </summary>
     private const string MonoFontFamily = "Cascadia Mono,Consolas,Menlo,DejaVu Sans Mono,monospace";
 
-    public AgentsWindow() {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole tree in code. All three steps sit in grid row 1 and are shown or hidden by
     /// the view model's Step, so only one is visible at a time while header and footer stay fixed.

@@ -18,11 +18,6 @@ namespace Valbera.Views.Agents;
 /// </summary>
 public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
 {
-    public AgentsWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Wires the window to the viewmodel. Persists the integrated agent list
     /// when it differs from the stored one and invalidates the presence cache.

@@ -13,27 +13,18 @@ using Valbera.Theme.Controls;
 using Valbera.Theme.ReactiveUi;
 using Valbera.ViewModels.Agents;
 using Path = Avalonia.Controls.Shapes.Path;
+using HyperlinkButton = Valbera.Theme.Controls.HyperlinkButton;
 
 namespace Valbera.Views.Agents;
 
 public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
 {
-    public AgentsWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Every row is built in code through BuildAgentRow; the second argument asks Avalonia to reuse
     /// built rows, and all values arrive through bindings to the row's DataContext.
     /// </summary>
     public static IDataTemplate AgentRowTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildAgentRow(), true);
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static Control BuildAgentRow()
     {

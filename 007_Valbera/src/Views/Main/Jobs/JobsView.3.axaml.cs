@@ -25,14 +25,6 @@ namespace Valbera.Views.Main.Jobs;
 
 public partial class JobsView : ReactiveUserControl<JobsViewModel>
 {
-    public JobsView()
-    {
-        InitializeComponent();
-        // Resources, the template and the style are added after InitializeComponent so they exist
-        // before any JobFileViewModel is templated.
-        AddFileListingResources();
-    }
-
     private void AddFileListingResources()
     {
         Resources["ViewerPlayGeometry"] = StreamGeometry.Parse("M8,5.5V18.5L18.5,12Z");

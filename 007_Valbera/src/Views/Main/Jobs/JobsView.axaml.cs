@@ -21,6 +21,7 @@ namespace Valbera.Views.Main.Jobs;
 /// </summary>
 public partial class JobsView : ReactiveUserControl<JobsViewModel>
 {
+    private DataGrid JobsDataGrid => this.FindControl<DataGrid>("JobsDataGrid")!;
     private bool _following = true;
     private JobViewModel? _lastTarget;
 
@@ -30,6 +31,8 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
     public JobsView()
     {
         InitializeComponent();
+        InitializeLayout();
+        AddFileListingResources();
 
         // Registered for tunnel and bubble with handledEventsToo, so wheel input the grid marks
         // handled still stops following.

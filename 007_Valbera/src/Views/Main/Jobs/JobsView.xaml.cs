@@ -22,14 +22,6 @@ namespace Valbera.Views.Main.Jobs
 {
     public partial class JobsView : ReactiveUserControl<JobsViewModel>
     {
-        public JobsView()
-        {
-            InitializeComponent();
-            this.WhenActivated(disposables =>
-            {
-            });
-        }
-
         private static TemplateSwitch BuildStatusSwitch()
         {
             var statusSwitch = new TemplateSwitch
