@@ -1,5 +1,3 @@
-using Valbera.Controls;
-using Valbera.ViewModels.Main.Outputs;
 
 namespace Valbera
 {

@@ -11,7 +11,6 @@ using Valbera.Core.Recipes;
 using Valbera.Integration;
 using Valbera.Platform;
 using Valbera.Theme.Controls.MessageBox;
-using Valbera.Theme.Controls.Wizard;
 using ReactiveUI;
 using Splat;
 

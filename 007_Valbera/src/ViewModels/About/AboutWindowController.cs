@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Valbera.Core;
 using Valbera.Core.Activations;
 using Valbera.Platform;
-using Valbera.Platform.Custom;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Valbera.Core.Properties;

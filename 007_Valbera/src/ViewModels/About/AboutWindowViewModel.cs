@@ -4,7 +4,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using Valbera.Core;
 using Valbera.Core.Activations;
-using Valbera.Core.Services;
 using ReactiveUI;
 using Valbera.Utils;
 

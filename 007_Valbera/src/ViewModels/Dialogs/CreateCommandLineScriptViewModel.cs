@@ -1,4 +1,3 @@
-using Valbera.Core.Models;
 using Valbera.Theme.Controls.MessageBox;
 using ReactiveUI.SourceGenerators;
 

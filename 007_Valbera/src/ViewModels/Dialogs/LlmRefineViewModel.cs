@@ -2,7 +2,6 @@ using System.Reactive;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Splat;
-using ValberaModel;
 using Valbera.Theme.Controls.MessageBox;
 using Valbera.Theme.Utils;
 using Valbera.ViewModels.Input;

@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 using Valbera.Core;
-using Valbera.Core.Ui;
 using Valbera.Integration;
 using Valbera.Integration.Utils;
 using Valbera.Theme.Utils;

@@ -1,8 +1,5 @@
-using Valbera.Core.Plugins.Manifests.Converters;
-using Valbera.Core.Plugins.Threads;
 using Valbera.Core.Recipes;
 using Valbera.Integration;
-using Valbera.Theme.ViewModels;
 
 namespace Valbera.ViewModels.Input
 {

@@ -14,7 +14,6 @@ using Valbera.Services;
 using Valbera.Services.Platform;
 using Valbera.Theme.Controls.MessageBox;
 using Valbera.Utils;
-using Valbera.Utils.Extensions;
 using Valbera.ViewModels.Main;
 using Valbera.ViewModels.Menu;
 using ReactiveUI;

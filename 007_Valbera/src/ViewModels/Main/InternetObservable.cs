@@ -5,13 +5,7 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Threading;
 using System.Threading.Tasks;
-using Valbera.Core.Files;
 using Valbera.Core.Plugins;
-using Valbera.Core.Processes;
-using Valbera.Core.Processing;
-using Valbera.Core.Railroad.Events.Node;
-using Valbera.Core.Railroad.Events.Process;
-using Valbera.Core.Railroad.Events.Task;
 using Valbera.Integration;
 
 namespace Valbera.ViewModels.Main;

@@ -7,11 +7,6 @@ using DynamicData;
 using ReactiveUI;
 using Valbera.Core;
 using Valbera.Core.Plugins;
-using Valbera.Core.Railroad.Events;
-using Valbera.Core.Railroad.Events.Node;
-using Valbera.Theme.Graphics.Controls.TreeView;
-using Valbera.ViewModels.Graphics.Controls;
-using Valbera.Theme.Controls.ProcessGroupEdit;
 
 namespace Valbera.ViewModels.Menu;
 

@@ -1,7 +1,6 @@
 using Valbera.Integration;
 using Valbera.Integration.Preview;
 using Valbera.Theme.Helpers;
-using Valbera.Theme.ViewModels;
 
 namespace Valbera.ViewModels.Parameters;
 

@@ -12,7 +12,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Valbera.Theme;
 using Valbera.Theme.ReactiveUi;
-using Valbera.Theme.ViewModelInstaller;
 using Valbera.ViewModels.Agents;
 using ReactiveUI;
 using System;

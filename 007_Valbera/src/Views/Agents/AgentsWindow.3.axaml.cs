@@ -3,12 +3,10 @@ using Avalonia;
 using Avalonia.Controls;
 using Valbera.Core.Activations;
 using Valbera.Core.Agents;
-using Valbera.Core.Browser;
 using Valbera.Core.Settings;
 using Valbera.Theme.ReactiveUi;
 using Valbera.ViewModels;
 using Valbera.ViewModels.Agents;
-using Valbera.ViewModels.Diagnostics;
 using Valbera.ViewModels.Input;
 
 namespace Valbera.Views.Agents;

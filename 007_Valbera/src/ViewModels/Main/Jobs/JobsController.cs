@@ -14,7 +14,6 @@ using Valbera.Core.Plugins;
 using Valbera.Core.Recipes;
 using Valbera.Core.Settings;
 using Valbera.Core.Telemetry;
-using Valbera.Core.Telemetry.Data;
 using Valbera.Integration;
 using Valbera.Integration.Exceptions;
 using Valbera.Integration.Utils;

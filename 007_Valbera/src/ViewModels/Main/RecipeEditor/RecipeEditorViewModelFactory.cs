@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Valbera.Core;
 using Valbera.Core.Activations;
 using Valbera.Core.Annotations;
-using Valbera.Core.Matching;
 using Valbera.Core.Plugins;
 using Valbera.Core.Recipes;
 using Valbera.Core.Search;

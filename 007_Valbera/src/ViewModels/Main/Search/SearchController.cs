@@ -6,7 +6,6 @@ using Valbera.Core.Telemetry;
 using Valbera.Integration;
 using Valbera.Integration.Meta;
 using Valbera.Services;
-using Valbera.Theme.Controls.FormField;
 using Valbera.Theme.Controls.MessageBox;
 using Valbera.Theme.Controls.SearchControl;
 using Valbera.Theme.Controls.SuggestionControl;

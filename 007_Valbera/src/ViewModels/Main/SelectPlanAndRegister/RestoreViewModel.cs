@@ -1,11 +1,6 @@
 using Avalonia.Media.Imaging;
-using Valbera.CoordinatorApi;
 using Valbera.Core.Activations;
-using Valbera.Core.Processors;
-using Valbera.Models;
 using Valbera.Platform;
-using Valbera.Platform.Common;
-using Valbera.RemoteActions;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using System;

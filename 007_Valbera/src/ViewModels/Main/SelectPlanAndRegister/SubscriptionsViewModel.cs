@@ -5,7 +5,6 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Valbera.Configuration;
 using Valbera.Core.Activations;
 using Valbera.Core.Telemetry;
 using Valbera.License.Client;

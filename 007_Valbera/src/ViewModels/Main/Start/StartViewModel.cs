@@ -7,7 +7,6 @@ using Valbera.Core.Recipes;
 using Valbera.Theme.ReactiveUi.Routing;
 using Valbera.Utils;
 using Valbera.ViewModels.Banners;
-using Valbera.ViewModels.Main.Convert;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 

@@ -2,9 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia.Layout;
 using ReactiveUI.SourceGenerators;
 using Valbera.Core;
-using Valbera.Core.Controller;
 using Valbera.Core.Plugins.Manifests.Parameters.Alignment;
-using Valbera.Theme.Graphics;
 
 namespace Valbera.ViewModels.Parameters.Alignment;
 

@@ -1,10 +1,8 @@
 using Avalonia.Layout;
 using ReactiveUI.SourceGenerators;
 using Valbera.Core;
-using Valbera.Core.Controller;
 using Valbera.Core.Plugins.Manifests.Parameters.Check;
 using Valbera.Core.Plugins.Manifests.Parameters.Color;
-using Valbera.Theme.Graphics;
 
 namespace Valbera.ViewModels.Parameters.Check;
 

@@ -5,7 +5,6 @@ using Avalonia.Threading;
 using Valbera.Core.Plugins.Manifests.Parameters.Crop;
 using Valbera.Integration.Preview;
 using Valbera.Integration.Preview.Image;
-using Valbera.Integration.Preview.MediaStream;
 using Valbera.Theme.Controls.CropEditor;
 using Valbera.Theme.Helpers;
 using DynamicData.Binding;

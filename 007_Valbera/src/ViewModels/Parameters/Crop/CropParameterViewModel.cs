@@ -2,12 +2,10 @@ using System.Reactive.Subjects;
 using Avalonia.Layout;
 using ReactiveUI.SourceGenerators;
 using Valbera.Core;
-using Valbera.Core.Controller;
 using Valbera.Core.Plugins.Manifests.Parameters.Check;
 using Valbera.Core.Plugins.Manifests.Parameters.Color;
 using Valbera.Core.Plugins.Manifests.Parameters.Crop;
 using Valbera.Theme.Controls.CropEditor;
-using Valbera.Theme.Graphics;
 using Valbera.Theme.Helpers;
 
 namespace Valbera.ViewModels.Parameters.Crop;

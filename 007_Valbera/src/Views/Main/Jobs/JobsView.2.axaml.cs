@@ -13,7 +13,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Xaml.Interactions.Core;
 using Avalonia.Xaml.Interactivity;
-using Valbera.Models.Main.Jobs.Tasks;
 using Valbera.Theme.Behaviors;
 using Valbera.Theme.Controls;
 using Valbera.Theme.Helpers;

@@ -9,7 +9,7 @@ namespace Valbera.Views.Main.Start;
 /// <summary>
 /// View for StartViewModel; layout and bindings are defined in the XAML file.
 /// </summary>
-public class StartView : ReactiveUserControl<StartViewModel>
+public partial class StartView : ReactiveUserControl<StartViewModel>
 {
     public StartView()
     {

@@ -6,7 +6,7 @@ namespace Valbera.Views.Parameters.Check;
 /// <summary>
 /// Checkbox editor; the checkbox shows Title, so the header beside it hides its own title.
 /// </summary>
-public class CheckParameterView : ReactiveUserControl<CheckParameterViewModel>
+public partial class CheckParameterView : ReactiveUserControl<CheckParameterViewModel>
 {
     public CheckParameterView()
     {

@@ -7,7 +7,7 @@ namespace Valbera.Views.Parameters.Color;
 /// Editor for a color parameter; its markup binds SelectedColor two-way to Value, so picks update
 /// the view model.
 /// </summary>
-public class ColorParameterView : ReactiveUserControl<ColorParameterViewModel>
+public partial class ColorParameterView : ReactiveUserControl<ColorParameterViewModel>
 {
     public ColorParameterView()
     {

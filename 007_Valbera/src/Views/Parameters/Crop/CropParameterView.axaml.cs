@@ -3,7 +3,6 @@ using System.Reactive.Disposables.Fluent;
 using Avalonia.Controls;
 using Valbera.Theme.Controls.CropEditor;
 using Valbera.Theme.Helpers;
-using Valbera.Theme.Services;
 using Valbera.ViewModels.Parameters.Crop;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using Valbera.Core;
 using Valbera.Integration.Preview.FromToIcon;
-using Valbera.ViewModels.Main.RecipeEditor.Previews.Information;
 using Valbera.ViewModels.Main.RecipeEditor.Steps;
 
 namespace Valbera.ViewModels.Main.RecipeEditor.Previews.FromToIcon;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Avalonia.Threading;
 using Valbera.Core;
-using Valbera.Core.Drivers;
 using Valbera.Integration.Preview.Property;
 using Valbera.ViewModels.Main.RecipeEditor.Steps;
 
