@@ -96,6 +96,7 @@ public static class Registry
         services.RegisterConstant<ICreditService>(licenseService);
         services.RegisterConstant<IActivationService>(activationService);
         services.RegisterConstant<ITelemetryService>(telemetryService);
+        services.RegisterConstant(new TelemetrySearchRecorder(telemetryService));
         services.RegisterConstant<IUpdateService>(new UpdateService(_settingsService, httpClientFactory));
         services.RegisterConstant(pluginManager);
         services.RegisterConstant<IPluginDependencyResolver>(pluginDependencies);
