@@ -115,6 +115,7 @@ public static class Registry
         var recipeManager = new RecipeManager();
         services.RegisterConstant(recipeManager);
         services.RegisterConstant(new HotkeyManager());
+        services.RegisterConstant(new CliAliasManager(_platformService.GetCliAliasService()));
         services.RegisterConstant(new ShortcutManager(_platformService.GetShortcutService()));
         services.RegisterConstant(new TriggerFolderManager(_platformService.GetTriggerFolderService(), recipeManager, _platformService));
         services.RegisterConstant(new VirtualPrinterManager(_platformService.GetVirtualPrinterService()));

@@ -111,7 +111,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
     public bool ShowJobsProgress => JobsCount > 2;
     
     [Reactive]
-    public partial BannerViewModel? Banner { get; [MemberNotNull(nameof(field))] set; }
+    public partial BannerViewModel? Banner { get; set; }
     
     // commands
     

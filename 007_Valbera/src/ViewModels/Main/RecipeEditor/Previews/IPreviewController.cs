@@ -23,7 +23,7 @@ public interface IPreviewController {
     /// <summary>
     /// Mutated tells the caller whether the returned source was changed when mutate was set.
     /// </summary>
-    Task<(object? Result, bool Mutated)> GetPreviewSourceAsync(RecipeStepController stepController,
+    Task<(object? Source, bool Updated)> GetPreviewSourceAsync(RecipeStepController stepController,
         FileInput fileInput, ParameterModel parameterModel, Func<Size> previewSize, bool force, bool mutate, CancellationToken ct);
     void Abort();
 }
