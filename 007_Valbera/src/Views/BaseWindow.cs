@@ -27,7 +27,7 @@ namespace Valbera.Views
         {
             // Read once per activation. A ViewModel swapped in later is not tracked until the
             // window activates again.
-            var viewModel = ViewModel;
+            ViewModelBase viewModel = ViewModel;
             viewModel
                 .WhenAnyValue(x => x.IsBusy)
                 .Do(UpdateCursor)
