@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Metadata;
 using Valbera.Converters;
 using ReactiveUI.Avalonia;
-using StringHandler = Valbera.Resources.StringHandler;
 using Avalonia.Markup.Xaml.Templates;
 using Valbera.ViewModels.Main.Jobs;
 using Avalonia.Controls;

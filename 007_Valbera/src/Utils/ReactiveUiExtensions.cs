@@ -1,0 +1,39 @@
+using System;
+using System.Reactive.Disposables;
+using ReactiveUI.Binding;
+using ReactiveUI.Primitives.Concurrency;
+using ReactiveUI.Primitives.Disposables;
+using RxLinq = ReactiveUI.Primitives.LinqExtensions;
+
+namespace Valbera;
+
+/// <summary>
+/// ReactiveUI 26 runs on its own primitives: its schedulers (RxSchedulers) are sequencers and
+/// WhenActivated hands over a MultipleDisposable, where the app calls System.Reactive's ObserveOn and
+/// SubscribeOn and collects an activation's subscriptions in a CompositeDisposable. These take
+/// ReactiveUI's kinds and hand them to its own operators; being in the app's root namespace, they
+/// are found before System.Reactive's and ReactiveUI's.
+/// </summary>
+internal static class ReactiveUiExtensions
+{
+    public static IObservable<T> ObserveOn<T>(this IObservable<T> source, ISequencer sequencer) =>
+        RxLinq.ObserveOn(source, sequencer);
+
+    public static IObservable<T> SubscribeOn<T>(this IObservable<T> source, ISequencer sequencer) =>
+        RxLinq.SubscribeOn(source, sequencer);
+
+    /// <summary>Runs <paramref name="block"/> on each activation; what it adds is disposed on deactivation.</summary>
+    public static IDisposable WhenActivated(this IActivatableView view, Action<CompositeDisposable> block) =>
+        ViewForMixins.WhenActivated(view, (MultipleDisposable d) => d.Add(Collect(block)));
+
+    /// <inheritdoc cref="WhenActivated(IActivatableView, Action{CompositeDisposable})"/>
+    public static void WhenActivated(this IActivatableViewModel viewModel, Action<CompositeDisposable> block) =>
+        ViewForMixins.WhenActivated(viewModel, (MultipleDisposable d) => d.Add(Collect(block)));
+
+    private static CompositeDisposable Collect(Action<CompositeDisposable> block)
+    {
+        var disposables = new CompositeDisposable();
+        block(disposables);
+        return disposables;
+    }
+}
