@@ -16,7 +16,7 @@ public partial class PathInputWindowViewModel : ViewModelBase {
     }
     [Reactive] private string _lines = string.Empty;
     [Reactive] private ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> _loadCommand;
-    [ObservableAsProperty] private bool _loadEnabled;
+    [ObservableAsProperty] public partial bool LoadEnabled { get; }
 
     private PathInputWindowViewModel(
         InputController inputController
@@ -24,9 +24,9 @@ public partial class PathInputWindowViewModel : ViewModelBase {
         _inputController = inputController;
         // Whitespace-only text keeps LoadEnabled false, which matches Load, since Load would find
         // no paths in it.
-        this.WhenAnyValue(x => x.Lines)
+        _loadEnabledHelper = this.WhenAnyValue(x => x.Lines)
             .Select(e => e.Trim().Length > 0)
-            .ToProperty(this, e => e.LoadEnabled, out _loadEnabledHelper);
+            .ToProperty(this, e => e.LoadEnabled);
         LoadCommand = ReactiveCommand.CreateFromTask(Load);
     }
 

@@ -59,9 +59,9 @@ public partial class UrlInputWindowViewModel : ViewModelBase
         });
 
         // Submit is enabled only when the text has non-whitespace content; "  " gives false.
-        this.WhenAnyValue(x => x.Urls)
+        _submitEnabledHelper = this.WhenAnyValue(x => x.Urls)
             .Select(e => e.Trim().Length > 0)
-            .ToProperty(this, e => e.SubmitEnabled, out _submitEnabledHelper);
+            .ToProperty(this, e => e.SubmitEnabled);
     }
 
     public UrlInputWindowViewModel(string _, string urls) : this(_)

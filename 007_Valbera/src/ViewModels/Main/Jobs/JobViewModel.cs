@@ -69,16 +69,16 @@ public partial class JobViewModel : ViewModelBase
             this.RaisePropertyChanged(nameof(OutputFiles));
 
             // Normal counts as abortable alongside Running; Queued and Paused do not.
-            this
+            _isAbortableHelper = this
                 .WhenAnyValue(e => e.State)
                 .Select(e => e is JobStates.Normal or JobStates.Running)
-                .ToProperty(this, e => e.IsAbortable, out _isAbortableHelper)
+                .ToProperty(this, e => e.IsAbortable)
                 .DisposeWith(disposables);
 
-            this
+            _isProgressZeroHelper = this
                 .WhenAnyValue(e => e.Progress)
                 .Select(e => e == 0)
-                .ToProperty(this, e => e.IsProgressZero, out _isProgressZeroHelper)
+                .ToProperty(this, e => e.IsProgressZero)
                 .DisposeWith(disposables);
         });
     }

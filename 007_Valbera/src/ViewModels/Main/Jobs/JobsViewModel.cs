@@ -38,9 +38,9 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
             // IsJobsFinished is true only when JobsCount > 0 and JobsFinished >= JobsCount, e.g. 3
             // of 3. JobsCount is not reactive and is read only when JobsFinished changes, so set
             // it before progress starts counting.
-            this.WhenAnyValue(e => e.JobsFinished)
+            _isJobsFinishedHelper = this.WhenAnyValue(e => e.JobsFinished)
                 .Select(_ => JobsCount > 0 && !(JobsCount > JobsFinished))
-                .ToProperty(this, e => e.IsJobsFinished, out _isJobsFinishedHelper)
+                .ToProperty(this, e => e.IsJobsFinished)
                 .DisposeWith(disposables);
             
             // Fires OnFinished once each time the jobs become finished, and only if at least one

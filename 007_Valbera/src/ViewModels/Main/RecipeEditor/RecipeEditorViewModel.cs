@@ -220,12 +220,12 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             // announced again for bindings to see the new instance.
             this.RaisePropertyChanged(nameof(Inputs));
 
-            _inputController.InputCountObservable
-                .ToProperty(this, x => x.InputCount, out _inputCountHelper)
+            _inputCountHelper = _inputController.InputCountObservable
+                .ToProperty(this, x => x.InputCount)
                 .DisposeWith(disposables);
 
-            _inputController.InputFileTypeIdsObservable
-                .ToProperty(this, x => x.InputFileTypeIds, out _inputFileTypeIdsHelper)
+            _inputFileTypeIdsHelper = _inputController.InputFileTypeIdsObservable
+                .ToProperty(this, x => x.InputFileTypeIds)
                 .DisposeWith(disposables);
 
             // Keeps each step's StepIndex equal to its position in StepSource; the sort and
@@ -250,14 +250,14 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
                 .DisposeWith(disposables);
             this.RaisePropertyChanged(nameof(StepsWithConditionalSave));
             
-            StepSource.Connect()
+            _skillOrSearchStepCountHelper = StepSource.Connect()
                 .Select(_ => StepSource.Items.Count(e => e.Type is RecipeStepType.Skill or RecipeStepType.Search or RecipeStepType.Options))
-                .ToProperty(this, x => x.SkillOrSearchStepCount, out _skillOrSearchStepCountHelper)
+                .ToProperty(this, x => x.SkillOrSearchStepCount)
                 .DisposeWith(disposables);
             
-            StepSource.Connect()
+            _skillStepCountHelper = StepSource.Connect()
                 .Select(_ => StepSource.Items.Count(e => e.Type is RecipeStepType.Skill or RecipeStepType.Options))
-                .ToProperty(this, x => x.SkillStepCount, out _skillStepCountHelper)
+                .ToProperty(this, x => x.SkillStepCount)
                 .DisposeWith(disposables);
 
             // Credits are recalculated only when the ordered list of skill step ids actually
@@ -277,28 +277,28 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
                 })
                 .DisposeWith(disposables);
 
-            StepSource.Connect()
+            _hasFullSizedParamHelper = StepSource.Connect()
                 .AutoRefresh(x => x.HasFullSizedParam)
                 .Select(_ => StepSource.Items.Any(f => f.HasFullSizedParam))
-                .ToProperty(this, x => x.HasFullSizedParam, out _hasFullSizedParamHelper)
+                .ToProperty(this, x => x.HasFullSizedParam)
                 .DisposeWith(disposables);
 
-            StepSource.CountChanged
-                .ToProperty(this, x => x.StepCount, out _stepCountHelper)
+            _stepCountHelper = StepSource.CountChanged
+                .ToProperty(this, x => x.StepCount)
                 .DisposeWith(disposables);
 
             // The step list is shown when there are more than two steps, or when any step has a
             // full-sized parameter.
-            this.WhenAnyValue(x => x.StepCount, x => x.HasFullSizedParam)
+            _showStepsHelper = this.WhenAnyValue(x => x.StepCount, x => x.HasFullSizedParam)
                 .Select(x => x is { Item1: > 2 } or { Item2: true })
-                .ToProperty(this, x => x.ShowSteps, out _showStepsHelper)
+                .ToProperty(this, x => x.ShowSteps)
                 .DisposeWith(disposables);
 
             // SelectedStep is recomputed on a selection change and on any step-list change; the
             // merged -1 is only a trigger, the current SelectedIndex is read inside. An index
             // outside 0..Count-1 or an empty list yields null, so deleting the last step while it
             // is selected clears the selection rather than throwing.
-            this.WhenAnyValue(x => x.SelectedIndex).Merge(
+            _selectedStepHelper = this.WhenAnyValue(x => x.SelectedIndex).Merge(
                     StepSource.Connect().Select(_ => -1)
                 )
                 .Select(_ =>
@@ -310,12 +310,12 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
                     return StepSource.Items.ElementAt(SelectedIndex);
                 })
                 .DistinctUntilChanged()
-                .ToProperty(this, x => x.SelectedStep, out _selectedStepHelper)
+                .ToProperty(this, x => x.SelectedStep)
                 .DisposeWith(disposables);
             
-            StepSource.Connect()
+            _skillVerbHelper = StepSource.Connect()
                 .Select(_ => _controller.GetVerb())
-                .ToProperty(this, x => x.SkillVerb, out _skillVerbHelper)
+                .ToProperty(this, x => x.SkillVerb)
                 .DisposeWith(disposables);
 
             // Every zero from the input count pops back to the start screen, including one that

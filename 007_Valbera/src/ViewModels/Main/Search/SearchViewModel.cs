@@ -29,8 +29,8 @@ public partial class SearchViewModel : ViewModelBase, IBannerViewModel
     /// </summary>
     private ReadOnlyObservableCollection<IInputViewModel>? _inputs;
 
-    [ObservableAsProperty] private int _inputCount;
-    [ObservableAsProperty] private string? _inputPresentation;
+    [ObservableAsProperty] public partial int InputCount { get; }
+    [ObservableAsProperty] public partial string? InputPresentation { get; }
 
     /// <summary>
     /// The InputController comes from Splat's locator. GetService returns null when nothing is
@@ -99,13 +99,13 @@ public partial class SearchViewModel : ViewModelBase, IBannerViewModel
 
             // The helpers are created on activation, so InputCount and InputPresentation hold
             // their defaults until then.
-            inputController.InputCountObservable
-                .ToProperty(this, x => x.InputCount, out _inputCountHelper)
+            _inputCountHelper = inputController.InputCountObservable
+                .ToProperty(this, x => x.InputCount)
                 .DisposeWith(disposables);
 
-            inputController.InputCountObservable
+            _inputPresentationHelper = inputController.InputCountObservable
                 .Select(FormatInputPresentation)
-                .ToProperty(this, x => x.InputPresentation, out _inputPresentationHelper)
+                .ToProperty(this, x => x.InputPresentation)
                 .DisposeWith(disposables);
 
             this.RaisePropertyChanged(nameof(Inputs));

@@ -58,10 +58,10 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
 
             // ToList waits for the whole sequence, so Options appears only after every product has
             // arrived.
-            productsObservable.ToList().Select(Convert).ToProperty(this, e => e.Options, out _optionsHelper).DisposeWith(disposables);
+            _optionsHelper = productsObservable.ToList().Select(Convert).ToProperty(this, e => e.Options).DisposeWith(disposables);
 
             // IsLoaded turns true on the first product; an empty product list never sets it.
-            productsObservable.Take(1).Select(_ => true).ToProperty(this, e => e.IsLoaded, out _isLoadedHelper).DisposeWith(disposables);
+            _isLoadedHelper = productsObservable.Take(1).Select(_ => true).ToProperty(this, e => e.IsLoaded).DisposeWith(disposables);
         });
     }
 
@@ -167,9 +167,9 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
         return list;
     }
 
-    [ObservableAsProperty(ReadOnly = false)] private bool _isLoaded;
+    [ObservableAsProperty(ReadOnly = false)] public partial bool IsLoaded { get; }
 
-    [ObservableAsProperty(ReadOnly = false)] private IList<CreditOption> _options;
+    [ObservableAsProperty(ReadOnly = false)] public partial IList<CreditOption> Options { get; }
 
     public ReactiveCommand<Unit, Unit> BackCommand { get; set; }
 

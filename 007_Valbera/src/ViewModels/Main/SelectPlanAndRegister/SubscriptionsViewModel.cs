@@ -38,45 +38,45 @@ public partial class SubscriptionsViewModel: ViewModelBase, IRoutingViewModel {
     public Guid? BannerViewId { get; set; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _isLoaded;
+    public partial bool IsLoaded { get; }
     [ObservableAsProperty(ReadOnly = false)]
-    private Subscription? _freeProduct;
+    public partial Subscription? FreeProduct { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private Subscription? _personal1MProduct;
+    public partial Subscription? Personal1MProduct { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private Subscription? _personal1YrProduct;
+    public partial Subscription? Personal1YrProduct { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private Subscription? _professional1MProduct;
+    public partial Subscription? Professional1MProduct { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private Subscription? _professional1YrProduct;
+    public partial Subscription? Professional1YrProduct { get; }
 
     [Reactive]
     private bool _isYearly;
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _personalYearlyDiscount;
+    public partial string? PersonalYearlyDiscount { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _personalMonthlyPrice;
+    public partial string? PersonalMonthlyPrice { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _personalConsumptionCredits;
+    public partial string? PersonalConsumptionCredits { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _professionalYearlyDiscount;
+    public partial string? ProfessionalYearlyDiscount { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _professionalMonthlyPrice;
+    public partial string? ProfessionalMonthlyPrice { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _professionalConsumptionCredits;
+    public partial string? ProfessionalConsumptionCredits { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private string? _monthlyOrYearly;
+    public partial string? MonthlyOrYearly { get; }
 
     [Reactive]
     public partial ReactiveCommand<Unit, Unit> BackCommand { get; set; }
@@ -175,33 +175,33 @@ public partial class SubscriptionsViewModel: ViewModelBase, IRoutingViewModel {
             // All five product streams share the one license request; each filters by key. The
             // free product goes through SingleAsync, so the response must hold exactly one "FREE"
             // entry or this property's stream errors.
-            productsTask.Where(e => e.Key == "FREE").Select(Convert).SingleAsync().ToProperty(this, e => e.FreeProduct, out _freeProductHelper, deferSubscription: false).DisposeWith(disposables);
-            productsTask.Where(e => e.Key == "PERSONAL_1M_UNLIMITED").Select(Convert).ToProperty(this, e => e.Personal1MProduct, out _personal1MProductHelper, deferSubscription: false).DisposeWith(disposables);
-            productsTask.Where(e => e.Key == "PERSONAL_1YR_UNLIMITED").Select(Convert).ToProperty(this, e => e.Personal1YrProduct, out _personal1YrProductHelper, deferSubscription: false).DisposeWith(disposables);
-            productsTask.Where(e => e.Key == "PROFESSIONAL_1M_UNLIMITED").Select(Convert).ToProperty(this, e => e.Professional1MProduct, out _professional1MProductHelper, deferSubscription: false).DisposeWith(disposables);
-            productsTask.Where(e => e.Key == "PROFESSIONAL_1YR_UNLIMITED").Select(Convert).ToProperty(this, e => e.Professional1YrProduct, out _professional1YrProductHelper, deferSubscription: false).DisposeWith(disposables);
+            _freeProductHelper = productsTask.Where(e => e.Key == "FREE").Select(Convert).SingleAsync().ToProperty(this, e => e.FreeProduct, deferSubscription: false).DisposeWith(disposables);
+            _personal1MProductHelper = productsTask.Where(e => e.Key == "PERSONAL_1M_UNLIMITED").Select(Convert).ToProperty(this, e => e.Personal1MProduct, deferSubscription: false).DisposeWith(disposables);
+            _personal1YrProductHelper = productsTask.Where(e => e.Key == "PERSONAL_1YR_UNLIMITED").Select(Convert).ToProperty(this, e => e.Personal1YrProduct, deferSubscription: false).DisposeWith(disposables);
+            _professional1MProductHelper = productsTask.Where(e => e.Key == "PROFESSIONAL_1M_UNLIMITED").Select(Convert).ToProperty(this, e => e.Professional1MProduct, deferSubscription: false).DisposeWith(disposables);
+            _professional1YrProductHelper = productsTask.Where(e => e.Key == "PROFESSIONAL_1YR_UNLIMITED").Select(Convert).ToProperty(this, e => e.Professional1YrProduct, deferSubscription: false).DisposeWith(disposables);
 
             // Yearly discount against twelve monthly payments, rounded to whole percent: monthly
             // 10 and yearly 96 gives 1 - 96/10/12 = 0.2, shown as "-20%". Waits until both the
             // monthly and yearly products have arrived.
-            this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => "-"+Math.Round((1 - (Personal1YrProduct!.PriceInUsd / Personal1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.PersonalYearlyDiscount, out _personalYearlyDiscountHelper, deferSubscription: false).DisposeWith(disposables);
-            this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => "-"+Math.Round((1 - (Professional1YrProduct!.PriceInUsd / Professional1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.ProfessionalYearlyDiscount, out _professionalYearlyDiscountHelper, deferSubscription: false).DisposeWith(disposables);
+            _personalYearlyDiscountHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => "-"+Math.Round((1 - (Personal1YrProduct!.PriceInUsd / Personal1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.PersonalYearlyDiscount, deferSubscription: false).DisposeWith(disposables);
+            _professionalYearlyDiscountHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => "-"+Math.Round((1 - (Professional1YrProduct!.PriceInUsd / Professional1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.ProfessionalYearlyDiscount, deferSubscription: false).DisposeWith(disposables);
 
             // Per-month price on both toggles; yearly is divided by 12, so 96 shows as "8" and 100
             // as "8.33". Whole amounts lose ".00" after N2 formatting, so 10.00 reads "10".
-            this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => Math.Round((IsYearly ? Personal1YrProduct!.PriceInUsd / 12 : Personal1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.PersonalMonthlyPrice, out _personalMonthlyPriceHelper, deferSubscription: false).DisposeWith(disposables);
-            this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => Math.Round((IsYearly ? Professional1YrProduct!.PriceInUsd / 12 : Professional1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.ProfessionalMonthlyPrice, out _professionalMonthlyPriceHelper, deferSubscription: false).DisposeWith(disposables);
+            _personalMonthlyPriceHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => Math.Round((IsYearly ? Personal1YrProduct!.PriceInUsd / 12 : Personal1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.PersonalMonthlyPrice, deferSubscription: false).DisposeWith(disposables);
+            _professionalMonthlyPriceHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => Math.Round((IsYearly ? Professional1YrProduct!.PriceInUsd / 12 : Professional1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.ProfessionalMonthlyPrice, deferSubscription: false).DisposeWith(disposables);
 
             // Suffix shown next to the price for the selected billing period.
-            this.WhenAnyValue(e => e.IsYearly).Select(e => e ? "/year" : "/month").ToProperty(this, e => e.MonthlyOrYearly, out _monthlyOrYearlyHelper, deferSubscription: false).DisposeWith(disposables);
+            _monthlyOrYearlyHelper = this.WhenAnyValue(e => e.IsYearly).Select(e => e ? "/year" : "/month").ToProperty(this, e => e.MonthlyOrYearly, deferSubscription: false).DisposeWith(disposables);
 
             // Credits follow the selected billing period; zero is shown as "-" rather than "0".
-            this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => IsYearly ? Personal1YrProduct!.RecurringConsumptionCredits : Personal1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.PersonalConsumptionCredits, out _personalConsumptionCreditsHelper, deferSubscription: false).DisposeWith(disposables);
-            this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => IsYearly ? Professional1YrProduct!.RecurringConsumptionCredits : Professional1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.ProfessionalConsumptionCredits, out _professionalConsumptionCreditsHelper, deferSubscription: false).DisposeWith(disposables);
+            _personalConsumptionCreditsHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => IsYearly ? Personal1YrProduct!.RecurringConsumptionCredits : Personal1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.PersonalConsumptionCredits, deferSubscription: false).DisposeWith(disposables);
+            _professionalConsumptionCreditsHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => IsYearly ? Professional1YrProduct!.RecurringConsumptionCredits : Professional1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.ProfessionalConsumptionCredits, deferSubscription: false).DisposeWith(disposables);
 
             // Marks the screen loaded as soon as the first product of any key arrives, before the
             // other properties are necessarily filled.
-            productsTask.Take(1).Select(_ => true).ToProperty(this, (e) => e.IsLoaded, out _isLoadedHelper, deferSubscription: false).DisposeWith(disposables);
+            _isLoadedHelper = productsTask.Take(1).Select(_ => true).ToProperty(this, (e) => e.IsLoaded, deferSubscription: false).DisposeWith(disposables);
         });
     }
 

@@ -29,7 +29,7 @@ namespace Valbera.ViewModels.Parameters.Number
         private string _prefix;
         
         [ObservableAsProperty]
-        private string _formatString;
+        public partial string FormatString { get; }
 
         public NumberParameterViewModel(NumberParameter parameter) : base(parameter)
         {
@@ -49,12 +49,11 @@ namespace Valbera.ViewModels.Parameters.Number
 
             // The display format shows as many decimals as the increment has: an increment of 0.25
             // gives "F2", and 5 gives "F0".
-            this.WhenAnyValue(x => x.Increment)
+            _formatStringHelper = this.WhenAnyValue(x => x.Increment)
                 .Select(e => $"F{GetDecimalCount(e)}")
                 .ToProperty(
                     this,
                     x => x.FormatString,
-                    out _formatStringHelper,
                     initialValue: "F0"
                 );
         }

@@ -144,31 +144,31 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
     private Rect _previewSize;
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _hasFullSizedParam;
+    public partial bool HasFullSizedParam { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showParameterOutputOptions;
+    public partial bool ShowParameterOutputOptions { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showPreviewFileList;
+    public partial bool ShowPreviewFileList { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showCategoryIcon;
+    public partial bool ShowCategoryIcon { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showPreview;
+    public partial bool ShowPreview { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showParameters;
+    public partial bool ShowParameters { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showCredits;
+    public partial bool ShowCredits { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private ParameterViewModel _fullSizedParameter;
+    public partial ParameterViewModel FullSizedParameter { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private Themes _stepTheme;
+    public partial Themes StepTheme { get; }
 
     public RecipeStepController Controller { get; init; }
 
