@@ -7,6 +7,7 @@ using Valbera.Core.Activations;
 using Valbera.Core.Agents;
 using Valbera.Core.Banner;
 using Valbera.Core.Plugins;
+using Valbera.Core.Recipes;
 using Valbera.Core.Recommendations;
 using Valbera.Core.Settings;
 using Valbera.Core.Storage;
@@ -16,6 +17,7 @@ using Valbera.Core.Storage;
 using Valbera.Core.Telemetry;
 using Valbera.Core.Utils;
 using Valbera.Integration;
+using Valbera.Integration.Plugins.Dependencies;
 using Valbera.License.Client;
 using Valbera.Localization;
 using Valbera.Platform;
@@ -115,7 +117,7 @@ public static class Registry
         var recipeManager = new RecipeManager();
         services.RegisterConstant(recipeManager);
         services.RegisterConstant(new HotkeyManager());
-        services.RegisterConstant(new CliAliasManager(_platformService.GetCliAliasService()));
+        services.RegisterConstant(new Valbera.Services.CliAliasManager(_platformService.GetCliAliasService()));
         services.RegisterConstant(new ShortcutManager(_platformService.GetShortcutService()));
         services.RegisterConstant(new TriggerFolderManager(_platformService.GetTriggerFolderService(), recipeManager, _platformService));
         services.RegisterConstant(new VirtualPrinterManager(_platformService.GetVirtualPrinterService()));
@@ -138,14 +140,14 @@ public static class Registry
         // Routes Splat's own logging through Serilog; the next line also exposes the raw logger
         // for direct resolution.
         services.UseSerilogFullLogger(log);
-        services.RegisterConstant<ILogger>(log);
+        services.RegisterConstant<Serilog.ILogger>(log);
     }
     
     private static void PluginExceptionHandler(string message, Exception exception)
     {
         // The null-conditional call skips logging when no ILogger was registered, which is the
         // case without a log file argument.
-        Locator.Current.GetService<ILogger>()?.Error(exception, message);
+        Locator.Current.GetService<Serilog.ILogger>()?.Error(exception, message);
         // Assumes a message box service is already registered when a plugin error arrives.
         var msgBox = Locator.Current.GetService<IMessageBoxService>()!;
         if(exception != null)

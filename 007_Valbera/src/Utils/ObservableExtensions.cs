@@ -34,7 +34,7 @@ namespace Valbera.Utils
             // True only when every bit of flag is set in traceflags.
             bool HasTraceFlag(TraceEvents flag) => (traceflags & flag) == flag;
             // The logger is resolved once, when Trace is called, not on each subscription.
-            var logger = Locator.Current.GetService<ILogger>();
+            var logger = Locator.Current.GetService<Serilog.ILogger>();
             // If no ILogger is registered, the source is returned unchanged and nothing is traced.
             if (logger == null) return source;
             return Observable.Create<TSource>(

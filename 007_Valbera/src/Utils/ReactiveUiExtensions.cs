@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using ReactiveUI.Binding;
 using ReactiveUI.Primitives.Concurrency;
@@ -21,6 +22,28 @@ internal static class ReactiveUiExtensions
 
     public static IObservable<T> SubscribeOn<T>(this IObservable<T> source, ISequencer sequencer) =>
         RxLinq.SubscribeOn(source, sequencer);
+
+    public static IDisposable Schedule(this ISequencer sequencer, Action action) =>
+        SequencerExtensions.Schedule(sequencer, action);
+
+    public static IDisposable Schedule(this ISequencer sequencer, TimeSpan dueTime, Action action) =>
+        SequencerExtensions.Schedule(sequencer, dueTime, action);
+
+    /// <summary>A System.Reactive scheduler that runs its work on the sequencer, for the operators that take one.</summary>
+    public static IScheduler AsScheduler(this ISequencer sequencer) => new SequencerScheduler(sequencer);
+
+    private sealed class SequencerScheduler(ISequencer sequencer) : LocalScheduler
+    {
+        public override IDisposable Schedule<TState>(TState state, TimeSpan dueTime, Func<IScheduler, TState, IDisposable> action)
+        {
+            var work = new SingleAssignmentDisposable();
+            var scheduled = SequencerExtensions.Schedule(sequencer, Scheduler.Normalize(dueTime), () =>
+            {
+                if (!work.IsDisposed) work.Disposable = action(this, state);
+            });
+            return new CompositeDisposable(scheduled, work);
+        }
+    }
 
     /// <summary>Runs <paramref name="block"/> on each activation; what it adds is disposed on deactivation.</summary>
     public static IDisposable WhenActivated(this IActivatableView view, Action<CompositeDisposable> block) =>

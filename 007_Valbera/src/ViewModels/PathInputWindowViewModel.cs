@@ -15,7 +15,7 @@ public partial class PathInputWindowViewModel : ViewModelBase {
     public PathInputWindowViewModel() : this(Splat.Locator.Current.GetService<InputController>()) {
     }
     [Reactive] private string _lines = string.Empty;
-    [Reactive] private ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> _loadCommand;
+    [Reactive] private ReactiveCommand<Unit, Unit> _loadCommand;
     [ObservableAsProperty] public partial bool LoadEnabled { get; }
 
     private PathInputWindowViewModel(

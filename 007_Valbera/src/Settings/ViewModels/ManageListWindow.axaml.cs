@@ -14,7 +14,7 @@ namespace Valbera.Settings.ViewModels {
         /// <summary>
         /// Stays null until the owner assigns it.
         /// </summary>
-        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit>? RemoveCommand { get; set; }
+        public ReactiveCommand<Unit, Unit>? RemoveCommand { get; set; }
         public string Title { get; set; }
 
         /// <summary>

@@ -42,7 +42,7 @@ public partial class AgentRowViewModel : ReactiveObject
         // broken row is shown as outdated instead.
         IsForeign = !status.Installed && foreign is not null;
         var broken = status.Integrations.FirstOrDefault(
-            i => i.State == IntegrationState.Unparseable);
+            i => i.State == IntegrationState.Unreadable);
 
         // An agent that supports neither kind still gets the MCP option, since the fallback branch
         // is the MCP one.
@@ -166,8 +166,8 @@ public partial class AgentRowViewModel : ReactiveObject
     public IReadOnlyList<AgentIntegrationKind> SelectedKinds => SelectedKind switch
     {
         Skill => [AgentIntegrationKind.Skill],
-        Both => [AgentIntegrationKind.Skill, AgentIntegrationKind.McpServer],
-        _ => [AgentIntegrationKind.McpServer]
+        Both => [AgentIntegrationKind.Skill, AgentIntegrationKind.Mcp],
+        _ => [AgentIntegrationKind.Mcp]
     };
 
     /// <summary>

@@ -32,20 +32,20 @@ public partial class AgentsWindowViewModel : ViewModelBase
         _installer = installer;
         Load(onlyAgent);
 
-        var scheduler = ImmediateScheduler.Instance;
+        var scheduler = ReactiveUI.Primitives.Concurrency.ImmediateSequencer.Instance;
         var chosen = this.WhenAnyValue(x => x.SelectedCount, n => n > 0);
 
         ReviewCommand = ReactiveCommand.Create(Review, chosen, scheduler);
-        BackCommand = ReactiveCommand.Create(() => Step = AgentsStep.Choose, scheduler: scheduler);
-        AddCommand = ReactiveCommand.Create(Add, scheduler: scheduler);
-        RemoveCommand = ReactiveCommand.Create<AgentRowViewModel>(PlanRemove, scheduler: scheduler);
-        CloseCommand = ReactiveCommand.Create(() => CloseRequested?.Invoke(), scheduler: scheduler);
-        ChoosePlanCommand = ReactiveCommand.Create(() => ChoosePlan?.Invoke(), scheduler: scheduler);
+        BackCommand = ReactiveCommand.Create(() => Step = AgentsStep.Choose, outputScheduler: scheduler);
+        AddCommand = ReactiveCommand.Create(Add, outputScheduler: scheduler);
+        RemoveCommand = ReactiveCommand.Create<AgentRowViewModel>(PlanRemove, outputScheduler: scheduler);
+        CloseCommand = ReactiveCommand.Create(() => CloseRequested?.Invoke(), outputScheduler: scheduler);
+        ChoosePlanCommand = ReactiveCommand.Create(() => ChoosePlan?.Invoke(), outputScheduler: scheduler);
         CopyPromptCommand = ReactiveCommand.CreateFromTask(async () =>
         {
             if (CopyText is not null) await CopyText(TryPrompt);
             PromptCopied = true;
-        }, scheduler: scheduler);
+        }, outputScheduler: scheduler);
     }
 
     [Reactive] public partial AgentsStep Step { get; set; }

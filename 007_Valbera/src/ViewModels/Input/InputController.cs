@@ -16,6 +16,7 @@ using Valbera.Theme.Controls.MessageBox;
 using Valbera.Utils;
 using Valbera.ViewModels.Main;
 using Valbera.ViewModels.Menu;
+using DynamicData;
 using ReactiveUI;
 using Splat;
 
@@ -119,9 +120,9 @@ public class InputController
         }
 
         var files = await _platformService.ShowOpenFileDialogAsync(
-            initialDirectory: initialDirectory,
+            directory: initialDirectory,
             allowMultiple: true,
-            foldersButtonCallback: SelectFilesByPath);
+            typePathInstead: SelectFilesByPath);
 
         if (files is not null && files.Any())
         {
@@ -206,6 +207,7 @@ public class InputController
                 paths,
                 alreadyAdded.Contains,
                 workingDirectory,
+                recursiveSearch: true,
                 inaccessibleDirectories: inaccessibleDirectories,
                 invalidPaths: invalidPaths);
         });
@@ -294,7 +296,7 @@ public class InputController
 
     private void Track(IInputViewModel[] inputs, InputEvent @event)
     {
-        _telemetryService.TrackEvent("files_added", TelemetryCategory.User, values: new Dictionary<string, string>
+        _telemetryService.TrackEvent("files_added", TelemetryCategory.User, properties: new Dictionary<string, string>
         {
             ["method"] = @event.Description()!,
             ["file_types"] = inputs.FileTypeIdsJoined(),

@@ -147,4 +147,53 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
         row.Classes.Add("Row");
         return row;
     }
+    private static Panel BuildReviewFilesPanel() => new StackPanel { Spacing = 10 };
+
+    /// <summary>One planned file change: the agent and file, what is done to it, and its lines.</summary>
+    private static Control BuildReviewFile()
+    {
+        var panel = new StackPanel { Spacing = 4 };
+        panel.Bind(Visual.OpacityProperty, new Binding("IsSkipped") { Converter = new FuncValueConverter<bool, double>(skipped => skipped ? 0.5 : 1) });
+        var header = new TextBlock();
+        header.Classes.Add("Bold");
+        header.Bind(TextBlock.TextProperty, new MultiBinding
+        {
+            Bindings = { new Binding("AgentName"), new Binding("File") },
+            StringFormat = "{0}: {1}",
+        });
+        panel.Children.Add(header);
+        var kind = new TextBlock { Opacity = 0.7 };
+        kind.Bind(TextBlock.TextProperty, new Binding("Kind"));
+        panel.Children.Add(kind);
+        var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(Visual.IsVisibleProperty, new Binding("Summary") { Converter = ObjectConverters.IsNotNull });
+        panel.Children.Add(summary);
+        var lines = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
+        lines.Classes.Add("Mono");
+        lines.Bind(TextBlock.TextProperty, new Binding("Lines"));
+        panel.Children.Add(lines);
+        return panel;
+    }
+
+    /// <summary>One agent's outcome: its mark, name, what was added and the note.</summary>
+    private static Control BuildAgentResult()
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var mark = new TextBlock();
+        mark.Classes.Add("Bold");
+        mark.Bind(TextBlock.TextProperty, new Binding("Mark"));
+        row.Children.Add(mark);
+        var name = new TextBlock();
+        name.Classes.Add("Bold");
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        row.Children.Add(name);
+        var kinds = new TextBlock { Opacity = 0.7 };
+        kinds.Bind(TextBlock.TextProperty, new Binding("Kinds"));
+        row.Children.Add(kinds);
+        var note = new TextBlock();
+        note.Bind(TextBlock.TextProperty, new Binding("Note"));
+        row.Children.Add(note);
+        return row;
+    }
 }

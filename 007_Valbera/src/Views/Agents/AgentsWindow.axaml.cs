@@ -79,7 +79,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
         {
             // Evaluated on each call, so it reflects the current checkups rather than those at
             // open time; without an activation service the view model keeps its own default.
-            vm.PlanIncludesAgents = () => activations.Checkups is { Licensed: true, Cli: { AgentsIncluded: true } };
+            vm.PlanIncludesAgents = () => activations.Current?.CurrentProduct?.AllowCli == true;
         }
 
         // The lambda discards the task, so the view model never awaits the checkout exchange; any
@@ -91,7 +91,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
         {
             var clipboard = window.Clipboard;
             // With no clipboard available the copy silently completes without doing anything.
-            return clipboard is null ? Task.CompletedTask : clipboard.SetTextAsync(text);
+            return clipboard is null ? Task.CompletedTask : clipboard.SetTextRetryingAsync(text);
         };
 
         // Notify the caller only after an install succeeds.
@@ -103,14 +103,6 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
             }
         };
 
-        // Runs on every close path, dialog or standalone, so first-run setup is marked seen even
-        // when nothing was installed; the view model is disposed here because nothing else owns
-        // it.
-        window.Closed += (_, _) =>
-        {
-            settings?.SetPrimitive(key: AgentsWindowViewModel.FirstRunKey, value: false);
-            vm.Dispose();
-        };
 
         // Without a current window there is no owner for a dialog, so the window is shown
         // standalone and the returned task does not wait for it to close.

@@ -63,7 +63,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
             // running.
             isRunningObservable
                 .Select(isRunning => isRunning 
-                    ? Observable.Interval(RunningTimeInterval, RxSchedulers.MainThreadScheduler) 
+                    ? Observable.Interval(RunningTimeInterval, RxSchedulers.MainThreadScheduler.AsScheduler()) 
                     : Observable.Empty<long>())
                 .Switch()
                 .Subscribe(_ => JobViewModel.UpdateRunningTimes(Jobs))
@@ -73,7 +73,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
             // is scrolled to at most once per activation.
             isRunningObservable
                 .Select(isRunning => isRunning 
-                    ? Observable.Interval(TimeSpan.FromSeconds(1), RxSchedulers.MainThreadScheduler) 
+                    ? Observable.Interval(TimeSpan.FromSeconds(1), RxSchedulers.MainThreadScheduler.AsScheduler()) 
                     : Observable.Empty<long>())
                 .Switch()
                 .Select(_ => Jobs.FirstOrDefault(e => e.State == JobStates.Running

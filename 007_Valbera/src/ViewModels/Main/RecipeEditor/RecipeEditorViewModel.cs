@@ -230,7 +230,7 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
 
             // Keeps each step's StepIndex equal to its position in StepSource; the sort and
             // filters below rely on it.
-            StepSource.EnsureIndex(x => x.StepIndex, uiScheduler: RxSchedulers.MainThreadScheduler)
+            StepSource.EnsureIndex(x => x.StepIndex, uiScheduler: RxSchedulers.MainThreadScheduler.AsScheduler())
                 .DisposeWith(disposables);
 
             StepSource.Connect().ObserveOn(RxSchedulers.MainThreadScheduler)

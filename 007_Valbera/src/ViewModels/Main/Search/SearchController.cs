@@ -39,7 +39,7 @@ public class SearchController
         _fileTypesIdsObservable = fileTypesIdsObservable;
         _inputCountObservable = inputCountObservable;
         _recommendationsController = new RecommendationsController(CommandSubject);
-        _searchHelper = new SearchHelper(_pluginManager.SearchEngine, RxSchedulers.TaskpoolScheduler);
+        _searchHelper = new SearchHelper(_pluginManager.SearchEngine, RxSchedulers.TaskpoolScheduler.AsScheduler());
     }
 
     public ISubject<CommandSearchRequest> CommandSubject { get; set; } =

@@ -19,7 +19,7 @@ public partial class FileParameterViewModel : ParameterViewModel
         SelectFileCommand = ReactiveCommand.CreateFromTask(OnSelectFile);
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> SelectFileCommand { get; }
+    public ReactiveCommand<Unit, Unit> SelectFileCommand { get; }
 
     [Reactive]
     public partial string FileName { get; set; }

@@ -528,7 +528,7 @@ public abstract class AbstractPreviewController<TSkill, TModel> : IPreviewContro
             set();
             return;
         }
-        Scheduler.Schedule(RxSchedulers.MainThreadScheduler, set);
+        Scheduler.Schedule(RxSchedulers.MainThreadScheduler.AsScheduler(), set);
     }
 
     /// <summary>

@@ -16,9 +16,9 @@ public partial class PreviewViewModel : ViewModelBase
     [Reactive] public partial bool IsRefreshing { get; set; }
     [Reactive] public partial bool IsFailed { get; set; }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit>? LazyRefreshCommand { get; set; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> AbortCommand { get; set; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ShowFailedCommand { get; set; }
+    public ReactiveCommand<Unit, Unit>? LazyRefreshCommand { get; set; }
+    public ReactiveCommand<Unit, Unit> AbortCommand { get; set; }
+    public ReactiveCommand<Unit, Unit> ShowFailedCommand { get; set; }
     
     public Exception Exception { get; set; }
     public string? ExceptionFile { get; set; }

@@ -69,7 +69,7 @@ public class RecipeStepCreditController
         _parentModel = parentModel;
         _parentController = parentController;
         
-        _mainThreadScheduler = RxSchedulers.MainThreadScheduler;
+        _mainThreadScheduler = RxSchedulers.MainThreadScheduler.AsScheduler();
         
         var scheduler = RxSchedulers.TaskpoolScheduler;
         

@@ -3,6 +3,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Reactive;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
