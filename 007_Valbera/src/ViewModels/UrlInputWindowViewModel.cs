@@ -26,6 +26,19 @@ public partial class UrlInputWindowViewModel : ViewModelBase
     [Locate] private readonly IMessageBoxService _messageBoxService;
     [Locate] private readonly IHttpClientFactory _httpClientFactory;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private UrlInputWindowViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _inputController = Splat.Locator.Current.GetService<InputController>()!;
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+        _httpClientFactory = Splat.Locator.Current.GetService<IHttpClientFactory>()!;
+    }
+
     [Reactive] public partial ReactiveCommand<Unit, Unit> SubmitCommand { get; private set; }
 
     [Reactive] public partial ReactiveCommand<Unit, Unit> CloseCommand { get; private set; }

@@ -36,7 +36,7 @@ public partial class AgentsWindowViewModel : ViewModelBase
         var chosen = this.WhenAnyValue(x => x.SelectedCount, n => n > 0);
 
         ReviewCommand = ReactiveCommand.Create(Review, chosen, scheduler);
-        BackCommand = ReactiveCommand.Create(() => Step = AgentsStep.Choose, outputScheduler: scheduler);
+        BackCommand = ReactiveCommand.Create(() => { Step = AgentsStep.Choose; }, outputScheduler: scheduler);
         AddCommand = ReactiveCommand.Create(Add, outputScheduler: scheduler);
         RemoveCommand = ReactiveCommand.Create<AgentRowViewModel>(PlanRemove, outputScheduler: scheduler);
         CloseCommand = ReactiveCommand.Create(() => CloseRequested?.Invoke(), outputScheduler: scheduler);

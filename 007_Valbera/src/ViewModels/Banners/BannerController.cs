@@ -48,6 +48,28 @@ public partial class BannerController
     [Locate] private readonly ISettingsService _settings = default!;
 
     /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private BannerController()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _bannerService = Splat.Locator.Current.GetService<IBannerService>()!;
+        _activationService = Splat.Locator.Current.GetService<IActivationService>()!;
+        _licenseService = Splat.Locator.Current.GetService<ILicenseService>()!;
+        _args = Splat.Locator.Current.GetService<ProgramArgs>()!;
+        _platformService = Splat.Locator.Current.GetService<IPlatformService>()!;
+        _updateService = Splat.Locator.Current.GetService<IUpdateService>()!;
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+        _showLoading = Splat.Locator.Current.GetService<IShowLoading>()!;
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+        _skillRatingsService = Splat.Locator.Current.GetService<ISkillRatingsService>()!;
+        _httpClient = Splat.Locator.Current.GetService<HttpClient>()!;
+        _settings = Splat.Locator.Current.GetService<ISettingsService>()!;
+    }
+
+    /// <summary>
     /// Opens the Agents window. Replaceable so it can be stood in for without
     /// opening a window.
     /// </summary>

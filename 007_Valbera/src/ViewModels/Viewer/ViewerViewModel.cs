@@ -64,7 +64,7 @@ public partial class ViewerViewModel : ViewModelBase, IDisposable
     public ReactiveCommand<Unit, Unit> PreviousCommand { get; }
     public ReactiveCommand<Unit, Unit> NextCommand { get; }
     public ReactiveCommand<Unit, Unit> CloseCommand { get; }
-    public ReactiveCommand<ViewerBackground, ViewerBackground> SetBackgroundCommand { get; }
+    public ReactiveCommand<ViewerBackground, Unit> SetBackgroundCommand { get; }
     public ReactiveCommand<Unit, Unit> OpenCommand { get; }
     public ReactiveCommand<Unit, Unit> ShowInFolderCommand { get; }
 

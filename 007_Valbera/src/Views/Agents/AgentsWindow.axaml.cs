@@ -11,6 +11,7 @@ using Valbera.Platform;
 using Valbera.Theme.Utils;
 using Valbera.Theme.ReactiveUi;
 using Valbera.ViewModels.Agents;
+using Valbera.ViewModels.Input;
 using Splat;
 
 namespace Valbera.Views.Agents;

@@ -94,7 +94,7 @@ public class MenuController
     private MenuItemViewModel DebugMenu()
     {
         return new MenuItemViewModel(
-            title: _i18N.Get("Global.Debug", "Debug"),
+            header: _i18N.Get("Global.Debug", "Debug"),
 
             new MenuItemViewModel("ShowLoading", async () =>
             {
@@ -105,15 +105,15 @@ public class MenuController
                 // Three nested overlays open five seconds apart. Each closes when its using block
                 // ends, so they close in reverse order, innermost first. The middle layer has no
                 // title.
-                using (_controller.ShowLoading("Level1", cancellation: cts))
+                using (_controller.ShowLoading("Level1", cts: cts))
                 {
                     await Task.Delay(TimeSpan.FromSeconds(5), cts.Token).ConfigureAwait(true);
 
-                    using (_controller.ShowLoading(cancellation: cts))
+                    using (_controller.ShowLoading(cts: cts))
                     {
                         await Task.Delay(TimeSpan.FromSeconds(5), cts.Token).ConfigureAwait(true);
 
-                        using (_controller.ShowLoading("Level3", cancellation: cts))
+                        using (_controller.ShowLoading("Level3", cts: cts))
                         {
                             await Task.Delay(TimeSpan.FromSeconds(5), cts.Token).ConfigureAwait(true);
                         }
@@ -131,11 +131,11 @@ public class MenuController
             new MenuItemSeparator(),
             new MenuItemViewModel("ShowInfo", () => _messageBoxService.ShowInfo("HelloWorld")),
             new MenuItemViewModel("ShowException", () => _messageBoxService.ShowException(new ArgumentNullException("Foo"), "Bar", @"C:\foo\bar.txt", "Try again!")),
-            new MenuItemViewModel("ShowCreateShortcut", () => _messageBoxService.ShowCreateShortcut("Convert to Jpeg", ".html", @"C:\Desktop\")),
-            new MenuItemViewModel("ShowCreateCommandLineAlias", () => _messageBoxService.ShowCreateCommandLineAlias("convert to jpeg", "bmp", "jpeg", _ => true)),
+            new MenuItemViewModel("ShowCreateShortcut", () => _messageBoxService.ShowCreateShortcut("Convert to Jpeg", ".html", @"C:\Desktop\", false)),
+            new MenuItemViewModel("ShowCreateCommandLineAlias", () => _messageBoxService.ShowCreateCommandLineAlias("convert to jpeg", "bmp", "jpeg", _ => true, _ => { })),
             new MenuItemViewModel("ShowCreateCommandLineScript", () => _messageBoxService.ShowCreateCommandLineScript(@">valberacli.exe ...")),
-            new MenuItemViewModel("ShowCreateHotkey", () => _messageBoxService.ShowCreateHotkey("Convert to Jpeg", ".html")),
-            new MenuItemViewModel("ShowCreateTriggerFolder", () => _messageBoxService.ShowCreateTriggerFolder("convert to jpeg", ".html", @"C:\Desktop\")),
+            new MenuItemViewModel("ShowCreateHotkey", () => _messageBoxService.ShowCreateHotkey("Convert to Jpeg", ".html", false)),
+            new MenuItemViewModel("ShowCreateTriggerFolder", () => _messageBoxService.ShowCreateTriggerFolder("convert to jpeg", ".html", @"C:\Desktop\", false)),
 
             new MenuItemViewModel("ShowExitPitch", () => _messageBoxService.ShowExitPitch("foobar", 123, 123456)),
             new MenuItemViewModel("ShowExitRescue", () => _messageBoxService.ShowExitRescue("convert to png")),

@@ -130,6 +130,18 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
     [Locate] private readonly InputController _inputController;
     [Locate] private readonly ITelemetryService _telemetryService;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RecipeEditorViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _inputController = Splat.Locator.Current.GetService<InputController>()!;
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+    }
+
     private string? _shownFileTypes;
     private bool _creditsNeedUpdate;
 
@@ -290,7 +302,7 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             // The step list is shown when there are more than two steps, or when any step has a
             // full-sized parameter.
             _showStepsHelper = this.WhenAnyValue(x => x.StepCount, x => x.HasFullSizedParam)
-                .Select(x => x is { Item1: > 2 } or { Item2: true })
+                .Select(x => x is { Property1: > 2 } or { Property2: true })
                 .ToProperty(this, x => x.ShowSteps)
                 .DisposeWith(disposables);
 
@@ -334,7 +346,7 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             // check keeps the empty list that exists before InitAsync fills the steps from
             // navigating back at once. Example: counts (0, 1, 2) navigate back; (0, 1, 0) do not.
             this.WhenAnyValue(e => e.SkillStepCount, e => e.SkillOrSearchStepCount, e => e.StepCount)
-                .Where(e => e is { Item1: 0, Item2: <= 1, Item3: not 0 })
+                .Where(e => e is { Property1: 0, Property2: <= 1, Property3: not 0 })
                 .Subscribe(_ =>
                 {
                     ScreenTracker.Leaving("steps_removed");

@@ -30,6 +30,20 @@ public partial class PurchaseViewModel : ViewModelBase, IRoutingViewModel
     private readonly IBannerService _bannerService;
 
     /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private PurchaseViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _activationService = Splat.Locator.Current.GetService<IActivationService>()!;
+        _platformService = Splat.Locator.Current.GetService<IPlatformService>()!;
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+        _bannerService = Splat.Locator.Current.GetService<IBannerService>()!;
+    }
+
+    /// <summary>
     /// Opens the shop page as soon as the screen is built, so constructing this view model is
     /// itself the start of a purchase.
     /// </summary>

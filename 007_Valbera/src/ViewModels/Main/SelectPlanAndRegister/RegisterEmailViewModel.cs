@@ -36,6 +36,21 @@ public partial class RegisterEmailViewModel : ViewModelBase, IRoutingViewModel
     [Locate]
     private readonly IBannerService _bannerService;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RegisterEmailViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _activationService = Splat.Locator.Current.GetService<IActivationService>()!;
+        _licenseService = Splat.Locator.Current.GetService<ILicenseService>()!;
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+        _bannerService = Splat.Locator.Current.GetService<IBannerService>()!;
+    }
+
     public Guid? BannerViewId { get; set; }
 
     public RegisterEmailViewModel(IRoutingScreen hostScreen) : this()

@@ -26,6 +26,17 @@ public partial class RegisterViewModel : ViewModelBase, IRoutingViewModel
     [Locate]
     private readonly IBannerService _bannerService;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RegisterViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _bannerService = Splat.Locator.Current.GetService<IBannerService>()!;
+    }
+
     public Guid? BannerViewId { get; set; }
 
     public RegisterViewModel(IRoutingScreen hostScreen) : this()

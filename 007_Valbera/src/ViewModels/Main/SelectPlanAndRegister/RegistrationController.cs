@@ -31,6 +31,21 @@ public partial class RegistrationController
     private readonly ITelemetryService _telemetryService;
 
     /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RegistrationController()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+        _licenseService = Splat.Locator.Current.GetService<ILicenseService>()!;
+        _activationService = Splat.Locator.Current.GetService<IActivationService>()!;
+        _platformService = Splat.Locator.Current.GetService<IPlatformService>()!;
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+    }
+
+    /// <summary>
     /// The parameter is unused; it only gives a public constructor that chains to the parameterless
     /// one.
     /// </summary>

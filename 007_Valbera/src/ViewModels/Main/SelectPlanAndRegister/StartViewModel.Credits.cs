@@ -24,6 +24,19 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
     [Locate] private readonly ILicenseService _licenseService;
     [Locate] private readonly IMessageBoxService _messageBoxService;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private CreditsViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+        _licenseService = Splat.Locator.Current.GetService<ILicenseService>()!;
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+    }
+
     public CreditsViewModel(IRoutingScreen hostScreen, ApiGetProductsResponse.Product? subscriptionProduct = null, Guid? bannerId = null, ApiGetSolutionCostResponse.CurrencyCost? creditCost = null) : this()
     {
         _subscriptionProduct = subscriptionProduct;

@@ -141,7 +141,7 @@ public partial class SubscriptionsViewModel: ViewModelBase, IRoutingViewModel {
         StartFreePlanCommand = ReactiveCommand.CreateFromTask(async () => {
             var enough = await IsFreePlanEnough();
             if (enough) {
-                PaywallTelemetry.Track(_telemetryService, "plan_selected", FreeProduct?.Product, extra: new() { ["plan"] = "free" });
+                PaywallTelemetry.Track(_telemetryService, "plan_selected", FreeProduct?.Product, extra: new Dictionary<string, string> { ["plan"] = "free" });
                 if (_activationService.Current is { IsAnonymous: false }) {
                     HostScreen.Router.Navigate.Execute(new CompletedViewModel(this.HostScreen));
                 } else {
@@ -151,7 +151,7 @@ public partial class SubscriptionsViewModel: ViewModelBase, IRoutingViewModel {
         });
 
         void StartPurchasePlan(Subscription? subscription) {
-            PaywallTelemetry.Track(_telemetryService, "plan_selected", subscription?.Product, extra: new() { ["plan"] = "paid", ["billing"] = IsYearly ? "yearly" : "monthly" });
+            PaywallTelemetry.Track(_telemetryService, "plan_selected", subscription?.Product, extra: new Dictionary<string, string> { ["plan"] = "paid", ["billing"] = IsYearly ? "yearly" : "monthly" });
             // When the screen opened for lack of conversion credits, the paid choice goes to the
             // credits screen with the cost that triggered it, unless that cost is in currency 1.
             // Every other case goes to the purchase screen.
@@ -184,20 +184,20 @@ public partial class SubscriptionsViewModel: ViewModelBase, IRoutingViewModel {
             // Yearly discount against twelve monthly payments, rounded to whole percent: monthly
             // 10 and yearly 96 gives 1 - 96/10/12 = 0.2, shown as "-20%". Waits until both the
             // monthly and yearly products have arrived.
-            _personalYearlyDiscountHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => "-"+Math.Round((1 - (Personal1YrProduct!.PriceInUsd / Personal1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.PersonalYearlyDiscount, deferSubscription: false).DisposeWith(disposables);
-            _professionalYearlyDiscountHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => "-"+Math.Round((1 - (Professional1YrProduct!.PriceInUsd / Professional1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.ProfessionalYearlyDiscount, deferSubscription: false).DisposeWith(disposables);
+            _personalYearlyDiscountHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Property1: not null, Property2: not null }).Select(e => "-"+Math.Round((1 - (Personal1YrProduct!.PriceInUsd / Personal1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.PersonalYearlyDiscount, deferSubscription: false).DisposeWith(disposables);
+            _professionalYearlyDiscountHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Property1: not null, Property2: not null }).Select(e => "-"+Math.Round((1 - (Professional1YrProduct!.PriceInUsd / Professional1MProduct!.PriceInUsd / 12)) * 100, 0)+"%").ToProperty(this, e => e.ProfessionalYearlyDiscount, deferSubscription: false).DisposeWith(disposables);
 
             // Per-month price on both toggles; yearly is divided by 12, so 96 shows as "8" and 100
             // as "8.33". Whole amounts lose ".00" after N2 formatting, so 10.00 reads "10".
-            _personalMonthlyPriceHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => Math.Round((IsYearly ? Personal1YrProduct!.PriceInUsd / 12 : Personal1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.PersonalMonthlyPrice, deferSubscription: false).DisposeWith(disposables);
-            _professionalMonthlyPriceHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => Math.Round((IsYearly ? Professional1YrProduct!.PriceInUsd / 12 : Professional1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.ProfessionalMonthlyPrice, deferSubscription: false).DisposeWith(disposables);
+            _personalMonthlyPriceHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Property1: not null, Property2: not null }).Select(e => Math.Round((IsYearly ? Personal1YrProduct!.PriceInUsd / 12 : Personal1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.PersonalMonthlyPrice, deferSubscription: false).DisposeWith(disposables);
+            _professionalMonthlyPriceHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Property1: not null, Property2: not null }).Select(e => Math.Round((IsYearly ? Professional1YrProduct!.PriceInUsd / 12 : Professional1MProduct!.PriceInUsd), 2).ToString("N2")).Select(x => x.Replace(".00", "")).ToProperty(this, e => e.ProfessionalMonthlyPrice, deferSubscription: false).DisposeWith(disposables);
 
             // Suffix shown next to the price for the selected billing period.
             _monthlyOrYearlyHelper = this.WhenAnyValue(e => e.IsYearly).Select(e => e ? "/year" : "/month").ToProperty(this, e => e.MonthlyOrYearly, deferSubscription: false).DisposeWith(disposables);
 
             // Credits follow the selected billing period; zero is shown as "-" rather than "0".
-            _personalConsumptionCreditsHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => IsYearly ? Personal1YrProduct!.RecurringConsumptionCredits : Personal1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.PersonalConsumptionCredits, deferSubscription: false).DisposeWith(disposables);
-            _professionalConsumptionCreditsHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Item1: not null, Item2: not null }).Select(e => IsYearly ? Professional1YrProduct!.RecurringConsumptionCredits : Professional1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.ProfessionalConsumptionCredits, deferSubscription: false).DisposeWith(disposables);
+            _personalConsumptionCreditsHelper = this.WhenAnyValue(e => e.Personal1MProduct, e => e.Personal1YrProduct, e => e.IsYearly).Where(x => x is { Property1: not null, Property2: not null }).Select(e => IsYearly ? Personal1YrProduct!.RecurringConsumptionCredits : Personal1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.PersonalConsumptionCredits, deferSubscription: false).DisposeWith(disposables);
+            _professionalConsumptionCreditsHelper = this.WhenAnyValue(e => e.Professional1MProduct, e => e.Professional1YrProduct, e => e.IsYearly).Where(x => x is { Property1: not null, Property2: not null }).Select(e => IsYearly ? Professional1YrProduct!.RecurringConsumptionCredits : Professional1MProduct!.RecurringConsumptionCredits).Select(e => e == 0 ? "-":e.ToString("N0")).ToProperty(this, e => e.ProfessionalConsumptionCredits, deferSubscription: false).DisposeWith(disposables);
 
             // Marks the screen loaded as soon as the first product of any key arrives, before the
             // other properties are necessarily filled.

@@ -275,9 +275,9 @@ public class StartController
         {
             ItemsSource = new[]
             {
-                new Menu.MenuItemViewModel("From Clipboard", _inputController.Clipboard.PasteFiles),
-                new Menu.MenuItemViewModel("From URL", _inputController.SelectFilesByUrl),
-                new Menu.MenuItemViewModel("From Path", _inputController.SelectFilesByPath)
+                new ViewModels.Menu.MenuItemViewModel("From Clipboard", _inputController.Clipboard.PasteFiles),
+                new ViewModels.Menu.MenuItemViewModel("From URL", _inputController.SelectFilesByUrl),
+                new ViewModels.Menu.MenuItemViewModel("From Path", _inputController.SelectFilesByPath)
 
 
             },
@@ -411,10 +411,10 @@ public class StartController
                             _messageBoxService,
                             _activationService);
 
-                        if (handleInitException.routing != null)
-                            create.Add(handleInitException.routing);
+                        if (handleInitException.fallback != null)
+                            create.Add(handleInitException.fallback);
 
-                        if (!handleInitException.retry)
+                        if (!handleInitException.navigateToInputs)
                             break;
                     }
                 }

@@ -63,6 +63,28 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
         [Locate] private readonly ITelemetryService _telemetryService;
         [Locate] private readonly RecipeExecutorFactory _recipeExecutorFactory;
         [Locate] private readonly IRecipeParserService _recipeParserService;
+
+        /// <summary>
+        /// Outside design mode, the located services come from the Splat locator; the other
+        /// constructors chain here first.
+        /// </summary>
+        private RecipeStepController()
+        {
+            if (Avalonia.Controls.Design.IsDesignMode) return;
+
+            _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+            _inputController = Splat.Locator.Current.GetService<InputController>()!;
+            _activationService = Splat.Locator.Current.GetService<IActivationService>()!;
+            _updateService = Splat.Locator.Current.GetService<IUpdateService>()!;
+            _platformService = Splat.Locator.Current.GetService<IPlatformService>()!;
+            _showLoading = Splat.Locator.Current.GetService<IShowLoading>()!;
+            _pluginManager = Splat.Locator.Current.GetService<AbstractPluginManager>()!;
+            _args = Splat.Locator.Current.GetService<ProgramArgs>()!;
+            _telemetrySearchRecorder = Splat.Locator.Current.GetService<TelemetrySearchRecorder>()!;
+            _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+            _recipeExecutorFactory = Splat.Locator.Current.GetService<RecipeExecutorFactory>()!;
+            _recipeParserService = Splat.Locator.Current.GetService<IRecipeParserService>()!;
+        }
 #pragma warning restore IDE1006
 
         private readonly RecipeStepViewModel _viewModel;

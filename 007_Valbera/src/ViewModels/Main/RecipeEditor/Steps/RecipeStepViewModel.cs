@@ -42,6 +42,18 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
     [Locate]
     private readonly MainWindowViewModel _mainWindowViewModel;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RecipeStepViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _inputController = Splat.Locator.Current.GetService<InputController>()!;
+        _mainWindowViewModel = Splat.Locator.Current.GetService<MainWindowViewModel>()!;
+    }
+
     private readonly CompositeDisposable _lifetime = new();
 
     private ReadOnlyObservableCollection<ObservableGroup<ParameterViewModel, string?>> _groupedParameters;
@@ -247,7 +259,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
         // Skill with Convert maps to Brand. Any other Skill, including a null SkillType, maps to
         // Warning. Output maps to Brand. Every other step type maps to Conversion.
         _stepThemeHelper = this.WhenAnyValue(e => e.Type, e => e.SkillType)
-            .Select(x => (x.Item1, x.Item2))
+            .Select(x => (x.Property1, x.Property2))
             .Select(x => x.Item1 is RecipeStepType.Skill
                 ? x.Item2 is Integration.SkillType.Convert ? Themes.Brand : Themes.Warning
                 : x.Item1 is RecipeStepType.Output
