@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using ReactiveUI;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using ReactiveUI.Binding;
@@ -22,6 +25,14 @@ internal static class ReactiveUiExtensions
 
     public static IObservable<T> SubscribeOn<T>(this IObservable<T> source, ISequencer sequencer) =>
         RxLinq.SubscribeOn(source, sequencer);
+
+    /// <summary>System.Reactive's Switch, which ReactiveUI's binding extension of the same name would shadow.</summary>
+    public static IObservable<T> Switch<T>(this IObservable<IObservable<T>> sources) =>
+        System.Reactive.Linq.Observable.Switch(sources);
+
+    /// <summary>Activates each view model; disposing the result deactivates them all.</summary>
+    public static IDisposable Activate<T>(this IEnumerable<T> viewModels) where T : IActivatableViewModel =>
+        new CompositeDisposable(viewModels.Select(vm => vm.Activator.Activate()).ToList());
 
     public static IDisposable Schedule(this ISequencer sequencer, Action action) =>
         SequencerExtensions.Schedule(sequencer, action);

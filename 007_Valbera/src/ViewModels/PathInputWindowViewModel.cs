@@ -45,7 +45,7 @@ public partial class PathInputWindowViewModel : ViewModelBase {
 
     public async Task ShowDialog() {
         // Returns without showing anything when the resolved view is not a Window.
-        if (ViewLocator.Current.ResolveView(this) is not Window window) {
+        if (ViewLocator.GetCurrent().ResolveViewUnsafe(this, null) is not Window window) {
             return;
         }
 

@@ -151,7 +151,7 @@ public partial class UrlInputWindowViewModel : ViewModelBase
 
     public async Task ShowDialog()
     {
-        if (ViewLocator.Current.ResolveView(this) is not Window window)
+        if (ViewLocator.GetCurrent().ResolveViewUnsafe(this, null) is not Window window)
         {
             return;
         }

@@ -33,7 +33,7 @@ public partial class MainWindow : BaseWindow<MainWindowViewModel>
         }, RoutingStrategies.Direct | RoutingStrategies.Tunnel);
         
         this.GetObservable(ViewModelProperty)
-            .Where(e => e is not null)
+            .OfType<MainWindowViewModel>()
             .Subscribe(viewModel =>
             {
                 viewModel.LoadingSubject

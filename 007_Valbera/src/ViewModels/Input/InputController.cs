@@ -300,7 +300,7 @@ public class InputController
         {
             ["method"] = @event.Description()!,
             ["file_types"] = inputs.FileTypeIdsJoined(),
-        }, measurements: new Dictionary<string, double>
+        }, metrics: new Dictionary<string, double>
         {
             ["file_count"] = inputs.Count(),
         });
@@ -333,6 +333,10 @@ public class InputController
     }
 
     public void Clear() => _viewModel.InputSource.Clear();
+
+    /// <summary>The recommended skills for the types of the listed files, in their groups.</summary>
+    public Task<(List<Valbera.Theme.Controls.SuggestionControl.SuggestionGroup> Items, int Total)> GetSuggestions() =>
+        new Valbera.ViewModels.Main.Search.RecommendationsController().GetRecommendationsAsync(InputFileTypeIds);
 
     public void RemoveAllExceptFirst()
     {

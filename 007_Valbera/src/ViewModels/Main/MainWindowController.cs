@@ -362,7 +362,7 @@ public class MainWindowController : IShowLoading
 
             // An outdated link is replaced without asking and without reading CliLinkOffered, so
             // it is kept current even after the user declined the offer earlier.
-            if (state == LinuxCliLinkState.OutdatedLink)
+            if (state == LinuxCliLinkState.Stale)
             {
                 LinuxCliLink.Create(appImage, home);
                 return;
@@ -554,7 +554,7 @@ public class MainWindowController : IShowLoading
 
             // Only a major update asks at exit. Answering No marks the new version for install at
             // the next start. This step is skipped with SuppressUpdate.
-            if (latestAvailable.GetMajorPartUpdated() == EnmMajorPartUpdated.MajorUpdated && !_args.SuppressUpdate)
+            if (latestAvailable.GetMajorPartUpdated() == EnmMajorPartUpdated.A && !_args.SuppressUpdate)
             {
                 var answer = await _messageBoxService.ShowYesNo("A new major version of Valbera is available. Please select 'Yes' to install the new version immediately. Select 'No' to install the new version next time you start Valbera.", "Install new version of Valbera?");
                 if (answer == MessageBoxButton.Yes)

@@ -11,8 +11,8 @@ public static class SettingsConverters
     /// </summary>
     public static readonly IValueConverter IsSignedIn = new FuncValueConverter<SettingsAccountViewState, bool>(e =>
         e == SettingsAccountViewState.Credits ||
-        e == SettingsAccountViewState.PerpetualLicense ||
-        e == SettingsAccountViewState.RecurringLicense
+        e == SettingsAccountViewState.Product ||
+        e == SettingsAccountViewState.Subscription
     );
 
     #endregion

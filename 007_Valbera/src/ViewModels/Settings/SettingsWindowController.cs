@@ -72,7 +72,7 @@ public class SettingsWindowController
         {
             "FREE" => SettingsAccountViewState.Credits,
             "ANONYMOUS" => SettingsAccountViewState.Anonymous,
-            _ => renews != null ? SettingsAccountViewState.RecurringLicense : SettingsAccountViewState.PerpetualLicense
+            _ => renews != null ? SettingsAccountViewState.Subscription : SettingsAccountViewState.Product
         };
     }
 
@@ -113,7 +113,7 @@ public class SettingsWindowController
 
         ApplyActivation(activation);
 
-        _licensesService.GetCreditBalanceAsync(activation.ActivationId)
+        _licensesService.GetCreditBalanceAsync(activation.ActivationId, default)
             .ToObservable()
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(x =>

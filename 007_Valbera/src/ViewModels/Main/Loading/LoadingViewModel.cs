@@ -1,3 +1,5 @@
+using System.Reactive.Linq;
+
 namespace Valbera.ViewModels.Main.Loading
 {
     public partial class LoadingViewModel : ViewModelBase
@@ -24,7 +26,7 @@ namespace Valbera.ViewModels.Main.Loading
             // Without one, it shows whenever it is set. Progress is read here but not observed.
             _showProgressLabelHelper = this
                 .WhenAnyValue(e => e.ProgressLabel, e => e.ProgressValue)
-                .Select(e => !string.IsNullOrEmpty(e.Item1) && (Progress == null || e.Item2 is > 0 and < 100))
+                .Select(e => !string.IsNullOrEmpty(e.Property1) && (Progress == null || e.Property2 is > 0 and < 100))
                 .ToProperty(this, e => e.ShowProgressLabel, false);
             _showProgressValueHelper = this
                 .WhenAnyValue(e => e.ProgressValue)
@@ -32,7 +34,7 @@ namespace Valbera.ViewModels.Main.Loading
                 .ToProperty(this, e => e.ShowProgressValue, false);
             _showCancelHelper = this
                 .WhenAnyValue(e => e.Cts, e => e.IsCancelled)
-                .Select(e => e.Item1 != null && e.Item2 == false)
+                .Select(e => e.Property1 != null && e.Property2 == false)
                 .ToProperty(this, e => e.ShowCancel, false);
             CancelCommand = ReactiveCommand.Create(Cancel);
         }

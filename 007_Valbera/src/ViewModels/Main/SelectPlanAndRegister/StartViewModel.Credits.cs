@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using Valbera.Core.Telemetry;
 using Valbera.License.Client;
 using Valbera.Services;
