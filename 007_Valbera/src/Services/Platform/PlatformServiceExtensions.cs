@@ -272,6 +272,28 @@ namespace Valbera.Services.Platform
                 },
                 failure => ExplainFileDialogFailure(failure, typePathInstead));
 
+        /// <summary>
+        /// Opens the file save dialog using Avalonia's StorageProvider and returns the local path
+        /// chosen, or null when it is cancelled.
+        /// </summary>
+        public static Task<string> ShowSaveFileDialogAsync(this IPlatformService platformService, string directory, string defaultFileName, IEnumerable<FileDialogFilter> filters = null)
+            => FileDialogs.ShowAsync(
+                async () =>
+                {
+                    var storage = AvaloniaUtils.GetWindow().StorageProvider;
+
+                    var options = new FilePickerSaveOptions
+                    {
+                        SuggestedStartLocation = await StartFolderAsync(storage, directory),
+                        SuggestedFileName = defaultFileName,
+                        FileTypeChoices = filters?.Select(f => f.ToFileType()).ToList(),
+                    };
+
+                    var file = await storage.SaveFilePickerAsync(options);
+                    return file?.TryGetLocalPath();
+                },
+                failure => ExplainFileDialogFailure(failure, null));
+
         static async Task<IStorageFolder> StartFolderAsync(IStorageProvider storage, string directory)
         {
             // A missing or nonexistent folder gives no start location, and the picker opens where

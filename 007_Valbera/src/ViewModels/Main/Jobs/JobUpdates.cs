@@ -1,6 +1,7 @@
 namespace Valbera.ViewModels.Main.Jobs;
 
 using System.Collections.Generic;
+using DynamicData;
 using Valbera.Core;
 using Valbera.Integration;
 

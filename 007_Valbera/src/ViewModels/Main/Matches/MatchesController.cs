@@ -2,6 +2,7 @@ using System.Reactive;
 using Avalonia.Controls;
 using Valbera.Core.Plugins;
 using Valbera.Platform;
+using Valbera.Services;
 using Valbera.Services.Platform;
 using ReactiveUI;
 using Splat;

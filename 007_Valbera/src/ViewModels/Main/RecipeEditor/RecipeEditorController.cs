@@ -584,7 +584,7 @@ public class RecipeEditorController
         if (validations.Any())
         {
             await _messageBoxService.ShowWarning(string.Join(Environment.NewLine, validations.Select(e => e.ErrorText).ToArray()));
-            _telemetryService.TrackEvent("blocked", properties: new Dictionary<string, string>
+            _telemetryService.TrackEvent("blocked", TelemetryCategory.User, properties: new Dictionary<string, string>
             {
                 ["reason"] = "validation_failed",
                 ["kind"] = "validation"
@@ -598,7 +598,7 @@ public class RecipeEditorController
             if (errors.Length > 0)
             {
                 await _messageBoxService.ShowWarning(string.Join(Environment.NewLine, errors));
-                _telemetryService.TrackEvent("blocked", properties: new Dictionary<string, string>
+                _telemetryService.TrackEvent("blocked", TelemetryCategory.User, properties: new Dictionary<string, string>
                 {
                     ["reason"] = "validation_failed",
                     ["kind"] = "skill_validation"

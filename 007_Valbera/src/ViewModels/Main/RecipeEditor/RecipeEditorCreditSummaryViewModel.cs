@@ -107,7 +107,7 @@ public partial class RecipeEditorCreditSummaryViewModel : ViewModelBase
                 // path.
                 PaywallTelemetry.Enter("recipe_editor");
                 hostScreen.Router
-                    .Navigate.Execute(new CreditsViewModel(hostScreen, null, creditSummary: cost));
+                    .Navigate.Execute(new CreditsViewModel(hostScreen, null, creditCost: cost));
             }
         });
 

@@ -362,7 +362,7 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             if (_creditsNeedUpdate)
             {
                 _creditsNeedUpdate = false;
-                _controller.UpdateAllCreditSteps(force: true);
+                _controller.UpdateAllCreditSteps(clear: true);
             }
         });
 

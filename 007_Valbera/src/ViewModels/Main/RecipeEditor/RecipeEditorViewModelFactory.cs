@@ -164,30 +164,25 @@ public class RecipeEditorViewModelFactory
 	[CanBeNull]
 	public async Task<RecipeEditorViewModel> FromRecipe(Recipe recipe, string[] fileTypeIds)
 	{
+		Blueprint blueprint;
 		try
 		{
 			using var cookie = _showLoading.ShowLoading("Preparing plugin...");
-			var blueprint = await _pluginManager.Properties.GetBlueprintRequisitions(recipe);
-			await _pluginManager.Properties.RequisitionFiles(recipe, blueprint);
-		}
-		catch (ClientLicenseValidationException)
-		{
-			throw;
+			blueprint = await _pluginManager.GetBlueprintAsync(recipe, fileTypeIds, _activationService.CurrentId);
 		}
 		catch (PluginDependencyException)
 		{
-			// Missing plugin dependencies are fixed only with consent. After the update the same
-			// two requisition steps run once more, and an exception from that retry is not caught
+			// Missing plugin dependencies are fixed only with consent. After the update the
+			// blueprint is asked for once more, and an exception from that retry is not caught
 			// here.
 			var result = await _messageBoxService
 				.ShowYesNo("There are components missing on your device. Would you like to download them?", title: "Missing components");
 
 			if (result == MessageBoxButton.Yes)
 			{
-				await _pluginManager.Updater.UpdatePlugins();
+				await _pluginManager.InitAsync();
 				using var cookie = _showLoading.ShowLoading("Preparing plugin...");
-				var blueprint = await _pluginManager.Properties.GetBlueprintRequisitions(recipe);
-				await _pluginManager.Properties.RequisitionFiles(recipe, blueprint);
+				blueprint = await _pluginManager.GetBlueprintAsync(recipe, fileTypeIds, _activationService.CurrentId);
 			}
 			else
 			{
@@ -195,18 +190,9 @@ public class RecipeEditorViewModelFactory
 				throw;
 			}
 		}
-		catch (ClientVersionValidationException)
-		{
-			await HandleClientUpdateRequired();
-			return null;
-		}
-		catch (ArgumentException e)
-		{
-			// An ArgumentException from requisition is only logged, and the editor is still built.
-			Log.Debug("Skipping requisition: " + e.Message);
-		}
 
-		var recipeEditorViewModel = new RecipeEditorViewModel(_hostScreen, recipe, fileTypeIds);
+		var recipeEditorViewModel = new RecipeEditorViewModel(_hostScreen);
+		await recipeEditorViewModel.InitAsync(blueprint, recipe, 0);
 
 		return recipeEditorViewModel;
 	}

@@ -7,9 +7,9 @@ namespace Valbera.ViewModels.Main.RecipeEditor;
 public class RecipeParserProgress : PromptProgress
 {
 	/// <summary>
-	/// Progress is timed from an average of about 16.3 seconds with a small spread.
+	/// Progress is timed from an average of about 16.3 seconds, whatever the prompt's length.
 	/// </summary>
-	public RecipeParserProgress(string prompt) : base(prompt, avgSeconds: 16.3244, stdDevSeconds: 0.3315)
+	public RecipeParserProgress(string prompt) : base(prompt, coefficient: 0, intercept: 16.3244)
 	{
 		
 	}

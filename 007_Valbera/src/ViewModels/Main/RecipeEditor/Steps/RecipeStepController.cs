@@ -448,13 +448,31 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                 }
                 else
                 {
-                    await _updateService.DownloadAndRunUpdate(_platformService, _showLoading, newVersion: latestVersion);
+                    await _updateService.DownloadAndRunUpdate(_platformService, _showLoading, null, latestVersion);
                 }
             }
             else
             {
                 await _editorModel.HostScreen.Router.NavigateBack.Execute();
             }
+        }
+
+        /// <summary>
+        /// Loads the skill a command (and subcommand) names into this step: a command that is no
+        /// match is first parsed into a recipe by the recipe parser; then the blueprint for the
+        /// input file types, and the step built from it. Given parameters are the step's values.
+        /// </summary>
+        public async Task LoadCommandAsync(string command, string subcommand, bool isMatched, string skillId = null,
+            Dictionary<string, object> parameters = null, bool hasOptions = false)
+        {
+            var fileTypeIds = GetInputFileTypeIds();
+            var recipe = isMatched
+                ? Recipe.FromCommand(command, subcommand, parameters, skillId)
+                : await _recipeParserService.ParseAsync(command, fileTypeIds, _activationService.CurrentId ?? Guid.Empty, default);
+            var blueprint = await _pluginManager.GetBlueprintAsync(recipe, fileTypeIds, _activationService.CurrentId);
+            var step = recipe.RecipeSequence.FirstOrDefault() ?? new RecipeStep { Command = command, Subcommand = subcommand };
+            step.SkillId ??= skillId;
+            await LoadBlueprintAsync(blueprint, step, hasOptions);
         }
 
         public Task LoadBlueprintAsync(Blueprint blueprint, string skillId, bool hasOptions = false)
@@ -587,8 +605,8 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                     ?? _manifest.GetCommandMatch(_commandMatch.Match, _commandMatch.Options)?.Category
                     ?? _manifest.Category;
                 // The manifest icon takes precedence over the category for picking the icon type;
-                // any unparsable name falls back to CategoryType.File.
-                _viewModel.CategoryType = Enum.TryParse<CategoryType>(_manifest.Icon ?? category, out var e) ? e : CategoryType.File;
+                // any unparsable name falls back to CategoryType.None.
+                _viewModel.CategoryType = Enum.TryParse<CategoryType>(_manifest.Icon ?? category, out var e) ? e : CategoryType.None;
             }
 
             UpdateConvertFrom();
@@ -641,9 +659,9 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                 var resetModel = step?.GetParameterModel(manifestParameters) ?? GetParameterDefaultValueModel();
                 if (_commandMatch is { HasOptions: true })
                 {
-                    resetModel.Apply(_commandMatch.Options);
+                    resetModel.Apply(_commandMatch.Options, true);
                 }
-                resetModel.Apply(_manifest.ParameterDefaults);
+                resetModel.Apply(_manifest.ParameterDefaults, true);
                 // Only the first step sees the real input files; later steps get null because
                 // their inputs come from earlier steps.
                 var inputs = GetIndex() == 0 ? _inputController.InputSource.Items.ToFileInputs() : null;
@@ -839,7 +857,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
 
             if (updateCredits)
             {
-                _creditController?.Update(GetFileInputCollection(), GetParameterModel());
+                _creditController?.Update(GetFileInputCollection(), GetParameterModel(), default);
             }
 
             // A Cardinality change alters how many files the following steps receive, so their
@@ -1303,11 +1321,6 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
 #pragma warning restore CS0618
                 .ToArray();
 
-            foreach (var validationError in validationErrors)
-            {
-                validationError.StepIndex = _viewModel.StepIndex;
-            }
-
             return validationErrors;
         }
 
@@ -1427,7 +1440,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                         {
                             await UpdatePreviewParametersAsync();
                         }
-                    });
+                    , default);
             }
             catch (TaskCanceledException)
             {
@@ -1495,7 +1508,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
 
                 // Fetched with updatePreviewParameter false so refreshing the parameters cannot
                 // loop back into another parameter refresh.
-                var (source, _) = await _previewController.GetPreviewSourceAsync(this, GetSelectedFileInput(), GetParameterModel(), GetPreviewSize, updatePreviewParameter:false);
+                var (source, _) = await _previewController.GetPreviewSourceAsync(this, GetSelectedFileInput(), GetParameterModel(), GetPreviewSize, force: false, mutate: false, default);
 
                 if (source != null)
                 {

@@ -167,8 +167,9 @@ public class RecipeStepCreditController
             {
                 return RecipeStepCreditsViewModel.Hidden();
             }
+            var count = handledInputs.Count();
             return new RecipeStepCreditsViewModel(_parentModel.RecipeEditor.HostScreen, res, 
-                cr, handledInputs.Count());
+                cr, new Valbera.Integration.Utils.Range<int>(count.Min, count.Max));
         } catch (Exception e) when (e.IsTransientNetworkError(ct) || (e is OperationCanceledException && ct.IsCancellationRequested))
         {
             // Either the request was cancelled as part of regular Update cycles, or the user doesn't have Internet

@@ -196,7 +196,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
     /// </summary>
     public void UpdateParameters() => ParameterFilter.OnNext(_parameterFilter);
 
-    public RecipeStepViewModel(RecipeEditorViewModel editorViewModel, RecipeStepType type, string label, string searchHeader) : this()
+    public RecipeStepViewModel(RecipeEditorViewModel editorViewModel, RecipeStepType type, string? label = null, string? searchHeader = null) : this()
     {
         RecipeEditor = editorViewModel;
 
@@ -327,7 +327,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
             _mainWindowViewModel.WindowRect
                 .Select(e => (e.Width, e.Height))
                 .DistinctUntilChanged()
-                .Subscribe(_ => Controller.UpdatePreview(false, layoutChanged: true))
+                .Subscribe(_ => Controller.UpdatePreview(false, updatePreviewParameter: false))
                 .DisposeWith(disposables);
 
             Controller.BindSearchViewModel()
@@ -338,7 +338,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
 
             // This forces one layout-aware preview refresh on every activation, independent of
             // window-size changes.
-            Controller.UpdatePreview(false, layoutChanged: true);
+            Controller.UpdatePreview(false, updatePreviewParameter: false);
         });
     }
 

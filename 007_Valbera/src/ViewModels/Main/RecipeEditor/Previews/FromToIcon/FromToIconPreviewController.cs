@@ -35,7 +35,7 @@ public class FromToIconPreviewController
             // the previous one.
             Model.From = new ObservableCollection<string>();
             Model.To = new ObservableCollection<string>();
-            Model.CategoryType = Integration.Meta.CategoryType.Other;
+            Model.CategoryType = Integration.Meta.CategoryType.None;
             Model.Warning = null;
         }
     }
