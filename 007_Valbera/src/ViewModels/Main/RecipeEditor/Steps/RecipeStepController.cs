@@ -1440,7 +1440,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                         {
                             await UpdatePreviewParametersAsync();
                         }
-                    , default);
+                    }, default);
             }
             catch (TaskCanceledException)
             {
