@@ -21,6 +21,8 @@ internal static class Program
     public static int Main(string[] args)
     {
         StartupTrace.Mark("main");
+        // The single-instance check logs, so the resolver with Splat's logging comes first.
+        ServiceResolver.Install();
         if (!SingleInstanceManager.AllowsMultipleInstances(args))
             _mutex = new SingleInstanceManager().TryAcquireMutex(args);
 

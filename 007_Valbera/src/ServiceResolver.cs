@@ -14,6 +14,8 @@ public static class ServiceResolver
     public static void Install()
     {
         var resolver = new ModernDependencyResolver();
+        // Splat's own services (its log manager among them) come with the resolver.
+        resolver.InitializeSplat();
         Locator.SetLocator(resolver);
     }
 }

@@ -11,5 +11,7 @@ var app = builder.Build();
 // Each service sits under the path its Resources URL names (LicenseUrl = http://127.0.0.1:5080/license/).
 app.MapGroup("license").MapLicenseRoutes();
 app.MapGroup("release").MapReleaseRoutes();
+// The desktop app's internet check (VALBERA_INTERNET_CHECK_URL) asks the root with HEAD or GET.
+app.MapMethods("/", ["GET", "HEAD"], () => Results.Ok());
 
 app.Run();
