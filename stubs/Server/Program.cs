@@ -18,5 +18,7 @@ app.MapGroup("release").MapReleaseRoutes();
 app.MapGroup("nuget").MapPluginFeedRoutes();
 app.MapGroup("cdn").MapCdnRoutes();
 app.MapGroup("api").MapConversionRoutes();
+// The desktop app's internet check (VALBERA_INTERNET_CHECK_URL) asks the root with HEAD or GET.
+app.MapMethods("/", ["GET", "HEAD"], () => Results.Ok());
 
 app.Run();

@@ -15,8 +15,8 @@ public partial class PathInputWindowViewModel : ViewModelBase {
     public PathInputWindowViewModel() : this(Splat.Locator.Current.GetService<InputController>()) {
     }
     [Reactive] private string _lines = string.Empty;
-    [Reactive] private ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> _loadCommand;
-    [ObservableAsProperty] private bool _loadEnabled;
+    [Reactive] private ReactiveCommand<Unit, Unit> _loadCommand;
+    [ObservableAsProperty] public partial bool LoadEnabled { get; }
 
     private PathInputWindowViewModel(
         InputController inputController
@@ -24,9 +24,9 @@ public partial class PathInputWindowViewModel : ViewModelBase {
         _inputController = inputController;
         // Whitespace-only text keeps LoadEnabled false, which matches Load, since Load would find
         // no paths in it.
-        this.WhenAnyValue(x => x.Lines)
+        _loadEnabledHelper = this.WhenAnyValue(x => x.Lines)
             .Select(e => e.Trim().Length > 0)
-            .ToProperty(this, e => e.LoadEnabled, out _loadEnabledHelper);
+            .ToProperty(this, e => e.LoadEnabled);
         LoadCommand = ReactiveCommand.CreateFromTask(Load);
     }
 
@@ -45,7 +45,7 @@ public partial class PathInputWindowViewModel : ViewModelBase {
 
     public async Task ShowDialog() {
         // Returns without showing anything when the resolved view is not a Window.
-        if (ViewLocator.Current.ResolveView(this) is not Window window) {
+        if (ViewLocator.GetCurrent().ResolveViewUnsafe(this, null) is not Window window) {
             return;
         }
 

@@ -26,6 +26,19 @@ public partial class UrlInputWindowViewModel : ViewModelBase
     [Locate] private readonly IMessageBoxService _messageBoxService;
     [Locate] private readonly IHttpClientFactory _httpClientFactory;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private UrlInputWindowViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _inputController = Splat.Locator.Current.GetService<InputController>()!;
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+        _httpClientFactory = Splat.Locator.Current.GetService<IHttpClientFactory>()!;
+    }
+
     [Reactive] public partial ReactiveCommand<Unit, Unit> SubmitCommand { get; private set; }
 
     [Reactive] public partial ReactiveCommand<Unit, Unit> CloseCommand { get; private set; }
@@ -59,9 +72,9 @@ public partial class UrlInputWindowViewModel : ViewModelBase
         });
 
         // Submit is enabled only when the text has non-whitespace content; "  " gives false.
-        this.WhenAnyValue(x => x.Urls)
+        _submitEnabledHelper = this.WhenAnyValue(x => x.Urls)
             .Select(e => e.Trim().Length > 0)
-            .ToProperty(this, e => e.SubmitEnabled, out _submitEnabledHelper);
+            .ToProperty(this, e => e.SubmitEnabled);
     }
 
     public UrlInputWindowViewModel(string _, string urls) : this(_)
@@ -138,7 +151,7 @@ public partial class UrlInputWindowViewModel : ViewModelBase
 
     public async Task ShowDialog()
     {
-        if (ViewLocator.Current.ResolveView(this) is not Window window)
+        if (ViewLocator.GetCurrent().ResolveViewUnsafe(this, null) is not Window window)
         {
             return;
         }

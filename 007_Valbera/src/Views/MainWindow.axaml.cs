@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -32,7 +33,7 @@ public partial class MainWindow : BaseWindow<MainWindowViewModel>
         }, RoutingStrategies.Direct | RoutingStrategies.Tunnel);
         
         this.GetObservable(ViewModelProperty)
-            .Where(e => e is not null)
+            .OfType<MainWindowViewModel>()
             .Subscribe(viewModel =>
             {
                 viewModel.LoadingSubject

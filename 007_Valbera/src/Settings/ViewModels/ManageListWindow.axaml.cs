@@ -3,10 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Valbera.Core.Models.Settings;
-using Valbera.Platform.Windows.Utils;
 using Valbera.Theme.Utils;
-using Valbera.Theme.Views;
 using Valbera.ViewModels;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
@@ -17,7 +14,7 @@ namespace Valbera.Settings.ViewModels {
         /// <summary>
         /// Stays null until the owner assigns it.
         /// </summary>
-        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit>? RemoveCommand { get; set; }
+        public ReactiveCommand<Unit, Unit>? RemoveCommand { get; set; }
         public string Title { get; set; }
 
         /// <summary>

@@ -14,9 +14,9 @@ using Valbera.Services;
 using Valbera.Services.Platform;
 using Valbera.Theme.Controls.MessageBox;
 using Valbera.Utils;
-using Valbera.Utils.Extensions;
 using Valbera.ViewModels.Main;
 using Valbera.ViewModels.Menu;
+using DynamicData;
 using ReactiveUI;
 using Splat;
 
@@ -120,9 +120,9 @@ public class InputController
         }
 
         var files = await _platformService.ShowOpenFileDialogAsync(
-            initialDirectory: initialDirectory,
+            directory: initialDirectory,
             allowMultiple: true,
-            foldersButtonCallback: SelectFilesByPath);
+            typePathInstead: SelectFilesByPath);
 
         if (files is not null && files.Any())
         {
@@ -207,6 +207,7 @@ public class InputController
                 paths,
                 alreadyAdded.Contains,
                 workingDirectory,
+                recursiveSearch: true,
                 inaccessibleDirectories: inaccessibleDirectories,
                 invalidPaths: invalidPaths);
         });
@@ -295,11 +296,11 @@ public class InputController
 
     private void Track(IInputViewModel[] inputs, InputEvent @event)
     {
-        _telemetryService.TrackEvent("files_added", TelemetryCategory.User, values: new Dictionary<string, string>
+        _telemetryService.TrackEvent("files_added", TelemetryCategory.User, properties: new Dictionary<string, string>
         {
             ["method"] = @event.Description()!,
             ["file_types"] = inputs.FileTypeIdsJoined(),
-        }, measurements: new Dictionary<string, double>
+        }, metrics: new Dictionary<string, double>
         {
             ["file_count"] = inputs.Count(),
         });
@@ -332,6 +333,10 @@ public class InputController
     }
 
     public void Clear() => _viewModel.InputSource.Clear();
+
+    /// <summary>The recommended skills for the types of the listed files, in their groups.</summary>
+    public Task<(List<Valbera.Theme.Controls.SuggestionControl.SuggestionGroup> Items, int Total)> GetSuggestions() =>
+        new Valbera.ViewModels.Main.Search.RecommendationsController().GetRecommendationsAsync(InputFileTypeIds);
 
     public void RemoveAllExceptFirst()
     {

@@ -12,7 +12,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Valbera.Theme;
 using Valbera.Theme.ReactiveUi;
-using Valbera.Theme.ViewModelInstaller;
 using Valbera.ViewModels.Agents;
 using ReactiveUI;
 using System;
@@ -28,10 +27,6 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
     /// monospace so some fixed-width font always applies on every platform.
     /// </summary>
     private const string MonoFontFamily = "Cascadia Mono,Consolas,Menlo,DejaVu Sans Mono,monospace";
-
-    public AgentsWindow() {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Builds the whole tree in code. All three steps sit in grid row 1 and are shown or hidden by

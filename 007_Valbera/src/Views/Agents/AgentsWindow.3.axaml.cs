@@ -3,12 +3,10 @@ using Avalonia;
 using Avalonia.Controls;
 using Valbera.Core.Activations;
 using Valbera.Core.Agents;
-using Valbera.Core.Browser;
 using Valbera.Core.Settings;
 using Valbera.Theme.ReactiveUi;
 using Valbera.ViewModels;
 using Valbera.ViewModels.Agents;
-using Valbera.ViewModels.Diagnostics;
 using Valbera.ViewModels.Input;
 
 namespace Valbera.Views.Agents;
@@ -18,11 +16,6 @@ namespace Valbera.Views.Agents;
 /// </summary>
 public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
 {
-    public AgentsWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Wires the window to the viewmodel. Persists the integrated agent list
     /// when it differs from the stored one and invalidates the presence cache.

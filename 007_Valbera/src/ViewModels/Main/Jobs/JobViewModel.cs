@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
@@ -69,16 +70,16 @@ public partial class JobViewModel : ViewModelBase
             this.RaisePropertyChanged(nameof(OutputFiles));
 
             // Normal counts as abortable alongside Running; Queued and Paused do not.
-            this
+            _isAbortableHelper = this
                 .WhenAnyValue(e => e.State)
                 .Select(e => e is JobStates.Normal or JobStates.Running)
-                .ToProperty(this, e => e.IsAbortable, out _isAbortableHelper)
+                .ToProperty(this, e => e.IsAbortable)
                 .DisposeWith(disposables);
 
-            this
+            _isProgressZeroHelper = this
                 .WhenAnyValue(e => e.Progress)
                 .Select(e => e == 0)
-                .ToProperty(this, e => e.IsProgressZero, out _isProgressZeroHelper)
+                .ToProperty(this, e => e.IsProgressZero)
                 .DisposeWith(disposables);
         });
     }

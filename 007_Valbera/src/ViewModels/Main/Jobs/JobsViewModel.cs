@@ -38,9 +38,9 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
             // IsJobsFinished is true only when JobsCount > 0 and JobsFinished >= JobsCount, e.g. 3
             // of 3. JobsCount is not reactive and is read only when JobsFinished changes, so set
             // it before progress starts counting.
-            this.WhenAnyValue(e => e.JobsFinished)
+            _isJobsFinishedHelper = this.WhenAnyValue(e => e.JobsFinished)
                 .Select(_ => JobsCount > 0 && !(JobsCount > JobsFinished))
-                .ToProperty(this, e => e.IsJobsFinished, out _isJobsFinishedHelper)
+                .ToProperty(this, e => e.IsJobsFinished)
                 .DisposeWith(disposables);
             
             // Fires OnFinished once each time the jobs become finished, and only if at least one
@@ -63,7 +63,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
             // running.
             isRunningObservable
                 .Select(isRunning => isRunning 
-                    ? Observable.Interval(RunningTimeInterval, RxSchedulers.MainThreadScheduler) 
+                    ? Observable.Interval(RunningTimeInterval, RxSchedulers.MainThreadScheduler.AsScheduler()) 
                     : Observable.Empty<long>())
                 .Switch()
                 .Subscribe(_ => JobViewModel.UpdateRunningTimes(Jobs))
@@ -73,7 +73,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
             // is scrolled to at most once per activation.
             isRunningObservable
                 .Select(isRunning => isRunning 
-                    ? Observable.Interval(TimeSpan.FromSeconds(1), RxSchedulers.MainThreadScheduler) 
+                    ? Observable.Interval(TimeSpan.FromSeconds(1), RxSchedulers.MainThreadScheduler.AsScheduler()) 
                     : Observable.Empty<long>())
                 .Switch()
                 .Select(_ => Jobs.FirstOrDefault(e => e.State == JobStates.Running
@@ -111,7 +111,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
     public bool ShowJobsProgress => JobsCount > 2;
     
     [Reactive]
-    public partial BannerViewModel? Banner { get; [MemberNotNull(nameof(field))] set; }
+    public partial BannerViewModel? Banner { get; set; }
     
     // commands
     

@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using DynamicData;
 using Splat;
 using Serilog;
-using Valbera.Controls.FileDrop;
 using Valbera.Integration;
 using Valbera.Services;
 using Valbera.Theme.Controls.MessageBox;
@@ -27,13 +26,10 @@ using Valbera.Core.Plugins.Manifests.Parameters;
 using Valbera.Core.Storage;
 using Valbera.Core.Telemetry;
 using DynamicData;
-using Valbera.Core.Extensions;
 using Valbera.Core.Meta;
 using Valbera.License.Client;
 using Valbera.Platform;
-using Valbera.Services.Extensions;
 using Valbera.Services.Platform;
-using Valbera.Theme.Controls.MessageBox.Extensions;
 using ReactiveUI;
 
 namespace Valbera.ViewModels.Main.RecipeEditor;
@@ -588,7 +584,7 @@ public class RecipeEditorController
         if (validations.Any())
         {
             await _messageBoxService.ShowWarning(string.Join(Environment.NewLine, validations.Select(e => e.ErrorText).ToArray()));
-            _telemetryService.TrackEvent("blocked", properties: new Dictionary<string, string>
+            _telemetryService.TrackEvent("blocked", TelemetryCategory.User, properties: new Dictionary<string, string>
             {
                 ["reason"] = "validation_failed",
                 ["kind"] = "validation"
@@ -602,7 +598,7 @@ public class RecipeEditorController
             if (errors.Length > 0)
             {
                 await _messageBoxService.ShowWarning(string.Join(Environment.NewLine, errors));
-                _telemetryService.TrackEvent("blocked", properties: new Dictionary<string, string>
+                _telemetryService.TrackEvent("blocked", TelemetryCategory.User, properties: new Dictionary<string, string>
                 {
                     ["reason"] = "validation_failed",
                     ["kind"] = "skill_validation"

@@ -130,6 +130,18 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
     [Locate] private readonly InputController _inputController;
     [Locate] private readonly ITelemetryService _telemetryService;
 
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RecipeEditorViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _inputController = Splat.Locator.Current.GetService<InputController>()!;
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+    }
+
     private string? _shownFileTypes;
     private bool _creditsNeedUpdate;
 
@@ -220,17 +232,17 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             // announced again for bindings to see the new instance.
             this.RaisePropertyChanged(nameof(Inputs));
 
-            _inputController.InputCountObservable
-                .ToProperty(this, x => x.InputCount, out _inputCountHelper)
+            _inputCountHelper = _inputController.InputCountObservable
+                .ToProperty(this, x => x.InputCount)
                 .DisposeWith(disposables);
 
-            _inputController.InputFileTypeIdsObservable
-                .ToProperty(this, x => x.InputFileTypeIds, out _inputFileTypeIdsHelper)
+            _inputFileTypeIdsHelper = _inputController.InputFileTypeIdsObservable
+                .ToProperty(this, x => x.InputFileTypeIds)
                 .DisposeWith(disposables);
 
             // Keeps each step's StepIndex equal to its position in StepSource; the sort and
             // filters below rely on it.
-            StepSource.EnsureIndex(x => x.StepIndex, uiScheduler: RxSchedulers.MainThreadScheduler)
+            StepSource.EnsureIndex(x => x.StepIndex, uiScheduler: RxSchedulers.MainThreadScheduler.AsScheduler())
                 .DisposeWith(disposables);
 
             StepSource.Connect().ObserveOn(RxSchedulers.MainThreadScheduler)
@@ -250,14 +262,14 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
                 .DisposeWith(disposables);
             this.RaisePropertyChanged(nameof(StepsWithConditionalSave));
             
-            StepSource.Connect()
+            _skillOrSearchStepCountHelper = StepSource.Connect()
                 .Select(_ => StepSource.Items.Count(e => e.Type is RecipeStepType.Skill or RecipeStepType.Search or RecipeStepType.Options))
-                .ToProperty(this, x => x.SkillOrSearchStepCount, out _skillOrSearchStepCountHelper)
+                .ToProperty(this, x => x.SkillOrSearchStepCount)
                 .DisposeWith(disposables);
             
-            StepSource.Connect()
+            _skillStepCountHelper = StepSource.Connect()
                 .Select(_ => StepSource.Items.Count(e => e.Type is RecipeStepType.Skill or RecipeStepType.Options))
-                .ToProperty(this, x => x.SkillStepCount, out _skillStepCountHelper)
+                .ToProperty(this, x => x.SkillStepCount)
                 .DisposeWith(disposables);
 
             // Credits are recalculated only when the ordered list of skill step ids actually
@@ -277,28 +289,28 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
                 })
                 .DisposeWith(disposables);
 
-            StepSource.Connect()
+            _hasFullSizedParamHelper = StepSource.Connect()
                 .AutoRefresh(x => x.HasFullSizedParam)
                 .Select(_ => StepSource.Items.Any(f => f.HasFullSizedParam))
-                .ToProperty(this, x => x.HasFullSizedParam, out _hasFullSizedParamHelper)
+                .ToProperty(this, x => x.HasFullSizedParam)
                 .DisposeWith(disposables);
 
-            StepSource.CountChanged
-                .ToProperty(this, x => x.StepCount, out _stepCountHelper)
+            _stepCountHelper = StepSource.CountChanged
+                .ToProperty(this, x => x.StepCount)
                 .DisposeWith(disposables);
 
             // The step list is shown when there are more than two steps, or when any step has a
             // full-sized parameter.
-            this.WhenAnyValue(x => x.StepCount, x => x.HasFullSizedParam)
-                .Select(x => x is { Item1: > 2 } or { Item2: true })
-                .ToProperty(this, x => x.ShowSteps, out _showStepsHelper)
+            _showStepsHelper = this.WhenAnyValue(x => x.StepCount, x => x.HasFullSizedParam)
+                .Select(x => x is { Property1: > 2 } or { Property2: true })
+                .ToProperty(this, x => x.ShowSteps)
                 .DisposeWith(disposables);
 
             // SelectedStep is recomputed on a selection change and on any step-list change; the
             // merged -1 is only a trigger, the current SelectedIndex is read inside. An index
             // outside 0..Count-1 or an empty list yields null, so deleting the last step while it
             // is selected clears the selection rather than throwing.
-            this.WhenAnyValue(x => x.SelectedIndex).Merge(
+            _selectedStepHelper = this.WhenAnyValue(x => x.SelectedIndex).Merge(
                     StepSource.Connect().Select(_ => -1)
                 )
                 .Select(_ =>
@@ -310,12 +322,12 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
                     return StepSource.Items.ElementAt(SelectedIndex);
                 })
                 .DistinctUntilChanged()
-                .ToProperty(this, x => x.SelectedStep, out _selectedStepHelper)
+                .ToProperty(this, x => x.SelectedStep)
                 .DisposeWith(disposables);
             
-            StepSource.Connect()
+            _skillVerbHelper = StepSource.Connect()
                 .Select(_ => _controller.GetVerb())
-                .ToProperty(this, x => x.SkillVerb, out _skillVerbHelper)
+                .ToProperty(this, x => x.SkillVerb)
                 .DisposeWith(disposables);
 
             // Every zero from the input count pops back to the start screen, including one that
@@ -334,7 +346,7 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             // check keeps the empty list that exists before InitAsync fills the steps from
             // navigating back at once. Example: counts (0, 1, 2) navigate back; (0, 1, 0) do not.
             this.WhenAnyValue(e => e.SkillStepCount, e => e.SkillOrSearchStepCount, e => e.StepCount)
-                .Where(e => e is { Item1: 0, Item2: <= 1, Item3: not 0 })
+                .Where(e => e is { Property1: 0, Property2: <= 1, Property3: not 0 })
                 .Subscribe(_ =>
                 {
                     ScreenTracker.Leaving("steps_removed");
@@ -350,7 +362,7 @@ public partial class RecipeEditorViewModel : ViewModelBase, IRoutingViewModel, I
             if (_creditsNeedUpdate)
             {
                 _creditsNeedUpdate = false;
-                _controller.UpdateAllCreditSteps(force: true);
+                _controller.UpdateAllCreditSteps(clear: true);
             }
         });
 

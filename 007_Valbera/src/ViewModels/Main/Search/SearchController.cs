@@ -6,7 +6,6 @@ using Valbera.Core.Telemetry;
 using Valbera.Integration;
 using Valbera.Integration.Meta;
 using Valbera.Services;
-using Valbera.Theme.Controls.FormField;
 using Valbera.Theme.Controls.MessageBox;
 using Valbera.Theme.Controls.SearchControl;
 using Valbera.Theme.Controls.SuggestionControl;
@@ -22,6 +21,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
@@ -40,7 +40,7 @@ public class SearchController
         _fileTypesIdsObservable = fileTypesIdsObservable;
         _inputCountObservable = inputCountObservable;
         _recommendationsController = new RecommendationsController(CommandSubject);
-        _searchHelper = new SearchHelper(_pluginManager.SearchEngine, RxSchedulers.TaskpoolScheduler);
+        _searchHelper = new SearchHelper(_pluginManager.SearchEngine, RxSchedulers.TaskpoolScheduler.AsScheduler());
     }
 
     public ISubject<CommandSearchRequest> CommandSubject { get; set; } =

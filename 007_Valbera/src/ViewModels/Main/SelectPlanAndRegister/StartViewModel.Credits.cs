@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using Valbera.Core.Telemetry;
 using Valbera.License.Client;
 using Valbera.Services;
@@ -23,6 +24,19 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
     [Locate] private readonly ITelemetryService _telemetryService;
     [Locate] private readonly ILicenseService _licenseService;
     [Locate] private readonly IMessageBoxService _messageBoxService;
+
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private CreditsViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _telemetryService = Splat.Locator.Current.GetService<ITelemetryService>()!;
+        _licenseService = Splat.Locator.Current.GetService<ILicenseService>()!;
+        _messageBoxService = Splat.Locator.Current.GetService<IMessageBoxService>()!;
+    }
 
     public CreditsViewModel(IRoutingScreen hostScreen, ApiGetProductsResponse.Product? subscriptionProduct = null, Guid? bannerId = null, ApiGetSolutionCostResponse.CurrencyCost? creditCost = null) : this()
     {
@@ -58,10 +72,10 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
 
             // ToList waits for the whole sequence, so Options appears only after every product has
             // arrived.
-            productsObservable.ToList().Select(Convert).ToProperty(this, e => e.Options, out _optionsHelper).DisposeWith(disposables);
+            _optionsHelper = productsObservable.ToList().Select(Convert).ToProperty(this, e => e.Options).DisposeWith(disposables);
 
             // IsLoaded turns true on the first product; an empty product list never sets it.
-            productsObservable.Take(1).Select(_ => true).ToProperty(this, e => e.IsLoaded, out _isLoadedHelper).DisposeWith(disposables);
+            _isLoadedHelper = productsObservable.Take(1).Select(_ => true).ToProperty(this, e => e.IsLoaded).DisposeWith(disposables);
         });
     }
 
@@ -167,9 +181,9 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
         return list;
     }
 
-    [ObservableAsProperty(ReadOnly = false)] private bool _isLoaded;
+    [ObservableAsProperty(ReadOnly = false)] public partial bool IsLoaded { get; }
 
-    [ObservableAsProperty(ReadOnly = false)] private IList<CreditOption> _options;
+    [ObservableAsProperty(ReadOnly = false)] public partial IList<CreditOption> Options { get; }
 
     public ReactiveCommand<Unit, Unit> BackCommand { get; set; }
 

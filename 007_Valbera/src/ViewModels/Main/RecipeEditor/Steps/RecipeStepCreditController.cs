@@ -69,7 +69,7 @@ public class RecipeStepCreditController
         _parentModel = parentModel;
         _parentController = parentController;
         
-        _mainThreadScheduler = RxSchedulers.MainThreadScheduler;
+        _mainThreadScheduler = RxSchedulers.MainThreadScheduler.AsScheduler();
         
         var scheduler = RxSchedulers.TaskpoolScheduler;
         
@@ -167,8 +167,9 @@ public class RecipeStepCreditController
             {
                 return RecipeStepCreditsViewModel.Hidden();
             }
+            var count = handledInputs.Count();
             return new RecipeStepCreditsViewModel(_parentModel.RecipeEditor.HostScreen, res, 
-                cr, handledInputs.Count());
+                cr, new Valbera.Integration.Utils.Range<int>(count.Min, count.Max));
         } catch (Exception e) when (e.IsTransientNetworkError(ct) || (e is OperationCanceledException && ct.IsCancellationRequested))
         {
             // Either the request was cancelled as part of regular Update cycles, or the user doesn't have Internet

@@ -3,6 +3,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Reactive;
+using Unit = ReactiveUI.Primitives.RxVoid;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
@@ -40,6 +41,18 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
 
     [Locate]
     private readonly MainWindowViewModel _mainWindowViewModel;
+
+    /// <summary>
+    /// Outside design mode, the located services come from the Splat locator; the other
+    /// constructors chain here first.
+    /// </summary>
+    private RecipeStepViewModel()
+    {
+        if (Avalonia.Controls.Design.IsDesignMode) return;
+
+        _inputController = Splat.Locator.Current.GetService<InputController>()!;
+        _mainWindowViewModel = Splat.Locator.Current.GetService<MainWindowViewModel>()!;
+    }
 
     private readonly CompositeDisposable _lifetime = new();
 
@@ -144,31 +157,31 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
     private Rect _previewSize;
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _hasFullSizedParam;
+    public partial bool HasFullSizedParam { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showParameterOutputOptions;
+    public partial bool ShowParameterOutputOptions { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showPreviewFileList;
+    public partial bool ShowPreviewFileList { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showCategoryIcon;
+    public partial bool ShowCategoryIcon { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showPreview;
+    public partial bool ShowPreview { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showParameters;
+    public partial bool ShowParameters { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private bool _showCredits;
+    public partial bool ShowCredits { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private ParameterViewModel _fullSizedParameter;
+    public partial ParameterViewModel FullSizedParameter { get; }
 
     [ObservableAsProperty(ReadOnly = false)]
-    private Themes _stepTheme;
+    public partial Themes StepTheme { get; }
 
     public RecipeStepController Controller { get; init; }
 
@@ -183,7 +196,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
     /// </summary>
     public void UpdateParameters() => ParameterFilter.OnNext(_parameterFilter);
 
-    public RecipeStepViewModel(RecipeEditorViewModel editorViewModel, RecipeStepType type, string label, string searchHeader) : this()
+    public RecipeStepViewModel(RecipeEditorViewModel editorViewModel, RecipeStepType type, string? label = null, string? searchHeader = null) : this()
     {
         RecipeEditor = editorViewModel;
 
@@ -246,7 +259,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
         // Skill with Convert maps to Brand. Any other Skill, including a null SkillType, maps to
         // Warning. Output maps to Brand. Every other step type maps to Conversion.
         _stepThemeHelper = this.WhenAnyValue(e => e.Type, e => e.SkillType)
-            .Select(x => (x.Item1, x.Item2))
+            .Select(x => (x.Property1, x.Property2))
             .Select(x => x.Item1 is RecipeStepType.Skill
                 ? x.Item2 is Integration.SkillType.Convert ? Themes.Brand : Themes.Warning
                 : x.Item1 is RecipeStepType.Output
@@ -314,7 +327,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
             _mainWindowViewModel.WindowRect
                 .Select(e => (e.Width, e.Height))
                 .DistinctUntilChanged()
-                .Subscribe(_ => Controller.UpdatePreview(false, layoutChanged: true))
+                .Subscribe(_ => Controller.UpdatePreview(false, updatePreviewParameter: false))
                 .DisposeWith(disposables);
 
             Controller.BindSearchViewModel()
@@ -325,7 +338,7 @@ public partial class RecipeStepViewModel : ViewModelBase, ILoadable, IDisposable
 
             // This forces one layout-aware preview refresh on every activation, independent of
             // window-size changes.
-            Controller.UpdatePreview(false, layoutChanged: true);
+            Controller.UpdatePreview(false, updatePreviewParameter: false);
         });
     }
 

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using Valbera.Core;
 using Valbera.Integration.Preview.FromToIcon;
-using Valbera.ViewModels.Main.RecipeEditor.Previews.Information;
 using Valbera.ViewModels.Main.RecipeEditor.Steps;
 
 namespace Valbera.ViewModels.Main.RecipeEditor.Previews.FromToIcon;
@@ -36,7 +35,7 @@ public class FromToIconPreviewController
             // the previous one.
             Model.From = new ObservableCollection<string>();
             Model.To = new ObservableCollection<string>();
-            Model.CategoryType = Integration.Meta.CategoryType.Other;
+            Model.CategoryType = Integration.Meta.CategoryType.None;
             Model.Warning = null;
         }
     }
