@@ -138,12 +138,14 @@ public static class MetaRoutes
         app.MapPut("banners/v1/converted", () => Results.NoContent());
     }
 
-    /// <summary>The search service (on SearchUrl): Core's own search over the manifests' commands.</summary>
+    /// <summary>The search service (on SearchUrl): Core's own search over the manifests' commands; a blank text matches none.</summary>
     public static void MapSearchRoutes(this IEndpointRouteBuilder app, string manifestFolder)
     {
         var plugins = new ManifestFolder(manifestFolder);
         app.MapGet("v1/commands/search", async (string? fileTypes, string? searchText, CancellationToken ct) =>
         {
+            if (string.IsNullOrWhiteSpace(searchText))
+                return Results.Json(new { results = Array.Empty<object>() });
             var skills = plugins.Load().Manifests.ToDictionary(m => m.FullId, m => m);
             var results = await new LocalSearchEngine(skills).GetSearchResults(searchText ?? "", Split(fileTypes, ';'), ct);
             return Results.Json(new { results = (results.Items ?? []).Select(r => new { command = r.DisplayString }) });

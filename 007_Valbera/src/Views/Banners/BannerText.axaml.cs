@@ -15,6 +15,13 @@ namespace Valbera.Views.Banners
             InitializeComponent(true);
         }
         
+        protected override void OnDataContextChanged(System.EventArgs e)
+        {
+            base.OnDataContextChanged(e);
+            if (Viewer.Engine is Markdown.Avalonia.IMarkdownEngine engine && DataContext is BannerTextViewModel viewModel)
+                engine.HyperlinkCommand = viewModel.OnHyperlinkClick;
+        }
+
         protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
         {
             base.OnLoaded(e);
