@@ -61,12 +61,13 @@ public class MatchesController
 
     /// <summary>
     /// Navigates back before invoking the callback, so whatever the callback does happens on the
-    /// previous screen, not on this picker.
+    /// previous screen, not on this picker. That screen listens again only once its view is
+    /// loaded, so the callback waits for the navigation to settle.
     /// </summary>
     public void OnSelectSkill(string command)
     {
         _viewModel.HostScreen.Router.NavigateBack.Execute();
-        _callback(command);
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => _callback(command), Avalonia.Threading.DispatcherPriority.Background);
     }
 
     /// <summary>
