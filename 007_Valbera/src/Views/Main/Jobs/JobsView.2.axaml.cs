@@ -175,7 +175,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
             },
         });
 
-        Styles.Add(new Style(x => x.OfType<ItemsRepeater>().Class("FileListingItemsRepeater"))
+        Styles.Add(new Style(x => x.OfType<ItemsControl>().Class("FileListingItemsRepeater"))
         {
             Setters =
             {
@@ -215,7 +215,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
         var runningActions = new StackPanel { Orientation = Orientation.Horizontal };
         // The running and completed action groups bind to opposite values of IsCompleted. They
         // share one Panel, so exactly one group is visible at a time.
-        runningActions.Bind(Visual.IsVisibleProperty, new Binding("!IsCompleted"));
+        runningActions.Bind(Visual.IsVisibleProperty, new Binding("!IsJobsFinished"));
         navigationContent.Children.Add(runningActions);
 
         var progressBar = new ProgressBar
@@ -223,9 +223,9 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
             Margin = new Thickness(0, 0, 20, 0),
             Width = 150,
         };
-        progressBar.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
-        progressBar.Bind(ProgressBar.MaximumProperty, new Binding("ProgressMaximum"));
-        progressBar.Bind(Visual.IsVisibleProperty, new Binding("IsProgressVisible"));
+        progressBar.Bind(ProgressBar.ValueProperty, new Binding("JobsFinished"));
+        progressBar.Bind(ProgressBar.MaximumProperty, new Binding("JobsCount"));
+        progressBar.Bind(Visual.IsVisibleProperty, new Binding("ShowJobsProgress"));
         runningActions.Children.Add(progressBar);
 
         var abortButton = new Button
@@ -239,7 +239,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
         runningActions.Children.Add(abortButton);
 
         var completedActions = new StackPanel { Orientation = Orientation.Horizontal };
-        completedActions.Bind(Visual.IsVisibleProperty, new Binding("IsCompleted"));
+        completedActions.Bind(Visual.IsVisibleProperty, new Binding("IsJobsFinished"));
         navigationContent.Children.Add(completedActions);
 
         var automateButton = new Button
@@ -249,7 +249,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
             HorizontalAlignment = HorizontalAlignment.Right,
             Content = "Automate",
         };
-        automateButton.Bind(Button.CommandProperty, new Binding("AutomateCommand"));
+        automateButton.Bind(Button.CommandProperty, new Binding("AutomateMenuCommand"));
         // The command receives the button itself as its parameter, not a data value. The view
         // model can use it as the source control, for example to anchor a popup.
         automateButton.Bind(Button.CommandParameterProperty, new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
@@ -263,7 +263,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
             HorizontalAlignment = HorizontalAlignment.Right,
             Content = "Start Over",
         };
-        startOverButton.Bind(Button.CommandProperty, new Binding("StartOverCommand"));
+        startOverButton.Bind(Button.CommandProperty, new Binding("ResetCommand"));
         startOverButton.Bind(Button.CommandParameterProperty, new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.Self) });
         completedActions.Children.Add(startOverButton);
 
@@ -283,15 +283,14 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
         jobsDock.Children.Add(titlePanel);
 
         var titleText = new TextBlock { Margin = new Thickness(0, 30, 0, 30) };
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("RecipeName"));
         titleText.Classes.Add("Heading1");
-        titleText.Bind(ToolTip.TipProperty, new Binding("TitleToolTip"));
+        titleText.Bind(ToolTip.TipProperty, new Binding("RecipeId"));
 
-        // Fires only on a right click with Control held. PassEventArgsToCommand hands the event
-        // args to TitleRightClickCommand.
+        // Fires only on a right click with Control held; the debug menu opens at the title.
         var rightClickTrigger = new RightClickEventTrigger { KeyModifiers = KeyModifiers.Control };
-        var rightClickAction = new InvokeCommandAction { PassEventArgsToCommand = true };
-        rightClickAction.Bind(InvokeCommandAction.CommandProperty, new Binding("TitleRightClickCommand"));
+        var rightClickAction = new InvokeCommandAction { CommandParameter = titleText };
+        rightClickAction.Bind(InvokeCommandAction.CommandProperty, new Binding("DebugMenuCommand"));
         rightClickTrigger.Actions.Add(rightClickAction);
         Interaction.GetBehaviors(titleText).Add(rightClickTrigger);
         titlePanel.Children.Add(titleText);

@@ -47,7 +47,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
     private Control BuildFileListing(JobFileViewModel file, INameScope scope)
     {
         // The show button's parameter is the whole file view model, and it is hidden entirely when
-        // CanShow is false; IsVideo picks the play or show icon.
+        // CanShow is false; IsPlayable picks the play or show icon.
         var showButton = new Button
         {
             Classes = { "FileListingShow" },
@@ -67,12 +67,12 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
                             // FindResource walks up from this view, so the geometries added in
                             // AddFileListingResources must be registered before this runs.
                             Data = this.FindResource("ViewerPlayGeometry") as Geometry,
-                            [!Visual.IsVisibleProperty] = new Binding("IsVideo")
+                            [!Visual.IsVisibleProperty] = new Binding("IsPlayable")
                         },
                         new Path
                         {
                             Data = this.FindResource("ViewerShowGeometry") as Geometry,
-                            [!Visual.IsVisibleProperty] = new Binding("!IsVideo")
+                            [!Visual.IsVisibleProperty] = new Binding("!IsPlayable")
                         }
                     }
                 }
@@ -95,18 +95,18 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
         // The label's command comes from the enclosing DataGridCell's DataContext, so this listing
         // only opens files when hosted inside a DataGrid row; elsewhere the binding finds no
         // ancestor and the label does nothing. The command parameter is the button itself, with
-        // its Tag carrying the file's Path.
+        // its Tag carrying the file's FileInfo.
         var labelButton = new UnstyledButton
         {
             Classes = { "FileListingLabel" },
-            [!ToolTip.TipProperty] = new Binding("FullPath"),
+            [!ToolTip.TipProperty] = new Binding("FullName"),
             [!ContentControl.ContentProperty] = new Binding("Name"),
-            [!Button.CommandProperty] = new Binding("DataContext.OpenFileCommand")
+            [!Button.CommandProperty] = new Binding("DataContext.FileMenuCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGridCell) }
             },
             [!Button.CommandParameterProperty] = new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.Self) },
-            [!Control.TagProperty] = new Binding("Path")
+            [!Control.TagProperty] = new Binding("FileInfo")
         };
         // Docked last, the label fills the space left between the show button and the tag.
         DockPanel.SetDock(labelButton, Dock.Left);

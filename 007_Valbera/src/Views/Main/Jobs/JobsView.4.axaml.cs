@@ -34,12 +34,12 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel> {
 		};
 		// The parameter's (|s) part is filled by the pluralize converter, so 1 shows "1 Credit"
 		// and 1500 shows "1,500 Credits".
-		creditsText.Bind(TextBlock.TextProperty, new Binding("Credits"){
-			Converter = Shared.PluralizeFormatConverter,
+		creditsText.Bind(TextBlock.TextProperty, new Binding("ConsumptionCredits"){
+			Converter = Valbera.Converters.Shared.PluralizeFormatConverter,
 			ConverterParameter = "{0:N0} Credit(|s)"
 		});
 		// The credit text is hidden when the bound row has no credits, leaving only the status.
-		creditsText.Bind(Visual.IsVisibleProperty, new Binding("HasCredits"));
+		creditsText.Bind(Visual.IsVisibleProperty, new Binding("HasConsumptionCredits"));
 
 		var row = new StackPanel{
 			VerticalAlignment = VerticalAlignment.Center,

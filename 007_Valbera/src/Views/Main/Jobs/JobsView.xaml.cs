@@ -29,9 +29,9 @@ namespace Valbera.Views.Main.Jobs
                 VerticalAlignment = VerticalAlignment.Top
             };
             statusSwitch.Classes.Add("JobStatus");
-            // The switch picks a case by the job's Status, so each When string below must match a
-            // Status value exactly. A Status with no matching case gets no status control.
-            statusSwitch.Bind(TemplateSwitch.ValueProperty, new Binding("Status"));
+            // The switch picks a case by the job's State, so each When string below must match a
+            // State value exactly. A State with no matching case gets no status control.
+            statusSwitch.Bind(TemplateSwitch.ValueProperty, new Binding("State"));
 
             statusSwitch.Cases.Add(CreateStatusCase("InProgress", BuildInProgressStatus));
             statusSwitch.Cases.Add(CreateStatusCase("Waiting", BuildWaitingStatus));
@@ -39,9 +39,9 @@ namespace Valbera.Views.Main.Jobs
             statusSwitch.Cases.Add(CreateStatusCase("FailedNotOurFault", BuildInvalidFileStatus));
             statusSwitch.Cases.Add(CreateStatusCase("NotEnoughCredits", BuildNotEnoughCreditsStatus));
             statusSwitch.Cases.Add(CreateStatusCase("Saving", BuildSavingStatus));
-            statusSwitch.Cases.Add(CreateStatusCase("Done", BuildDoneStatus));
-            statusSwitch.Cases.Add(CreateStatusCase("Aborted", BuildAbortedStatus));
-            statusSwitch.Cases.Add(CreateStatusCase("Skipped", BuildSkippedStatus));
+            statusSwitch.Cases.Add(CreateStatusCase("Done", BuildDoneRow));
+            statusSwitch.Cases.Add(CreateStatusCase("Aborted", BuildAbortedRow));
+            statusSwitch.Cases.Add(CreateStatusCase("Skipped", BuildSkippedRow));
 
             return statusSwitch;
         }
@@ -70,8 +70,8 @@ namespace Valbera.Views.Main.Jobs
                 Maximum = 100,
                 Minimum = 0
             };
-            // While IsIndeterminate is true, the bar animates and the bound Progress is not shown.
-            progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
+            // While IsProgressZero is true, the bar animates and the bound Progress is not shown.
+            progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsProgressZero"));
             progressBar.Bind(RangeBase.ValueProperty, new Binding("Progress"));
 
             var progressText = new TextBlock
@@ -80,8 +80,8 @@ namespace Valbera.Views.Main.Jobs
                 MinWidth = 48,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
-            progressText.Bind(ToolTip.TipProperty, new Binding("ProgressToolTip"));
+            progressText.Bind(TextBlock.TextProperty, new Binding("RunningTime"));
+            progressText.Bind(ToolTip.TipProperty, new Binding("Step"));
 
             var panel = new StackPanel
             {
@@ -132,7 +132,7 @@ namespace Valbera.Views.Main.Jobs
 
         private static Control BuildNotEnoughCreditsStatus()
         {
-            return BuildStatusLink("Not Enough Credits", "BuyCreditsCommand");
+            return BuildStatusLink("Not Enough Credits", "ShowNotEnoughCreditsCommand");
         }
 
         private static Control BuildStatusLink(string content, string commandPath)
