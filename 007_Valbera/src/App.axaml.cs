@@ -15,6 +15,9 @@ using Valbera.ViewModels.Input;
 using Valbera.ViewModels.Main;
 using Valbera.Views;
 using Valbera.Views.Helpers;
+using Valbera.Viewer;
+using Valbera.ViewModels.Viewer;
+using Valbera.Views.Viewer;
 using Splat;
 
 namespace Valbera;
@@ -45,6 +48,12 @@ public class App : Application, IApplication
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
+            if (Locator.Current.GetService<ProgramArgs>() is { ShowInViewer: true } args)
+            {
+                desktop.MainWindow = OpenViewerWindow(args.ViewerFiles ?? []);
+                base.OnFrameworkInitializationCompleted();
+                return;
+            }
             desktop.MainWindow = OpenMainWindow();
             desktop.Exit += (_, _) => _pipe?.Dispose();
             ListenForOtherInstances();
@@ -85,6 +94,21 @@ public class App : Application, IApplication
         };
         window.Show();
         return window;
+    }
+
+    /// <summary>
+    /// Viewer mode (-show): the viewer window alone, on the files named, at the first of them.
+    /// </summary>
+    public Window OpenViewerWindow(string[] files)
+    {
+        Splash?.Close();
+        Splash = null;
+        var items = files.Select(e => new ViewerItemViewModel(System.IO.Path.GetFullPath(e), ViewerCatalog.KindOf(e))).ToList();
+        if (ViewerWindow.Show(null, items, items.FirstOrDefault()?.Path) is { } viewer)
+            return viewer;
+        var empty = new ViewerWindow { DataContext = new ViewerViewModel() };
+        empty.Show();
+        return empty;
     }
 
     public void Shutdown()

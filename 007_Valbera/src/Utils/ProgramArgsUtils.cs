@@ -99,6 +99,8 @@ namespace Valbera.Utils
                         }
                     });
                 parsed.InputPatterns = inputPatterns.ToArray();
+                if (parsed.ShowInViewer)
+                    parsed.ViewerFiles = parsed.InputPatterns;
             }
 
             return parsed;
