@@ -138,6 +138,8 @@ public class JobsRunner : AbstractRunner
             FailedMessage = null,
             AbortCommand = ReactiveCommand.Create(delegate { model.CancellationTokenSource.Cancel(); }),
             Order = model.Order,
+            // Not started yet: abortable, and unfinished, so its first state the runner reports counts it as finished.
+            State = JobStates.Normal,
             Progress = model.Progress,
             SessionId = model.SessionId,
         };
