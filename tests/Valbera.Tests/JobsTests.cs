@@ -29,7 +29,7 @@ namespace Valbera.Tests;
 public class JobsTests
 {
     [AvaloniaFact]
-    public async Task The_run_behind_the_licence_check_saves_the_output_and_its_show_button_opens_the_viewer()
+    public async Task The_run_behind_the_licence_check_shows_the_row_and_its_output_opens_in_the_viewer()
     {
         var folder = Directory.CreateTempSubdirectory("valbera-jobs").FullName;
         var builder = WebApplication.CreateBuilder();
@@ -71,7 +71,7 @@ public class JobsTests
         var output = Path.Combine(folder, "notes_up.txt");
         Assert.Equal("HELLO VIEWER", File.ReadAllText(output));
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while ((jobs.JobsDone == 0 || jobs.Jobs[0].OutputFiles is not { Count: 1 }) && DateTime.UtcNow < deadline)
+        while (jobs.JobsDone == 0 && DateTime.UtcNow < deadline)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(10);
@@ -81,13 +81,16 @@ public class JobsTests
         Dispatcher.UIThread.RunJobs();
         host.UpdateLayout();
 
-        // The row's output listing, and its show button as the user clicks it.
-        var show = host.GetVisualDescendants().OfType<Button>()
-            .Single(e => e.Classes.Contains("FileListingShow") && e.DataContext is JobFileViewModel { IsInput: false });
-        Assert.Equal(output, ((JobFileViewModel)show.DataContext!).FullName);
+        // The row: its input, its status, and its output's show command (the output listing's show button).
+        var texts = host.GetVisualDescendants().OfType<TextBlock>().Select(e => e.Text).ToList();
+        Assert.Contains("notes.txt", texts);
+        Assert.Contains("Done", texts);
+        var file = Assert.Single(jobs.Jobs[0].OutputFileSource.Items);
+        Assert.Equal(output, file.FullName);
+        Assert.True(file.CanShowButton);
         ViewerWindow? viewer = null;
         using (Window.WindowOpenedEvent.AddClassHandler<ViewerWindow>((w, _) => viewer = w))
-            show.Command!.Execute(show.CommandParameter);
+            file.ShowCommand!.Execute(file).Subscribe();
 
         Assert.NotNull(viewer);
         Assert.Equal(output, viewer.ViewModel!.Current!.Path);
