@@ -189,14 +189,14 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
             Margin = new Thickness(0, 0, 0, 12),
         };
         Grid.SetRow(intro, 0);
-        intro.Bind(TextBlock.TextProperty, new Binding("ChooseText"));
+        intro.Bind(TextBlock.TextProperty, new Binding("ChooseIntro"));
         choose.Children.Add(intro);
 
         var agentRows = new ItemsControl {
             Name = "AgentRows",
             ItemTemplate = new FuncDataTemplate<AgentRowViewModel>((_, _) => BuildAgentRow()),
         };
-        agentRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Agents"));
+        agentRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
         nameScope.Register("AgentRows", agentRows);
 
         var list = new Border {
@@ -227,7 +227,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
         };
         // The explanation of skill and MCP kinds appears only when at least one agent supports
         // them; the "not listed" hint always shows while agents exist.
-        kindsHint.Bind(Visual.IsVisibleProperty, new Binding("HasSupportedAgents"));
+        kindsHint.Bind(Visual.IsVisibleProperty, new Binding("HasChoices"));
         hints.Children.Add(kindsHint);
 
         hints.Children.Add(new TextBlock {
@@ -254,7 +254,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
             Margin = new Thickness(0, 0, 0, 12),
         };
         Grid.SetRow(summary, 0);
-        summary.Bind(TextBlock.TextProperty, new Binding("ReviewText"));
+        summary.Bind(TextBlock.TextProperty, new Binding("ReviewIntro"));
         review.Children.Add(summary);
 
         var files = new ItemsControl {
@@ -302,7 +302,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
         };
         // The plan panel and the Try It panel both bind Note, so the same text can appear in each
         // when both are visible.
-        planText.Bind(TextBlock.TextProperty, new Binding("Note"));
+        planText.Bind(TextBlock.TextProperty, new Binding("DoneNote"));
 
         var choosePlan = new Button {
             Content = "Choose a Plan",
@@ -319,7 +319,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
             },
         };
         plan.Bind(Border.BackgroundProperty, Resource("ThemeDefaultControlPointerOverBackgroundBrush"));
-        plan.Bind(Visual.IsVisibleProperty, new Binding("NeedsPlan"));
+        plan.Bind(Visual.IsVisibleProperty, new Binding("ShowChoosePlan"));
 
         return plan;
     }
@@ -344,7 +344,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
             FontSize = 14,
         };
         Grid.SetColumn(prompt, 0);
-        prompt.Bind(TextBlock.TextProperty, new Binding("TryItPrompt"));
+        prompt.Bind(TextBlock.TextProperty, new Binding("TryPromptQuoted"));
 
         var copy = new Button {
             Content = "Copy",
@@ -368,7 +368,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
             Opacity = 0.7,
             TextWrapping = TextWrapping.Wrap,
         };
-        note.Bind(TextBlock.TextProperty, new Binding("Note"));
+        note.Bind(TextBlock.TextProperty, new Binding("DoneNote"));
 
         var tryIt = new Border {
             CornerRadius = new CornerRadius(8),
@@ -398,7 +398,7 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
         };
         Grid.SetColumn(cancel, 2);
         cancel.Classes.Add("Outlined");
-        cancel.Bind(ContentControl.ContentProperty, new Binding("CancelLabel"));
+        cancel.Bind(ContentControl.ContentProperty, new Binding("CloseButtonText"));
         cancel.Bind(Button.CommandProperty, new Binding("CloseCommand"));
         // Cancel shows only on Choose; Review offers Back instead, and Done offers Close.
         cancel.Bind(Visual.IsVisibleProperty, StepIs(AgentsStep.Choose));
@@ -406,15 +406,15 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
 
         var next = new Button();
         Grid.SetColumn(next, 3);
-        next.Bind(ContentControl.ContentProperty, new Binding("NextLabel"));
-        next.Bind(Button.CommandProperty, new Binding("NextCommand"));
+        next.Bind(ContentControl.ContentProperty, new Binding("ReviewButtonText"));
+        next.Bind(Button.CommandProperty, new Binding("ReviewCommand"));
         // Next needs both the Choose step and at least one supported agent; with none there is
         // nothing to move on to.
         next.Bind(Visual.IsVisibleProperty, new MultiBinding {
             Converter = BoolConverters.And,
             Bindings = {
                 StepIs(AgentsStep.Choose),
-                new Binding("HasSupportedAgents"),
+                new Binding("HasChoices"),
             },
         });
         footer.Children.Add(next);
@@ -430,8 +430,8 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel> {
 
         var install = new Button();
         Grid.SetColumn(install, 3);
-        install.Bind(ContentControl.ContentProperty, new Binding("InstallLabel"));
-        install.Bind(Button.CommandProperty, new Binding("InstallCommand"));
+        install.Bind(ContentControl.ContentProperty, new Binding("AddButtonText"));
+        install.Bind(Button.CommandProperty, new Binding("AddCommand"));
         install.Bind(Visual.IsVisibleProperty, StepIs(AgentsStep.Review));
         footer.Children.Add(install);
 

@@ -36,8 +36,8 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
         // or already added rests on IsSelectable and IsAdded.
         var select = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(select, 0);
-        select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
-        select.Bind(Visual.IsVisibleProperty, new Binding("IsSelectable"));
+        select.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
+        select.Bind(Visual.IsVisibleProperty, new Binding("CanChoose"));
         select.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         grid.Children.Add(select);
 
@@ -55,8 +55,8 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
 
         // The icon path is drawn at 24 by 24 and the Viewbox scales it to 18 by 18.
         var icon = new Path { Width = 24, Height = 24, Stretch = Stretch.None };
-        icon.Bind(Path.DataProperty, new Binding("Icon.Data"));
-        icon.Bind(Path.FillProperty, new Binding("Icon.Fill"));
+        icon.Bind(Path.DataProperty, new Binding("Logo.Geometry"));
+        icon.Bind(Path.FillProperty, new Binding("Logo.Brush"));
         var tile = new Border
         {
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -72,9 +72,9 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
         var path = new TextBlock();
         path.Classes.Add("Mono");
         path.Classes.Add("Path");
-        path.Bind(TextBlock.TextProperty, new Binding("DisplayPath"));
+        path.Bind(TextBlock.TextProperty, new Binding("Location"));
         // The path may be shortened for display, so the tooltip shows the full path.
-        path.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        path.Bind(ToolTip.TipProperty, new Binding("LocationTip"));
         var names = new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -94,12 +94,12 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(addAs, 3);
-        addAs.Bind(ComboBox.ItemsSourceProperty, new Binding("AddAsOptions"));
-        addAs.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedAddAs"));
-        addAs.Bind(Visual.IsVisibleProperty, new Binding("HasAddAsOptions"));
+        addAs.Bind(ComboBox.ItemsSourceProperty, new Binding("KindOptions"));
+        addAs.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedKind"));
+        addAs.Bind(Visual.IsVisibleProperty, new Binding("HasKindChoice"));
         // The add-as choice is editable only while the row is selected, and it stays visible but
         // disabled otherwise.
-        addAs.Bind(ComboBox.IsEnabledProperty, new Binding("IsSelected"));
+        addAs.Bind(ComboBox.IsEnabledProperty, new Binding("IsChecked"));
         AutomationProperties.SetName(addAs, "Add As");
         grid.Children.Add(addAs);
 
@@ -109,25 +109,25 @@ public partial class AgentsWindow : ReactiveChildWindow<AgentsWindowViewModel>
             Margin = new Thickness(11, 0, 16, 0)
         };
         Grid.SetColumn(addAsText, 3);
-        addAsText.Bind(TextBlock.TextProperty, new Binding("SelectedAddAs"));
+        addAsText.Bind(TextBlock.TextProperty, new Binding("SelectedKind"));
         // Read-only text stands in for the combo box when there is nothing to choose, but only on
         // selectable rows, so an unselectable row shows neither.
         addAsText.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
-            Bindings = { new Binding("!HasAddAsOptions"), new Binding("IsSelectable") }
+            Bindings = { new Binding("!HasKindChoice"), new Binding("CanChoose") }
         });
         grid.Children.Add(addAsText);
 
         var tagText = new TextBlock();
-        tagText.Bind(TextBlock.TextProperty, new Binding("TagText"));
+        tagText.Bind(TextBlock.TextProperty, new Binding("Tag"));
         var tag = new Border { HorizontalAlignment = HorizontalAlignment.Left, Child = tagText };
         // The status tag and the Remove link share column 4; both can show at once if HasTag and
         // IsAdded are both true.
         Grid.SetColumn(tag, 4);
         tag.Classes.Add("Tag");
         tag.Bind(Visual.IsVisibleProperty, new Binding("HasTag"));
-        tag.Bind(ToolTip.TipProperty, new Binding("TagToolTip"));
+        tag.Bind(ToolTip.TipProperty, new Binding("TagTip"));
         grid.Children.Add(tag);
 
         var remove = new HyperlinkButton { Content = "Remove", VerticalAlignment = VerticalAlignment.Center };
