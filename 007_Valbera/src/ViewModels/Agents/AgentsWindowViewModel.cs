@@ -241,7 +241,7 @@ public partial class AgentsWindowViewModel : ViewModelBase
         // During an install, Remove actions in the plan are left out of the results; during a
         // removal every action is kept.
         foreach (var group in applied
-                 .Where(a => a.Change.Action != ChangeAction.Remove || !IsRemoval)
+                 .Where(a => a.Change.Action != ChangeAction.Remove || IsRemoval)
                  .GroupBy(a => a.Change.Agent))
         {
             // An agent missing from the fresh inspection gives a null status, and the result is

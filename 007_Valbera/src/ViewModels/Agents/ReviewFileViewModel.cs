@@ -72,10 +72,10 @@ public sealed class ReviewFileViewModel
     public static string ActionText(ChangeAction action) => action switch
     {
         ChangeAction.Create => "new file",
-        ChangeAction.AddEntry => "add an entry",
-        ChangeAction.UpdateEntry => "update the entry",
-        ChangeAction.RemoveEntry => "remove the entry",
-        ChangeAction.DeleteFile => "delete the file",
+        ChangeAction.Add => "add an entry",
+        ChangeAction.Update => "update the entry",
+        ChangeAction.Remove => "remove the entry",
+        ChangeAction.Delete => "delete the file",
         ChangeAction.Foreign => "left alone",
         _ => "no change",
     };
