@@ -33,10 +33,10 @@ namespace Valbera.Core
                     using (var sw = new StreamWriter(file))
                     {
                         sw.WriteLine("@echo off");
-                        // %* forwards the alias's own arguments after the recipe. With alias
-                        // "resize" and recipe C:\r.xml, "resize a.png" runs ValberaCli.exe
-                        // --recipe "C:\r.xml" a.png.
-                        sw.WriteLine("ValberaCli.exe --recipe \"" + parameters.RecipePath + "\" %*");
+                        // %* forwards the alias's own arguments as the input files. With alias
+                        // "resize" and recipe C:\r.xml, "resize a.png" runs lordaza.exe
+                        // --recipe "C:\r.xml" -i a.png.
+                        sw.WriteLine("lordaza.exe --recipe \"" + parameters.RecipePath + "\" -i %*");
                     }
                 }
             }
