@@ -137,7 +137,8 @@ namespace Valbera.Core.Recipes
             }
         }
 
-        public string Version { get; set; }
+        /// <summary>"1", as LoadXml reads a recipe without one; a recipe made from a command is saved with it.</summary>
+        public string Version { get; set; } = "1";
         
         public string OutputDirectory { get; set; }
         
