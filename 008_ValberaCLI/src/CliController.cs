@@ -914,7 +914,7 @@ namespace Valbera.CLI
         {
             // Only outputs of unsuccessful jobs are deleted. An output is removed from the list
             // only after it is gone, so a file that could not be deleted is still reported.
-            foreach (var result in results.Where(r => r.State != JobStates.Succeeded))
+            foreach (var result in results.Where(r => r.State != JobStates.Done))
             {
                 // ToList takes a copy because the loop removes items from the same collection.
                 foreach (var outputFile in result.OutputFiles.ToList())

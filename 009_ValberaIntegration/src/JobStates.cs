@@ -65,12 +65,11 @@ public enum JobStates
     FailoverFailed,
     DoneWith,
     ConversionNotRequired,
-    // Other names under which callers read the states the runner sets.
-    Running = InProgress,
-    Succeeded = Done,
-    Success = Done,
-    Completed = Done,
-    Cancelled = Aborted,
-    Error = Failed,
-    WorkflowFailed = Failed
+    Running,
+    Succeeded,
+    Success,
+    Completed,
+    Cancelled,
+    Error,
+    WorkflowFailed
 }

@@ -195,7 +195,7 @@ namespace Valbera.Core.Telemetry
         }
 
         /// <summary>
-        /// Succeeded jobs and jobs that needed no conversion count as succeeded;
+        /// Done jobs and jobs that needed no conversion count as succeeded;
         /// workflow, failover and insufficient-credit failures count as failed;
         /// aborted jobs mark the run as cancelled.
         /// Exposed so the aggregation is testable without constructing RunTracker.
@@ -203,16 +203,16 @@ namespace Valbera.Core.Telemetry
         public static JobSummary Summarise(IEnumerable<(JobStates State, Exception Error)> jobs, bool cancellationRequested = false)
         {
             var list      = (jobs ?? Enumerable.Empty<(JobStates State, Exception Error)>()).ToList();
-            var succeeded = list.Count(j => j.State == JobStates.Succeeded
+            var succeeded = list.Count(j => j.State == JobStates.Done
                                          || j.State == JobStates.ConversionNotRequired);
-            var failures  = list.Where(j => j.State == JobStates.WorkflowFailed
+            var failures  = list.Where(j => j.State == JobStates.Error
                                          || j.State == JobStates.FailoverFailed
                                          || j.State == JobStates.InsufficientCredits).ToList();
             var aborted   = list.Count(j => j.State == JobStates.Aborted);
 
             string outcome;
             // Failures decide first: any success makes the run partial, only credit failures make
-            // it blocked, otherwise failed. With 2 succeeded and 1 WorkflowFailed the outcome is
+            // it blocked, otherwise failed. With 2 succeeded and 1 Error the outcome is
             // partial.
             if (failures.Count > 0)
                 outcome = succeeded > 0 ? Outcome.Partial

@@ -187,9 +187,9 @@ public sealed class JobUpdates
                     finished++;
                 }
 
-                // Counted on any change into Succeeded, including from another finished state, so
+                // Counted on any change into Done, including from another finished state, so
                 // NewlyDone can exceed NewlyFinished.
-                if (state == JobStates.Succeeded)
+                if (state == JobStates.Done)
                 {
                     good++;
                 }
@@ -241,7 +241,7 @@ public sealed class JobUpdates
     /// finished unless listed here.
     /// </summary>
     public static bool IsFinished(JobStates state) =>
-        state is not (JobStates.Normal or JobStates.Running or JobStates.Queued or JobStates.Paused);
+        state is not (JobStates.Normal or JobStates.InProgress or JobStates.Queued or JobStates.Paused);
 
     private static Changes ToChange(string propertyName) => propertyName switch
     {
@@ -287,7 +287,7 @@ public sealed class JobUpdates
     }
 
     /// <summary>
-    /// NewlyDone holds the count of rows that moved into Succeeded.
+    /// NewlyDone holds the count of rows that moved into Done.
     /// </summary>
     public readonly record struct FlushResult(int Applied, int NewlyFinished, int NewlyDone);
 }

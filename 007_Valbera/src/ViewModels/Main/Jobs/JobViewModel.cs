@@ -41,7 +41,7 @@ public partial class JobViewModel : ViewModelBase
         // since the stopwatch is never reset.
         this
             .WhenAnyValue(e => e.State)
-            .Where(e => e == JobStates.Running && !_stopWatch.IsRunning)
+            .Where(e => e == JobStates.InProgress && !_stopWatch.IsRunning)
             .Subscribe(_ =>
             {
                 _stopWatch.Start();
@@ -51,7 +51,7 @@ public partial class JobViewModel : ViewModelBase
         // Any state other than Running stops the clock, including Paused and Queued.
         this
             .WhenAnyValue(e => e.State)
-            .Where(e => e is not JobStates.Running && _stopWatch.IsRunning)
+            .Where(e => e is not JobStates.InProgress && _stopWatch.IsRunning)
             .Subscribe(_ =>
             {
                 _stopWatch.Stop();
@@ -72,7 +72,7 @@ public partial class JobViewModel : ViewModelBase
             // Normal counts as abortable alongside Running; Queued and Paused do not.
             _isAbortableHelper = this
                 .WhenAnyValue(e => e.State)
-                .Select(e => e is JobStates.Normal or JobStates.Running)
+                .Select(e => e is JobStates.Normal or JobStates.InProgress)
                 .ToProperty(this, e => e.IsAbortable)
                 .DisposeWith(disposables);
 

@@ -76,7 +76,7 @@ public partial class JobsViewModel : ViewModelBase, IRoutingViewModel
                     ? Observable.Interval(TimeSpan.FromSeconds(1), RxSchedulers.MainThreadScheduler.AsScheduler()) 
                     : Observable.Empty<long>())
                 .Switch()
-                .Select(_ => Jobs.FirstOrDefault(e => e.State == JobStates.Running
+                .Select(_ => Jobs.FirstOrDefault(e => e.State == JobStates.InProgress
                                                       || e.State == JobStates.Waiting))
                 .Where(job => job != null)
                 .Distinct()

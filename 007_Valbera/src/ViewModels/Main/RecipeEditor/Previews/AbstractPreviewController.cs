@@ -637,7 +637,7 @@ public abstract class AbstractPreviewController<TSkill, TModel> : IPreviewContro
                             await recipeExecutor.RunAsync(_cancellationTokenSource.Token);
 
                             var job = defaultRunner.Jobs.FirstOrDefault();
-                            if (job is { State: JobStates.Success })
+                            if (job is { State: JobStates.Done })
                             {
                                 var file = defaultRunner.Jobs.FirstOrDefault()?.OutputFiles?.FirstOrDefault();
                                 if (file != null)
