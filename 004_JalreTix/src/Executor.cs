@@ -38,9 +38,9 @@ namespace JalreTix
                     return true;
                 }
 
-                // The first job's error, else the last thing the CLI said
+                // The first job's error, else the CLI's error message (its first line; a hint and next step follow)
                 var reason = results.Select(r => r.ExceptionMessage).FirstOrDefault(m => !string.IsNullOrEmpty(m))
-                    ?? LastLine(error) ?? LastLine(output) ?? $"The CLI ended with code {exitCode}.";
+                    ?? FirstLine(error) ?? LastLine(output) ?? $"The CLI ended with code {exitCode}.";
                 Utils.LogError($"Recipe '{recipeName}': {reason}");
                 toasterManager.FailedToaster(recipeName, reason);
             }
@@ -87,6 +87,9 @@ namespace JalreTix
                 OutputDisplayType = Enum.TryParse<OutputDisplayTypes>((string)e.Element("OutputDisplayType"), out var type) ? type : OutputDisplayTypes.OutputFiles,
             }).ToList();
         }
+
+        static string FirstLine(string text) =>
+            text.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
 
         static string LastLine(string text) =>
             text.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0);
