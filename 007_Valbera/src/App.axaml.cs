@@ -10,6 +10,7 @@ using Valbera.Core;
 using Valbera.Localization;
 using Valbera.Services;
 using Valbera.Splash;
+using Valbera.Theme.Controls.MessageBox;
 using Valbera.Utils;
 using Valbera.ViewModels.Input;
 using Valbera.ViewModels.Main;
@@ -41,6 +42,9 @@ public class App : Application, IApplication
     {
         Locator.CurrentMutable.RegisterConstant<IApplication>(this);
         LocalizeExtension.Lookup = key => Locator.Current.GetService<ILocalizerService>()?.Get(key);
+        // ReactiveUI's errors show in the app's exception box instead of ending the app.
+        ReactiveExceptions.Target = System.Reactive.Observer.Create<Exception>(e =>
+            Dispatcher.UIThread.Post(() => Locator.Current.GetService<IMessageBoxService>()?.ShowException(e)));
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
