@@ -213,7 +213,7 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
         navigationBar.Content = navigationContent;
 
         var runningActions = new StackPanel { Orientation = Orientation.Horizontal };
-        // The running and completed action groups bind to opposite values of IsCompleted. They
+        // The running and completed action groups bind to opposite values of IsJobsFinished. They
         // share one Panel, so exactly one group is visible at a time.
         runningActions.Bind(Visual.IsVisibleProperty, new Binding("!IsJobsFinished"));
         navigationContent.Children.Add(runningActions);
