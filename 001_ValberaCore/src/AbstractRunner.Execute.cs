@@ -220,7 +220,7 @@ public abstract partial class AbstractRunner
         {
             Valbera.Core.Exceptions.NotEnoughCreditsException => JobStates.InsufficientCredits,
             AbstractSkillRunNotOurFaultException or NoOutputException => JobStates.NoOutputProduced,
-            _ => JobStates.Error
+            _ => JobStates.Failed
         };
     }
 

@@ -490,7 +490,7 @@ public abstract partial class AbstractRunner
             {
                 // A job already ended, or a run-wide abort, skips saving, but the loop continues
                 // and still ends by setting Completed or Aborted.
-                if (jobModel.State is JobStates.Error or JobStates.Cancelled or JobStates.Aborted or JobStates.NoOutputProduced ||
+                if (jobModel.State is JobStates.Failed or JobStates.Cancelled or JobStates.Aborted or JobStates.NoOutputProduced ||
                     _abortAll)
                 {
                     shouldBreak = true;
@@ -642,7 +642,7 @@ public abstract partial class AbstractRunner
 
         // An error that SaveErrors cannot describe is a crash (Error); one it can describe is the
         // user's situation (NoOutputProduced).
-        jobModel.State = message == null ? JobStates.Error : JobStates.NoOutputProduced;
+        jobModel.State = message == null ? JobStates.Failed : JobStates.NoOutputProduced;
     }
 
     private bool _IsTriggerFolder(string folder)

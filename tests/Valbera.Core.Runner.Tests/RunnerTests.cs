@@ -128,7 +128,7 @@ public class RunnerTests : IAsyncLifetime
 
         var job = Assert.Single(await RunBehindTheGates(runner, solution));
 
-        Assert.Equal(JobStates.Error, job.State);
+        Assert.Equal(JobStates.Failed, job.State);
         Assert.Contains("'c.txt' is not UTF-8 text.", job.FailedMessage);
         Assert.Equal(binary, job.FailedFile);
         Assert.False(Directory.Exists(Output) && Directory.EnumerateFiles(Output).Any());

@@ -205,14 +205,14 @@ namespace Valbera.Core.Telemetry
             var list      = (jobs ?? Enumerable.Empty<(JobStates State, Exception Error)>()).ToList();
             var succeeded = list.Count(j => j.State == JobStates.Done
                                          || j.State == JobStates.ConversionNotRequired);
-            var failures  = list.Where(j => j.State == JobStates.Error
+            var failures  = list.Where(j => j.State == JobStates.Failed
                                          || j.State == JobStates.FailoverFailed
                                          || j.State == JobStates.InsufficientCredits).ToList();
             var aborted   = list.Count(j => j.State == JobStates.Aborted);
 
             string outcome;
             // Failures decide first: any success makes the run partial, only credit failures make
-            // it blocked, otherwise failed. With 2 succeeded and 1 Error the outcome is
+            // it blocked, otherwise failed. With 2 succeeded and 1 Failed the outcome is
             // partial.
             if (failures.Count > 0)
                 outcome = succeeded > 0 ? Outcome.Partial

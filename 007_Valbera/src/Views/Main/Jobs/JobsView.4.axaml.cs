@@ -85,8 +85,8 @@ public class TemplateSwitch : Decorator{
     }
 
     /// <summary>
-    /// An enum value's key is the case that names it: a value can stand under several names (JobStates.Done is also
-    /// Succeeded, Success and Completed), and ToString gives any one of them.
+    /// An enum value's key is the case that names it: a value can stand under several names (OutputDisplayTypes.Label is also
+    /// OutputLabel), and ToString gives any one of them.
     /// </summary>
     private string? KeyOf(object? value) => value is Enum e
         ? Cases.FirstOrDefault(c => Enum.TryParse(e.GetType(), c.When, out var named) && named.Equals(e))?.When ?? e.ToString()
