@@ -287,13 +287,13 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel>
         titleText.Classes.Add("Heading1");
         titleText.Bind(ToolTip.TipProperty, new Binding("RecipeId"));
 
-        // Fires only on a right click with Control held; the debug menu opens at the title. A plain handler: the
-        // behaviors package (built for Avalonia 11) fails on Avalonia 12 as soon as a behavior is attached.
-        titleText.PointerReleased += (_, e) =>
-        {
-            if (e.InitialPressMouseButton == MouseButton.Right && e.KeyModifiers == KeyModifiers.Control)
-                ViewModel?.DebugMenuCommand.Execute(titleText).Subscribe();
-        };
+        // Fires only on a right click with Control held. The title is DebugMenuCommand's parameter:
+        // the debug menu opens at it.
+        var rightClickTrigger = new RightClickEventTrigger { KeyModifiers = KeyModifiers.Control };
+        var rightClickAction = new InvokeCommandAction { CommandParameter = titleText };
+        rightClickAction.Bind(InvokeCommandAction.CommandProperty, new Binding("DebugMenuCommand"));
+        rightClickTrigger.Actions.Add(rightClickAction);
+        Interaction.GetBehaviors(titleText).Add(rightClickTrigger);
         titlePanel.Children.Add(titleText);
 
         var jobsDataGrid = new DataGrid
