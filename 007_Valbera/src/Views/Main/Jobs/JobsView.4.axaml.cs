@@ -34,12 +34,12 @@ public partial class JobsView : ReactiveUserControl<JobsViewModel> {
 		};
 		// The parameter's (|s) part is filled by the pluralize converter, so 1 shows "1 Credit"
 		// and 1500 shows "1,500 Credits".
-		creditsText.Bind(TextBlock.TextProperty, new Binding("Credits"){
-			Converter = Shared.PluralizeFormatConverter,
+		creditsText.Bind(TextBlock.TextProperty, new Binding("ConsumptionCredits"){
+			Converter = Valbera.Converters.Shared.PluralizeFormatConverter,
 			ConverterParameter = "{0:N0} Credit(|s)"
 		});
 		// The credit text is hidden when the bound row has no credits, leaving only the status.
-		creditsText.Bind(Visual.IsVisibleProperty, new Binding("HasCredits"));
+		creditsText.Bind(Visual.IsVisibleProperty, new Binding("HasConsumptionCredits"));
 
 		var row = new StackPanel{
 			VerticalAlignment = VerticalAlignment.Center,
@@ -73,7 +73,7 @@ public class TemplateSwitch : Decorator{
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change){
         base.OnPropertyChanged(change);
         if (change.Property == ValueProperty)
-            Show(change.NewValue?.ToString());
+            Show(KeyOf(change.NewValue));
     }
 
     public override void EndInit(){
@@ -81,8 +81,16 @@ public class TemplateSwitch : Decorator{
         // Cases are only complete after initialization, so controls cached before this point are
         // dropped and the current Value is shown again.
         _built.Clear();
-        Show(Value?.ToString());
+        Show(KeyOf(Value));
     }
+
+    /// <summary>
+    /// An enum value's key is the case that names it: a value can stand under several names (OutputDisplayTypes.Label is also
+    /// OutputLabel), and ToString gives any one of them.
+    /// </summary>
+    private string? KeyOf(object? value) => value is Enum e
+        ? Cases.FirstOrDefault(c => Enum.TryParse(e.GetType(), c.When, out var named) && named.Equals(e))?.When ?? e.ToString()
+        : value?.ToString();
     
     private void Show(string? key){
         switch (key) {
