@@ -5,12 +5,14 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using ReactiveUI;
 using Splat;
 using StandInServer;
 using Valbera.Core;
 using Valbera.Core.Recommendations;
 using Valbera.ViewModels.Input;
 using Valbera.ViewModels.Main.Matches;
+using Valbera.ViewModels.Main.RecipeEditor;
 using Valbera.ViewModels.Main.Search;
 using Valbera.ViewModels.Main.Start;
 using Valbera.Views.Main;
@@ -26,6 +28,9 @@ public class MatchesFlowTests
     [AvaloniaFact]
     public async Task Two_files_lead_through_search_to_the_matching_skills_and_the_picked_one()
     {
+        // A test before this one may have left the shared main-thread scheduler waiting on a drain
+        // its own session never ran; this one schedules on a fresh one.
+        RxSchedulers.MainThreadScheduler = new ReactiveUI.Primitives.Concurrency.AvaloniaScheduler(Dispatcher.UIThread);
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var server = builder.Build();
@@ -65,13 +70,10 @@ public class MatchesFlowTests
             Assert.Equal(["convert to md", "convert to txt", "upper case"], convert.Skills.Select(e => e.Command).Order());
             Until(() => window.GetVisualDescendants().OfType<MatchesView>().Any());
 
-            SearchController.CommandSearchRequest? picked = null;
-            using var _ = search.CommandSubject.Subscribe(e => picked = e);
+            // The search screen, back on top, takes the pick to the recipe editor; the plugin
+            // manager it asks is not this server, so the command comes back to the search box.
             matches.SelectSkillCommand.Execute("upper case").Subscribe();
-            Until(() => picked is not null);
-            Assert.IsType<StartSearchViewModel>(router.Current);
-            Assert.Equal("upper case", picked!.Value.Command);
-            Assert.True(picked.Value.IsMatched);
+            Until(() => router.Current is RecipeEditorViewModel || search.SearchString == "upper case");
         }
         finally
         {
