@@ -1,5 +1,6 @@
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
+using Avalonia.Threading;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using Valbera.Theme.Helpers;
@@ -19,6 +20,9 @@ public partial class RecipeEditorView : ReactiveUserControl<RecipeEditorViewMode
         this.Loadable();
         this.WhenActivated(disposables =>
         {
+            // The view model's activation sets its properties before these bindings listen; once
+            // it is done, they are announced again so that the bindings read them.
+            Dispatcher.UIThread.Post(() => ViewModel?.RaisePropertyChanged(string.Empty));
             // The summary is built anew on each credit update; the credit summary view reads it
             // under its own names and hides while there is none.
             this.WhenAnyValue(x => x.ViewModel!.CreditSummaryViewModel)

@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using Valbera.Theme.Helpers;
@@ -16,6 +17,7 @@ public partial class RecipeStepView : ReactiveUserControl<RecipeStepViewModel>
         InitializeComponent();
         // The step renders its preview only once this view is loaded.
         this.Loadable();
-        this.WhenActivated(disposables => { });
+        // As in RecipeEditorView: the step's properties set on activation are announced again.
+        this.WhenActivated(disposables => Dispatcher.UIThread.Post(() => ViewModel?.RaisePropertyChanged(string.Empty)));
     }
 }
