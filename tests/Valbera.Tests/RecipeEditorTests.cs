@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -14,6 +15,10 @@ using Valbera.ViewModels.Main.RecipeEditor;
 using Valbera.ViewModels.Parameters.Text;
 using Valbera.Views.Main.RecipeEditor;
 using Valbera.Views.Parameters.Text;
+
+// ReactiveUI's main-thread scheduler is bound to the first dispatcher it runs on; one application and
+// dispatcher for the whole assembly (as the app has one) keeps it running from test to test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Valbera.Tests;
 
@@ -40,6 +45,7 @@ public class RecipeEditorTests
         server.MapGroup("meta").MapMetaRoutes(MetaRoutes.DefaultManifestFolder);
         server.MapGroup("nuget").MapPluginFeedRoutes();
         await server.StartAsync();
+        var nugetUrl = ServiceEndpoints.NugetUrl;
         ServiceEndpoints.NugetUrl = server.Urls.First() + "/nuget";
 
         var app = Assert.IsType<App>(Application.Current);
@@ -61,7 +67,6 @@ public class RecipeEditorTests
 
         var editor = new RecipeEditorViewModel(window.ViewModel!);
         await editor.InitAsync(blueprint, recipe, 0);
-        await Task.Yield();
         window.ViewModel!.Router.Navigate.Execute(editor).Subscribe();
         Pump(() => window.GetVisualDescendants().OfType<TextParameterView>().Any());
 
@@ -71,16 +76,11 @@ public class RecipeEditorTests
         Assert.Equal("Upper Case", step.Title);
         var extension = Assert.IsType<TextParameterViewModel>(Assert.Single(step.ParameterSource.Items));
         Assert.Equal("md", extension.Value);
-        var ran = false;
-        ReactiveUI.RxSchedulers.MainThreadScheduler.Schedule(() => ran = true);
-        Pump(() => ran);
-        var hasCc = window.GetVisualDescendants().OfType<Avalonia.Controls.ContentControl>().Where(c => c.Parent is Avalonia.Controls.ScrollViewer).Select(c => c.DataContext?.GetType().Name + ":" + c.Content?.GetType().Name).FirstOrDefault();
-        File.WriteAllText("/tmp/g18b-diag.txt", ReactiveUI.RxSchedulers.MainThreadScheduler.GetType().FullName + " ran=" + ran + " cc=" + hasCc + " ");
-        File.AppendAllText("/tmp/g18b-diag.txt", string.Join(",", window.GetVisualDescendants().Select(v => v.GetType().Name + (v is Avalonia.Controls.ContentControl c ? "[" + c.Content?.GetType().Name + "]" : "")).Distinct()) + " show=" + step.ShowParameters + " groups=" + step.GroupedParameters?.Count + " vis=" + extension.IsVisible);
         Assert.Single(window.GetVisualDescendants().OfType<TextParameterView>());
 
         extension.Value = "txt";
         Assert.Equal("txt", editor.GetRecipe().RecipeSequence[0].Parameters["Extension"]);
         window.Close();
+        ServiceEndpoints.NugetUrl = nugetUrl;
     }
 }
