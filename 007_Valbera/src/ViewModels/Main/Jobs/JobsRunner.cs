@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
+using Valbera.API.Exceptions;
 using Valbera.Core;
 using Valbera.Core.Activations;
 using Valbera.Core.Exceptions;
@@ -263,6 +264,34 @@ public class JobsRunner : AbstractRunner
 
         switch (ex)
         {
+            case InsufficientConversionMinutesException:
+                await ExecuteOnceAsync(ex, async () =>
+                {
+                    var r = await _messageBoxService.ShowYesNo(
+                        "Your activation has insufficient remaining conversion credits." + Environment.NewLine + Environment.NewLine + "Purchase additional credits?");
+                    if (r == MessageBoxButton.Yes)
+                    {
+                        _platformService.OpenPurchase(_activationService.Current?.Email);
+                    }
+                });
+                break;
+
+            case InvalidActivationException:
+                await ExecuteOnceAsync(ex, () => _messageBoxService.ShowError("Your activation is invalid."));
+                break;
+
+            case MaxHourlyCloudRequestsExceededException:
+                await ExecuteOnceAsync(ex, () => _messageBoxService.ShowError("You have reached your maximal hourly cloud requests for this activation."));
+                break;
+
+            case MaxDailyCloudRequestsExceededException:
+                await ExecuteOnceAsync(ex, () => _messageBoxService.ShowError("You have reached your maximal daily cloud requests for this activation."));
+                break;
+
+            case MaxMonthlyCloudRequestsExceededException:
+                await ExecuteOnceAsync(ex, () => _messageBoxService.ShowError("You have reached your maximal monthly cloud requests for this activation."));
+                break;
+
             case CorruptedFileException cfex:
                 await ExecuteOnceAsync(ex, () => _messageBoxService.ShowWarning(cfex.ErrorText
                     ?? $"Couldn't read {cfex.File?.FullName ?? "file"}. The file might be damaged or in the wrong format."));
