@@ -1321,6 +1321,11 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
 #pragma warning restore CS0618
                 .ToArray();
 
+            foreach (var validationError in validationErrors)
+            {
+                validationError.StepIndex = _viewModel.StepIndex;
+            }
+
             return validationErrors;
         }
 
