@@ -167,9 +167,8 @@ public class RecipeStepCreditController
             {
                 return RecipeStepCreditsViewModel.Hidden();
             }
-            var count = handledInputs.Count();
             return new RecipeStepCreditsViewModel(_parentModel.RecipeEditor.HostScreen, res, 
-                cr, new Valbera.Integration.Utils.Range<int>(count.Min, count.Max));
+                cr, handledInputs.Count());
         } catch (Exception e) when (e.IsTransientNetworkError(ct) || (e is OperationCanceledException && ct.IsCancellationRequested))
         {
             // Either the request was cancelled as part of regular Update cycles, or the user doesn't have Internet
