@@ -14,8 +14,7 @@ public static class StringExtensions
 	/// </summary>
 	public static string NullIfWhiteSpace(this string value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
-	public static string FirstCharToUpper(this string value)
-		=> string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value.Substring(1);
+	public static string FirstCharToUpper(this string value) => Valbera.Integration.Utils.StringUtils.Capitalize(value);
 
 	/// <summary>
 	/// The words of a text, split on any run of white space.
