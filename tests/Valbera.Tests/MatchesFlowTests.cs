@@ -28,9 +28,6 @@ public class MatchesFlowTests
     [AvaloniaFact]
     public async Task Two_files_lead_through_search_to_the_matching_skills_and_the_picked_one()
     {
-        // A test before this one may have left the shared main-thread scheduler waiting on a drain
-        // its own session never ran; this one schedules on a fresh one.
-        RxSchedulers.MainThreadScheduler = new ReactiveUI.Primitives.Concurrency.AvaloniaScheduler(Dispatcher.UIThread);
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var server = builder.Build();

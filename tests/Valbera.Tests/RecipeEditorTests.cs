@@ -17,10 +17,6 @@ using Valbera.ViewModels.Parameters.Text;
 using Valbera.Views.Main.RecipeEditor;
 using Valbera.Views.Parameters.Text;
 
-// ReactiveUI's main-thread scheduler is bound to the first dispatcher it runs on; one application and
-// dispatcher for the whole assembly (as the app has one) keeps it running from test to test.
-[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
-
 namespace Valbera.Tests;
 
 public class RecipeEditorTests

@@ -1,7 +1,11 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
 
 [assembly: AvaloniaTestApplication(typeof(Valbera.Tests.TestApp))]
+// ReactiveUI's main-thread scheduler is bound to the first dispatcher it runs on; one application and
+// dispatcher for the whole assembly (as the app has one) keeps it running from test to test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Valbera.Tests;
 
