@@ -73,7 +73,7 @@ public class TemplateSwitch : Decorator{
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change){
         base.OnPropertyChanged(change);
         if (change.Property == ValueProperty)
-            Show(KeyOf(change.NewValue));
+            Show(change.NewValue?.ToString());
     }
 
     public override void EndInit(){
@@ -81,16 +81,8 @@ public class TemplateSwitch : Decorator{
         // Cases are only complete after initialization, so controls cached before this point are
         // dropped and the current Value is shown again.
         _built.Clear();
-        Show(KeyOf(Value));
+        Show(Value?.ToString());
     }
-
-    /// <summary>
-    /// An enum value's key is the case that names it: a value can stand under several names (OutputDisplayTypes.Label is also
-    /// OutputLabel), and ToString gives any one of them.
-    /// </summary>
-    private string? KeyOf(object? value) => value is Enum e
-        ? Cases.FirstOrDefault(c => Enum.TryParse(e.GetType(), c.When, out var named) && named.Equals(e))?.When ?? e.ToString()
-        : value?.ToString();
     
     private void Show(string? key){
         switch (key) {
