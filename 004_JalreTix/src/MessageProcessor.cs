@@ -88,6 +88,10 @@ namespace JalreTix
                         {
                             Thread.Sleep(100);
                         }
+                        catch (Exception)
+                        {
+                            break;
+                        }
                     }
                     // Every file is deleted whether or not it was queued, so an unreadable message
                     // is dropped rather than retried on the next event.

@@ -81,12 +81,16 @@ public class JalreTixJobTests : IDisposable
     /// XDG_CONFIG_HOME, so the test points it at its own folder.
     /// </summary>
     [Fact]
-    public void MessageFileIsReadQueuedAndRun()
+    public void MessageFilesAreReadQueuedAndRunAndAMalformedOneIsDropped()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _folder);
         var messages = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Valbera", "agent-messages");
         Assert.StartsWith(_folder, messages);
         Directory.CreateDirectory(messages);
+        // A malformed message, older than the good one, is dropped and does not block it.
+        var malformed = Path.Combine(messages, "m0.xml");
+        File.WriteAllText(malformed, "<AgentMessage><RecipePath>oops");
+        Thread.Sleep(50);
         var messageFile = Path.Combine(messages, "m1.xml");
         File.WriteAllText(messageFile,
             "<AgentMessage><RecipePath>/r/recipe.xml</RecipePath>" +
@@ -104,6 +108,7 @@ public class JalreTixJobTests : IDisposable
         Assert.Equal(new[] { "/in/a.pdf", "/in/b.pdf" }, message.FileInputPaths);
         Assert.Equal(messageFile, message.MessageFilePath);
         Assert.False(File.Exists(messageFile));
+        Assert.False(File.Exists(malformed));
         // The CLI could not be started: the run is reported as failed.
         Assert.Equal(new[] { "started recipe", "failed recipe" }, toaster.Shown);
     }
