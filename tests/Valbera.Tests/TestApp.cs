@@ -11,7 +11,7 @@ namespace Valbera.Tests;
 
 /// <summary>
 /// Starts the app as Program does (its services, then App), on the headless platform, with its
-/// settings in a folder of its own.
+/// settings in a folder of its own and its internet check on the stand-in server.
 /// </summary>
 public static class TestApp
 {
@@ -20,6 +20,7 @@ public static class TestApp
         var home = Directory.CreateTempSubdirectory("valbera-gui-tests").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("VALBERA_INTERNET_CHECK_URL", "http://127.0.0.1:5080/");
         Program.Start(new ProgramArgs());
         return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }

@@ -207,40 +207,49 @@ public class MainWindowController : IShowLoading
 
                     // A command takes priority over a recipe path. When both are given, the recipe
                     // path is ignored.
-                    if (!string.IsNullOrEmpty(_args.Command))
+                    try
                     {
-                        var viewModel = await new RecipeEditorViewModelFactory(_viewModel)
-                            .FromCommand(_args.Command, _args.Subcommand, true, TelemetrySearchRequest.TRIGGER_SELECTED_CLI,
-                                fileTypeIds);
+                        if (!string.IsNullOrEmpty(_args.Command))
+                        {
+                            var viewModel = await new RecipeEditorViewModelFactory(_viewModel)
+                                .FromCommand(_args.Command, _args.Subcommand, true, TelemetrySearchRequest.TRIGGER_SELECTED_CLI,
+                                    fileTypeIds);
 
-                        if (viewModel != null)
-                        {
-                            viewModels.Add(viewModel);
-                        }
-                    }
-                    else if (!_args.RecipePath.IsNullOrEmpty())
-                    {
-                        if (!File.Exists(_args.RecipePath))
-                        {
-                            _ = await _messageBoxService.ShowError($"Recipe '{_args.RecipePath}' not found on disk.");
-                        }
-                        else
-                        {
-                            var factory = new RecipeEditorViewModelFactory(_viewModel);
-                            var recipe = Recipe.Load(_args.RecipePath);
-                            if (recipe == null)
+                            if (viewModel != null)
                             {
-                                _ = await _messageBoxService.ShowError($"Unable to load recipe '{_args.RecipePath}'.");
+                                viewModels.Add(viewModel);
+                            }
+                        }
+                        else if (!_args.RecipePath.IsNullOrEmpty())
+                        {
+                            if (!File.Exists(_args.RecipePath))
+                            {
+                                _ = await _messageBoxService.ShowError($"Recipe '{_args.RecipePath}' not found on disk.");
                             }
                             else
                             {
-                                var viewModel = await factory.FromRecipe(recipe, fileTypeIds);
-                                if (viewModel != null)
+                                var factory = new RecipeEditorViewModelFactory(_viewModel);
+                                var recipe = Recipe.Load(_args.RecipePath);
+                                if (recipe == null)
                                 {
-                                    viewModels.Add(viewModel);
+                                    _ = await _messageBoxService.ShowError($"Unable to load recipe '{_args.RecipePath}'.");
+                                }
+                                else
+                                {
+                                    var viewModel = await factory.FromRecipe(recipe, fileTypeIds);
+                                    if (viewModel != null)
+                                    {
+                                        viewModels.Add(viewModel);
+                                    }
                                 }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        // An editor that can't be built (a command no skill knows, a failed lookup) is told
+                        // in the app's message; the search screen with the files opens after it.
+                        await (ex is BlueprintException be ? _messageBoxService.ShowNoAlternatives(be, _args.Command) : _messageBoxService.ShowException(ex));
                     }
                 }
             }
