@@ -1,7 +1,8 @@
 // Stand-in for the meta service (skills for files, describe, categories, blueprints, recipe parse,
 // recommendations, interests, ratings, banners) and the search service; it is not the real service.
 // It answers from the plugin manifests in the manifests folder (one <Plugin> document per .xml file,
-// as Core's plugin managers read them), read with Core's own manifest classes at each request.
+// as Core's plugin managers read them), read with Core's own manifest classes at each request; its banners
+// from the banners folder and its interests from interests.json, both next to the server's assembly.
 using System.Xml.Linq;
 using Valbera.Core;
 using Valbera.Core.Agents;
@@ -126,14 +127,19 @@ public static class MetaRoutes
             return Results.Json(new { totalCount = offered.Count, commands, categoryCount = offered.GroupBy(e => e.Match.Category ?? "Other").ToDictionary(g => g.Key, g => g.Count()) });
         });
 
-        // The stand-in keeps no history of what a client ran, so it knows no interests.
-        app.MapGet("interests/v1", () => Results.Json(new { interests = Array.Empty<object>() }));
+        // The stand-in keeps no history of what a client ran: every client key gets the interests of interests.json.
+        app.MapGet("interests/v1", () => Results.Text(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "interests.json")), "application/json"));
 
         // A rating is taken and not kept.
         app.MapPost("ratings/v1", () => Results.NoContent());
 
-        // No banner is on offer; the shown/clicked reports are taken and not kept.
-        app.MapGet("banners/v1/generate", () => Results.NoContent());
+        // The first banner of the banners folder (one per .xml file) for the area, and for the file type or skill
+        // where the banner names one (its Area, FileType and Skill attributes); 204 when none is.
+        // The shown/clicked reports are taken and not kept.
+        app.MapGet("banners/v1/generate", (string? area, string? fileTypeId, string? skillId) =>
+            Directory.EnumerateFiles(Path.Combine(AppContext.BaseDirectory, "banners"), "*.xml").Order(StringComparer.Ordinal).Select(f => XElement.Load(f))
+                .FirstOrDefault(b => (string?)b.Attribute("Area") == area && ((string?)b.Attribute("FileType") ?? fileTypeId) == fileTypeId && ((string?)b.Attribute("Skill") ?? skillId) == skillId)
+                is { } banner ? Results.Text(banner.ToString(), "application/xml") : Results.NoContent());
         app.MapPut("banners/v1/clicked", () => Results.NoContent());
         app.MapPut("banners/v1/converted", () => Results.NoContent());
     }
