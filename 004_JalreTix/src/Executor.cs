@@ -14,7 +14,7 @@ namespace JalreTix
         /// </summary>
         public static string CliPath { get; set; } = Environment.GetEnvironmentVariable("VALBERA_CLI") is { Length: > 0 } path
             ? path
-            : Path.Combine(Utils.GetCliDirectory(), OperatingSystem.IsWindows() ? "lordaza.exe" : "lordaza");
+            : Path.Combine(Utils.GetCliDirectory(), OperatingSystem.IsWindows() ? "LordaZa.exe" : "LordaZa");
 
         /// <summary>
         /// True when the CLI ends with code 0 and reports its jobs. Every outcome, a CLI that cannot
