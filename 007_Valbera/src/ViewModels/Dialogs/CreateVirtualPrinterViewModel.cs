@@ -70,16 +70,16 @@ public partial class CreateVirtualPrinterViewModel : MessageBoxViewModel
     public ReactiveCommand<Unit, Unit>? OnCheckAgain { get; set; }
     public ReactiveCommand<Unit, Unit>? OnHowToFix { get; set; }
 
-    [Reactive] public string? Name { get; set; }
-    [Reactive] public string? RecipeName { get; set; }
-    [Reactive] public string? OutputDirectory { get; set; }
-    [Reactive] public bool ShowOutputDirectory { get; set; }
+    [Reactive] public partial string? Name { get; set; }
+    [Reactive] public partial string? RecipeName { get; set; }
+    [Reactive] public partial string? OutputDirectory { get; set; }
+    [Reactive] public partial bool ShowOutputDirectory { get; set; }
 
-    [Reactive] public PdfCheckState CheckState { get; set; }
-    [Reactive] public bool IsChecking { get; set; } = true;
-    [Reactive] public bool Accepts { get; set; }
-    [Reactive] public bool Refuses { get; set; }
-    [Reactive] public bool IsUnknown { get; set; }
+    [Reactive] public partial PdfCheckState CheckState { get; set; }
+    [Reactive] public partial bool IsChecking { get; set; } = true;
+    [Reactive] public partial bool Accepts { get; set; }
+    [Reactive] public partial bool Refuses { get; set; }
+    [Reactive] public partial bool IsUnknown { get; set; }
 }
 
 public static class VirtualPrinterPdfCheck
