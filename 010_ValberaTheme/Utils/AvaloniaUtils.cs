@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -15,5 +16,16 @@ public static class AvaloniaUtils
         if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
             return null;
         return desktop.Windows.FirstOrDefault(e => e.IsActive) ?? desktop.MainWindow;
+    }
+
+    /// <summary>
+    /// Moves a collection-changed handler from an items property's old value to its new one.
+    /// </summary>
+    public static void MoveCollectionChanged(this AvaloniaPropertyChangedEventArgs change, NotifyCollectionChangedEventHandler handler)
+    {
+        if (change.OldValue is INotifyCollectionChanged old)
+            old.CollectionChanged -= handler;
+        if (change.NewValue is INotifyCollectionChanged items)
+            items.CollectionChanged += handler;
     }
 }
