@@ -1,8 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Markdown.Avalonia;
 using Microsoft.AspNetCore.Builder;
@@ -40,7 +38,7 @@ public class BannerTests
         var window = Assert.IsType<App>(Application.Current).OpenMainWindow();
         try
         {
-            Until(() => window.GetVisualDescendants().OfType<StartView>().SelectMany(e => e.GetVisualDescendants()).OfType<BannerCta>().Any());
+            TestApp.Until(() => window.GetVisualDescendants().OfType<StartView>().SelectMany(e => e.GetVisualDescendants()).OfType<BannerCta>().Any());
             var start = window.GetVisualDescendants().OfType<StartView>().Single();
             Assert.Equal("Convert whole folders at once with **Valbera Pro**.",
                 start.GetVisualDescendants().OfType<BannerText>().Single().GetVisualDescendants().OfType<MarkdownScrollViewer>().Single().Markdown);
@@ -52,18 +50,5 @@ public class BannerTests
             settings.Current.Activation = activation;
             Locator.CurrentMutable.UnregisterCurrent<IBannerService>();
         }
-    }
-
-    private static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            // Layout, and so the views' loading (their view models' activation), runs on render ticks.
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Assert.True(done(), what);
     }
 }

@@ -1,7 +1,5 @@
 using Avalonia;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -48,29 +46,29 @@ public class MatchesFlowTests
         try
         {
             var router = window.ViewModel!.Router;
-            Until(() => router.Current is StartViewModel);
+            TestApp.Until(() => router.Current is StartViewModel);
 
             await Locator.Current.GetService<InputController>()!.ProcessInputs(
                 [Path.Combine(folder, "notes.txt"), Path.Combine(folder, "data.csv")], InputEvent.Path);
-            Until(() => router.Current is StartSearchViewModel);
+            TestApp.Until(() => router.Current is StartSearchViewModel);
             var search = ((StartSearchViewModel)router.Current!).SearchViewModel;
-            Until(() => search.InputFileTypeIds is { Length: 2 });
+            TestApp.Until(() => search.InputFileTypeIds is { Length: 2 });
 
             search.SearchRefreshCommand.Execute("upper case").Subscribe();
-            Until(() => search.SearchResults?.Any(e => e.DisplayString == "upper case") == true);
+            TestApp.Until(() => search.SearchResults?.Any(e => e.DisplayString == "upper case") == true);
 
             search.ShowMatchesCommand.Execute().Subscribe();
-            Until(() => router.Current is MatchesViewModel);
+            TestApp.Until(() => router.Current is MatchesViewModel);
             var matches = (MatchesViewModel)router.Current!;
             var convert = Assert.Single(matches.Categories!);
             Assert.Equal("Convert", convert.Category);
             Assert.Equal(["convert to md", "convert to txt", "upper case"], convert.Skills.Select(e => e.Command).Order());
-            Until(() => window.GetVisualDescendants().OfType<MatchesView>().Any());
+            TestApp.Until(() => window.GetVisualDescendants().OfType<MatchesView>().Any());
 
             // The search screen, back on top, takes the pick to the recipe editor; the plugin
             // manager it asks is not this server, so the command comes back to the search box.
             matches.SelectSkillCommand.Execute("upper case").Subscribe();
-            Until(() => router.Current is RecipeEditorViewModel || search.SearchString == "upper case");
+            TestApp.Until(() => router.Current is RecipeEditorViewModel || search.SearchString == "upper case");
         }
         finally
         {
@@ -79,18 +77,5 @@ public class MatchesFlowTests
             Locator.CurrentMutable.UnregisterCurrent<ICommandRecommendationsService>();
             Locator.CurrentMutable.UnregisterCurrent<ICommandInterestsService>();
         }
-    }
-
-    private static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            // Layout, and so the views' loading (their view models' activation), runs on render ticks.
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
-        Assert.True(done(), what);
     }
 }

@@ -19,12 +19,7 @@ public class StartTests
         var app = Assert.IsType<App>(Application.Current);
         var window = app.OpenMainWindow();
 
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (window.ViewModel!.Router.Current is null && DateTime.UtcNow < deadline)
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
-        }
+        TestApp.Until(() => window.ViewModel!.Router.Current is not null);
 
         Assert.IsType<StartViewModel>(window.ViewModel.Router.Current);
         Dispatcher.UIThread.RunJobs();
@@ -46,20 +41,11 @@ public class StartTests
         var window = Assert.IsType<App>(Application.Current).OpenMainWindow();
         try
         {
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (box is null && DateTime.UtcNow < deadline)
-            {
-                Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(10);
-            }
+            TestApp.Until(() => box is not null);
 
             Assert.Equal("No skill knows 'no such skill'.", Assert.IsType<MessageBoxViewModel>(box?.DataContext).Title);
             box!.Close();
-            while (window.ViewModel!.Router.Current is not StartSearchViewModel && DateTime.UtcNow < deadline)
-            {
-                Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(10);
-            }
+            TestApp.Until(() => window.ViewModel!.Router.Current is StartSearchViewModel);
             Assert.IsType<StartSearchViewModel>(window.ViewModel.Router.Current);
             Assert.Equal(file, Assert.Single(window.ViewModel.InputSource.Items).OriginalPath);
             Assert.True(window.IsVisible);

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(Valbera.Tests.TestApp))]
 // ReactiveUI's main-thread scheduler is bound to the first dispatcher it runs on; one application and
@@ -23,5 +24,19 @@ public static class TestApp
         Environment.SetEnvironmentVariable("VALBERA_INTERNET_CHECK_URL", "http://127.0.0.1:5080/");
         Program.Start(new ProgramArgs());
         return Program.BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>Runs the dispatcher until done holds, for at most 20 seconds, then asserts it.</summary>
+    public static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            // Layout, and so the views' loading (their view models' activation), runs on render ticks.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+        Assert.True(done(), what);
     }
 }
