@@ -67,7 +67,9 @@ public static class TomlConfigEditor
         for (var i = 0; i < lines.Count; i++)
         {
             var line = lines[i];
-            if (Header.IsMatch(line))
+            // Only the first run of valbera headers is taken; a later one past some other table
+            // would make the range span that table.
+            if (first < 0 && Header.IsMatch(line))
             {
                 if (first < 0) first = i;
                 last = i;
