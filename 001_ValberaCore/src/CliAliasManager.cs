@@ -56,16 +56,16 @@ namespace Valbera.Core
 
         /// <summary>
         /// Shell built-ins and system tool names that an alias must not take. Lookups use the
-        /// default, case-sensitive string comparer.
+        /// ordinal comparer that ignores letter case.
         /// </summary>
         private static HashSet<string> _reserved = new HashSet<string>(new[] { "append", "arp", "assign", "assoc", "at", "atmadm", "attrib", "batch", "bcdedit", "bootcfg", "break", "cacls", "call", "cd", "chcp", "chdir", "chkdsk", "chkntfs", "choice", "clip", "cls", "cmd", "color", "command", "comp", "compact", "control", "convert", "copy", "ctty", "date", "debug", "defrag", "del", "delete", "deltree", "dir", "disable", "diskcomp", "diskcopy", "doskey", "dosshell", "driverquery", "drivparm", "echo", "edit", "edlin", "emm386", "enable", "endlocal", "erase", "exit", "expand", "extract", "fasthelp", "fc", "fdisk", "find", "findstr", "fixboot", "fixmbr", "for", "format", "ftp", "fType", "goto", "graftabl", "help", "if", "ifshlp.sys", "ipconfig", "keyb", "label", "lh", "listsvc", "loadfix", "loadhigh", "lock", "logoff", "logon", "map", "md", "mem", "mkdir", "mklink", "mode", "more", "move", "msav", "msd", "mscdex", "nbtstat", "net", "netsh", "netstat", "nlsfunc", "nslookup", "path", "pathping", "pause", "ping", "popd", "power", "print", "prompt", "pushd", "qbasic", "rd", "ren", "rename", "rmdir", "robocopy", "route", "runas", "sc", "scandisk", "scanreg", "set", "setlocal", "setver", "share", "shift", "shutdown", "smartdrv", "sort", "start", "subst", "switches", "sys", "telnet", "time", "title", "tracert", "tree", "type", "undelete", "unformat", "unlock", "ver", "verify", "vol", "xcopy" });
 
         public static bool AliasExists(string alias)
         {
-            // Compares against the existing file names using ordinal, case-sensitive equality.
+            // Compares against the existing file names using ordinal, case-insensitive equality.
             return
-                GetAliases().Any(a => alias == a) ||
-                _reserved.Contains(alias);
+                GetAliases().Any(a => string.Equals(alias, a, StringComparison.OrdinalIgnoreCase)) ||
+                _reserved.Contains(alias, StringComparer.OrdinalIgnoreCase);
         }
 
         public static List<string> GetAliases()
