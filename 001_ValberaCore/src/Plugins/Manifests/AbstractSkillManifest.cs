@@ -391,7 +391,7 @@ namespace Valbera.Core.Plugins.Manifests
                     // with that step's defaults applied, and the per-step cardinalities are folded
                     // left to right with Cardinality.Join. Zip stops at the shorter input, so the
                     // count check above is what keeps a step from being silently dropped.
-                    return blueprint.SequenceManifests.Value.Zip(recipe.RecipeSequence, (x, recipeStep) => x.Manifest.GetCardinality(recipeStep.GetParameterModel(manifest.GetParameters(), x.Defaults))).Aggregate(Cardinality.Join);
+                    return blueprint.SequenceManifests.Value.Zip(recipe.RecipeSequence, (x, recipeStep) => x.Manifest.GetCardinality(recipeStep.GetParameterModel(x.Manifest.GetParameters(), x.Defaults))).Aggregate(Cardinality.Join);
                 }
             }
             // Reached for a "Recipe" manifest that is not a SequenceSkillManifest, and for a
