@@ -123,7 +123,7 @@ public class FacadeSkillManifest : AbstractSkillManifest
             if (request.Model != null)
                 newRequest.Model.Apply(((DynamicDictionary)request.Model).Dictionary, false);
             if (_parameterDefaults != null)
-                newRequest.Model.Apply(_parameterDefaults, true);
+                newRequest.Model.Apply(_parameterDefaults, false);
             return newRequest;
         }
     }
