@@ -336,7 +336,8 @@ public static class ManifestUtils
                     // Produces applies the set to all of them.
                     foreach (var fileType in producesFileTypes!)
                     {
-                        var key = new ConvertWeightKey(acceptsFileTypes, fileType);
+                        var key = setWeights.Keys.FirstOrDefault(k => k.ToFileTypeId == fileType && k.FromFileTypeIds != null && acceptsFileTypes != null && k.FromFileTypeIds.SequenceEqual(acceptsFileTypes));
+                        if (key.ToFileTypeId == null) key = new ConvertWeightKey(acceptsFileTypes, fileType);
                         setWeights[key] = new ConvertWeight(acceptsFileTypes, fileType, weight, skillId, setIndex);
                     }
 
@@ -439,15 +440,16 @@ public static class ManifestUtils
                 // When the skill Id ends in "To" and the suffix starts with "To", one "To" is
                 // dropped. For example "ImageTo" plus "ToPng" gives "ImageToPng" rather than
                 // "ImageToToPng".
+                var idPrefix = skillId;
                 if (skillId is not null and (not "Convert"))
                 {
                     if (skillId.EndsWith("To") && setWeight.SkillIdSuffix != null && setWeight.SkillIdSuffix.StartsWith("To"))
                     {
-                        skillId = skillId[0..(skillId.Length - 2)];
+                        idPrefix = skillId[0..(skillId.Length - 2)];
                     }
                 }
 
-                var idConvert = skillId + setWeight.SkillIdSuffix;
+                var idConvert = idPrefix + setWeight.SkillIdSuffix;
                 xResult.SetAttributeValue("Id", idConvert);
 
                 if (setWeight.Weight != null)
@@ -533,7 +535,7 @@ public static class ManifestUtils
                     xResult.Element("Accepts")?.ReplaceNodes(excluding);
                 }
 
-                var xRelated = xResult.Element("Related")?.Elements();
+                var xRelated = xResult.Element("Related")?.Elements().ToList();
                 if (xRelated != null)
                 {
                     foreach (var xRelatedElement in xRelated)
