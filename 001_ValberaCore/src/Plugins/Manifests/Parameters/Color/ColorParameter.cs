@@ -43,9 +43,9 @@ namespace Valbera.Core.Plugins.Manifests.Parameters.Color
         /// <inheritdoc />
         public override void ReadValues(global::Valbera.Integration.ParameterModel model)
         {
-            // Throws when the stored entry is null, because it calls ToString on the value.
+            // A null stored entry falls back to white, "#ffffff".
             if (model.Dictionary.ContainsKey(Id))
-                Value = model.Dictionary[Id].ToString();
+                Value = model.Dictionary[Id]?.ToString() ?? "#ffffff";
         }
         
         /// <inheritdoc />
