@@ -31,7 +31,7 @@ namespace Valbera.Core.Plugins.Manifests.Parameters.Shared
         /// <inheritdoc />
         public override string GetDescriptor()
         {
-            return Value.Title;
+            return Value?.Title;
         }
 
         /// <inheritdoc />
