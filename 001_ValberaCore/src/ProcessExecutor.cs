@@ -66,11 +66,14 @@ public static class ProcessExecutor
 			process.BeginOutputReadLine();
 
 			// The token may already have fired during Register, killing the process; in that case
-			// the wait is skipped.
+			// the event wait is skipped and only the wait below is used.
 			if (!aborted)
 			{
 				await WaitForExitAsync(process, ct);
 			}
+
+			// Waits for the exit and for the redirected output streams to be fully read.
+			process.WaitForExit();
 
 			return new ProcessExecutionResult()
 			{
@@ -83,8 +86,8 @@ public static class ProcessExecutor
 	}
 
 	/// <summary>
-	/// Completes when the process exits; cancellation cancels the returned task, so Execute throws
-	/// rather than returning Aborted.
+	/// Completes when the process exits or when cancellation is requested; it does not throw on
+	/// cancellation, so Execute can return Aborted.
 	/// </summary>
 	private static Task WaitForExitAsync (this Process process, CancellationToken cancellationToken = default)
 	{
@@ -103,7 +106,7 @@ public static class ProcessExecutor
 			cancellationToken.Register(() =>
 			{
 				if (!tcs.Task.IsCompleted)
-					tcs.SetCanceled();
+					tcs.TrySetResult(null);
 			});
 		}
 
