@@ -20,7 +20,7 @@ namespace Valbera.Core
                 Verb = verb,
                 UseShellExecute = useShellExecute,
                 CreateNoWindow = createNoWindow,
-                RedirectStandardError = redirectStandartOutput
+                RedirectStandardOutput = redirectStandartOutput
             });
         }
 
