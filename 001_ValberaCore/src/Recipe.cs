@@ -124,7 +124,7 @@ namespace Valbera.Core
 		{
 			// Always saves the Sequence form, even for recipes loaded from a single Command.
 			return new XElement("Recipe",
-					new XAttribute("Version", Version),
+					Version != null ? new XAttribute("Version", Version) : null,
 					new XElement("Name", Name),
 					new XElement("OutputDirectory", OutputDirectory),
 					new XElement("OutputPathTemplate", OutputPathTemplate),
@@ -142,7 +142,7 @@ namespace Valbera.Core
 		/// </summary>
 		private IEnumerable<XElement> ToXml(Dictionary<string, dynamic> parameters)
 		{
-			foreach (var parameter in parameters)
+			foreach (var parameter in parameters ?? new Dictionary<string, dynamic>())
 			{
                 //XElements are used in parameters to also handle elements with attributes
                 if (parameter.Value is XElement)
