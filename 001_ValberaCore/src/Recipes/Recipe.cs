@@ -159,9 +159,9 @@ namespace Valbera.Core.Recipes
         {
             XDocument xd = XDocument.Parse(xml);
 
-            // This checks a lowercase "version" attribute, while LoadXml and SaveAsXml use
-            // "Version".
-            return xd.Root.Attribute("version").Value == "1";
+            // This checks the "Version" attribute used by LoadXml and SaveAsXml, or a lowercase
+            // "version" attribute.
+            return (xd.Root.Attribute("Version") ?? xd.Root.Attribute("version"))?.Value == "1";
         }
 
         public bool IsExporter()
@@ -319,8 +319,8 @@ namespace Valbera.Core.Recipes
 
             result.Append($" {c}");
 
-            // This throws when the first step's Parameters is null.
-            if (step.Parameters.Any())
+            // A first step whose Parameters is null gets no -p.
+            if (step.Parameters?.Any() == true)
             {
                 result.Append($" -p");
 
