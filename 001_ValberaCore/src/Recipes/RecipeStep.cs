@@ -25,12 +25,13 @@ public class RecipeStep : IRecipeStep
     public Dictionary<string, object> Parameters { get; set; }
 
     /// <summary>
-    /// Command, Subcommand and SkillId come from the Command child element, while the flags and
-    /// texts are read as attributes of the step element itself. A missing Parameters element gives
-    /// an empty dictionary.
+    /// Command, Subcommand, SkillId, the texts and the Hide flags come from the Command child
+    /// element, while IsSelected is read as an attribute of the step element itself. A missing
+    /// Parameters element gives an empty dictionary.
     /// </summary>
     public static RecipeStep FromXml(XElement xStep)
     {
+        var xCommandElement = xStep.Element("Command") ?? xStep;
         var step = new RecipeStep
         {
             Command = xStep.Element("Command")?.Value,
@@ -38,11 +39,11 @@ public class RecipeStep : IRecipeStep
             SkillId = xStep.Element("Command")?.Attribute("SkillId")?.Value,
             Parameters = ReadParameterXml(xStep.Element("Parameters")?.Elements()),
             IsSelected = xStep.AttributeValueOrDefault("IsSelected", false),
-            Title = xStep.AttributeValueOrDefault<string>("Title"),
-            Description = xStep.AttributeValueOrDefault<string>("Description"),
-            Help = xStep.AttributeValueOrDefault<string>("Help"),
-            HideHelp = xStep.AttributeValueOrDefault("HideHelp", false),
-            HideNotice = xStep.AttributeValueOrDefault("HideNotice", false),
+            Title = xCommandElement.AttributeValueOrDefault<string>("Title"),
+            Description = xCommandElement.AttributeValueOrDefault<string>("Description"),
+            Help = xCommandElement.AttributeValueOrDefault<string>("Help"),
+            HideHelp = xCommandElement.AttributeValueOrDefault("HideHelp", false),
+            HideNotice = xCommandElement.AttributeValueOrDefault("HideNotice", false),
         };
         return step;
     }
