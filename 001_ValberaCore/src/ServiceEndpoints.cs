@@ -24,7 +24,7 @@ public static class ServiceEndpoints
     /// other host passes through unchanged.
     /// </summary>
     public static Uri RewriteCdn(Uri uri)
-        => uri == null || string.Equals(CdnUrl, ProductionCdnUrl, StringComparison.OrdinalIgnoreCase)
+        => uri == null
         || Array.IndexOf(CdnHosts, uri.Host.ToLowerInvariant()) < 0
             ? uri
             : new Uri(CdnUrl.TrimEnd('/') + uri.PathAndQuery);
