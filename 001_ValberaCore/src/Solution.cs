@@ -48,7 +48,7 @@ public class Solution
             var manifest = blueprint.GetManifest(id);
             // The first manifest in search order that accepts the file type wins, so order decides
             // between skills that accept the same type.
-            if (manifest.Accepts.Any(e => e.Accepts(fileTypeId)))
+            if (manifest != null && manifest.Accepts.Any(e => e.Accepts(fileTypeId)))
             {
                 return manifest;
             }
@@ -176,17 +176,18 @@ public class Solution
         pM ??= GetParameterModel();
         ApiGetSolutionCostRequest.Manifest r = new ApiGetSolutionCostRequest.Manifest();
 
-        // Only the top level of a sequence swaps in the parameter model of its own recipe step;
-        // deeper levels (d above zero) reuse the captured model.
-        ParameterModel SequenceParameterModel(int sequenceIndex, int d)
+        // Only the top level of a recipe's sequence, whose steps pair with the recipe steps by
+        // position, swaps in the parameter model of its own recipe step built against that step's
+        // skill; deeper levels (d above zero) and other sequences reuse the captured model.
+        ParameterModel SequenceParameterModel(int sequenceIndex, int d, AbstractSkillManifest stepManifest, Dictionary<string, object> stepDefaults)
         {
-            if (d == 0)
+            if (d == 0 && manifest.PluginId == "Recipe")
             {
                 // This assigns the captured pM, so a later element of the sequence can see a model
                 // chosen for an earlier one when the tasks interleave.
                 pM = Recipe.RecipeSequence.ElementAt(sequenceIndex).GetParameterModel(
-                    manifest.GetParameters(),
-                    [manifest.ParameterDefaults]
+                    stepManifest.GetParameters(),
+                    [stepDefaults]
                 );
             }
             return pM;
@@ -196,7 +197,7 @@ public class Solution
         {
             r.Sequence = await Task.WhenAll(
                 sequence.SequenceManifests.Value.Select(
-                    async (e, sequenceIndex) => await BuildManifest(e.Item1, SequenceParameterModel(sequenceIndex, depth + 1), [..visitedFallbacks], depth + 1, ct)
+                    async (e, sequenceIndex) => await BuildManifest(e.Item1, SequenceParameterModel(sequenceIndex, depth, e.Item1, e.Item2), [..visitedFallbacks], depth + 1, ct)
                 )
             );
         } else if (manifest is FacadeSkillManifest facade)
