@@ -16,10 +16,10 @@ namespace Valbera.Core {
             if (new Version(Version.Major, Version.Minor) > new Version(versionInstalled.Major, versionInstalled.Minor)) {
                 return EnmMajorPartUpdated.B;
             }
-            if (new Version(Version.Major, Version.Minor, Version.Build) > new Version(versionInstalled.Major, versionInstalled.Minor, versionInstalled.Build)) {
+            if (new Version(Version.Major, Version.Minor, Math.Max(Version.Build, 0)) > new Version(versionInstalled.Major, versionInstalled.Minor, Math.Max(versionInstalled.Build, 0))) {
                 return EnmMajorPartUpdated.C;
             }
-            if (new Version(Version.Major, Version.Minor, Version.Build, Version.Revision) > new Version(versionInstalled.Major, versionInstalled.Minor, versionInstalled.Build, versionInstalled.Revision)) {
+            if (new Version(Version.Major, Version.Minor, Math.Max(Version.Build, 0), Math.Max(Version.Revision, 0)) > new Version(versionInstalled.Major, versionInstalled.Minor, Math.Max(versionInstalled.Build, 0), Math.Max(versionInstalled.Revision, 0))) {
                 return EnmMajorPartUpdated.D;
             }
             return EnmMajorPartUpdated.LessOrEqual;
