@@ -55,6 +55,7 @@ namespace JalreTix
         Dictionary<string, PrinterConfig> _printers = new();
         LoopbackHttpServer _server;
         int _port;
+        bool _disposed;
 
         /// <summary>
         /// Reloads the printers whenever the configuration file changes.
@@ -91,10 +92,12 @@ namespace JalreTix
         {
             lock (this)
             {
+                if (_disposed) return;
                 // ReadXml never throws and gives port 0 with no printers for a missing or bad
                 // file, so that case closes the listener.
                 var (port, printers) = PrinterConfig.ReadXml(_configPath);
-                _printers = printers.ToDictionary(p => p.Id, StringComparer.OrdinalIgnoreCase);
+                _printers = printers.GroupBy(p => p.Id, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
                 // No printers, or a different port: drop the listener. Re-binding is not
                 // guaranteed to succeed (another program may have grabbed the port since
@@ -444,8 +447,10 @@ namespace JalreTix
         {
             // Shares the Refresh lock, so a reload running at the same moment cannot leave a
             // server open.
+            _configMonitor?.Dispose();
             lock (this)
             {
+                _disposed = true;
                 _server?.Dispose();
                 _server = null;
             }
