@@ -18,7 +18,7 @@ namespace Valbera.Utils
 		{
 			StringBuilder builder = new StringBuilder();
 			builder.Append("[SectionGroupException]");
-			builder.AppendFormat("[Exception: " + e.Message + "]");
+			builder.Append("[Exception: " + e.Message + "]");
 			var _dataForReport = GetDiagnosticsforFile(path);
 			builder.Append(_dataForReport.Item1);
 			log(builder.ToString());
