@@ -35,8 +35,8 @@ namespace Valbera.Utils
 			}
 			foreach (var key in x.Keys)
 			{
-				// A null value in x throws here rather than comparing.
-				if (!x[key].Equals(y[key]))
+				// A null value compares equal only to another null value.
+				if (!object.Equals(x[key], y[key]))
 				{
 					return false;
 				}
