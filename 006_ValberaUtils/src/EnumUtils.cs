@@ -15,10 +15,10 @@ namespace Valbera.Utils
 		public static string Description(this Enum value)
 		{
 			// A value with no named member (combined flags or an undefined number) gives a null
-			// field and throws on the next line.
+			// field and falls back to the title-cased text.
 			var fi = value.GetType().GetField(value.ToString());
-			var attributes = fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
-			if (attributes.Any())
+			var attributes = fi?.GetCustomAttributes(typeof(DescriptionAttribute), false);
+			if (attributes != null && attributes.Any())
 			{
 				return (attributes.First() as DescriptionAttribute)?.Description;
 			}
