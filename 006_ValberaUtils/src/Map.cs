@@ -21,6 +21,8 @@ namespace Valbera.Utils
         /// </summary>
         protected Map(Map<T1, T2> source)
         {
+            _forward = source._forward;
+            _reverse = source._reverse;
             Forward = source.Forward;
             Reverse = source.Reverse;
         }
