@@ -55,7 +55,7 @@ namespace Valbera.Utils
         }
 
         private static readonly string _paramShellExtName = "ContextMenuExtension";
-        private static readonly string _shellInstallName = "Valbera.Shell.dll";
+        private static readonly string _shellInstallName = "Valbera.Shell.Installed.dll";
 
         private static string GetClassId()
         {
