@@ -24,6 +24,7 @@ public class HotkeyManager
 {
     private readonly RecipeManager _recipeManager;
     private readonly IPlatformService _platformService;
+    private bool _readFailed;
 
     public HotkeyManager()
 	    : this(Locator.Current.GetService<RecipeManager>()!, Locator.Current.GetService<IPlatformService>()!)
@@ -57,6 +58,10 @@ public class HotkeyManager
         // Reloads from disk before adding, so entries written by another instance are kept rather
         // than overwritten by a stale in-memory list.
         ReadXml();
+        if (_readFailed)
+        {
+            throw new InvalidDataException($"Could not read {ConfigPath}; hotkey was not added.");
+        }
         Configs.Add(new HotkeyConfig
         {
 	        Hotkey = hotkey,
@@ -77,6 +82,7 @@ public class HotkeyManager
 
     private void ReadXml()
     {
+        _readFailed = false;
         try
         {
             // Any failure here, including a missing file or a RunInAgent value that bool.Parse
@@ -97,6 +103,7 @@ public class HotkeyManager
         }
         catch(Exception)
         {
+            _readFailed = File.Exists(ConfigPath);
         }
     }
 
