@@ -351,7 +351,9 @@ namespace Valbera.Services.Platform
             if (platformService is WindowsPlatformService winService && OperatingSystem.IsWindows())
             {
                 var window = AvaloniaUtils.GetWindow();
-                return winService.ShowOpenFolderDialogAsync(GetWindowHandle(winService, window), directory);
+                return FileDialogs.ShowAsync(
+                    () => winService.ShowOpenFolderDialogAsync(GetWindowHandle(winService, window), directory),
+                    failure => ExplainFileDialogFailure(failure, null));
             }
 
             return OpenFolderPickerAsync(directory);
