@@ -163,6 +163,8 @@ namespace Valbera.Services
             // Reading again here keeps a printer added by another process from being lost when
             // WriteXml rewrites the file.
             ReadXml();                                                          // another process may have changed printers.xml
+            if (_readFailed)
+                return "The printer list could not be read. Try again.";
 
             // The port is chosen once and then kept in printers.xml, so every printer's URL shares
             // it.
@@ -203,6 +205,8 @@ namespace Valbera.Services
         {
             // The index refers to the list as it stands after this read.
             ReadXml();                                                           // another process may have renumbered or removed printers
+            if (_readFailed)
+                return "The printer list could not be read. Try again.";
             if (index < 0 || index >= _configs.Count)
                 return null;
 
@@ -264,9 +268,11 @@ namespace Valbera.Services
         // ---- persistence -----------------------------------------------------
 
         private List<VirtualPrinterConfig> _configs = new List<VirtualPrinterConfig>();
+        private bool _readFailed;
 
         private void ReadXml()
         {
+            _readFailed = false;
             try
             {
                 if (!File.Exists(_configPath))
@@ -291,7 +297,7 @@ namespace Valbera.Services
                     .Where(e => !string.IsNullOrEmpty(e.Id) && File.Exists(e.Recipe))
                     .ToList();
             }
-            catch { /* keep what we had */ }
+            catch { _readFailed = true; /* keep what we had */ }
         }
 
         private void WriteXml()
