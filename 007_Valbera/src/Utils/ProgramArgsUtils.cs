@@ -171,7 +171,7 @@ namespace Valbera.Utils
 
             AddBool(args.SuppressUpdate, "suppress-updates");
             AddBool(args.ForceCloud, "cloud");
-            AddString(args.MetaUrl, "blueprint-url");
+            AddString(args.BlueprintPath, "blueprint");
             AddBool(args.AllowMultipleInstance, "allow-multiple-instance");
             AddString(args.RecipePath, "recipe");
             AddString(args.Command, "command");
