@@ -72,7 +72,7 @@ namespace Valbera.ViewModels.Main.Loading
                 _ctsList.Add(Cts);
             }
 
-            if (last != null && last.IsCancelled)
+            if (last != null && IsCancelled)
             {
                 Cancel();
             }
