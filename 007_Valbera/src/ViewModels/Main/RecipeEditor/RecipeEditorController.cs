@@ -233,10 +233,11 @@ public class RecipeEditorController
         var searchStep = new RecipeStepViewModel(_editorModel, RecipeStepType.Search, null, "Add Step");
         // The new search step goes just before the last step, which is kept as the Output step, so
         // Output always stays at the end.
-        _editorModel.StepSource.Insert(_editorModel.StepCount - 1, searchStep);
-        // After the insert, StepCount has grown by one, so StepCount - 1 now points at the new
-        // search step and not at Output.
-        _editorModel.SelectedIndex = _editorModel.StepCount - 1;
+        var insertIndex = _editorModel.StepCount - 1;
+        _editorModel.StepSource.Insert(insertIndex, searchStep);
+        // After the insert, the new search step sits at the insert index and Output has moved one
+        // place further down, so the insert index points at the new step and not at Output.
+        _editorModel.SelectedIndex = insertIndex;
     }
     
     public void OnInsert(int index)
