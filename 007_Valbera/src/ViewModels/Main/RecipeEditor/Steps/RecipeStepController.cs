@@ -477,7 +477,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
 
         public Task LoadBlueprintAsync(Blueprint blueprint, string skillId, bool hasOptions = false)
         {
-            var blueprintStep = blueprint.Recipe.RecipeSequence.FirstOrDefault();
+            var blueprintStep = blueprint.Recipe?.RecipeSequence.FirstOrDefault();
             return LoadBlueprintAsync(
                 blueprint,
                 new RecipeStep
