@@ -93,7 +93,7 @@ public class StartSearchViewModel : ViewModelBase, IRoutingViewModel
         }
         else
         {
-            _inputController.FileDropCommand.Execute(fileNames);
+            _inputController.FileDropCommand.Execute(fileNames).Subscribe();
         }
     }
 
