@@ -107,9 +107,9 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
         }
         
         // The dearest product per credit is the reference, so every other discount is zero or
-        // negative. First throws when the product list is empty.
-        var reference = products.OrderByDescending(PerCredit).First();
-        var referencePrice = PerCredit(reference);
+        // negative. An empty product list has no reference.
+        var reference = products.OrderByDescending(PerCredit).FirstOrDefault();
+        var referencePrice = reference is null ? 0 : PerCredit(reference);
         
         double Discount(ApiGetProductsResponse.Product e)
         {
@@ -175,7 +175,8 @@ public partial class CreditsViewModel : ViewModelBase, IRoutingViewModel
         {
             // With no cost to cover, the first row is preselected, which is the included row when
             // one exists.
-            list.First().IsChecked = true;
+            if (list.Count > 0)
+                list.First().IsChecked = true;
         }
 
         return list;
