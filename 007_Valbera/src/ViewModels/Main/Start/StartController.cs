@@ -351,10 +351,19 @@ public class StartController
             {
                 var rfac = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
 
-                var recipe = Recipe.Load(
-                    _viewModel.RecipePath);
+                Recipe recipe = null;
 
-                var recEditor = await rfac.FromRecipe(
+                try
+                {
+                    recipe = Recipe.Load(
+                        _viewModel.RecipePath);
+                }
+                catch (Exception ex)
+                {
+                    await _messageBoxService.ShowException(ex);
+                }
+
+                var recEditor = recipe == null ? null : await rfac.FromRecipe(
                     recipe, fileTypeIds);
 
                 if (recEditor != null)
