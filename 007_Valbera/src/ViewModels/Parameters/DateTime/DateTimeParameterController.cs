@@ -16,10 +16,11 @@ public class DateTimeParameterController : AbstractParameterController<DateTimeP
 
     public override void OnModelPropertyChanged(string property)
     {
-        // Unlike the other controllers, this writes the parameter but never calls OnValueChanged.
+        // Like the other controllers, this writes the parameter and calls OnValueChanged.
         if (property == nameof(Model.Value))
         {
             Parameter.Value = Model.Value;
+            OnValueChanged(Parameter.Value);
         }
     }
 }
