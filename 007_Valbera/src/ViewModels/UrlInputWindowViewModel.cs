@@ -68,7 +68,7 @@ public partial class UrlInputWindowViewModel : ViewModelBase
         AbortCommand = ReactiveCommand.Create<Unit>(_ =>
         {
             Abort();
-            CloseCommand.Execute(Unit.Default);
+            CloseCommand.Execute(Unit.Default).Subscribe();
         });
 
         // Submit is enabled only when the text has non-whitespace content; "  " gives false.
