@@ -64,5 +64,5 @@ public class ViewerItemViewModel : ViewModelBase
     /// <summary>
     /// Converted items take playability from their route, and every other kind from the catalog.
     /// </summary>
-    public bool IsPlayable => Kind != ViewerKind.Convert ? ViewerCatalog.IsPlayable(Kind) : Route.IsPlayable;
+    public bool IsPlayable => Kind != ViewerKind.Convert ? ViewerCatalog.IsPlayable(Kind) : Route?.IsPlayable == true;
 }
