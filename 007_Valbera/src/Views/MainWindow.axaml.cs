@@ -26,11 +26,11 @@ public partial class MainWindow : BaseWindow<MainWindowViewModel>
         
         InitializeComponent();
 
-        // Tunnel routing is included so focus changes inside child controls are reported as well.
+        // Bubble routing is included so focus changes inside child controls are reported as well.
         AddHandler(InputElement.GotFocusEvent, (_, _) =>
         {
             ViewModel?.FocusedElementObservable.OnNext(GetTopLevel(this)?.FocusManager?.GetFocusedElement());
-        }, RoutingStrategies.Direct | RoutingStrategies.Tunnel);
+        }, RoutingStrategies.Direct | RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
         
         this.GetObservable(ViewModelProperty)
             .OfType<MainWindowViewModel>()
