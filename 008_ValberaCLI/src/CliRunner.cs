@@ -199,7 +199,7 @@ public class CliRunner : AbstractRunner
                     else
                     {
                         // Anything that is not done is a job that did not happen.
-                        _jobsProgressBars[model.Order].Failed(model.FailedMessage);
+                        _jobsProgressBars[model.Order]?.Failed(model.FailedMessage);
                     }
 
                     // The message is copied once the job has finished, so the document holds the
