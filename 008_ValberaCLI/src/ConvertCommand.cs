@@ -222,7 +222,7 @@ namespace Valbera.CLI
             {
                 Inputs, Output, Command, Skill, Parameters, Recursive, OutputTemplate, LogLevel, Recipe, Cloud,
                 OutputConflict, PressAnyKeyToContinue, DebuggerAttach, SuppressUpdates, Progress, ParametersJson, DryRun, OutputDir, Overwrite,
-                Timeout, host.JsonOption, host.UserAgentOption
+                Timeout, LocalPluginName, BlueprintPath, host.JsonOption, host.UserAgentOption
             };
 
             foreach (var debugOption in DebugEndpoints.Options())
