@@ -94,7 +94,7 @@ namespace Valbera.CLI.Progress
                 // fall back to the console defaults.
                 Console.ForegroundColor = fc;
                 Console.BackgroundColor = bc;
-                length = lv.Text.Length;
+                length += lv.Text.Length;
             }
 
             Console.Write(new string(' ', Console.WindowWidth - length));
@@ -116,7 +116,8 @@ namespace Valbera.CLI.Progress
         {
             // Goes back above the blank lines that Update wrote to make room, which is where
             // drawing started.
-            int cursorTop = _originalCursorTop - _emptyLinesAllocated;
+            int cursorTop = _originalCursorTop;
+            if (cursorTop >= _originalWindowHeight - 1) cursorTop -= _emptyLinesAllocated;
             Console.SetCursorPosition(0, cursorTop);
             ResetToBottom(ref cursorTop);
         }
@@ -155,7 +156,7 @@ namespace Valbera.CLI.Progress
 
                 // Near the window bottom the newlines scrolled the screen up. The starting row is
                 // therefore taken back by the number of lines written.
-                if (line >= Console.WindowHeight - 1)
+                if (line >= _originalWindowHeight - 1)
                 {
                     line = _originalCursorTop - _emptyLinesAllocated + _finishedLine;
                 }
@@ -336,7 +337,7 @@ namespace Valbera.CLI.Progress
                 if (length > colWidth)
                 {
                     int dotIndex = text.LastIndexOf('.');
-                    if (dotIndex != -1 && dotIndex > 3) // shorten
+                    if (dotIndex != -1 && dotIndex > 3 && 3 + length - dotIndex <= colWidth) // shorten
                         text = text[..(colWidth - (3 + length - dotIndex))] + "..." + text[(dotIndex + 1)..];
                     else
                         text = text[..(colWidth - 3)] + "...";
@@ -439,8 +440,8 @@ namespace Valbera.CLI.Progress
                 else
                 {
                     // Once output exists the remaining width is split evenly between input and
-                    // output. The -1 accounts for the separating space.
-                    colWidth1 = colWidth2 = (Console.WindowWidth - bsLength - 1) / 2;
+                    // output. The -2 accounts for the two separating spaces.
+                    colWidth1 = colWidth2 = (Console.WindowWidth - bsLength - 2) / 2;
                 }
 
 
