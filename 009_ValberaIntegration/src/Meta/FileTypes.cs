@@ -370,19 +370,19 @@ namespace Valbera.Integration.Meta
             d["gcode"] = new FileType("gcode", "gcode", "G-Code 3D Printer File", 0, null, new[] { "pyembroidery-read", "pyembroidery-write", "cad" });
             d["gdb"] = new FileType("gdb", "gdb", "GPS Database File", 0, null, new[] { "aspose-gis-read", "aspose-gis-write", "gis" });
             d["geojson"] = new FileType("geojson", "geojson", "GeoJSON File", 0, null, new[] { "aspose-gis-read", "aspose-gis-write", "gis" });
-            // Both definitions also include a one-byte pattern given with BOF origin and offset 0.
-            // It is listed after the first pattern and at the same position.
+            // Both definitions also include a one-byte pattern given with EOF origin and offset 0.
+            // It is listed after the first pattern and is checked at the end of the input.
             d["gif"] = new FileType("gif", "gif", "Graphical Interchange Format File", 6.137037546017458, new()
                 {
                     new("GIF 1987a", new()
                     {
                         new("474946383761", 0, FileTypeDetectorDefinition.PositionOrigin.BOF),
-                        new("3B", 0, FileTypeDetectorDefinition.PositionOrigin.BOF)
+                        new("3B", 0, FileTypeDetectorDefinition.PositionOrigin.EOF)
                     }),
                     new("GIF 1989a", new()
                     {
                         new("474946383961", 0, FileTypeDetectorDefinition.PositionOrigin.BOF),
-                        new("3B", 0, FileTypeDetectorDefinition.PositionOrigin.BOF)
+                        new("3B", 0, FileTypeDetectorDefinition.PositionOrigin.EOF)
                     })
                 }, new[] { "aspose-cad-write", "aspose-cells-images-write", "aspose-diagram-write", "aspose-imaging-read", "aspose-imaging-write", "aspose-note-write", "aspose-page-eps-write", "aspose-pdf-images-read", "aspose-pdf-images-write", "aspose-psd-write", "aspose-slides-images-write", "aspose-svg-write", "aspose-words-images-read", "aspose-words-images-write", "ffmpeg-read", "ffmpeg-write", "imagemagick-read", "imagemagick-write", "msoffice-write-doc-images", "msoffice-write-ppt-images", "photopea-write", "raster-image-alpha", "raster-image-multi-frame", "uniconvertor-read", "raster-image" });
             d["glb"] = new FileType("glb", "glb", "Binary GL Transmission Format File", 0, null, new[] { "assimp-read", "assimp-write", "3d" });
