@@ -47,6 +47,17 @@ public class FileTypeDetectionTests : IDisposable
     }
 
     [Fact]
+    public async Task GifWithoutExtensionIsDetectedByItsHeaderAndTrailer()
+    {
+        var file = Make("animation", Bytes("47494638396101000100800000000000FFFFFF2C00000000010001000002024401003B", 0));
+
+        var (type, how) = await FileTypeDetector.GetBestMatch(file, _types);
+
+        Assert.Equal("gif", type?.Id);
+        Assert.Equal(FileTypeDetector.FileMatchType.MetaScore, how);
+    }
+
+    [Fact]
     public async Task AnExtensionOnlyOneTypeHasDecidesWithoutReadingTheContent()
     {
         var file = Make("notes.txt", Bytes("89504E470D0A1A0A0000000D49484452"));
