@@ -80,6 +80,17 @@ public class AgentInstallTests : IDisposable
     }
 
     [Fact]
+    public void Removing_the_toml_table_keeps_a_table_that_follows_it_before_a_later_valbera_header()
+    {
+        const string text = "[mcp_servers.valbera]\ncommand = \"lordaza\"\n\n[mcp_servers.other]\ncommand = \"other\"\n\n[mcp_servers.valbera.env]\nKEY = \"1\"\n";
+
+        var left = TomlConfigEditor.Remove(text).Text;
+
+        Assert.Contains("[mcp_servers.other]\ncommand = \"other\"\n", left);
+        Assert.DoesNotContain("command = \"lordaza\"", left);
+    }
+
+    [Fact]
     public void A_valbera_entry_the_cli_did_not_write_stays_through_install_and_uninstall()
     {
         const string original = "{\n  \"mcpServers\": {\n    \"valbera\": { \"command\": \"somebody-else\" }\n  }\n}\n";
