@@ -5,7 +5,7 @@ namespace Valbera.Integration.Exceptions;
 /// doesn't support this input (a missing FFmpeg, a Python package an older
 /// Python can't install, ...). The CLIENT or the skill author has to act -
 /// the file itself is fine, so it must not be copilot-auto-resumed
-/// (`CopilotAutoContinue`, issue #8710) just like a validation failure.
+/// (`CopilotAutoContinue`) just like a validation failure.
 /// </summary>
 public class ExternalDependencyException : AbstractSkillRunNotOurFaultException
 {
