@@ -82,6 +82,20 @@ public class RegistrationTests
     }
 
     [AvaloniaFact]
+    public async Task The_credits_screen_lists_no_options_when_the_stand_in_offers_no_products()
+    {
+        var (server, boxes) = await StartAsync();
+        await using var _ = server;
+        var credits = new CreditsViewModel(new Screen());
+        using var active = credits.Activator.Activate();
+
+        TestApp.Until(() => credits.Options != null);
+
+        Assert.Empty(credits.Options!);
+        Assert.Empty(boxes.Messages);
+    }
+
+    [AvaloniaFact]
     public async Task Restore_warns_of_a_malformed_key_and_shows_the_refusal_of_a_well_formed_one()
     {
         var (server, boxes) = await StartAsync();
