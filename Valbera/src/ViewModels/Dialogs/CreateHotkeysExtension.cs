@@ -28,14 +28,13 @@ public static class CreateHotkeysExtension
                 platformService!.OpenWebpage(Resources.HotkeysUrl);
             });
         
-        var manageTriggerFoldersButton = new MessageBoxFooterButton("Manage Hotkeys",
+        var manageHotkeysButton = new MessageBoxFooterButton("Manage Hotkeys",
             void (_) => {
                 new ManageHotkeysController().Show();
             });
         
-        // Despite its name, this variable holds the hotkey model. An empty OutputDirectory means
-        // no output folder was picked, and validation accepts it.
-        var triggerFolderViewModel = new CreateHotkeyViewModel
+        // An empty OutputDirectory means no output folder was picked, and validation accepts it.
+        var hotkeyViewModel = new CreateHotkeyViewModel
         {
             Name = command.Capitalize(),
             OutputDirectory = "",
@@ -46,28 +45,28 @@ public static class CreateHotkeysExtension
 
         // The window argument is unused. The picker always opens at the desktop, and a cancelled
         // pick leaves the previous value unchanged.
-        triggerFolderViewModel.OnSelectOutputDirectory = ReactiveCommand.CreateFromTask<Window>(async window =>
+        hotkeyViewModel.OnSelectOutputDirectory = ReactiveCommand.CreateFromTask<Window>(async window =>
         {
             var res = await platformService!.ShowOpenFolderDialogAsync(platformService.GetDesktopPath());
             if (!string.IsNullOrEmpty(res))
-                triggerFolderViewModel.OutputDirectory = res;
+                hotkeyViewModel.OutputDirectory = res;
         });
         
-        var result = await new MessageBoxBuilder(messageBoxService, triggerFolderViewModel)
+        var result = await new MessageBoxBuilder(messageBoxService, hotkeyViewModel)
             .Title("")
-            .AddFooterButton(learnMoreButton, manageTriggerFoldersButton)
+            .AddFooterButton(learnMoreButton, manageHotkeysButton)
             .AddButton(MessageBoxButtons.New("Create Hotkey"))
             .Validate(() => {
                 
                 // Checks run in this order: name, hotkey, availability, folder. Only the first
                 // failure is reported.
-                if (string.IsNullOrEmpty(triggerFolderViewModel.Name))
+                if (string.IsNullOrEmpty(hotkeyViewModel.Name))
                 {
                     messageBoxService.ShowInfo("Please specify a name.");
                     return false;
                 }
                 
-                if (string.IsNullOrEmpty(triggerFolderViewModel.Hotkey))
+                if (string.IsNullOrEmpty(hotkeyViewModel.Hotkey))
                 {
                     messageBoxService.ShowInfo("Please specify a hotkey.");
                     return false;
@@ -75,13 +74,13 @@ public static class CreateHotkeysExtension
                 // If no window handle is available, the hotkey counts as unavailable, so the check
                 // cannot pass without a window.
                 var windowHandle = platformService!.GetWindowHandle(AvaloniaUtils.GetWindow());
-                if (!windowHandle.HasValue || !platformService.GetHotkeyVerifier().Verify(triggerFolderViewModel.Hotkey, windowHandle.Value))
+                if (!windowHandle.HasValue || !platformService.GetHotkeyVerifier().Verify(hotkeyViewModel.Hotkey, windowHandle.Value))
                 {
-                    messageBoxService.ShowInfo($"Hotkey '{triggerFolderViewModel.Hotkey}' is not available.");
+                    messageBoxService.ShowInfo($"Hotkey '{hotkeyViewModel.Hotkey}' is not available.");
                     return false;
                 }
                 // Only a non-empty output directory has to exist.
-                if (!string.IsNullOrEmpty(triggerFolderViewModel.OutputDirectory) && !Directory.Exists(triggerFolderViewModel.OutputDirectory))
+                if (!string.IsNullOrEmpty(hotkeyViewModel.OutputDirectory) && !Directory.Exists(hotkeyViewModel.OutputDirectory))
                 {
                     messageBoxService.ShowInfo("The selected output folder does not exist.");
                     return false;
@@ -91,6 +90,6 @@ public static class CreateHotkeysExtension
             })
             .Show(null);
 
-            callback?.Invoke(result == MessageBoxButton.Close ? null : triggerFolderViewModel);
+            callback?.Invoke(result == MessageBoxButton.Close ? null : hotkeyViewModel);
     }
 }
