@@ -146,7 +146,7 @@ public class StartSearchViewModel : ViewModelBase, IRoutingViewModel
         catch (Exception e)
         {
             var viewModel = SearchViewModel;
-            string? ch = null;
+            string? bannerMarkdown = null;
             var bannerCommand = "";
             var message = e.Message;
             string[]? options = null;
@@ -166,35 +166,35 @@ public class StartSearchViewModel : ViewModelBase, IRoutingViewModel
                     _inputController.Extensions.FirstOrDefault();
                 if (!string.IsNullOrEmpty(extension))
                 {
-                    ch =
+                    bannerMarkdown =
                         $"[Send us your .{extension} file](_) and we will try to figure out how to '{((BlueprintException)e).Command}'.";
                     bannerCommand = ((BlueprintException)e).Command;
                 }
             }
-            else if (e is RecipeParserServiceException { Type: RecipeParserServiceExceptionType.UnrecognizedCommand } e3)
+            else if (e is RecipeParserServiceException { Type: RecipeParserServiceExceptionType.UnrecognizedCommand } unrecognizedException)
             {
                 var extension =
                     _inputController.Extensions.FirstOrDefault();
                 // Unlike the unsupported case, this banner is shown even when no extension is
                 // known, so the text can read "Send us your . file".
-                ch = string.IsNullOrEmpty(e3.Command)
+                bannerMarkdown = string.IsNullOrEmpty(unrecognizedException.Command)
                     ? $"[Send us your .{extension} file](_) and we will try to figure this out."
-                    : $"[Send us your .{extension} file](_) and we will try to figure out how to '{e3.Command}'.";
+                    : $"[Send us your .{extension} file](_) and we will try to figure out how to '{unrecognizedException.Command}'.";
                 message = e.Message;
-                bannerCommand = e3.Command;
+                bannerCommand = unrecognizedException.Command;
             }
-            else if (e is RecipeParserServiceException { Type: RecipeParserServiceExceptionType.MalformedCommand } e4)
+            else if (e is RecipeParserServiceException { Type: RecipeParserServiceExceptionType.MalformedCommand } malformedException)
             {
                 message = e.Message;
-                options = e4.Options;
-                searchStringSegment = e4.Prompt;
+                options = malformedException.Options;
+                searchStringSegment = malformedException.Prompt;
             }
 
             // The banner link opens a concierge request carrying the failed command; bannerCommand
             // stays empty when no banner is built.
-            if (ch != null)
+            if (bannerMarkdown != null)
             {
-                viewModel.ShowBanner(ch, _ =>
+                viewModel.ShowBanner(bannerMarkdown, _ =>
                 {
                     _platformService.OpenConcierge(PlatformServiceExtensions.ConciergeRequestType.Request, bannerCommand, "(none)");
                 });
