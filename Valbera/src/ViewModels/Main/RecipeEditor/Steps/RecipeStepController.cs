@@ -801,15 +801,15 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
 
             _viewModel.Options = new ObservableCollection<SkillOptionViewModel>(items);
 
-            var items2 = new List<string>();
+            var helpTexts = new List<string>();
             if (!string.IsNullOrEmpty(_viewModel.Description))
             {
-                items2.Add(_viewModel.Description);
+                helpTexts.Add(_viewModel.Description);
             }
             // Step-specific help replaces the manifest's general help rather than adding to it.
             if (!string.IsNullOrEmpty(_step.Help))
             {
-                items2.Add(_step.Help);
+                helpTexts.Add(_step.Help);
             }
             else
             {
@@ -819,14 +819,14 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                     // are skipped entirely rather than evaluated.
                     if (string.IsNullOrEmpty(generalHelp.ShowIfExpr))
                     {
-                        items2.Add(generalHelp.Text);
+                        helpTexts.Add(generalHelp.Text);
                     }
                 }
             }
 
             if (!_step.HideHelp)
             {
-                _viewModel.HelpMarkdown = items2.Any() ? string.Join(Environment.NewLine + Environment.NewLine, items2.ToArray()) : null;
+                _viewModel.HelpMarkdown = helpTexts.Any() ? string.Join(Environment.NewLine + Environment.NewLine, helpTexts.ToArray()) : null;
             }
         }
 
@@ -942,9 +942,9 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
                 to = (string)extension;
             }
 
-            if (to == null && manifest.ParameterDefaults?.TryGetValue("Extension", out var extension2) == true)
+            if (to == null && manifest.ParameterDefaults?.TryGetValue("Extension", out var defaultExtension) == true)
             {
-                to = (string)extension2;
+                to = (string)defaultExtension;
             }
 
             if (!string.IsNullOrEmpty(to))
@@ -1284,24 +1284,24 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
             // the last text in place.
             if (!_step.HideNotice)
             {
-                var items2 = new List<string>();
-                foreach (var generalHelp in _manifest.Notices)
+                var noticeTexts = new List<string>();
+                foreach (var notice in _manifest.Notices)
                 {
-                    var showIf = !string.IsNullOrEmpty(generalHelp.ShowIfExpr);
+                    var showIf = !string.IsNullOrEmpty(notice.ShowIfExpr);
                     if (showIf)
                     {
-                        if (showIfEvaluator.Invoke(generalHelp.ShowIfExpr))
+                        if (showIfEvaluator.Invoke(notice.ShowIfExpr))
                         {
-                            items2.Add(generalHelp.Text);
+                            noticeTexts.Add(notice.Text);
                         }
                     }
                     else
                     {
-                        items2.Add(generalHelp.Text);
+                        noticeTexts.Add(notice.Text);
                     }
                 }
 
-                _viewModel.NoticeMarkdown = items2.Any() ? string.Join(Environment.NewLine + Environment.NewLine, items2.ToArray()) : null;
+                _viewModel.NoticeMarkdown = noticeTexts.Any() ? string.Join(Environment.NewLine + Environment.NewLine, noticeTexts.ToArray()) : null;
             }
         }
 
