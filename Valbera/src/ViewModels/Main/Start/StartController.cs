@@ -218,13 +218,13 @@ public class StartController
                 if (!inputs.FileTypeIds().Any()) throw new AbortedException();
 
                 //Get from cache
-                var get = await _dropZoneFactory.Get(inputs);
+                var cachedZones = await _dropZoneFactory.Get(inputs);
 
-                if (get != null)
+                if (cachedZones != null)
                 {
                     if (drag != _dragGeneration) return;
 
-                    _viewModel.DropZonesViewModel = get;
+                    _viewModel.DropZonesViewModel = cachedZones;
                 }
                 else
                 {
@@ -232,11 +232,11 @@ public class StartController
                     _viewModel.DropZonesViewModel = new DropZonesViewModel(null, true);
 
                     //Load in background
-                    var set = await _dropZoneFactory.Create(inputs);
+                    var createdZones = await _dropZoneFactory.Create(inputs);
 
                     if (drag != _dragGeneration) return;
 
-                    _viewModel.DropZonesViewModel = set;
+                    _viewModel.DropZonesViewModel = createdZones;
                 }
             }
             catch (Exception)
@@ -334,9 +334,9 @@ public class StartController
             //From cli
             if (fromCli)
             {
-                var cmd = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
+                var factory = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
 
-                var recEditor = await cmd.FromCommand(
+                var recEditor = await factory.FromCommand(
                     _args.Command,
                     _args.Subcommand, true, TelemetrySearchRequest.TRIGGER_SELECTED_CLI,
                     fileTypeIds);
@@ -349,7 +349,7 @@ public class StartController
             //From dropped recipe
             else if (!StringUtils.IsNullOrEmpty(_viewModel.RecipePath))
             {
-                var rfac = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
+                var factory = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
 
                 Recipe recipe = null;
 
@@ -363,7 +363,7 @@ public class StartController
                     await _messageBoxService.ShowException(ex);
                 }
 
-                var recEditor = recipe == null ? null : await rfac.FromRecipe(
+                var recEditor = recipe == null ? null : await factory.FromRecipe(
                     recipe, fileTypeIds);
 
                 if (recEditor != null)
@@ -468,9 +468,9 @@ public class StartController
         {
             var startSearchViewModel = new StartSearchViewModel(_viewModel.HostScreen);
 
-            var cmd = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
+            var factory = new RecipeEditorViewModelFactory(_viewModel.HostScreen);
 
-            var recEditor = await cmd.FromCommand(
+            var recEditor = await factory.FromCommand(
                 command, null,
                 true, TelemetrySearchRequest.TRIGGER_SELECTED_DROPZONE,
                 _inputController.InputFileTypeIds);
