@@ -121,8 +121,7 @@ public class RecipeEditorViewModelFactory
 					// The parser result goes through FromRecipe and returns early, so LastCommand
 					// is not updated on this path.
 					var recipe     = await _recipeParserService.ParseAsync(command, fileTypeIds, _activationService.CurrentId ?? Guid.Empty, cts.Token);
-					var recipeEditorViewModel = await FromRecipe(recipe, fileTypeIds);
-					return recipeEditorViewModel;
+					return await FromRecipe(recipe, fileTypeIds);
 				}
 				catch (RecipeParserServiceException)
 				{
@@ -133,8 +132,7 @@ public class RecipeEditorViewModelFactory
 
 		_session.LastCommand = command;
 
-		var recipeEditorViewModel1 = await FromRecipe(Recipe.FromCommand(command, subcommand), fileTypeIds);
-		return recipeEditorViewModel1;
+		return await FromRecipe(Recipe.FromCommand(command, subcommand), fileTypeIds);
 	}
 
 	private async Task HandleClientUpdateRequired()

@@ -886,8 +886,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
             var cardinality = prev.GetCardinality();
             var produces = prev.GetProduces();
 
-            var next = prev.GetFileInputCollection().NextCollection(cardinality, produces);
-            return next;
+            return prev.GetFileInputCollection().NextCollection(cardinality, produces);
         }
 
         public string[] GetProduces()
@@ -1533,8 +1532,7 @@ namespace Valbera.ViewModels.Main.RecipeEditor.Steps
             if (!isFirstStep && _viewModel.Type == RecipeStepType.Skill && GetPreviousSkillStep()?.Controller is { } controller &&
                 GetPreviewSourceType(controller._skill.GetType()) == GetPreviewSourceType(_skill.GetType()))
             {
-                var task = await controller.GetPreviewSourceAsync(previewSize);
-                return task;
+                return await controller.GetPreviewSourceAsync(previewSize);
             }
 
             return null;
