@@ -114,7 +114,7 @@ public class RecipeStep : IRecipeStep
 
     private void _WriteModel(ParameterModel parameterModel, List<IParameter> parameters, Dictionary<string, object> defaults)
     {
-        var parameterModel2 = new ParameterModel(defaults);
+        var defaultsModel = new ParameterModel(defaults);
         foreach (var kvp in defaults)
         {
             // The case-insensitive match must find exactly one parameter. With zero or several
@@ -127,7 +127,7 @@ public class RecipeStep : IRecipeStep
                 {
                     // The parameter reads its value from a model built over this whole dictionary,
                     // then writes it into the shared model unless its Id is already present.
-                    p.ReadValues(parameterModel2);
+                    p.ReadValues(defaultsModel);
                     if (parameterModel.Dictionary.ContainsKey(p.Id))
                     {
                         continue;
