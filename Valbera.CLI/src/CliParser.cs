@@ -298,8 +298,8 @@ namespace Valbera.CLI
 			// CliError; other results are invoked as usual.
 			if (parsed.Errors.Count > 0 && parsed.Action is ParseErrorAction)
 			{
-				bool json2 = args.Any((string a) => string.Equals(a, "--json", StringComparison.OrdinalIgnoreCase));
-				CliConsole.Json = json2;
+				bool json = args.Any((string a) => string.Equals(a, "--json", StringComparison.OrdinalIgnoreCase));
+				CliConsole.Json = json;
 				Command command = parsed.CommandResult.Command;
 				string target = ((command is RootCommand) ? "lordaza" : ("lordaza " + command.Name));
 				return CliHost.WriteError(new CliError
@@ -308,7 +308,7 @@ namespace Valbera.CLI
 					Message = string.Join(" ", parsed.Errors.Select((ParseError e) => e.Message).Distinct()),
 					Hint = "Run '" + target + " --help' to see the options.",
 					Next = target + " --help"
-				}, json2);
+				}, json);
 			}
 			InvocationConfiguration invocation = new InvocationConfiguration
 			{
