@@ -354,10 +354,10 @@ namespace Valbera.Core.Recipes
             if (obj is not Recipe recipe)
                 return false;
 
-            var xe1 = this.SaveAsXml();
-            var xe2 = recipe.SaveAsXml();
+            var thisXml = this.SaveAsXml();
+            var otherXml = recipe.SaveAsXml();
 
-            return xe1 == xe2;
+            return thisXml == otherXml;
         }
 
         /// <summary>
