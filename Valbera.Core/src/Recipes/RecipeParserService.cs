@@ -54,8 +54,8 @@ public class RecipeParserService : IRecipeParserService
                 // Options is a ';'-separated list on the wire; when the attribute is absent,
                 // options stays null.
                 var options = xError.Attribute("Options")?.Value.Split(';').ToArray();
-                var prompt2 = xError.Attribute("Prompt")?.Value;
-                throw new RecipeParserServiceException(xError.Value, logId, typeString, command, prompt2, outputFileTypeId, options);
+                var errorPrompt = xError.Attribute("Prompt")?.Value;
+                throw new RecipeParserServiceException(xError.Value, logId, typeString, command, errorPrompt, outputFileTypeId, options);
             }
             var result = new Recipe(responseXDoc.Root.Element("Recipe"))
             {
