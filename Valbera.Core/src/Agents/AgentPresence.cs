@@ -34,10 +34,10 @@ public sealed record AgentPresence(IReadOnlyList<string> Found, IReadOnlyList<st
         // A null list counts as no known ids, and ids compare without regard to case.
         var known = new HashSet<string>(knownIntegrated ?? [], StringComparer.OrdinalIgnoreCase);
         // The installer here is used only to look, not to change anything.
-        var uninstall = new AgentInstaller(environment, new McpServerCommand("valberacli", ["mcp"]), "");
-        var detected = uninstall.Detect().Select(d => d.Item1).ToList();
+        var installer = new AgentInstaller(environment, new McpServerCommand("valberacli", ["mcp"]), "");
+        var detected = installer.Detect().Select(d => d.Item1).ToList();
         // Only agents actually found whose entry is already in place count through their config.
-        var withEntry = uninstall.Inspect()
+        var withEntry = installer.Inspect()
             .Where(s => s.Found && s.Mcp?.State == IntegrationState.Installed)
             .Select(s => s.Agent.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Any of three signs is enough: known from outside, a config entry, or a skill file
