@@ -75,7 +75,7 @@ namespace Valbera.Core.Plugins.Manifests.Parameters.Crop
         private void ReadValues(string value)
         {
             // Defaults come from a fresh instance, so every missing field is 0.
-            var mm = new CropParameter();
+            var defaults = new CropParameter();
 
             var parameters = value?.Split(',') ?? new string[] { };
 
@@ -103,10 +103,10 @@ namespace Valbera.Core.Plugins.Manifests.Parameters.Crop
             }
 
 
-            CropX = vi(0, mm.CropX);
-            CropY = vi(1, mm.CropY);
-            CropWidth = vi(2, mm.CropWidth);
-            CropHeight = vi(3, mm.CropHeight);
+            CropX = vi(0, defaults.CropX);
+            CropY = vi(1, defaults.CropY);
+            CropWidth = vi(2, defaults.CropWidth);
+            CropHeight = vi(3, defaults.CropHeight);
         }
 
         /// <inheritdoc />
