@@ -177,9 +177,9 @@ public sealed class AcceptFilterSetsParser
                 {
                     l.Add(se);
                 }
-                else if (e is SymbolExpression[] se2)
+                else if (e is SymbolExpression[] symbols)
                 {
-                    l.AddRange(se2);
+                    l.AddRange(symbols);
                 }
                 else
                 {
@@ -196,9 +196,9 @@ public sealed class AcceptFilterSetsParser
             {
                 return new SetExpression(new[] { se });
             }
-            else if (data is SymbolExpression[] se2)
+            else if (data is SymbolExpression[] symbols)
             {
-                return new SetExpression(se2);
+                return new SetExpression(symbols);
             }
             else
             {
