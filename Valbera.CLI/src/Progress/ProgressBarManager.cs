@@ -430,25 +430,25 @@ namespace Valbera.CLI.Progress
                     Enumerable.Range(0, maxRows - 1).Select((e) => new Segment[] { new Segment(new string(' ', bsLength)) }).ToArray()
                 );
 
-                int colWidth1;
-                int colWidth2;
+                int inputColWidth;
+                int outputColWidth;
                 if (_output == null)
                 {
-                    colWidth1 = Console.WindowWidth - bsLength - 1;
-                    colWidth2 = 0;
+                    inputColWidth = Console.WindowWidth - bsLength - 1;
+                    outputColWidth = 0;
                 }
                 else
                 {
                     // Once output exists the remaining width is split evenly between input and
                     // output. The -2 accounts for the two separating spaces.
-                    colWidth1 = colWidth2 = (Console.WindowWidth - bsLength - 2) / 2;
+                    inputColWidth = outputColWidth = (Console.WindowWidth - bsLength - 2) / 2;
                 }
 
 
-                var jColumn = JoinColumns(lines, GetColumnSegments(_input, _finished ? FinishedColor : InProgressColor, colWidth1, maxRows));
+                var jColumn = JoinColumns(lines, GetColumnSegments(_input, _finished ? FinishedColor : InProgressColor, inputColWidth, maxRows));
                 if (_output != null) jColumn = JoinColumns(jColumn, GetColumnSegments(_output,
                    _outputState == OutputState.Success ? SuccessColor : (_outputState == OutputState.Failed ? FailedColor : TextColor),
-                    colWidth2,
+                    outputColWidth,
                     maxRows
                 ));
 
