@@ -27,17 +27,17 @@ namespace Valbera.Utils
 			{
 				while (true)
 				{
-					var xemptyOrNot = xe.MoveNext();
-					var yemptyOrNot = ye.MoveNext();
-					if (!(xemptyOrNot || yemptyOrNot))
+					var xHasMore = xe.MoveNext();
+					var yHasMore = ye.MoveNext();
+					if (!(xHasMore || yHasMore))
 					{
 						return 0;
 					}
-					else if (!xemptyOrNot)
+					else if (!xHasMore)
 					{
 						return -1;
 					}
-					else if (!yemptyOrNot)
+					else if (!yHasMore)
 					{
 						return 1;
 					}
