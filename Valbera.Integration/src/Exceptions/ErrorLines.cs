@@ -6,8 +6,8 @@ namespace Valbera.Integration.Exceptions;
 /// Picks the meaningful "this is what went wrong" line out of a block of tool
 /// output (ExifTool / FFmpeg / ... stderr) for the copilot's grounded analysis -
 /// e.g. <c>Warning: [minor] Bad ColorComponents value in JPEG - file</c> -
-/// instead of handing the raw multi-line dump to the AI to sift through (issue
-/// #8710). Deliberately Valbera-neutral: any job cmdlet/plugin that runs a
+/// instead of handing the raw multi-line dump to the AI to sift through.
+/// Deliberately Valbera-neutral: any job cmdlet/plugin that runs a
 /// foreign tool can use it.
 /// </summary>
 public static class ErrorLines
