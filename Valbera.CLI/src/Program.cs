@@ -41,8 +41,7 @@ public class Program
         var host = new CliHost();
         // The exit code from the command can be remapped by install channel and surface before it
         // is returned.
-        var exit = ExitCode.ForChannel(await RunAsync(arguments, host), arguments, InstallChannel.Current, host.Surface);
-        return exit;
+        return ExitCode.ForChannel(await RunAsync(arguments, host), arguments, InstallChannel.Current, host.Surface);
     }
 
     // Routes the printers command to its own handler and everything else to the parser.

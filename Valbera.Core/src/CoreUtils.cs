@@ -97,14 +97,12 @@ public static class CoreUtils
 
     public static string GetUserAppDataPath()
     {
-        var path = Path.Combine(IntegrationUtils.GetApplicationDataPath(), "Valbera");
-        return path;
+        return Path.Combine(IntegrationUtils.GetApplicationDataPath(), "Valbera");
     }
 
     private static string GetWindowsMachineAppDataPath()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valbera");
-        return path;
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Valbera");
     }
 
     public static string ResolveInRoot(string path)

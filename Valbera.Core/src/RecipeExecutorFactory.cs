@@ -101,8 +101,7 @@ public class RecipeExecutorFactory
 		{
 			PluginLogReporting.Record(args.LogMessage);
 		};
-		var logger = new Logger(loggerContext);
-		return logger;
+		return new Logger(loggerContext);
 	}
 
 	private static RunModel GetRunModel(Solution solution)

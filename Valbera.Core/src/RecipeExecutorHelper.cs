@@ -29,8 +29,7 @@ public class RecipeExecutorHelper : IRecipeExecutorHelper
 	/// </summary>
 	public async Task<IJobResult[]> ExecuteCommandAsync(string command, string subcommand, string[] inputPaths, System.Threading.CancellationTokenSource cts, Dictionary<string, object> parameters = null, string outputDirectory = null, string outputPathTemplate = null)
 	{
-		var result = await ExecuteSkillAsync(command, subcommand, null, inputPaths, cts, parameters, outputDirectory, outputPathTemplate);
-		return result;
+		return await ExecuteSkillAsync(command, subcommand, null, inputPaths, cts, parameters, outputDirectory, outputPathTemplate);
 	}
 
 	/// <summary>

@@ -33,8 +33,7 @@ public static class FileInputExtensions
     public static async Task<string[]> ContentPaths(this IEnumerable<FileInput> inputs)
     {
         var contentPathTasks = inputs.Select(e => e.GetContentPathAsync());
-        var contentPaths = await Task.WhenAll(contentPathTasks);
-        return contentPaths;
+        return await Task.WhenAll(contentPathTasks);
     }
 
     public static async Task<ConsumptionMeasurement> GetConsumptionMeasurement(
