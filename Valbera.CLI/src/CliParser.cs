@@ -291,7 +291,7 @@ namespace Valbera.CLI
 				}, ct);
 				// Both a bare invocation and an unknown command exit with 2, the usage code listed
 				// in help.
-				return 2;
+				return ExitCode.UsageError;
 			}
 			ParseResult parsed = Parse(root, args);
 			// Only parse errors that would run the library's error action are rewritten into a

@@ -85,7 +85,7 @@ public static class PrintersCommand
 
             default:
                 await error.WriteLineAsync(Usage);
-                return 2;
+                return ExitCode.UsageError;
         }
     }
 }
