@@ -603,7 +603,7 @@ public class PluginDependencyResolver : IPluginDependencyResolver
         // `unzip` exits with 50 when the disk fills up; that is raised as an IO error carrying `ENOSPC` (28).
         if (result.ExitCode == 50 || result.StandardError.Contains("disk full", StringComparison.OrdinalIgnoreCase))
         {
-            throw new IOException($"No space left on device while unpacking : '{versionPath}'", 28);
+            throw new IOException($"No space left on device while unpacking : '{versionPath}'", IOExceptionExtensions.ENOSPC);
         }
 
         if (result.ExitCode != 0)
