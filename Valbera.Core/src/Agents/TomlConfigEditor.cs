@@ -71,7 +71,7 @@ public static class TomlConfigEditor
             // would make the range span that table.
             if (first < 0 && Header.IsMatch(line))
             {
-                if (first < 0) first = i;
+                first = i;
                 last = i;
                 rootTable = false;
                 inMcpServers = false;
