@@ -86,7 +86,8 @@ public class HotkeyManager
         try
         {
             // Any failure here, including a missing file or a RunInAgent value that bool.Parse
-            // rejects, is swallowed and the previous list is kept.
+            // rejects, is swallowed and the previous list is kept; a file that exists but cannot
+            // be read is noted, so CreateHotkey does not write over it.
             XElement doc = XElement.Load(ConfigPath);
             // A missing RunInAgent attribute counts as true, and entries whose recipe file is gone
             // are dropped.

@@ -24,6 +24,7 @@ public class TriggerFolderManager
     private readonly ITriggerFolderService _triggerFolderService;
     private readonly RecipeManager _recipeManager;
     private readonly IPlatformService _platformService;
+    private bool _readFailed;
 
     public TriggerFolderManager(ITriggerFolderService triggerFolderService)
 	    : this(triggerFolderService, Locator.Current.GetService<RecipeManager>()!, Locator.Current.GetService<IPlatformService>()!)
@@ -54,6 +55,10 @@ public class TriggerFolderManager
 
         // Reloads before adding so entries already on disk are kept.
         ReadXml();
+        if (_readFailed)
+        {
+            throw new InvalidDataException($"Could not read {ConfigPath}; trigger folder was not added.");
+        }
         // The watched folder is created inside the chosen parent and is named after the trigger,
         // for example "C:\Users\me\Desktop" plus "Resize" gives "C:\Users\me\Desktop\Resize".
         var path = Path.Combine(parentFolder, name);
@@ -78,10 +83,12 @@ public class TriggerFolderManager
     private string ConfigPath => Path.Combine(IntegrationUtils.GetAppDataDirectory().FullName, "folders.xml");
 
     /// <summary>
-    /// A missing or malformed file is swallowed and leaves the current list as it was.
+    /// A missing or malformed file is swallowed and leaves the current list as it was; a file
+    /// that exists but cannot be read is noted, so CreateTrigger does not write over it.
     /// </summary>
     private void ReadXml()
     {
+        _readFailed = false;
         try
         {
             XElement doc = XElement.Load(ConfigPath);
@@ -100,6 +107,7 @@ public class TriggerFolderManager
         }
         catch(Exception)
         {
+            _readFailed = File.Exists(ConfigPath);
         }
     }
 
