@@ -68,9 +68,10 @@ namespace Valbera.Core
 
 		public bool IsVersion(string xml)
 		{
-			// Reads the lowercase "version" attribute and throws if the root lacks it. It returns
-			// true only for "1".
-			return XDocument.Parse(xml).Root.Attribute("version").Value == "1";
+			// Reads the "Version" attribute that LoadXml and SaveAsXml use, or a lowercase "version"
+			// attribute. It returns true only for "1".
+			var root = XDocument.Parse(xml).Root;
+			return (root.Attribute("Version") ?? root.Attribute("version"))?.Value == "1";
 		}
 
 		public void LoadXml(string name)

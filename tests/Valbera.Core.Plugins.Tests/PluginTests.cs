@@ -119,6 +119,16 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
+    public async Task PathTemplateClosesAnUnclosedTagThatFollowsASelfClosingOne()
+    {
+        var template = new PathTemplateParser().Parse("<Filename/>_<Extension>");
+
+        var name = await template.Render(new RenderContext { InputFile = Path.Combine(_folder, "notes.txt"), Extension = "md", ParameterModel = new ParameterModel() });
+
+        Assert.Equal("notes_md", name);
+    }
+
+    [Fact]
     public async Task PathTemplateWithoutOrderNumbersForcedOutputs()
     {
         var input = Path.Combine(_folder, "scan.pdf");

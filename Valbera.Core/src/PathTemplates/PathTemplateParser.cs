@@ -201,7 +201,7 @@ namespace Valbera.Core.PathTemplates
 
                     if (input[i - 1] == '/')
                     {
-                        break;
+                        continue;
                     }
                     
                     // True when the element name just after "<" starts with none of the known tag

@@ -497,8 +497,8 @@ public abstract class AbstractPreviewController<TSkill, TModel> : IPreviewContro
     }
 
     /// <summary>
-    /// Xml and Recipe are set only when Changed is true; the caller, not this method, stores
-    /// _lastRecipeXml.
+    /// Xml and Recipe are set whenever the recipe has steps, so an unchanged recipe can still run for
+    /// a new input; the caller, not this method, stores _lastRecipeXml.
     /// </summary>
     private (bool Changed, string? Xml, Recipe Recipe) IsRecipeChanged()
     {
@@ -513,7 +513,7 @@ public abstract class AbstractPreviewController<TSkill, TModel> : IPreviewContro
         var xml = recipe.SaveAsXml();
         if (_lastRecipeXml != null && _lastRecipeXml.Equals(xml))
         {
-            return (false, null, null!);
+            return (false, xml, recipe);
         }
         return (true, xml, recipe);
     }
@@ -622,8 +622,10 @@ public abstract class AbstractPreviewController<TSkill, TModel> : IPreviewContro
                         var recipeExecutor = _recipeExecutorFactory.CreateBackgroundExecutor();
 
                         // Recorded before the run, so the reuse check compares against the input
-                        // that produced the stored output.
+                        // that produced the stored output; the older output is dropped, so a run
+                        // that fails or is aborted is run again on the next refresh.
                         _lastInput = inputFile;
+                        _lastGeneratedFromPrevious = null;
 
                         await recipeExecutor.InitAsync(recipe, [inputFile], _cancellationTokenSource);
 
